@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using App.Health.Rules;
 using RalroLix.FamilyManager.Health.Models;
-using static Resources2;
+using Resources2;
 
 namespace App.FamilyAnalysis;
 

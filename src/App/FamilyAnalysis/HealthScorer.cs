@@ -8,7 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RalroLix.FamilyManager.Health.Models;
-using static Resources2;
+using Resources2;
 
 namespace App.FamilyAnalysis;
 

@@ -5,7 +5,7 @@
 using System.Collections.Generic;
 using App.FamilyAnalysis;
 using RalroLix.FamilyManager.Health.Models;
-using static Resources2;
+using Resources2;
 
 namespace App.Health.Rules;
 
