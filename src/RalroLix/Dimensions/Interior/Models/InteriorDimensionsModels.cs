@@ -10,6 +10,16 @@ using System.Collections.Generic;
 
 namespace RalroLix.Dimensions.Interior.Models {
     /// <summary>
+    /// Which rooms an interior run dimensions: the selected rooms, or the rooms of the active
+    /// view.
+    /// </summary>
+    public enum InteriorDimensionScope {
+        SelectedRooms,
+        ActiveViewRooms,
+        AllRoomsInView
+    }
+
+    /// <summary>
     /// These counters default to zero, and nothing in DimensionAnalyzer assigns them.
     /// </summary>
     public class InteriorAnalysisResult : DimensionTools.OperationResult {
