@@ -1,7 +1,233 @@
 // Stand-in for Revit's API (RevitAPIUI.dll), written here from the add-in's calls: not Revit.
+// The start-up application records the ribbon tabs, panels and buttons the add-in creates.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+
 namespace Autodesk.Revit.UI
 {
+    public partial interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public partial class AddInId
+    {
+        public AddInId(Guid guid) { Guid = guid; }
+        public Guid Guid { get; }
+        public Guid GetGUID() => Guid;
+        public string GetAddInName() => string.Empty;
+    }
+
     public partial class UIControlledApplication
     {
+        /// <summary>Name of the built-in tab used by CreateRibbonPanel(name).</summary>
+        public const string AddInsTab = "Add-Ins";
+        private readonly List<string> _tabs = new List<string> { AddInsTab };
+        private readonly List<RibbonPanel> _panels = new List<RibbonPanel>();
+
+        public UIControlledApplication() : this(new ControlledApplication()) { }
+        public UIControlledApplication(ControlledApplication controlledApplication) { ControlledApplication = controlledApplication; }
+
+        public ControlledApplication ControlledApplication { get; }
+        public AddInId ActiveAddInId { get; set; } = new AddInId(Guid.Empty);
+        public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
+        public bool IsLateAddinLoading => ControlledApplication.IsLateAddinLoading;
+
+        /// <summary>Tabs created so far (the built-in Add-Ins tab first).</summary>
+        public IReadOnlyList<string> Tabs => _tabs;
+        /// <summary>All panels created so far, in order.</summary>
+        public IReadOnlyList<RibbonPanel> Panels => _panels;
+
+        public void CreateRibbonTab(string tabName)
+        {
+            if (string.IsNullOrEmpty(tabName)) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(tabName));
+            if (_tabs.Contains(tabName)) throw new Autodesk.Revit.Exceptions.ArgumentException("A tab with this name already exists.");
+            _tabs.Add(tabName);
+        }
+
+        public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel(AddInsTab, panelName);
+
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
+        {
+            if (!_tabs.Contains(tabName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The tab does not exist.");
+            if (_panels.Any(p => p.TabName == tabName && p.Name == panelName))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("A panel with this name already exists in the tab.");
+            var panel = new RibbonPanel(tabName, panelName);
+            _panels.Add(panel);
+            return panel;
+        }
+
+        public List<RibbonPanel> GetRibbonPanels() => GetRibbonPanels(AddInsTab);
+
+        public List<RibbonPanel> GetRibbonPanels(string tabName)
+        {
+            if (!_tabs.Contains(tabName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The tab does not exist.");
+            return _panels.Where(p => p.TabName == tabName).ToList();
+        }
+
+        public event EventHandler<Autodesk.Revit.UI.Events.ViewActivatedEventArgs> ViewActivated;
+        public event EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs> Idling;
+        public event EventHandler<Autodesk.Revit.UI.Events.ApplicationClosingEventArgs> ApplicationClosing;
     }
+
+    // ---------------- ribbon ----------------
+
+    public partial class RibbonPanel
+    {
+        private readonly List<RibbonItem> _items = new List<RibbonItem>();
+        internal RibbonPanel(string tabName, string name) { TabName = tabName; Name = name; Title = name; }
+        public string Name { get; }
+        /// <summary>Stand-in helper: the tab holding this panel.</summary>
+        public string TabName { get; }
+        public string Title { get; set; }
+        public bool Visible { get; set; } = true;
+        public bool Enabled { get; set; } = true;
+        public int SeparatorCount { get; private set; }
+
+        public RibbonItem AddItem(RibbonItemData itemData)
+        {
+            if (_items.Any(i => i.Name == itemData.Name)) throw new Autodesk.Revit.Exceptions.ArgumentException("An item with this name already exists in the panel.");
+            var item = itemData.CreateItem();
+            _items.Add(item);
+            return item;
+        }
+
+        public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2) => new List<RibbonItem> { AddItem(item1), AddItem(item2) };
+        public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2, RibbonItemData item3) => new List<RibbonItem> { AddItem(item1), AddItem(item2), AddItem(item3) };
+        public void AddSeparator() => SeparatorCount++;
+        public void AddSlideOut() { }
+        public IList<RibbonItem> GetItems() => _items.ToList();
+    }
+
+    public enum RibbonItemType { PushButton = 0, PulldownButton = 1, SplitButton = 2, ToggleButton = 3, RadioButtonGroup = 4, ComboBoxMember = 5, ComboBox = 6, TextBox = 7 }
+
+    public abstract partial class RibbonItemData
+    {
+        protected RibbonItemData(string name) { Name = name; }
+        public string Name { get; }
+        public string ToolTip { get; set; }
+        public string LongDescription { get; set; }
+        public System.Windows.Media.ImageSource ToolTipImage { get; set; }
+        internal abstract RibbonItem CreateItem();
+        private ContextualHelp _help;
+        public void SetContextualHelp(ContextualHelp help) => _help = help;
+        public ContextualHelp GetContextualHelp() => _help;
+    }
+
+    public abstract partial class ButtonData : RibbonItemData
+    {
+        protected ButtonData(string name, string text) : base(name) { Text = text; }
+        public string Text { get; set; }
+        public System.Windows.Media.ImageSource Image { get; set; }
+        public System.Windows.Media.ImageSource LargeImage { get; set; }
+    }
+
+    public partial class PushButtonData : ButtonData
+    {
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
+        {
+            AssemblyName = assemblyName; ClassName = className;
+        }
+        public string AssemblyName { get; set; }
+        public string ClassName { get; set; }
+        public string AvailabilityClassName { get; set; }
+        internal override RibbonItem CreateItem() => new PushButton(this);
+    }
+
+    public partial class PulldownButtonData : ButtonData
+    {
+        public PulldownButtonData(string name, string text) : base(name, text) { }
+        internal override RibbonItem CreateItem() => new PulldownButton(this);
+    }
+
+    public partial class SplitButtonData : PulldownButtonData
+    {
+        public SplitButtonData(string name, string text) : base(name, text) { }
+        internal override RibbonItem CreateItem() => new SplitButton(this);
+    }
+
+    public partial class ContextualHelp
+    {
+        public ContextualHelp(ContextualHelpType helpType, string helpPath) { HelpType = helpType; HelpPath = helpPath; }
+        public ContextualHelpType HelpType { get; }
+        public string HelpPath { get; }
+    }
+
+    public enum ContextualHelpType { None = 0, Url = 1, ContextId = 2, ChmFile = 3 }
+
+    public partial class RibbonItem
+    {
+        internal RibbonItem(RibbonItemData data, RibbonItemType type)
+        {
+            Name = data.Name; ItemType = type; ToolTip = data.ToolTip; LongDescription = data.LongDescription; ToolTipImage = data.ToolTipImage;
+        }
+        public string Name { get; }
+        public RibbonItemType ItemType { get; }
+        public string ItemText { get; set; }
+        public string ToolTip { get; set; }
+        public string LongDescription { get; set; }
+        public System.Windows.Media.ImageSource ToolTipImage { get; set; }
+        public bool Enabled { get; set; } = true;
+        public bool Visible { get; set; } = true;
+    }
+
+    public partial class RibbonButton : RibbonItem
+    {
+        internal RibbonButton(ButtonData data, RibbonItemType type) : base(data, type) { ItemText = data.Text; Image = data.Image; LargeImage = data.LargeImage; }
+        public System.Windows.Media.ImageSource Image { get; set; }
+        public System.Windows.Media.ImageSource LargeImage { get; set; }
+    }
+
+    public partial class PushButton : RibbonButton
+    {
+        internal PushButton(PushButtonData data) : base(data, RibbonItemType.PushButton)
+        {
+            AssemblyName = data.AssemblyName; ClassName = data.ClassName; AvailabilityClassName = data.AvailabilityClassName;
+        }
+        public string AssemblyName { get; }
+        public string ClassName { get; }
+        public string AvailabilityClassName { get; set; }
+    }
+
+    public partial class PulldownButton : RibbonButton
+    {
+        private readonly List<PushButton> _buttons = new List<PushButton>();
+        internal PulldownButton(ButtonData data) : base(data, RibbonItemType.PulldownButton) { }
+        public PushButton AddPushButton(PushButtonData data) { var b = new PushButton(data); _buttons.Add(b); return b; }
+        public void AddSeparator() { }
+        public IList<PushButton> GetItems() => _buttons.ToList();
+    }
+
+    public partial class SplitButton : PulldownButton
+    {
+        internal SplitButton(SplitButtonData data) : base(data) { }
+        public bool IsSynchronizedWithCurrentItem { get; set; } = true;
+        public PushButton CurrentButton { get; set; }
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    public partial class ViewActivatedEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs
+    {
+        public ViewActivatedEventArgs(Autodesk.Revit.DB.Document document, Autodesk.Revit.DB.View previous, Autodesk.Revit.DB.View current)
+        {
+            Document = document; PreviousActiveView = previous; CurrentActiveView = current;
+        }
+        public Autodesk.Revit.DB.Document Document { get; }
+        public Autodesk.Revit.DB.View PreviousActiveView { get; }
+        public Autodesk.Revit.DB.View CurrentActiveView { get; }
+    }
+
+    public partial class IdlingEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs
+    {
+        public void SetRaiseWithoutDelay() { }
+    }
+
+    public partial class ApplicationClosingEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs { }
 }

@@ -1,0 +1,459 @@
+// Stand-in for Revit's API (RevitAPI.dll), written here from the add-in's calls: not Revit.
+// Application services, exceptions, attributes, events, extensible storage and the creation factory.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public partial class Application
+    {
+        public Application() { }
+        public string VersionNumber { get; set; } = "2025";
+        public string VersionName { get; set; } = "Autodesk Revit 2025";
+        public string VersionBuild { get; set; } = "25.0.0.0";
+        public string SubVersionNumber { get; set; } = "2025.0";
+        public string Username { get; set; } = Environment.UserName;
+        public LanguageType Language { get; set; } = LanguageType.English_USA;
+        public double ShortCurveTolerance => 0.00256026455729167;
+        public double VertexTolerance => 0.0005233832795;
+        public double AngleTolerance => 0.00174532925199433;
+        public bool IsValidObject => true;
+        public string CurrentUsersDataFolderPath { get; set; } = System.IO.Path.GetTempPath();
+
+        /// <summary>Documents the host has open (tests/example add them).</summary>
+        public IList<Document> OpenDocuments { get; } = new List<Document>();
+        public DocumentSet Documents { get { var s = new DocumentSet(); foreach (var d in OpenDocuments) s.Insert(d); return s; } }
+
+        public Document NewProjectDocument(UnitSystem unitSystem)
+        {
+            var d = new Document(this) { Units = new Units(unitSystem), DisplayUnitSystem = unitSystem == UnitSystem.Metric ? DisplayUnit.METRIC : DisplayUnit.IMPERIAL };
+            OpenDocuments.Add(d);
+            return d;
+        }
+
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentOpenedEventArgs> DocumentOpened;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
+    }
+
+    public partial class DocumentSet : IEnumerable<Document>
+    {
+        private readonly List<Document> _items = new List<Document>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public bool Insert(Document d) { if (_items.Contains(d)) return false; _items.Add(d); return true; }
+        public IEnumerator<Document> GetEnumerator() => _items.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public enum LanguageType { Unknown = -1, English_USA = 0, German = 1, Spanish = 2, French = 3, Italian = 4, Dutch = 5, Chinese_Simplified = 6, Chinese_Traditional = 7, Japanese = 8, Korean = 9, Russian = 10, Czech = 11, Polish = 12, Hungarian = 13, Brazilian_Portuguese = 14, English_GB = 15 }
+
+    /// <summary>The application seen at start-up; Raise* methods let the host fire its events.</summary>
+    public partial class ControlledApplication
+    {
+        public ControlledApplication() : this(new Application()) { }
+        public ControlledApplication(Application application) { Application = application; }
+        internal Application Application { get; }
+        public string VersionNumber => Application.VersionNumber;
+        public string VersionName => Application.VersionName;
+        public string VersionBuild => Application.VersionBuild;
+        public LanguageType Language => Application.Language;
+        public bool IsLateAddinLoading { get; set; }
+
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentOpenedEventArgs> DocumentOpened;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosedEventArgs> DocumentClosed;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentCreatedEventArgs> DocumentCreated;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
+        public event EventHandler<Autodesk.Revit.DB.Events.DocumentSavedEventArgs> DocumentSaved;
+        public event EventHandler<Autodesk.Revit.DB.Events.ApplicationInitializedEventArgs> ApplicationInitialized;
+
+        /// <summary>Host helper: fires DocumentOpened for <paramref name="document"/>.</summary>
+        public void RaiseDocumentOpened(Document document) => DocumentOpened?.Invoke(Application, new Autodesk.Revit.DB.Events.DocumentOpenedEventArgs(document));
+        public void RaiseDocumentClosing(Document document) => DocumentClosing?.Invoke(Application, new Autodesk.Revit.DB.Events.DocumentClosingEventArgs(document));
+        public void RaiseDocumentClosed(int documentId) => DocumentClosed?.Invoke(Application, new Autodesk.Revit.DB.Events.DocumentClosedEventArgs(documentId));
+        public void RaiseDocumentCreated(Document document) => DocumentCreated?.Invoke(Application, new Autodesk.Revit.DB.Events.DocumentCreatedEventArgs(document));
+        public void RaiseApplicationInitialized() => ApplicationInitialized?.Invoke(Application, new Autodesk.Revit.DB.Events.ApplicationInitializedEventArgs());
+    }
+}
+
+namespace Autodesk.Revit.DB.Events
+{
+    public partial class RevitAPIEventArgs : EventArgs
+    {
+        public bool Cancellable { get; protected set; }
+        public bool IsCancelled() => _cancelled;
+        private bool _cancelled;
+        public void Cancel() { if (Cancellable) _cancelled = true; }
+    }
+
+    public partial class RevitAPIPreDocEventArgs : RevitAPIEventArgs
+    {
+        public RevitAPIPreDocEventArgs(Document document) { Document = document; }
+        public Document Document { get; }
+    }
+
+    public partial class RevitAPIPostDocEventArgs : RevitAPIEventArgs
+    {
+        public RevitAPIPostDocEventArgs(Document document) { Document = document; }
+        public Document Document { get; }
+        public RevitAPIEventStatus Status { get; set; } = RevitAPIEventStatus.Succeeded;
+    }
+
+    public enum RevitAPIEventStatus { Cancelled = -2, Failed = -1, Succeeded = 0 }
+
+    public partial class DocumentOpenedEventArgs : RevitAPIPostDocEventArgs { public DocumentOpenedEventArgs(Document document) : base(document) { } }
+    public partial class DocumentCreatedEventArgs : RevitAPIPostDocEventArgs { public DocumentCreatedEventArgs(Document document) : base(document) { } }
+    public partial class DocumentSavedEventArgs : RevitAPIPostDocEventArgs { public DocumentSavedEventArgs(Document document) : base(document) { } }
+    public partial class DocumentClosingEventArgs : RevitAPIPreDocEventArgs { public DocumentClosingEventArgs(Document document) : base(document) { Cancellable = true; } }
+
+    public partial class DocumentClosedEventArgs : RevitAPIEventArgs
+    {
+        public DocumentClosedEventArgs(int documentId) { DocumentId = documentId; }
+        public int DocumentId { get; }
+        public RevitAPIEventStatus Status { get; set; } = RevitAPIEventStatus.Succeeded;
+    }
+
+    public partial class DocumentChangedEventArgs : RevitAPIEventArgs
+    {
+        private readonly Document _document;
+        private readonly ICollection<ElementId> _added, _modified, _deleted;
+        public DocumentChangedEventArgs(Document document, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted)
+        {
+            _document = document; _added = added ?? new List<ElementId>(); _modified = modified ?? new List<ElementId>(); _deleted = deleted ?? new List<ElementId>();
+        }
+        public Document GetDocument() => _document;
+        public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
+        public ICollection<ElementId> GetModifiedElementIds() => _modified.ToList();
+        public ICollection<ElementId> GetDeletedElementIds() => _deleted.ToList();
+        public IList<string> GetTransactionNames() => new List<string>();
+    }
+
+    public partial class ApplicationInitializedEventArgs : RevitAPIEventArgs { }
+}
+
+namespace Autodesk.Revit.Exceptions
+{
+    // Revit's exceptions derive from ApplicationException; here each derives from the matching System exception
+    // so that code catching either kind behaves as with Revit.
+    public partial class ApplicationException : System.ApplicationException
+    {
+        public ApplicationException() { }
+        public ApplicationException(string message) : base(message) { }
+        public ApplicationException(string message, Exception inner) : base(message, inner) { }
+    }
+
+    public partial class ArgumentException : System.ArgumentException
+    {
+        public ArgumentException() { }
+        public ArgumentException(string message) : base(message) { }
+        public ArgumentException(string message, string paramName) : base(message, paramName) { }
+        public ArgumentException(string message, Exception inner) : base(message, inner) { }
+    }
+
+    public partial class ArgumentNullException : System.ArgumentNullException
+    {
+        public ArgumentNullException() { }
+        public ArgumentNullException(string paramName) : base(paramName) { }
+        public ArgumentNullException(string paramName, string message) : base(paramName, message) { }
+    }
+
+    public partial class ArgumentOutOfRangeException : System.ArgumentOutOfRangeException
+    {
+        public ArgumentOutOfRangeException() { }
+        public ArgumentOutOfRangeException(string paramName) : base(paramName) { }
+        public ArgumentOutOfRangeException(string paramName, string message) : base(paramName, message) { }
+    }
+
+    public partial class ArgumentsInconsistentException : System.ArgumentException
+    {
+        public ArgumentsInconsistentException() { }
+        public ArgumentsInconsistentException(string message) : base(message) { }
+    }
+
+    public partial class InvalidOperationException : System.InvalidOperationException
+    {
+        public InvalidOperationException() { }
+        public InvalidOperationException(string message) : base(message) { }
+        public InvalidOperationException(string message, Exception inner) : base(message, inner) { }
+    }
+
+    public partial class ModificationOutsideTransactionException : InvalidOperationException
+    {
+        public ModificationOutsideTransactionException() { }
+        public ModificationOutsideTransactionException(string message) : base(message) { }
+    }
+
+    public partial class InvalidObjectException : InvalidOperationException
+    {
+        public InvalidObjectException() { }
+        public InvalidObjectException(string message) : base(message) { }
+    }
+
+    public partial class OperationCanceledException : System.OperationCanceledException
+    {
+        public OperationCanceledException() { }
+        public OperationCanceledException(string message) : base(message) { }
+    }
+
+    public partial class FileNotFoundException : System.IO.FileNotFoundException
+    {
+        public FileNotFoundException() { }
+        public FileNotFoundException(string message) : base(message) { }
+    }
+
+    public partial class InternalException : System.ApplicationException
+    {
+        public InternalException() { }
+        public InternalException(string message) : base(message) { }
+    }
+}
+
+namespace Autodesk.Revit.Attributes
+{
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public partial class TransactionAttribute : Attribute
+    {
+        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
+        public TransactionMode Mode { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public partial class RegenerationAttribute : Attribute
+    {
+        public RegenerationAttribute(RegenerationOption option) { Option = option; }
+        public RegenerationOption Option { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public partial class JournalingAttribute : Attribute
+    {
+        public JournalingAttribute(JournalingMode mode) { Mode = mode; }
+        public JournalingMode Mode { get; }
+    }
+}
+
+namespace Autodesk.Revit.DB.ExtensibleStorage
+{
+    public enum AccessLevel { Public = 1, Application = 2, Vendor = 3 }
+
+    /// <summary>A registered schema (Lookup finds schemas built with SchemaBuilder.Finish in this process).</summary>
+    public partial class Schema
+    {
+        private static readonly Dictionary<Guid, Schema> _registry = new Dictionary<Guid, Schema>();
+        internal Schema(Guid guid) { GUID = guid; }
+        public Guid GUID { get; }
+        public string SchemaName { get; internal set; }
+        public string VendorId { get; internal set; }
+        public string ApplicationGUID { get; internal set; }
+        public string Documentation { get; internal set; }
+        public AccessLevel ReadAccessLevel { get; internal set; } = AccessLevel.Public;
+        public AccessLevel WriteAccessLevel { get; internal set; } = AccessLevel.Public;
+        public bool IsValidObject => true;
+        internal List<Field> _fields = new List<Field>();
+        public IList<Field> ListFields() => _fields.ToList();
+        public Field GetField(string fieldName) => _fields.FirstOrDefault(f => f.FieldName == fieldName);
+        public static Schema Lookup(Guid guid) { lock (_registry) return _registry.TryGetValue(guid, out var s) ? s : null; }
+        public static IList<Schema> ListSchemas() { lock (_registry) return _registry.Values.ToList(); }
+        internal static void Register(Schema s) { lock (_registry) _registry[s.GUID] = s; }
+        public bool ReadAccessGranted() => true;
+        public bool WriteAccessGranted() => true;
+    }
+
+    public partial class Field
+    {
+        internal Field(Schema schema, string name, Type valueType) { Schema = schema; FieldName = name; ValueType = valueType; }
+        public Schema Schema { get; }
+        public string FieldName { get; }
+        public Type ValueType { get; }
+        public string Documentation { get; internal set; }
+        public ForgeTypeId GetSpecTypeId() => new ForgeTypeId();
+    }
+
+    public partial class FieldBuilder
+    {
+        private readonly Field _field;
+        internal FieldBuilder(Field field) { _field = field; }
+        public FieldBuilder SetDocumentation(string documentation) { _field.Documentation = documentation; return this; }
+        public FieldBuilder SetSpec(ForgeTypeId spec) => this;
+    }
+
+    public partial class SchemaBuilder
+    {
+        private readonly Schema _schema;
+        public SchemaBuilder(Guid guid) { _schema = new Schema(guid); }
+        public SchemaBuilder SetSchemaName(string name) { _schema.SchemaName = name; return this; }
+        public SchemaBuilder SetVendorId(string vendorId) { _schema.VendorId = vendorId; return this; }
+        public SchemaBuilder SetApplicationGUID(Guid guid) { _schema.ApplicationGUID = guid.ToString(); return this; }
+        public SchemaBuilder SetDocumentation(string doc) { _schema.Documentation = doc; return this; }
+        public SchemaBuilder SetReadAccessLevel(AccessLevel level) { _schema.ReadAccessLevel = level; return this; }
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel level) { _schema.WriteAccessLevel = level; return this; }
+        public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
+        {
+            var f = new Field(_schema, fieldName, fieldType);
+            _schema._fields.Add(f);
+            return new FieldBuilder(f);
+        }
+        public Schema Finish() { Schema.Register(_schema); return _schema; }
+    }
+
+    public partial class Entity
+    {
+        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+        public Entity() { }
+        public Entity(Schema schema) { Schema = schema; }
+        public Entity(Guid schemaGuid) { Schema = Schema.Lookup(schemaGuid); }
+        public Schema Schema { get; }
+        public Guid SchemaGUID => Schema?.GUID ?? Guid.Empty;
+        public bool IsValid() => Schema != null;
+        public bool IsValidObject => true;
+
+        public T Get<T>(string fieldName) => _values.TryGetValue(fieldName, out var v) && v is T t ? t : default;
+        public T Get<T>(Field field) => Get<T>(field.FieldName);
+        public T Get<T>(string fieldName, ForgeTypeId unitTypeId) => Get<T>(fieldName);
+        public T Get<T>(Field field, ForgeTypeId unitTypeId) => Get<T>(field.FieldName);
+
+        public void Set<T>(string fieldName, T value)
+        {
+            if (Schema?.GetField(fieldName) == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The field is not in the schema.");
+            _values[fieldName] = value;
+        }
+        public void Set<T>(Field field, T value) => Set(field.FieldName, value);
+        public void Set<T>(string fieldName, T value, ForgeTypeId unitTypeId) => Set(fieldName, value);
+        public void Set<T>(Field field, T value, ForgeTypeId unitTypeId) => Set(field.FieldName, value);
+        public void Clear(string fieldName) => _values.Remove(fieldName);
+    }
+}
+
+namespace Autodesk.Revit.Creation
+{
+    public partial class ItemFactoryBase
+    {
+        internal ItemFactoryBase() { }
+    }
+
+    /// <summary>doc.Create: creation methods add elements to the Document.</summary>
+    public partial class Document : ItemFactoryBase
+    {
+        private readonly Autodesk.Revit.DB.Document _document;
+        internal Document(Autodesk.Revit.DB.Document document) { _document = document; }
+
+        private FamilyInstance Place(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType, View view = null)
+        {
+            if (symbol == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(symbol));
+            if (!symbol.IsActive) throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.");
+            var fi = new FamilyInstance
+            {
+                Symbol = symbol, Host = host, StructuralType = structuralType,
+                Location = new LocationPoint(location),
+                LevelId = level?.Id ?? host?.LevelId ?? ElementId.InvalidElementId,
+                OwnerViewId = view?.Id ?? ElementId.InvalidElementId
+            };
+            if (host is Wall w && w.Location is LocationCurve lc && lc.Curve is Line line)
+            {
+                fi.HandOrientation = line.Direction;
+                fi.FacingOrientation = w.Orientation;
+            }
+            _document.AddElement(fi);
+            if (fi.LevelId != ElementId.InvalidElementId) fi.SetParameter(BuiltInParameter.FAMILY_LEVEL_PARAM, fi.LevelId);
+            return fi;
+        }
+
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) => Place(location, symbol, null, null, structuralType);
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) => Place(location, symbol, null, level, structuralType);
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, StructuralType structuralType) => Place(location, symbol, host, null, structuralType);
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) => Place(location, symbol, host, level, structuralType);
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, XYZ referenceDirection, Element host, StructuralType structuralType)
+        {
+            var fi = Place(location, symbol, host, null, structuralType);
+            fi.HandOrientation = referenceDirection.Normalize();
+            return fi;
+        }
+        public FamilyInstance NewFamilyInstance(XYZ origin, FamilySymbol symbol, View specView) => Place(origin, symbol, null, null, StructuralType.NonStructural, specView);
+        public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType)
+        {
+            var fi = Place(curve.Evaluate(0.5, true), symbol, null, level, structuralType);
+            fi.Location = new LocationCurve(curve);
+            return fi;
+        }
+        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol)
+        {
+            var fi = Place(location, symbol, _document.GetElement(reference), null, StructuralType.NonStructural);
+            fi.HostFace = reference;
+            fi.HandOrientation = referenceDirection.Normalize();
+            return fi;
+        }
+        public FamilyInstance NewFamilyInstance(Face face, XYZ location, XYZ referenceDirection, FamilySymbol symbol) =>
+            NewFamilyInstance(face.Reference, location, referenceDirection, symbol);
+
+        /// <summary>Rectangular wall opening between two corner points.</summary>
+        public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
+        {
+            var op = new Opening { Host = wall, IsRectBoundary = true, BoundaryRect = new List<XYZ> { pntStart, pntEnd }, LevelId = wall.LevelId };
+            return _document.AddElement(op);
+        }
+
+        public Opening NewOpening(Element hostElement, CurveArray profile, bool bPerpendicularFace)
+        {
+            var op = new Opening { Host = hostElement, IsRectBoundary = false, BoundaryCurves = profile, LevelId = hostElement?.LevelId ?? ElementId.InvalidElementId };
+            return _document.AddElement(op);
+        }
+
+        /// <summary>Linear dimension owned by the view; needs two or more references (Revit refuses fewer).</summary>
+        public Dimension NewDimension(View view, Line line, ReferenceArray references) => NewDimension(view, line, references, null);
+
+        public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
+        {
+            if (references == null || references.Size < 2)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("At least two references are needed for a dimension.");
+            var dim = new Dimension { OwnerViewId = view.Id, Curve = line, References = references, DimensionShape = DimensionShape.Linear };
+            var type = dimensionType ?? _document.Elements.OfType<DimensionType>().FirstOrDefault(t => t.StyleType == DimensionStyleType.Linear);
+            if (type != null) dim.ChangeTypeId(type.Id);
+            return _document.AddElement(dim);
+        }
+
+        public Autodesk.Revit.DB.Architecture.Room NewRoom(Level level, UV point)
+        {
+            int n = _document.Elements.OfType<Autodesk.Revit.DB.Architecture.Room>().Count() + 1;
+            var room = new Autodesk.Revit.DB.Architecture.Room { LevelId = level?.Id ?? ElementId.InvalidElementId, Location = new LocationPoint(new XYZ(point.U, point.V, level?.Elevation ?? 0)) };
+            _document.AddElement(room);
+            room.Number = n.ToString();
+            room.Name = "Room";
+            return room;
+        }
+
+        public TextNote NewTextNote(View view, XYZ origin, string text) =>
+            _document.AddElement(new TextNote { OwnerViewId = view.Id, Coord = origin, Text = text });
+
+        public ModelCurve NewModelCurve(Curve curve, SketchPlane sketchPlane) =>
+            _document.AddElement(new ModelCurve { GeometryCurve = curve, SketchPlane = sketchPlane });
+
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) =>
+            _document.AddElement(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view.Id });
+
+        public Group NewGroup(ICollection<ElementId> elementIds)
+        {
+            var g = _document.AddElement(new Group());
+            foreach (var id in elementIds) { var e = _document.GetElement(id); if (e != null) e.GroupId = g.Id; }
+            return g;
+        }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public partial class CurveElement : Element
+    {
+        public Curve GeometryCurve { get; set; }
+        public SketchPlane SketchPlane { get; set; }
+        public GraphicsStyle LineStyle { get; set; }
+    }
+
+    public partial class ModelCurve : CurveElement { public ModelCurve() { } protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Lines; }
+    public partial class DetailCurve : CurveElement { public DetailCurve() { } protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Lines; }
+    public partial class DetailLine : DetailCurve { public DetailLine() { } }
+    public partial class ModelLine : ModelCurve { public ModelLine() { } }
+}

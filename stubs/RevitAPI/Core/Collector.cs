@@ -1,0 +1,282 @@
+// Stand-in for Revit's API (RevitAPI.dll), written here from the add-in's calls: not Revit.
+// FilteredElementCollector filters the Document's elements for real.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class FilteredElementCollector : IEnumerable<Element>, IDisposable
+    {
+        private readonly Document _document;
+        private IEnumerable<Element> _source;
+
+        public FilteredElementCollector(Document document)
+        {
+            _document = document ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(document));
+            _source = document.Elements;
+        }
+
+        /// <summary>Elements visible in the view: not element types, not views, not hidden in the view,
+        /// and either model elements or elements owned by that view.</summary>
+        public FilteredElementCollector(Document document, ElementId viewId) : this(document)
+        {
+            var view = document.GetElement(viewId) as View
+                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view of this document.");
+            if (view.IsTemplate) throw new Autodesk.Revit.Exceptions.ArgumentException("The view is a template.");
+            _source = document.Elements.Where(e => view.IsElementVisible(e));
+        }
+
+        public FilteredElementCollector(Document document, ICollection<ElementId> elementIds) : this(document)
+        {
+            if (elementIds == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(elementIds));
+            var set = new HashSet<long>(elementIds.Select(i => i.Value));
+            _source = document.Elements.Where(e => set.Contains(e.Id.Value));
+        }
+
+        private FilteredElementCollector Where(Func<Element, bool> predicate)
+        {
+            var src = _source;
+            _source = src.Where(predicate);
+            return this;
+        }
+
+        public FilteredElementCollector OfClass(Type type) => Where(e => type.IsInstanceOfType(e));
+        public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category != null && e.Category.Id.Value == (long)category);
+        public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category != null && e.Category.Id == categoryId);
+        public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
+        public FilteredElementCollector WhereElementIsNotElementType() => Where(e => !(e is ElementType));
+        public FilteredElementCollector WhereElementIsViewIndependent() => Where(e => !e.ViewSpecific);
+        public FilteredElementCollector OwnedByView(ElementId viewId) => Where(e => e.OwnerViewId == viewId);
+        public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
+        public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude)
+        {
+            var set = new HashSet<long>(idsToExclude.Select(i => i.Value));
+            return Where(e => !set.Contains(e.Id.Value));
+        }
+
+        public FilteredElementCollector IntersectWith(FilteredElementCollector other)
+        {
+            var ids = new HashSet<long>(other.Select(e => e.Id.Value));
+            return Where(e => ids.Contains(e.Id.Value));
+        }
+
+        public FilteredElementCollector UnionWith(FilteredElementCollector other)
+        {
+            var mine = _source.ToList();
+            var ids = new HashSet<long>(mine.Select(e => e.Id.Value));
+            _source = mine.Concat(other.Where(e => !ids.Contains(e.Id.Value))).ToList();
+            return this;
+        }
+
+        public IList<Element> ToElements() => _source.ToList();
+        public ICollection<ElementId> ToElementIds() => _source.Select(e => e.Id).ToList();
+        public Element FirstElement() => _source.FirstOrDefault();
+        public ElementId FirstElementId() => _source.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
+        public int GetElementCount() => _source.Count();
+        public FilteredElementIdIterator GetElementIdIterator() => new FilteredElementIdIterator(_source.Select(e => e.Id).ToList());
+        public FilteredElementIterator GetElementIterator() => new FilteredElementIterator(_source.ToList());
+
+        public IEnumerator<Element> GetEnumerator() => _source.ToList().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Dispose() { }
+    }
+
+    public partial class FilteredElementIterator : IEnumerator<Element>
+    {
+        private readonly IEnumerator<Element> _e;
+        internal FilteredElementIterator(IList<Element> items) { _e = items.GetEnumerator(); }
+        public Element Current => _e.Current;
+        object IEnumerator.Current => _e.Current;
+        public bool MoveNext() => _e.MoveNext();
+        public void Reset() => _e.Reset();
+        public void Dispose() { }
+    }
+
+    public partial class FilteredElementIdIterator : IEnumerator<ElementId>
+    {
+        private readonly IEnumerator<ElementId> _e;
+        internal FilteredElementIdIterator(IList<ElementId> items) { _e = items.GetEnumerator(); }
+        public ElementId Current => _e.Current;
+        object IEnumerator.Current => _e.Current;
+        public bool MoveNext() => _e.MoveNext();
+        public void Reset() => _e.Reset();
+        public void Dispose() { }
+    }
+
+    // ---------------- filters ----------------
+
+    public abstract partial class ElementFilter : IDisposable
+    {
+        protected ElementFilter(bool inverted = false) { Inverted = inverted; }
+        public bool Inverted { get; }
+        protected abstract bool Matches(Element element);
+        public bool PassesFilter(Element element) => element != null && Matches(element) != Inverted;
+        public bool PassesFilter(Document document, ElementId elementId) => PassesFilter(document.GetElement(elementId));
+        public bool IsValidObject => true;
+        public void Dispose() { }
+    }
+
+    public abstract partial class ElementQuickFilter : ElementFilter
+    {
+        protected ElementQuickFilter(bool inverted = false) : base(inverted) { }
+    }
+
+    public abstract partial class ElementSlowFilter : ElementFilter
+    {
+        protected ElementSlowFilter(bool inverted = false) : base(inverted) { }
+    }
+
+    public abstract partial class ElementLogicalFilter : ElementFilter
+    {
+        protected readonly List<ElementFilter> _filters;
+        protected ElementLogicalFilter(IEnumerable<ElementFilter> filters) { _filters = filters.ToList(); }
+        public IList<ElementFilter> GetFilters() => _filters.ToList();
+        public void AddFilter(ElementFilter filter) => _filters.Add(filter);
+    }
+
+    public partial class LogicalAndFilter : ElementLogicalFilter
+    {
+        public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2) : base(new[] { filter1, filter2 }) { }
+        public LogicalAndFilter(IList<ElementFilter> filters) : base(filters) { }
+        protected override bool Matches(Element e) => _filters.All(f => f.PassesFilter(e));
+    }
+
+    public partial class LogicalOrFilter : ElementLogicalFilter
+    {
+        public LogicalOrFilter(ElementFilter filter1, ElementFilter filter2) : base(new[] { filter1, filter2 }) { }
+        public LogicalOrFilter(IList<ElementFilter> filters) : base(filters) { }
+        protected override bool Matches(Element e) => _filters.Any(f => f.PassesFilter(e));
+    }
+
+    public partial class ElementCategoryFilter : ElementQuickFilter
+    {
+        public ElementCategoryFilter(BuiltInCategory category) : this(new ElementId(category), false) { }
+        public ElementCategoryFilter(BuiltInCategory category, bool inverted) : this(new ElementId(category), inverted) { }
+        public ElementCategoryFilter(ElementId categoryId) : this(categoryId, false) { }
+        public ElementCategoryFilter(ElementId categoryId, bool inverted) : base(inverted) { CategoryId = categoryId; }
+        public ElementId CategoryId { get; }
+        protected override bool Matches(Element e) => e.Category != null && e.Category.Id == CategoryId;
+    }
+
+    public partial class ElementMulticategoryFilter : ElementQuickFilter
+    {
+        private readonly HashSet<long> _ids;
+        public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) : this(categories, false) { }
+        public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories, bool inverted) : base(inverted) { _ids = new HashSet<long>(categories.Select(c => (long)c)); }
+        public ElementMulticategoryFilter(ICollection<ElementId> categoryIds) : this(categoryIds, false) { }
+        public ElementMulticategoryFilter(ICollection<ElementId> categoryIds, bool inverted) : base(inverted) { _ids = new HashSet<long>(categoryIds.Select(c => c.Value)); }
+        public ICollection<ElementId> GetCategoryIds() => _ids.Select(i => new ElementId(i)).ToList();
+        protected override bool Matches(Element e) => e.Category != null && _ids.Contains(e.Category.Id.Value);
+    }
+
+    public partial class ElementClassFilter : ElementQuickFilter
+    {
+        public ElementClassFilter(Type type) : this(type, false) { }
+        public ElementClassFilter(Type type, bool inverted) : base(inverted) { ElementClass = type; }
+        public Type ElementClass { get; }
+        protected override bool Matches(Element e) => ElementClass.IsInstanceOfType(e);
+    }
+
+    public partial class ElementMulticlassFilter : ElementQuickFilter
+    {
+        private readonly List<Type> _types;
+        public ElementMulticlassFilter(IList<Type> types) : this(types, false) { }
+        public ElementMulticlassFilter(IList<Type> types, bool inverted) : base(inverted) { _types = types.ToList(); }
+        protected override bool Matches(Element e) => _types.Any(t => t.IsInstanceOfType(e));
+    }
+
+    public partial class ElementIsElementTypeFilter : ElementQuickFilter
+    {
+        public ElementIsElementTypeFilter() : this(false) { }
+        public ElementIsElementTypeFilter(bool inverted) : base(inverted) { }
+        protected override bool Matches(Element e) => e is ElementType;
+    }
+
+    public partial class ElementOwnerViewFilter : ElementQuickFilter
+    {
+        public ElementOwnerViewFilter(ElementId viewId) : this(viewId, false) { }
+        public ElementOwnerViewFilter(ElementId viewId, bool inverted) : base(inverted) { ViewId = viewId; }
+        public ElementId ViewId { get; }
+        protected override bool Matches(Element e) => e.OwnerViewId == ViewId;
+    }
+
+    public partial class ElementLevelFilter : ElementQuickFilter
+    {
+        public ElementLevelFilter(ElementId levelId) : this(levelId, false) { }
+        public ElementLevelFilter(ElementId levelId, bool inverted) : base(inverted) { LevelId = levelId; }
+        public ElementId LevelId { get; }
+        protected override bool Matches(Element e) => e.LevelId == LevelId;
+    }
+
+    public partial class ExclusionFilter : ElementQuickFilter
+    {
+        private readonly HashSet<long> _ids;
+        public ExclusionFilter(ICollection<ElementId> ids) { _ids = new HashSet<long>(ids.Select(i => i.Value)); }
+        protected override bool Matches(Element e) => !_ids.Contains(e.Id.Value);
+    }
+
+    /// <summary>Elements whose stored model bounding box intersects the outline (tolerance widens it).</summary>
+    public partial class BoundingBoxIntersectsFilter : ElementQuickFilter
+    {
+        public BoundingBoxIntersectsFilter(Outline outline) : this(outline, 0, false) { }
+        public BoundingBoxIntersectsFilter(Outline outline, bool inverted) : this(outline, 0, inverted) { }
+        public BoundingBoxIntersectsFilter(Outline outline, double tolerance) : this(outline, tolerance, false) { }
+        public BoundingBoxIntersectsFilter(Outline outline, double tolerance, bool inverted) : base(inverted) { Outline = outline; Tolerance = tolerance; }
+        public Outline Outline { get; }
+        public double Tolerance { get; }
+        protected override bool Matches(Element e)
+        {
+            var b = e.get_BoundingBox(null);
+            if (b == null) return false;
+            return new Outline(b.Transform.OfPoint(b.Min), b.Transform.OfPoint(b.Max)).Intersects(Outline, Tolerance);
+        }
+    }
+
+    public partial class BoundingBoxIsInsideFilter : ElementQuickFilter
+    {
+        public BoundingBoxIsInsideFilter(Outline outline) : this(outline, 0, false) { }
+        public BoundingBoxIsInsideFilter(Outline outline, bool inverted) : this(outline, 0, inverted) { }
+        public BoundingBoxIsInsideFilter(Outline outline, double tolerance) : this(outline, tolerance, false) { }
+        public BoundingBoxIsInsideFilter(Outline outline, double tolerance, bool inverted) : base(inverted) { Outline = outline; Tolerance = tolerance; }
+        public Outline Outline { get; }
+        public double Tolerance { get; }
+        protected override bool Matches(Element e)
+        {
+            var b = e.get_BoundingBox(null);
+            if (b == null) return false;
+            return Outline.Contains(b.Transform.OfPoint(b.Min), Tolerance) && Outline.Contains(b.Transform.OfPoint(b.Max), Tolerance);
+        }
+    }
+
+    public partial class BoundingBoxContainsPointFilter : ElementQuickFilter
+    {
+        public BoundingBoxContainsPointFilter(XYZ point) : this(point, 0, false) { }
+        public BoundingBoxContainsPointFilter(XYZ point, double tolerance) : this(point, tolerance, false) { }
+        public BoundingBoxContainsPointFilter(XYZ point, double tolerance, bool inverted) : base(inverted) { Point = point; Tolerance = tolerance; }
+        public XYZ Point { get; }
+        public double Tolerance { get; }
+        protected override bool Matches(Element e)
+        {
+            var b = e.get_BoundingBox(null);
+            return b != null && new Outline(b.Transform.OfPoint(b.Min), b.Transform.OfPoint(b.Max)).Contains(Point, Tolerance);
+        }
+    }
+
+    /// <summary>Elements whose stored bounding box intersects the given element's stored bounding box
+    /// (Revit intersects solids; here the stored boxes stand for them).</summary>
+    public partial class ElementIntersectsElementFilter : ElementSlowFilter
+    {
+        public ElementIntersectsElementFilter(Element element) : this(element, false) { }
+        public ElementIntersectsElementFilter(Element element, bool inverted) : base(inverted) { Element = element; }
+        public Element Element { get; }
+        protected override bool Matches(Element e)
+        {
+            if (e.Id == Element.Id) return false;
+            var a = Element.get_BoundingBox(null); var b = e.get_BoundingBox(null);
+            if (a == null || b == null) return false;
+            return new Outline(a.Min, a.Max).Intersects(new Outline(b.Min, b.Max), 0);
+        }
+    }
+}

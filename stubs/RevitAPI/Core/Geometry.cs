@@ -1,0 +1,730 @@
+// Stand-in for Revit's API (RevitAPI.dll), written here from the add-in's calls: not Revit.
+// Vectors, transforms, curves and boxes with real vector math (lengths in feet, angles in radians).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class XYZ
+    {
+        public XYZ() { }
+        public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
+
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+        [System.Runtime.CompilerServices.IndexerName("ItemAt")]
+        public double this[int idx] => idx == 0 ? X : idx == 1 ? Y : idx == 2 ? Z : throw new ArgumentOutOfRangeException(nameof(idx));
+
+        public static XYZ Zero => new XYZ(0, 0, 0);
+        public static XYZ BasisX => new XYZ(1, 0, 0);
+        public static XYZ BasisY => new XYZ(0, 1, 0);
+        public static XYZ BasisZ => new XYZ(0, 0, 1);
+
+        public XYZ Add(XYZ o) => new XYZ(X + o.X, Y + o.Y, Z + o.Z);
+        public XYZ Subtract(XYZ o) => new XYZ(X - o.X, Y - o.Y, Z - o.Z);
+        public XYZ Multiply(double v) => new XYZ(X * v, Y * v, Z * v);
+        public XYZ Divide(double v) => new XYZ(X / v, Y / v, Z / v);
+        public XYZ Negate() => new XYZ(-X, -Y, -Z);
+        public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
+        public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
+        public double TripleProduct(XYZ middle, XYZ right) => DotProduct(middle.CrossProduct(right));
+        public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
+        public double DistanceTo(XYZ o) => Subtract(o).GetLength();
+        public bool IsZeroLength() => GetLength() < 1e-9;
+        public bool IsUnitLength() => Math.Abs(GetLength() - 1.0) < 1e-9;
+
+        /// <summary>Unit vector; a zero vector stays zero (as in Revit).</summary>
+        public XYZ Normalize()
+        {
+            double l = GetLength();
+            return l < 1e-12 ? new XYZ(0, 0, 0) : Divide(l);
+        }
+
+        public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
+        public bool IsAlmostEqualTo(XYZ o, double tolerance) =>
+            Math.Abs(X - o.X) <= tolerance && Math.Abs(Y - o.Y) <= tolerance && Math.Abs(Z - o.Z) <= tolerance;
+
+        /// <summary>Angle in [0, pi] between the two vectors.</summary>
+        public double AngleTo(XYZ o)
+        {
+            double l = GetLength() * o.GetLength();
+            if (l < 1e-18) return 0;
+            return Math.Acos(Math.Max(-1.0, Math.Min(1.0, DotProduct(o) / l)));
+        }
+
+        /// <summary>Counter-clockwise angle in [0, 2pi) from this vector to <paramref name="right"/>, both projected on the plane of <paramref name="normal"/>.</summary>
+        public double AngleOnPlaneTo(XYZ right, XYZ normal)
+        {
+            XYZ n = normal.Normalize();
+            XYZ a = Subtract(n.Multiply(DotProduct(n)));
+            XYZ b = right.Subtract(n.Multiply(right.DotProduct(n)));
+            double ang = Math.Atan2(a.CrossProduct(b).DotProduct(n), a.DotProduct(b));
+            if (ang < 0) ang += 2 * Math.PI;
+            return ang;
+        }
+
+        public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
+        public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
+        public static XYZ operator -(XYZ a) => a.Negate();
+        public static XYZ operator *(XYZ a, double v) => a.Multiply(v);
+        public static XYZ operator *(double v, XYZ a) => a.Multiply(v);
+        public static XYZ operator /(XYZ a, double v) => a.Divide(v);
+
+        public override string ToString() =>
+            string.Format(CultureInfo.InvariantCulture, "({0:0.000000000}, {1:0.000000000}, {2:0.000000000})", X, Y, Z);
+    }
+
+    public partial class UV
+    {
+        public UV() { }
+        public UV(double u, double v) { U = u; V = v; }
+        public double U { get; }
+        public double V { get; }
+        [System.Runtime.CompilerServices.IndexerName("ItemAt")]
+        public double this[int idx] => idx == 0 ? U : idx == 1 ? V : throw new ArgumentOutOfRangeException(nameof(idx));
+        public static UV Zero => new UV(0, 0);
+        public static UV BasisU => new UV(1, 0);
+        public static UV BasisV => new UV(0, 1);
+        public UV Add(UV o) => new UV(U + o.U, V + o.V);
+        public UV Subtract(UV o) => new UV(U - o.U, V - o.V);
+        public UV Multiply(double d) => new UV(U * d, V * d);
+        public UV Divide(double d) => new UV(U / d, V / d);
+        public UV Negate() => new UV(-U, -V);
+        public double DotProduct(UV o) => U * o.U + V * o.V;
+        public double CrossProduct(UV o) => U * o.V - V * o.U;
+        public double GetLength() => Math.Sqrt(U * U + V * V);
+        public double DistanceTo(UV o) => Subtract(o).GetLength();
+        public UV Normalize() { double l = GetLength(); return l < 1e-12 ? new UV(0, 0) : Divide(l); }
+        public bool IsZeroLength() => GetLength() < 1e-9;
+        public bool IsAlmostEqualTo(UV o) => IsAlmostEqualTo(o, 1e-9);
+        public bool IsAlmostEqualTo(UV o, double tol) => Math.Abs(U - o.U) <= tol && Math.Abs(V - o.V) <= tol;
+        public double AngleTo(UV o) { double a = Math.Atan2(CrossProduct(o), DotProduct(o)); return a < 0 ? a + 2 * Math.PI : a; }
+        public static UV operator +(UV a, UV b) => a.Add(b);
+        public static UV operator -(UV a, UV b) => a.Subtract(b);
+        public static UV operator -(UV a) => a.Negate();
+        public static UV operator *(UV a, double d) => a.Multiply(d);
+        public static UV operator *(double d, UV a) => a.Multiply(d);
+        public static UV operator /(UV a, double d) => a.Divide(d);
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:0.000000000}, {1:0.000000000})", U, V);
+    }
+
+    public partial class Transform
+    {
+        public Transform() { }
+        public Transform(Transform source)
+        {
+            Origin = source.Origin; BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ;
+        }
+
+        public XYZ Origin { get; set; } = XYZ.Zero;
+        public XYZ BasisX { get; set; } = XYZ.BasisX;
+        public XYZ BasisY { get; set; } = XYZ.BasisY;
+        public XYZ BasisZ { get; set; } = XYZ.BasisZ;
+        public XYZ get_Basis(int i) => i == 0 ? BasisX : i == 1 ? BasisY : BasisZ;
+
+        public static Transform Identity => new Transform();
+        public static Transform CreateTranslation(XYZ v) => new Transform { Origin = v };
+
+        /// <summary>Rotation about an axis through the origin (right-hand rule).</summary>
+        public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
+
+        public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
+        {
+            XYZ k = axis.Normalize();
+            double c = Math.Cos(angle), s = Math.Sin(angle);
+            XYZ Rot(XYZ v) => v.Multiply(c).Add(k.CrossProduct(v).Multiply(s)).Add(k.Multiply(k.DotProduct(v) * (1 - c)));
+            var t = new Transform { BasisX = Rot(XYZ.BasisX), BasisY = Rot(XYZ.BasisY), BasisZ = Rot(XYZ.BasisZ) };
+            t.Origin = origin.Subtract(t.OfVector(origin));
+            return t;
+        }
+
+        public static Transform CreateReflection(Plane plane)
+        {
+            XYZ n = plane.Normal.Normalize();
+            XYZ Ref(XYZ v) => v.Subtract(n.Multiply(2 * v.DotProduct(n)));
+            var t = new Transform { BasisX = Ref(XYZ.BasisX), BasisY = Ref(XYZ.BasisY), BasisZ = Ref(XYZ.BasisZ) };
+            t.Origin = plane.Origin.Subtract(t.OfVector(plane.Origin));
+            return t;
+        }
+
+        public XYZ OfVector(XYZ v) => BasisX.Multiply(v.X).Add(BasisY.Multiply(v.Y)).Add(BasisZ.Multiply(v.Z));
+        public XYZ OfPoint(XYZ p) => Origin.Add(OfVector(p));
+
+        public Transform Multiply(Transform right) => new Transform
+        {
+            Origin = OfPoint(right.Origin),
+            BasisX = OfVector(right.BasisX),
+            BasisY = OfVector(right.BasisY),
+            BasisZ = OfVector(right.BasisZ)
+        };
+
+        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
+
+        public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
+        public bool HasReflection => Determinant < 0;
+        public double Scale => BasisX.GetLength();
+        public bool IsConformal => Math.Abs(BasisX.DotProduct(BasisY)) < 1e-9 && Math.Abs(BasisY.DotProduct(BasisZ)) < 1e-9 && Math.Abs(BasisX.DotProduct(BasisZ)) < 1e-9;
+        public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
+        public bool IsIdentity => IsTranslation && Origin.IsAlmostEqualTo(XYZ.Zero);
+        public bool AlmostEqual(Transform o) => Origin.IsAlmostEqualTo(o.Origin) && BasisX.IsAlmostEqualTo(o.BasisX) && BasisY.IsAlmostEqualTo(o.BasisY) && BasisZ.IsAlmostEqualTo(o.BasisZ);
+
+        public Transform Inverse
+        {
+            get
+            {
+                double det = Determinant;
+                if (Math.Abs(det) < 1e-15) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transform is not invertible.");
+                // rows of the inverse 3x3 = cross products of the columns / det
+                XYZ r0 = BasisY.CrossProduct(BasisZ).Divide(det);
+                XYZ r1 = BasisZ.CrossProduct(BasisX).Divide(det);
+                XYZ r2 = BasisX.CrossProduct(BasisY).Divide(det);
+                var inv = new Transform
+                {
+                    BasisX = new XYZ(r0.X, r1.X, r2.X),
+                    BasisY = new XYZ(r0.Y, r1.Y, r2.Y),
+                    BasisZ = new XYZ(r0.Z, r1.Z, r2.Z)
+                };
+                inv.Origin = inv.OfVector(Origin).Negate();
+                return inv;
+            }
+        }
+
+        public Transform ScaleBasis(double s) => new Transform { Origin = Origin, BasisX = BasisX * s, BasisY = BasisY * s, BasisZ = BasisZ * s };
+        public Transform ScaleBasisAndOrigin(double s) => new Transform { Origin = Origin * s, BasisX = BasisX * s, BasisY = BasisY * s, BasisZ = BasisZ * s };
+    }
+
+    public partial class Plane : GeometryObject
+    {
+        public Plane() { }
+        public XYZ Origin { get; set; } = XYZ.Zero;
+        public XYZ Normal { get; set; } = XYZ.BasisZ;
+        public XYZ XVec { get; set; } = XYZ.BasisX;
+        public XYZ YVec { get; set; } = XYZ.BasisY;
+
+        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
+        {
+            XYZ n = normal.Normalize();
+            XYZ helper = Math.Abs(n.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisX;
+            XYZ x = helper.CrossProduct(n).Normalize();
+            if (Math.Abs(n.Z) >= 0.9) x = n.CrossProduct(XYZ.BasisY).Normalize().Negate();
+            if (n.IsAlmostEqualTo(XYZ.BasisZ)) x = XYZ.BasisX;
+            return new Plane { Origin = origin, Normal = n, XVec = x, YVec = n.CrossProduct(x).Normalize() };
+        }
+
+        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY) =>
+            new Plane { Origin = origin, XVec = basisX.Normalize(), YVec = basisY.Normalize(), Normal = basisX.CrossProduct(basisY).Normalize() };
+
+        public static Plane CreateByThreePoints(XYZ a, XYZ b, XYZ c)
+        {
+            XYZ x = (b - a).Normalize();
+            XYZ n = x.CrossProduct(c - a).Normalize();
+            return new Plane { Origin = a, Normal = n, XVec = x, YVec = n.CrossProduct(x) };
+        }
+
+        /// <summary>Projected point in plane coordinates and its signed distance along the normal.</summary>
+        public void Project(XYZ point, out UV uv, out double distance)
+        {
+            XYZ d = point - Origin;
+            uv = new UV(d.DotProduct(XVec), d.DotProduct(YVec));
+            distance = d.DotProduct(Normal);
+        }
+    }
+
+    public partial class IntersectionResult
+    {
+        public XYZ XYZPoint { get; set; }
+        public UV UVPoint { get; set; }
+        public double Parameter { get; set; }
+        public double Distance { get; set; }
+        public Edge EdgeObject { get; set; }
+        public double EdgeParameter { get; set; }
+    }
+
+    public partial class IntersectionResultArray : IEnumerable<IntersectionResult>
+    {
+        private readonly List<IntersectionResult> _items = new List<IntersectionResult>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public IntersectionResult get_Item(int index) => _items[index];
+        [System.Runtime.CompilerServices.IndexerName("ItemAt")]
+        public IntersectionResult this[int index] => _items[index];
+        public void Append(IntersectionResult r) => _items.Add(r);
+        public void Clear() => _items.Clear();
+        public IEnumerator<IntersectionResult> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public abstract partial class Curve : GeometryObject
+    {
+        protected double _p0, _p1;
+        public bool IsBound { get; protected set; } = true;
+        public virtual bool IsCyclic => false;
+        public virtual double Period => 0;
+        public Reference Reference { get; set; }
+
+        /// <summary>Raw parameter to point.</summary>
+        protected abstract XYZ PointAt(double rawParam);
+        /// <summary>Unit tangent at a raw parameter.</summary>
+        protected abstract XYZ TangentAt(double rawParam);
+        protected abstract Curve Copy();
+        /// <summary>Raw parameter of the point of the (unbounded) curve closest to <paramref name="p"/>, near the bound range.</summary>
+        protected abstract double ClosestParam(XYZ p);
+        public abstract Curve CreateTransformed(Transform transform);
+        public abstract Curve CreateOffset(double offsetDist, XYZ referenceVector);
+        public abstract double Length { get; }
+        public virtual double ApproximateLength => Length;
+
+        public double GetEndParameter(int index) => index == 0 ? _p0 : _p1;
+        public XYZ GetEndPoint(int index)
+        {
+            if (!IsBound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve is unbound.");
+            if (index != 0 && index != 1) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(index));
+            return PointAt(index == 0 ? _p0 : _p1);
+        }
+
+        public Reference GetEndPointReference(int index) => Reference;
+
+        public double ComputeRawParameter(double normalized) => _p0 + normalized * (_p1 - _p0);
+        public double ComputeNormalizedParameter(double raw) => Math.Abs(_p1 - _p0) < 1e-15 ? 0 : (raw - _p0) / (_p1 - _p0);
+        public bool IsInside(double rawParam) => !IsBound || (rawParam >= _p0 - 1e-9 && rawParam <= _p1 + 1e-9);
+
+        public XYZ Evaluate(double parameter, bool normalized) => PointAt(normalized ? ComputeRawParameter(parameter) : parameter);
+
+        /// <summary>Origin = point, BasisX = first derivative (unit tangent times the parameter speed), BasisY/BasisZ left simple.</summary>
+        public Transform ComputeDerivatives(double parameter, bool normalized)
+        {
+            double raw = normalized ? ComputeRawParameter(parameter) : parameter;
+            double speed = normalized ? Length : (IsBound && Math.Abs(_p1 - _p0) > 1e-15 ? Length / (_p1 - _p0) : 1);
+            XYZ t = TangentAt(raw);
+            return new Transform { Origin = PointAt(raw), BasisX = t * speed, BasisY = XYZ.Zero, BasisZ = XYZ.Zero };
+        }
+
+        public IntersectionResult Project(XYZ point)
+        {
+            double t = ClosestParam(point);
+            if (IsBound) t = Math.Max(_p0, Math.Min(_p1, t));
+            XYZ q = PointAt(t);
+            if (IsBound)
+            {
+                // the end points may be closer than the clamped foot (arcs)
+                foreach (double e in new[] { _p0, _p1 })
+                    if (PointAt(e).DistanceTo(point) < q.DistanceTo(point) - 1e-12) { t = e; q = PointAt(e); }
+            }
+            return new IntersectionResult { XYZPoint = q, Parameter = t, Distance = q.DistanceTo(point) };
+        }
+
+        public double Distance(XYZ point) => Project(point).Distance;
+
+        public Curve Clone() => Copy();
+
+        public Curve CreateReversed()
+        {
+            if (!IsBound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve is unbound.");
+            return ReversedCopy();
+        }
+
+        protected abstract Curve ReversedCopy();
+
+        public void MakeBound(double startParameter, double endParameter)
+        {
+            if (endParameter <= startParameter) throw new Autodesk.Revit.Exceptions.ArgumentException("endParameter must be greater than startParameter.");
+            _p0 = startParameter; _p1 = endParameter; IsBound = true;
+        }
+
+        public void MakeUnbound() { IsBound = false; }
+
+        public IList<XYZ> Tessellate()
+        {
+            int n = TessellationCount();
+            var pts = new List<XYZ>(n + 1);
+            for (int i = 0; i <= n; i++) pts.Add(PointAt(_p0 + (_p1 - _p0) * i / n));
+            return pts;
+        }
+
+        protected virtual int TessellationCount() => 1;
+
+        public SetComparisonResult Intersect(Curve curve) => Intersect(curve, out _);
+
+        public SetComparisonResult Intersect(Curve curve, out IntersectionResultArray resultArray)
+        {
+            resultArray = new IntersectionResultArray();
+            if (this is Line l1 && curve is Line l2) return Line.IntersectLines(l1, l2, resultArray);
+            // other curve kinds: intersect their tessellations (arcs are split finely)
+            IList<XYZ> a = Tessellate(), b = curve.Tessellate();
+            var found = new List<XYZ>();
+            for (int i = 0; i + 1 < a.Count; i++)
+                for (int j = 0; j + 1 < b.Count; j++)
+                {
+                    var tmp = new IntersectionResultArray();
+                    var r = Line.IntersectLines(Line.Segment(a[i], a[i + 1]), Line.Segment(b[j], b[j + 1]), tmp);
+                    foreach (var ir in tmp)
+                        if (!found.Any(f => f.IsAlmostEqualTo(ir.XYZPoint, 1e-6))) found.Add(ir.XYZPoint);
+                }
+            foreach (var p in found)
+                resultArray.Append(new IntersectionResult { XYZPoint = p, Parameter = Project(p).Parameter });
+            return found.Count > 0 ? SetComparisonResult.Overlap : SetComparisonResult.Disjoint;
+        }
+    }
+
+    public partial class Line : Curve
+    {
+        public Line() { }
+        public XYZ Origin { get; private set; } = XYZ.Zero;
+        /// <summary>Unit direction.</summary>
+        public XYZ Direction { get; private set; } = XYZ.BasisX;
+
+        public static Line CreateBound(XYZ endpoint1, XYZ endpoint2)
+        {
+            double len = endpoint1.DistanceTo(endpoint2);
+            if (len < ShortCurveTolerance)
+                throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("Curve length is too small for Revit's tolerance.");
+            return Segment(endpoint1, endpoint2);
+        }
+
+        /// <summary>Revit's short-curve tolerance in feet (Application.ShortCurveTolerance).</summary>
+        internal const double ShortCurveTolerance = 0.00256026455729167;
+
+        internal static Line Segment(XYZ endpoint1, XYZ endpoint2)
+        {
+            double len = endpoint1.DistanceTo(endpoint2);
+            return new Line { Origin = endpoint1, Direction = (endpoint2 - endpoint1).Normalize(), _p0 = 0, _p1 = len, IsBound = true };
+        }
+
+        public static Line CreateUnbound(XYZ origin, XYZ direction) =>
+            new Line { Origin = origin, Direction = direction.Normalize(), _p0 = 0, _p1 = 0, IsBound = false };
+
+        protected override XYZ PointAt(double t) => Origin + Direction * t;
+        protected override XYZ TangentAt(double t) => Direction;
+        protected override double ClosestParam(XYZ p) => (p - Origin).DotProduct(Direction);
+        protected override Curve Copy() => new Line { Origin = Origin, Direction = Direction, _p0 = _p0, _p1 = _p1, IsBound = IsBound, Reference = Reference };
+        protected override Curve ReversedCopy() => CreateBound(GetEndPoint(1), GetEndPoint(0));
+        public override double Length => IsBound ? _p1 - _p0 : double.PositiveInfinity;
+
+        public override Curve CreateTransformed(Transform t)
+        {
+            if (IsBound) return CreateBound(t.OfPoint(GetEndPoint(0)), t.OfPoint(GetEndPoint(1)));
+            return CreateUnbound(t.OfPoint(Origin), t.OfVector(Direction));
+        }
+
+        public override Curve CreateOffset(double offsetDist, XYZ referenceVector)
+        {
+            XYZ shift = Direction.CrossProduct(referenceVector).Normalize() * offsetDist;
+            if (!IsBound) return CreateUnbound(Origin + shift, Direction);
+            return CreateBound(GetEndPoint(0) + shift, GetEndPoint(1) + shift);
+        }
+
+        internal static SetComparisonResult IntersectLines(Line a, Line b, IntersectionResultArray results)
+        {
+            const double tol = 1e-9;
+            XYZ d1 = a.Direction, d2 = b.Direction;
+            XYZ w = a.Origin - b.Origin;
+            XYZ cross = d1.CrossProduct(d2);
+            if (cross.GetLength() < 1e-9)
+            {
+                // parallel: disjoint unless collinear
+                XYZ perp = w - d2 * w.DotProduct(d2);
+                if (perp.GetLength() > 1e-6) return SetComparisonResult.Disjoint;
+                if (!a.IsBound && !b.IsBound) return SetComparisonResult.Equal;
+                if (!b.IsBound) return SetComparisonResult.Subset;
+                if (!a.IsBound) return SetComparisonResult.Superset;
+                // overlap range of b's ends on a
+                double s0 = a.ClosestParam(b.GetEndPoint(0)), s1 = a.ClosestParam(b.GetEndPoint(1));
+                double lo = Math.Max(a._p0, Math.Min(s0, s1)), hi = Math.Min(a._p1, Math.Max(s0, s1));
+                if (hi < lo - 1e-6) return SetComparisonResult.Disjoint;
+                if (a.GetEndPoint(0).IsAlmostEqualTo(b.GetEndPoint(0), 1e-6) && a.GetEndPoint(1).IsAlmostEqualTo(b.GetEndPoint(1), 1e-6)
+                    || a.GetEndPoint(0).IsAlmostEqualTo(b.GetEndPoint(1), 1e-6) && a.GetEndPoint(1).IsAlmostEqualTo(b.GetEndPoint(0), 1e-6))
+                    return SetComparisonResult.Equal;
+                if (hi - lo <= 1e-6)
+                {
+                    results.Append(new IntersectionResult { XYZPoint = a.PointAt(lo), Parameter = lo });
+                    return SetComparisonResult.Subset;
+                }
+                results.Append(new IntersectionResult { XYZPoint = a.PointAt(lo), Parameter = lo });
+                results.Append(new IntersectionResult { XYZPoint = a.PointAt(hi), Parameter = hi });
+                return SetComparisonResult.Overlap;
+            }
+            // closest points of the two infinite lines
+            double dd = d1.DotProduct(d2), e = d1.DotProduct(w), f = d2.DotProduct(w);
+            double denom = 1 - dd * dd;
+            double t1 = (dd * f - e) / denom;
+            double t2 = (f - dd * e) / denom;
+            XYZ p1 = a.PointAt(t1), p2 = b.PointAt(t2);
+            if (p1.DistanceTo(p2) > 1e-6) return SetComparisonResult.Disjoint;
+            if (a.IsBound && (t1 < a._p0 - tol - 1e-7 || t1 > a._p1 + tol + 1e-7)) return SetComparisonResult.Disjoint;
+            if (b.IsBound && (t2 < b._p0 - tol - 1e-7 || t2 > b._p1 + tol + 1e-7)) return SetComparisonResult.Disjoint;
+            results.Append(new IntersectionResult { XYZPoint = p1, Parameter = t1, Distance = 0 });
+            return SetComparisonResult.Overlap;
+        }
+    }
+
+    public partial class Arc : Curve
+    {
+        public Arc() { }
+        public XYZ Center { get; private set; } = XYZ.Zero;
+        public double Radius { get; private set; }
+        public XYZ Normal { get; private set; } = XYZ.BasisZ;
+        public XYZ XDirection { get; private set; } = XYZ.BasisX;
+        public XYZ YDirection { get; private set; } = XYZ.BasisY;
+        public override bool IsCyclic => true;
+        public override double Period => 2 * Math.PI;
+
+        /// <summary>Arc through three points, from end0 to end1 passing pointOnArc.</summary>
+        public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
+        {
+            XYZ a = end0, b = pointOnArc, c = end1;
+            XYZ ab = b - a, ac = c - a;
+            XYZ n = ab.CrossProduct(ac);
+            double n2 = n.DotProduct(n);
+            if (n2 < 1e-18) throw new Autodesk.Revit.Exceptions.ArgumentException("The points are collinear.");
+            XYZ center = a + (n.CrossProduct(ab) * ac.DotProduct(ac) + ac.CrossProduct(n) * ab.DotProduct(ab)) / (2 * n2);
+            double r = center.DistanceTo(a);
+            XYZ normal = n.Normalize();
+            XYZ x = (a - center).Normalize();
+            XYZ y = normal.CrossProduct(x);
+            double Ang(XYZ p) { XYZ d = p - center; double t = Math.Atan2(d.DotProduct(y), d.DotProduct(x)); return t < 0 ? t + 2 * Math.PI : t; }
+            double endAng = Ang(c);
+            return new Arc { Center = center, Radius = r, Normal = normal, XDirection = x, YDirection = y, _p0 = 0, _p1 = endAng, IsBound = true };
+        }
+
+        public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis)
+        {
+            XYZ x = xAxis.Normalize(), y = yAxis.Normalize();
+            return new Arc { Center = center, Radius = radius, XDirection = x, YDirection = y, Normal = x.CrossProduct(y).Normalize(), _p0 = startAngle, _p1 = endAngle, IsBound = true };
+        }
+
+        public static Arc Create(Plane plane, double radius, double startAngle, double endAngle) =>
+            Create(plane.Origin, radius, startAngle, endAngle, plane.XVec, plane.YVec);
+
+        protected override XYZ PointAt(double t) => Center + XDirection * (Radius * Math.Cos(t)) + YDirection * (Radius * Math.Sin(t));
+        protected override XYZ TangentAt(double t) => (YDirection * Math.Cos(t) - XDirection * Math.Sin(t)).Normalize();
+        protected override int TessellationCount() => Math.Max(8, (int)Math.Ceiling((_p1 - _p0) / (Math.PI / 90)));
+
+        protected override double ClosestParam(XYZ p)
+        {
+            XYZ d = p - Center;
+            double t = Math.Atan2(d.DotProduct(YDirection), d.DotProduct(XDirection));
+            while (t < _p0 - 1e-12) t += 2 * Math.PI;
+            while (t > _p0 + 2 * Math.PI) t -= 2 * Math.PI;
+            if (IsBound && t > _p1)
+            {
+                // outside the span: pick the nearer end
+                double toEnd = t - _p1, toStart = _p0 + 2 * Math.PI - t;
+                t = toEnd <= toStart ? _p1 : _p0;
+            }
+            return t;
+        }
+
+        protected override Curve Copy() => new Arc { Center = Center, Radius = Radius, Normal = Normal, XDirection = XDirection, YDirection = YDirection, _p0 = _p0, _p1 = _p1, IsBound = IsBound, Reference = Reference };
+        protected override Curve ReversedCopy() => Create(GetEndPoint(1), GetEndPoint(0), Evaluate(0.5, true));
+        public override double Length => Radius * (IsBound ? _p1 - _p0 : 2 * Math.PI);
+
+        public override Curve CreateTransformed(Transform t)
+        {
+            XYZ x = t.OfVector(XDirection), y = t.OfVector(YDirection);
+            double s = x.GetLength();
+            return new Arc { Center = t.OfPoint(Center), Radius = Radius * s, XDirection = x.Normalize(), YDirection = y.Normalize(), Normal = x.CrossProduct(y).Normalize(), _p0 = _p0, _p1 = _p1, IsBound = IsBound };
+        }
+
+        /// <summary>Right of the tangent relative to the arc axis (axis flipped when the reference vector points against it).</summary>
+        public override Curve CreateOffset(double offsetDist, XYZ referenceVector)
+        {
+            double dot = referenceVector.DotProduct(Normal);
+            if (Math.Abs(dot) < 1e-12) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The reference vector is perpendicular to the arc axis.");
+            // tangent x axis points outward for a counter-clockwise arc about its normal
+            double r = Radius + (dot > 0 ? offsetDist : -offsetDist);
+            if (r <= 0) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Failed to create the offset.");
+            return new Arc { Center = Center, Radius = r, Normal = Normal, XDirection = XDirection, YDirection = YDirection, _p0 = _p0, _p1 = _p1, IsBound = IsBound };
+        }
+    }
+
+    public partial class CurveLoop : IEnumerable<Curve>
+    {
+        private readonly List<Curve> _curves = new List<Curve>();
+        public CurveLoop() { }
+
+        public static CurveLoop Create(IList<Curve> curves)
+        {
+            var loop = new CurveLoop();
+            foreach (var c in curves) loop.Append(c);
+            return loop;
+        }
+
+        public static CurveLoop CreateViaCopy(CurveLoop original) => Create(original._curves.Select(c => c.Clone()).ToList());
+        public static CurveLoop CreateViaTransform(CurveLoop loop, Transform t) => Create(loop._curves.Select(c => c.CreateTransformed(t)).ToList());
+
+        /// <summary>Offsets every curve to the right (tangent x normal) and trims neighbouring lines at their intersection.</summary>
+        public static CurveLoop CreateViaOffset(CurveLoop original, double offsetDist, XYZ normal) =>
+            CreateViaOffset(original, original._curves.Select(_ => offsetDist).ToList(), normal);
+
+        public static CurveLoop CreateViaOffset(CurveLoop original, IList<double> offsetDists, XYZ normal)
+        {
+            var off = original._curves.Select((c, i) => c.CreateOffset(offsetDists[i], normal)).ToList();
+            int n = off.Count;
+            if (n < 2) return Create(off);
+            var corners = new XYZ[n]; // corner i = between curve i-1 and i
+            for (int i = 0; i < n; i++)
+            {
+                Curve prev = off[(i - 1 + n) % n], cur = off[i];
+                if (!original.IsOpen() || i > 0)
+                {
+                    if (prev is Line lp && cur is Line lc)
+                    {
+                        var ul = Line.CreateUnbound(lp.Origin, lp.Direction);
+                        var r = new IntersectionResultArray();
+                        Line.IntersectLines(ul, Line.CreateUnbound(lc.Origin, lc.Direction), r);
+                        corners[i] = r.Size > 0 ? r[0].XYZPoint : cur.GetEndPoint(0);
+                    }
+                    else corners[i] = cur.GetEndPoint(0);
+                }
+                else corners[i] = cur.GetEndPoint(0);
+            }
+            var loop = new CurveLoop();
+            for (int i = 0; i < n; i++)
+            {
+                XYZ s = corners[i];
+                XYZ e = (i == n - 1 && original.IsOpen()) ? off[i].GetEndPoint(1) : corners[(i + 1) % n];
+                loop._curves.Add(off[i] is Line ? Line.CreateBound(s, e) : off[i]);
+            }
+            return loop;
+        }
+
+        public void Append(Curve curve) => _curves.Add(curve);
+        public int NumberOfCurves() => _curves.Count;
+        public double GetExactLength() => _curves.Sum(c => c.Length);
+
+        public bool IsOpen()
+        {
+            if (_curves.Count == 0) return true;
+            return !_curves[_curves.Count - 1].GetEndPoint(1).IsAlmostEqualTo(_curves[0].GetEndPoint(0), 1e-6);
+        }
+
+        public bool HasPlane() => true;
+
+        public Plane GetPlane()
+        {
+            var pts = _curves.SelectMany(c => c.Tessellate()).ToList();
+            XYZ n = XYZ.Zero;
+            for (int i = 0; i < pts.Count; i++) n = n + pts[i].CrossProduct(pts[(i + 1) % pts.Count]);
+            if (n.IsZeroLength()) n = XYZ.BasisZ;
+            return Plane.CreateByNormalAndOrigin(n.Normalize(), pts.Count > 0 ? pts[0] : XYZ.Zero);
+        }
+
+        /// <summary>Signed area test of the loop's points projected along <paramref name="normal"/>.</summary>
+        public bool IsCounterclockwise(XYZ normal)
+        {
+            var pts = _curves.SelectMany(c => c.Tessellate()).ToList();
+            XYZ n = XYZ.Zero;
+            for (int i = 0; i < pts.Count; i++) n = n + pts[i].CrossProduct(pts[(i + 1) % pts.Count]);
+            return n.DotProduct(normal) > 0;
+        }
+
+        public void Flip()
+        {
+            var rev = _curves.Select(c => c.CreateReversed()).Reverse().ToList();
+            _curves.Clear(); _curves.AddRange(rev);
+        }
+
+        public void Transform(Transform t)
+        {
+            var moved = _curves.Select(c => c.CreateTransformed(t)).ToList();
+            _curves.Clear(); _curves.AddRange(moved);
+        }
+
+        public bool IsRectangular(Plane plane) =>
+            _curves.Count == 4 && _curves.All(c => c is Line) &&
+            Enumerable.Range(0, 4).All(i => Math.Abs(((Line)_curves[i]).Direction.DotProduct(((Line)_curves[(i + 1) % 4]).Direction)) < 1e-9);
+
+        public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => _curves.GetEnumerator();
+    }
+
+    public partial class CurveArray : IEnumerable<Curve>
+    {
+        private readonly List<Curve> _items = new List<Curve>();
+        public CurveArray() { }
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public Curve get_Item(int index) => _items[index];
+        [System.Runtime.CompilerServices.IndexerName("ItemAt")]
+        public Curve this[int index] { get => _items[index]; set => _items[index] = value; }
+        public void Append(Curve c) => _items.Add(c);
+        public void Insert(Curve c, int index) => _items.Insert(index, c);
+        public void Clear() => _items.Clear();
+        public IEnumerator<Curve> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public partial class CurveArrArray : IEnumerable<CurveArray>
+    {
+        private readonly List<CurveArray> _items = new List<CurveArray>();
+        public CurveArrArray() { }
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public CurveArray get_Item(int index) => _items[index];
+        [System.Runtime.CompilerServices.IndexerName("ItemAt")]
+        public CurveArray this[int index] => _items[index];
+        public void Append(CurveArray c) => _items.Add(c);
+        public void Clear() => _items.Clear();
+        public IEnumerator<CurveArray> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public partial class BoundingBoxXYZ
+    {
+        public BoundingBoxXYZ() { }
+        public BoundingBoxXYZ(XYZ min, XYZ max) { Min = min; Max = max; }
+        public XYZ Min { get; set; } = XYZ.Zero;
+        public XYZ Max { get; set; } = XYZ.Zero;
+        public Transform Transform { get; set; } = Transform.Identity;
+        public bool Enabled { get; set; } = true;
+        public bool get_MinEnabled(int dim) => Enabled;
+        public void set_MinEnabled(int dim, bool v) { }
+        public bool get_MaxEnabled(int dim) => Enabled;
+        public void set_MaxEnabled(int dim, bool v) { }
+        public XYZ get_Bounds(int i) => i == 0 ? Min : Max;
+        public void set_Bounds(int i, XYZ v) { if (i == 0) Min = v; else Max = v; }
+    }
+
+    public partial class BoundingBoxUV
+    {
+        public BoundingBoxUV() { }
+        public BoundingBoxUV(double minU, double minV, double maxU, double maxV) { Min = new UV(minU, minV); Max = new UV(maxU, maxV); }
+        public UV Min { get; set; } = UV.Zero;
+        public UV Max { get; set; } = UV.Zero;
+        public UV get_Bounds(int i) => i == 0 ? Min : Max;
+    }
+
+    public partial class Outline
+    {
+        public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
+        public Outline(Outline other) { MinimumPoint = other.MinimumPoint; MaximumPoint = other.MaximumPoint; }
+        public XYZ MinimumPoint { get; set; }
+        public XYZ MaximumPoint { get; set; }
+        public bool IsEmpty => MinimumPoint.X > MaximumPoint.X || MinimumPoint.Y > MaximumPoint.Y || MinimumPoint.Z > MaximumPoint.Z;
+
+        public bool Intersects(Outline other, double tolerance) =>
+            MinimumPoint.X <= other.MaximumPoint.X + tolerance && MaximumPoint.X >= other.MinimumPoint.X - tolerance &&
+            MinimumPoint.Y <= other.MaximumPoint.Y + tolerance && MaximumPoint.Y >= other.MinimumPoint.Y - tolerance &&
+            MinimumPoint.Z <= other.MaximumPoint.Z + tolerance && MaximumPoint.Z >= other.MinimumPoint.Z - tolerance;
+
+        public bool Contains(XYZ p, double tolerance) =>
+            p.X >= MinimumPoint.X - tolerance && p.X <= MaximumPoint.X + tolerance &&
+            p.Y >= MinimumPoint.Y - tolerance && p.Y <= MaximumPoint.Y + tolerance &&
+            p.Z >= MinimumPoint.Z - tolerance && p.Z <= MaximumPoint.Z + tolerance;
+
+        public bool ContainsOtherOutline(Outline other, double tolerance) =>
+            Contains(other.MinimumPoint, tolerance) && Contains(other.MaximumPoint, tolerance);
+
+        public void AddPoint(XYZ p)
+        {
+            MinimumPoint = new XYZ(Math.Min(MinimumPoint.X, p.X), Math.Min(MinimumPoint.Y, p.Y), Math.Min(MinimumPoint.Z, p.Z));
+            MaximumPoint = new XYZ(Math.Max(MaximumPoint.X, p.X), Math.Max(MaximumPoint.Y, p.Y), Math.Max(MaximumPoint.Z, p.Z));
+        }
+
+        public double GetDiagonalLength() => MinimumPoint.DistanceTo(MaximumPoint);
+    }
+}

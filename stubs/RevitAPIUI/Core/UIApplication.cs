@@ -1,0 +1,392 @@
+// Stand-in for Revit's API (RevitAPIUI.dll), written here from the add-in's calls: not Revit.
+// The running application as the host (tests/example) sets it up: active document, picks, posted commands.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Selection;
+
+namespace Autodesk.Revit.UI
+{
+    public partial interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    public partial interface IExternalCommandAvailability
+    {
+        bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
+    }
+
+    public partial class ExternalCommandData
+    {
+        public ExternalCommandData(UIApplication application) { Application = application; }
+        public UIApplication Application { get; set; }
+        public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
+        public View View { get => Application?.ActiveUIDocument?.ActiveView; }
+    }
+
+    public partial class UIApplication
+    {
+        private UIDocument _active;
+
+        public UIApplication(Application application) { Application = application; }
+
+        /// <summary>Host helper: an application whose active document is <paramref name="document"/>.</summary>
+        public UIApplication(Document document) : this(document.Application) { ActiveUIDocument = new UIDocument(document); }
+
+        public Application Application { get; }
+        public AddInId ActiveAddInId { get; set; } = new AddInId(Guid.Empty);
+        public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
+        public bool IsValidObject => true;
+
+        /// <summary>The active document's UI (settable by the host).</summary>
+        public UIDocument ActiveUIDocument
+        {
+            get => _active;
+            set { _active = value; if (value != null) value.Application = this; }
+        }
+
+        /// <summary>Commands posted so far (the last one is what Revit would run next).</summary>
+        public IList<RevitCommandId> PostedCommands { get; } = new List<RevitCommandId>();
+        public RevitCommandId LastPostedCommand => PostedCommands.LastOrDefault();
+
+        public void PostCommand(RevitCommandId commandId)
+        {
+            if (commandId == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(commandId));
+            if (!CanPostCommand(commandId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The command cannot be posted.");
+            PostedCommands.Add(commandId);
+        }
+
+        public bool CanPostCommand(RevitCommandId commandId) => commandId != null && commandId.CanHaveBinding;
+
+        public event EventHandler<Autodesk.Revit.UI.Events.ViewActivatedEventArgs> ViewActivated;
+        public event EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs> Idling;
+
+        /// <summary>Host helper: fires ViewActivated.</summary>
+        public void RaiseViewActivated(View previous, View current) =>
+            ViewActivated?.Invoke(this, new Autodesk.Revit.UI.Events.ViewActivatedEventArgs(current?.Document, previous, current));
+
+        /// <summary>Host helper: fires Idling once.</summary>
+        public void RaiseIdling() => Idling?.Invoke(this, new Autodesk.Revit.UI.Events.IdlingEventArgs());
+    }
+
+    public partial class UIDocument
+    {
+        public UIDocument(Document document)
+        {
+            Document = document ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(document));
+            Selection = new Autodesk.Revit.UI.Selection.Selection(document);
+        }
+
+        public Document Document { get; }
+        public Autodesk.Revit.UI.Selection.Selection Selection { get; }
+        public UIApplication Application { get; internal set; }
+        public bool IsValidObject => Document.IsValidObject;
+
+        /// <summary>The document's active view (setting it activates another view, as in Revit).</summary>
+        public View ActiveView
+        {
+            get => Document.ActiveView;
+            set
+            {
+                if (value == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(value));
+                if (Document.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The active view cannot be changed while a transaction is open.");
+                var previous = Document.ActiveView;
+                Document.ActiveView = value;
+                Application?.RaiseViewActivated(previous, value);
+            }
+        }
+
+        public View ActiveGraphicalView => Document.ActiveView is View v && v.ViewType != ViewType.Schedule && v.ViewType != ViewType.ProjectBrowser ? v : null;
+
+        public int RefreshCount { get; private set; }
+        public void RefreshActiveView() => RefreshCount++;
+
+        /// <summary>Elements last zoomed to by ShowElements.</summary>
+        public ICollection<ElementId> ShownElementIds { get; private set; } = new List<ElementId>();
+        public void ShowElements(ElementId elementId) => ShownElementIds = new List<ElementId> { elementId };
+        public void ShowElements(ICollection<ElementId> elementIds) => ShownElementIds = elementIds.ToList();
+        public void ShowElements(Element element) => ShowElements(element.Id);
+        public void ShowElements(ElementSet elements) => ShownElementIds = elements.Select(e => e.Id).ToList();
+
+        public IList<UIView> GetOpenUIViews() => Document.ActiveView == null ? new List<UIView>() : new List<UIView> { new UIView(Document.ActiveView) };
+    }
+
+    public partial class UIView
+    {
+        internal UIView(View view) { ViewId = view.Id; }
+        public ElementId ViewId { get; }
+        public void ZoomToFit() { }
+        public void ZoomAndCenterRectangle(XYZ corner1, XYZ corner2) { }
+        public void Close() { }
+        public IList<XYZ> GetZoomCorners() => new List<XYZ> { XYZ.Zero, XYZ.Zero };
+    }
+
+    public partial class CategorySet : IEnumerable<Category>
+    {
+        private readonly List<Category> _items = new List<Category>();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public bool Insert(Category c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
+        public bool Contains(Category c) => _items.Contains(c);
+        public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _items.GetEnumerator();
+    }
+
+    // ---------------- posted commands ----------------
+
+    /// <summary>Postable built-in commands. Only Undo and Redo are named by the add-in; others arrive as casts.</summary>
+    public enum PostableCommand { Undo = 33001, Redo = 33002 }
+
+    public partial class RevitCommandId
+    {
+        private RevitCommandId(int id, string name) { Id = id; Name = name; }
+        public int Id { get; }
+        public string Name { get; }
+        public bool CanHaveBinding => true;
+        public bool HasBinding => false;
+        public static RevitCommandId LookupPostableCommandId(PostableCommand postableCommand) =>
+            new RevitCommandId((int)postableCommand, "ID_" + (Enum.IsDefined(typeof(PostableCommand), postableCommand) ? postableCommand.ToString().ToUpperInvariant() : ((int)postableCommand).ToString()));
+        public static RevitCommandId LookupCommandId(string name) => string.IsNullOrEmpty(name) ? null : new RevitCommandId(-1, name);
+        public override string ToString() => Name;
+    }
+
+    // ---------------- external events ----------------
+
+    public partial interface IExternalEventHandler
+    {
+        void Execute(UIApplication app);
+        string GetName();
+    }
+
+    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
+
+    /// <summary>Raise() runs the handler on <see cref="HostApplication"/> at once; with <see cref="Deferred"/>
+    /// set it waits until the host calls <see cref="RunPending"/> (as Revit runs it when idle).</summary>
+    public partial class ExternalEvent : IDisposable
+    {
+        private static readonly List<ExternalEvent> _pending = new List<ExternalEvent>();
+        private readonly IExternalEventHandler _handler;
+        private bool _disposed;
+
+        private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
+
+        /// <summary>The running application handlers get (set by the host: tests/example).</summary>
+        public static UIApplication HostApplication { get; set; }
+        /// <summary>When true, raised events wait for RunPending.</summary>
+        public static bool Deferred { get; set; }
+        /// <summary>The last exception a handler threw (Revit reports it instead of passing it to the raiser).</summary>
+        public static Exception LastHandlerException { get; private set; }
+
+        public bool IsPending { get { lock (_pending) return _pending.Contains(this); } }
+
+        public static ExternalEvent Create(IExternalEventHandler handler)
+        {
+            if (handler == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(handler));
+            return new ExternalEvent(handler);
+        }
+
+        public static ExternalEvent CreateJournalable(IExternalEventHandler handler) => Create(handler);
+
+        public ExternalEventRequest Raise()
+        {
+            if (_disposed) return ExternalEventRequest.Denied;
+            lock (_pending)
+            {
+                if (_pending.Contains(this)) return ExternalEventRequest.Pending;
+                _pending.Add(this);
+            }
+            if (!Deferred && HostApplication != null) RunPending();
+            return ExternalEventRequest.Accepted;
+        }
+
+        /// <summary>Runs every raised event's handler on the host application; returns how many ran.</summary>
+        public static int RunPending()
+        {
+            int ran = 0;
+            while (true)
+            {
+                ExternalEvent next;
+                lock (_pending)
+                {
+                    if (_pending.Count == 0 || HostApplication == null) return ran;
+                    next = _pending[0];
+                    _pending.RemoveAt(0);
+                }
+                try { next._handler.Execute(HostApplication); }
+                catch (Exception ex) { LastHandlerException = ex; Console.Error.WriteLine("External event handler " + next._handler.GetName() + " failed: " + ex.Message); }
+                ran++;
+            }
+        }
+
+        public void Dispose()
+        {
+            _disposed = true;
+            lock (_pending) _pending.Remove(this);
+        }
+    }
+
+    // ---------------- task dialogs ----------------
+
+    [Flags]
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+    public enum TaskDialogIcon { TaskDialogIconNone = 0, TaskDialogIconWarning = 1, TaskDialogIconError = 2, TaskDialogIconInformation = 3, TaskDialogIconShield = 4 }
+    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+
+    /// <summary>Writes each dialog to the console. The answer is the next one the host queued
+    /// (<see cref="QueueAnswer"/>), else the first offered of Ok, Yes, Close, Cancel, No, Retry.</summary>
+    public partial class TaskDialog
+    {
+        private static readonly Queue<TaskDialogResult> _answers = new Queue<TaskDialogResult>();
+        private readonly Dictionary<TaskDialogCommandLinkId, string> _links = new Dictionary<TaskDialogCommandLinkId, string>();
+
+        public TaskDialog(string title) { Title = title; }
+        public string Title { get; set; }
+        public string MainInstruction { get; set; }
+        public string MainContent { get; set; }
+        public string ExpandedContent { get; set; }
+        public string FooterText { get; set; }
+        public string VerificationText { get; set; }
+        public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.None;
+        public TaskDialogResult DefaultButton { get; set; } = TaskDialogResult.None;
+        public TaskDialogIcon MainIcon { get; set; }
+        public bool AllowCancellation { get; set; } = true;
+        public bool TitleAutoPrefix { get; set; } = true;
+        public bool EnableMarqueeProgressBar { get; set; }
+        private bool _verified;
+        public bool WasVerificationChecked() => _verified;
+        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) => _links[id] = mainContent;
+        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent, string supportingContent) => _links[id] = mainContent;
+
+        /// <summary>Every dialog shown so far: title and text.</summary>
+        public static IList<(string Title, string Text)> ShownDialogs { get; } = new List<(string, string)>();
+
+        /// <summary>Host helper: the answer the next dialog gets.</summary>
+        public static void QueueAnswer(TaskDialogResult result) { lock (_answers) _answers.Enqueue(result); }
+
+        public TaskDialogResult Show()
+        {
+            string text = MainInstruction + (string.IsNullOrEmpty(MainContent) ? "" : Environment.NewLine + MainContent);
+            var offered = new List<TaskDialogResult>();
+            foreach (TaskDialogCommonButtons b in new[] { TaskDialogCommonButtons.Ok, TaskDialogCommonButtons.Yes, TaskDialogCommonButtons.Close, TaskDialogCommonButtons.Cancel, TaskDialogCommonButtons.No, TaskDialogCommonButtons.Retry })
+                if ((CommonButtons & b) != 0) offered.Add((TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), b.ToString()));
+            offered.AddRange(_links.Keys.Select(k => (TaskDialogResult)(int)k));
+            if (offered.Count == 0) offered.Add(TaskDialogResult.Close);
+            return Record(Title, text, offered);
+        }
+
+        public static TaskDialogResult Show(string title, string mainInstruction) =>
+            Record(title, mainInstruction, new List<TaskDialogResult> { TaskDialogResult.Close });
+
+        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) =>
+            new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons }.Show();
+
+        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons, TaskDialogResult defaultButton) =>
+            new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons, DefaultButton = defaultButton }.Show();
+
+        private static TaskDialogResult Record(string title, string text, IList<TaskDialogResult> offered)
+        {
+            lock (ShownDialogs) ShownDialogs.Add((title, text));
+            Console.WriteLine("[TaskDialog] " + title + ": " + text);
+            lock (_answers)
+                if (_answers.Count > 0) return _answers.Dequeue();
+            return offered[0];
+        }
+    }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    public enum ObjectType { Nothing = 0, Element = 1, PointOnElement = 2, Edge = 3, Face = 4, LinkedElement = 5, Subelement = 6 }
+    public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32, Perpendicular = 128, Tangents = 256, Quadrants = 512, Points = 1024, CenterMarks = 2048 }
+
+    public partial interface ISelectionFilter
+    {
+        bool AllowElement(Element elem);
+        bool AllowReference(Reference reference, XYZ position);
+    }
+
+    /// <summary>The current selection, and the picks the user would make: the host queues references
+    /// (<see cref="QueuePick(Reference[])"/>) and points; with nothing queued a pick throws
+    /// OperationCanceledException, as when the user presses Esc.</summary>
+    public partial class Selection
+    {
+        private readonly Document _document;
+        private List<ElementId> _selected = new List<ElementId>();
+        private readonly List<Reference> _picks = new List<Reference>();
+        private readonly Queue<XYZ> _points = new Queue<XYZ>();
+
+        internal Selection(Document document) { _document = document; }
+
+        public ICollection<ElementId> GetElementIds() => _selected.ToList();
+        public void SetElementIds(ICollection<ElementId> elementIds) => _selected = elementIds?.ToList() ?? new List<ElementId>();
+        public IList<Reference> GetReferences() => _selected.Select(id => _document.GetElement(id)).Where(e => e != null).Select(e => new Reference(e)).ToList();
+        public void SetReferences(IList<Reference> references) => _selected = references.Select(r => r.ElementId).ToList();
+
+        /// <summary>Host helper: references the user will pick (in order).</summary>
+        public void QueuePick(params Reference[] references) => _picks.AddRange(references);
+        /// <summary>Host helper: elements the user will pick (in order).</summary>
+        public void QueuePick(params Element[] elements) => _picks.AddRange(elements.Select(e => new Reference(e)));
+        /// <summary>Host helper: points the user will click (in order).</summary>
+        public void QueuePoint(params XYZ[] points) { foreach (var p in points) _points.Enqueue(p); }
+
+        private bool Allowed(Reference r, ObjectType type, ISelectionFilter filter)
+        {
+            var e = _document.GetElement(r.ElementId);
+            if (e == null) return false;
+            if (filter != null && !filter.AllowElement(e)) return false;
+            if (type != ObjectType.Element && filter != null && !filter.AllowReference(r, r.GlobalPoint)) return false;
+            return true;
+        }
+
+        public Reference PickObject(ObjectType objectType) => PickObject(objectType, null, null);
+        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
+        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter) => PickObject(objectType, selectionFilter, null);
+
+        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
+        {
+            // Revit ignores clicks the filter refuses; the first allowed queued pick is taken.
+            while (_picks.Count > 0)
+            {
+                var r = _picks[0];
+                _picks.RemoveAt(0);
+                if (Allowed(r, objectType, selectionFilter)) return r;
+            }
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
+        }
+
+        public IList<Reference> PickObjects(ObjectType objectType) => PickObjects(objectType, null, null);
+        public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => PickObjects(objectType, null, statusPrompt);
+        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter) => PickObjects(objectType, selectionFilter, null);
+
+        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
+        {
+            if (_picks.Count == 0) throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
+            var result = _picks.Where(r => Allowed(r, objectType, selectionFilter)).ToList();
+            _picks.Clear();
+            return result;
+        }
+
+        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt, IList<Reference> pPreSelected) =>
+            PickObjects(objectType, selectionFilter, statusPrompt);
+
+        public IList<Element> PickElementsByRectangle() => PickElementsByRectangle(null, null);
+        public IList<Element> PickElementsByRectangle(string statusPrompt) => PickElementsByRectangle(null, statusPrompt);
+        public IList<Element> PickElementsByRectangle(ISelectionFilter selectionFilter) => PickElementsByRectangle(selectionFilter, null);
+        public IList<Element> PickElementsByRectangle(ISelectionFilter selectionFilter, string statusPrompt) =>
+            PickObjects(ObjectType.Element, selectionFilter, statusPrompt).Select(r => _document.GetElement(r.ElementId)).ToList();
+
+        public XYZ PickPoint() => PickPoint(ObjectSnapTypes.None, null);
+        public XYZ PickPoint(string statusPrompt) => PickPoint(ObjectSnapTypes.None, statusPrompt);
+        public XYZ PickPoint(ObjectSnapTypes snapSettings) => PickPoint(snapSettings, null);
+
+        public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt)
+        {
+            if (_points.Count == 0) throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
+            return _points.Dequeue();
+        }
+    }
+}
