@@ -139,3 +139,11 @@ namespace Autodesk.Revit.DB.Plumbing
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_PipeCurves;
     }
 }
+
+namespace Autodesk.Revit.DB.Electrical
+{
+    public partial class Wire : Element
+    {
+        public Wire() { }
+    }
+}

@@ -263,7 +263,10 @@ namespace Autodesk.Revit.DB
         public Guid GUID { get; set; }
         public bool UserModifiable { get; set; } = true;
         public bool HasValue => RawValue != null;
-        public ElementId Id => (Definition as InternalDefinition)?.BuiltInParameter is BuiltInParameter b && b != BuiltInParameter.INVALID ? new ElementId(b) : ElementId.InvalidElementId;
+        /// <summary>Built-in parameters: the enum value; others: one id per name in the document (Revit's ParameterElement id).</summary>
+        public ElementId Id => (Definition as InternalDefinition)?.BuiltInParameter is BuiltInParameter b && b != BuiltInParameter.INVALID
+            ? new ElementId(b)
+            : Element?.Document?.ParameterIdFor(Definition.Name) ?? ElementId.InvalidElementId;
         /// <summary>Display text returned by AsValueString when set; otherwise the value is formatted plainly.</summary>
         public string ValueString { get; set; }
 

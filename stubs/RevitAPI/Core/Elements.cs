@@ -237,8 +237,13 @@ namespace Autodesk.Revit.DB
         public bool IsStackedWall => WallType?.Kind == WallKind.Stacked;
         public bool IsStackedWallMember { get; set; }
         public ElementId StackedWallOwnerId { get; set; } = ElementId.InvalidElementId;
-        /// <summary>Curtain grid of a curtain wall (null for basic walls, as in Revit).</summary>
-        public CurtainGrid CurtainGrid { get; set; }
+        private CurtainGrid _curtainGrid;
+        /// <summary>Curtain grid of a curtain wall (made on first use); null for other walls, as in Revit.</summary>
+        public CurtainGrid CurtainGrid
+        {
+            get => _curtainGrid ?? (WallType?.Kind == WallKind.Curtain ? _curtainGrid = new CurtainGrid(this) : null);
+            set => _curtainGrid = value;
+        }
         internal ElementId HostWallId { get; set; } = ElementId.InvalidElementId;
 
         /// <summary>Exterior side direction: Z x curve direction (walls drawn clockwise face out), negated when flipped.</summary>
@@ -694,8 +699,4 @@ namespace Autodesk.Revit.DB
 
     // ---------------- curtain walls (shells; the MCP area adds what it uses) ----------------
 
-    public partial class CurtainGrid
-    {
-        public CurtainGrid() { }
-    }
 }

@@ -27,7 +27,6 @@ namespace Autodesk.Revit.DB
     public enum ViewDuplicateOption { Duplicate = 0, AsDependent = 1, WithDetailing = 2 }
     public enum ViewPlanType { FloorPlan = 1, CeilingPlan = 2 }
     public enum PlanViewPlane { TopClipPlane = 0, CutPlane = 1, BottomClipPlane = 2, UnderlayBottom = 3, ViewDepthPlane = 4 }
-    public enum Visibility { Invisible = 0, Visible = 1 }
 
     public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 4, AnalyticalModel = 5 }
     public enum WallKind { Unknown = -1, Basic = 0, Curtain = 1, Stacked = 2 }

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
     {
         public int Id { get; set; } = -1;
         public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-        public Visibility Visibility { get; set; } = Visibility.Visible;
         public bool IsElementGeometry { get; set; } = true;
         /// <summary>Copy moved by <paramref name="t"/> (for instance geometry); objects without coordinates return themselves.</summary>
         internal virtual GeometryObject TransformedBy(Transform t) => this;
