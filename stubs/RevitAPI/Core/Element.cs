@@ -180,12 +180,11 @@ namespace Autodesk.Revit.DB
             return copy;
         }
 
-        /// <summary>A shallow copy with a fresh id and its own parameter list.</summary>
+        /// <summary>A shallow copy with a fresh id and its own copies of the parameters.</summary>
         protected virtual Element MemberwiseCloneElement()
         {
             var c = (ElementType)MemberwiseClone();
             c.ResetIdentity();
-            foreach (var p in GetOrderedParameters()) c.AddParameter(new Parameter(c, p.Definition, p.StorageType, p.RawValue) { IsReadOnly = p.IsReadOnly, IsShared = p.IsShared, GUID = p.GUID });
             return c;
         }
 
@@ -200,7 +199,9 @@ namespace Autodesk.Revit.DB
             Id = ElementId.InvalidElementId;
             UniqueId = null;
             IsValidObject = true;
+            var old = _parameters;
             _parameters = new List<Parameter>();
+            foreach (var p in old) AddParameter(new Parameter(this, p.Definition, p.StorageType, p.RawValue) { IsReadOnly = p.IsReadOnly, IsShared = p.IsShared, GUID = p.GUID, ValueString = p.ValueString });
             _viewBoxes = new Dictionary<long, BoundingBoxXYZ>(_viewBoxes);
             _entities = new Dictionary<Guid, Entity>(_entities);
         }

@@ -110,8 +110,6 @@ namespace Autodesk.Revit.DB
         {
             var c = (Element)typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(e, null);
             c.ResetIdentity();
-            foreach (var p in e.GetOrderedParameters())
-                c.AddParameter(new Parameter(c, p.Definition, p.StorageType, p.RawValue) { IsReadOnly = p.IsReadOnly, IsShared = p.IsShared, GUID = p.GUID });
             if (e.Location is LocationPoint lp) c.Location = new LocationPoint(lp.Point, lp.Rotation);
             else if (e.Location is LocationCurve lc) c.Location = new LocationCurve(lc.Curve);
             if (e.BoundingBox != null) c.BoundingBox = new BoundingBoxXYZ(e.BoundingBox.Min, e.BoundingBox.Max) { Transform = e.BoundingBox.Transform };

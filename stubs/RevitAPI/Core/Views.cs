@@ -58,13 +58,14 @@ namespace Autodesk.Revit.DB
             !_temporaryHidden.Contains(id.Value) && (_temporaryIsolated == null || _temporaryIsolated.Contains(id.Value));
 
         /// <summary>What FilteredElementCollector(doc, viewId) returns: elements owned by this view, and
-        /// model elements (not types, not views, not owned by another view) that are not hidden here
-        /// (by element, by category or temporarily).</summary>
+        /// model elements (not types, not views, not owned by another view, no levels in plans/3D) that
+        /// are not hidden here (by element, by category or temporarily). View range and crop are not applied.</summary>
         internal protected virtual bool IsElementVisible(Element e)
         {
             if (e is ElementType || e is View) return false;
             if (e.OwnerViewId == Id) return !IsElementHidden(e.Id);
             if (e.ViewSpecific) return false;
+            if (e is Level && (this is ViewPlan || this is View3D)) return false;
             if (e is ProjectInfo || e is Material || e is Family || e is Phase || e is GraphicsStyle || e is FillPatternElement || e is LinePatternElement) return false;
             if (IsElementHidden(e.Id)) return false;
             if (e.Category != null && GetCategoryHidden(e.Category.Id)) return false;

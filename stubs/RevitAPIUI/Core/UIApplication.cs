@@ -256,8 +256,7 @@ namespace Autodesk.Revit.UI
         public bool AllowCancellation { get; set; } = true;
         public bool TitleAutoPrefix { get; set; } = true;
         public bool EnableMarqueeProgressBar { get; set; }
-        private bool _verified;
-        public bool WasVerificationChecked() => _verified;
+        public bool WasVerificationChecked() => false;
         public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) => _links[id] = mainContent;
         public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent, string supportingContent) => _links[id] = mainContent;
 
