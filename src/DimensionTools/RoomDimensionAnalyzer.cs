@@ -1540,8 +1540,8 @@ namespace DimensionTools
 
         /// <summary>
         /// Reference height for filtering openings. For plan views it is the elevation of the level
-        /// of the view range's top clip plane plus that plane's offset; other views use their
-        /// generating level plus 4 ft. Example: a level at 10 ft with an offset of 7.5 gives 17.5;
+        /// of the view range's cut plane plus that plane's offset; other views use their
+        /// generating level plus 4 ft. Example: a level at 10 ft with an offset of 4 gives 14;
         /// null when nothing resolves.
         /// </summary>
         public static double? GetCutPlaneElevation(
@@ -1567,12 +1567,12 @@ namespace DimensionTools
                     {
                         ElementId topLevelId =
                             range.GetLevelId(
-                                PlanViewPlane.TopClipPlane
+                                PlanViewPlane.CutPlane
                             );
 
                         double offset =
                             range.GetOffset(
-                                PlanViewPlane.TopClipPlane
+                                PlanViewPlane.CutPlane
                             );
 
                         Level topLevel = null;
@@ -1592,7 +1592,7 @@ namespace DimensionTools
                                 ) as Level;
                         }
 
-                        // The fallback still adds the top clip offset, now measured from the
+                        // The fallback still adds the cut plane offset, now measured from the
                         // view's own level.
                         if (topLevel == null)
                         {
