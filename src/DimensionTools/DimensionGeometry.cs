@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
 
 namespace DimensionTools
 {
@@ -100,8 +101,9 @@ namespace DimensionTools
         /// <summary>
         /// With autoAvoidOverlap on, moves each planned line that lies on the same line as, and
         /// overlaps, an earlier planned line or a linear dimension already in the view. It is moved
-        /// square to itself in steps of ShiftStep, away from the centre of all planned lines, so
-        /// stacked chains grow outward. Returns how many lines were moved.
+        /// square to itself in steps of ShiftStep, away from the walls it measures: a line inside a
+        /// room of the view moves toward the room's centre, any other line away from the centre of
+        /// all planned lines, so stacked chains grow outward. Returns how many lines were moved.
         /// </summary>
         public static int ShiftOverlappingDimensions(Document doc, View view, List<DimensionRequest> requests, bool autoAvoidOverlap)
         {
@@ -109,10 +111,12 @@ namespace DimensionTools
                 return 0;
 
             List<Line> taken = new List<Line>();
+            List<Room> rooms = new List<Room>();
             if (doc != null && view != null)
             {
                 try
                 {
+                    rooms = new FilteredElementCollector(doc, view.Id).OfCategory(BuiltInCategory.OST_Rooms).OfType<Room>().ToList();
                     foreach (Dimension existing in new FilteredElementCollector(doc, view.Id).OfClass(typeof(Dimension)).Cast<Dimension>())
                     {
                         if (existing.DimensionShape != DimensionShape.Linear)
@@ -141,7 +145,9 @@ namespace DimensionTools
                 Line line = request.DimensionLine;
                 XYZ direction = line.Direction.Normalize();
                 XYZ normal = new XYZ(-direction.Y, direction.X, 0d).Normalize();
-                if (normal.DotProduct(Midpoint(line) - centre) < 0d)
+                XYZ midpoint = Midpoint(line);
+                XYZ roomCentre = (rooms.FirstOrDefault(r => IsInRoom(r, midpoint))?.Location as LocationPoint)?.Point;
+                if (roomCentre != null ? normal.DotProduct(roomCentre - midpoint) < 0d : normal.DotProduct(midpoint - centre) < 0d)
                     normal = normal.Negate();
 
                 int shifts = 0;
@@ -160,6 +166,18 @@ namespace DimensionTools
             }
 
             return moved;
+        }
+
+        private static bool IsInRoom(Room room, XYZ point)
+        {
+            try
+            {
+                return room.IsPointInRoom(point);
+            }
+            catch
+            {
+                return false;
+            }
         }
 
         private static XYZ Midpoint(Line line)

@@ -99,6 +99,25 @@ namespace RalroLix.Tests.Dimensions
             Wall(x0, y0, x1, y0), Wall(x1, y0, x1, y1), Wall(x1, y1, x0, y1), Wall(x0, y1, x0, y0)
         };
 
+        /// <summary>No two lines lie on one line and share more than 0.05 ft of length.</summary>
+        public static void AssertNoneOverlap(IList<Line> lines)
+        {
+            for (int i = 0; i < lines.Count; i++)
+                for (int j = i + 1; j < lines.Count; j++)
+                    Xunit.Assert.False(Overlapping(lines[i], lines[j]), $"dimension lines {i} and {j} overlap");
+        }
+
+        private static bool Overlapping(Line a, Line b)
+        {
+            XYZ d = a.Direction;
+            if (Math.Abs(d.DotProduct(b.Direction)) < 0.999) return false;
+            XYZ n = new XYZ(-d.Y, d.X, 0);
+            if (Math.Abs((b.GetEndPoint(0) - a.GetEndPoint(0)).DotProduct(n)) > 0.05) return false;
+            double a0 = a.GetEndPoint(0).DotProduct(d), a1 = a.GetEndPoint(1).DotProduct(d);
+            double b0 = b.GetEndPoint(0).DotProduct(d), b1 = b.GetEndPoint(1).DotProduct(d);
+            return Math.Min(Math.Max(a0, a1), Math.Max(b0, b1)) - Math.Max(Math.Min(a0, a1), Math.Min(b0, b1)) > 0.05;
+        }
+
         private static BoundingBoxXYZ Box(IEnumerable<XYZ> points, double z0, double z1) => new BoundingBoxXYZ(
             new XYZ(points.Min(p => p.X), points.Min(p => p.Y), z0), new XYZ(points.Max(p => p.X), points.Max(p => p.Y), z1));
     }

@@ -69,21 +69,8 @@ namespace RalroLix.Tests.Dimensions
             ExteriorDimensionService.CreateDimensions(m.Doc, null, settings);
             List<Line> lines = DimensionLines(m);
             Assert.Equal(20, lines.Count);
-            for (int i = 0; i < lines.Count; i++)
-                for (int j = i + 1; j < lines.Count; j++)
-                    Assert.False(SameLineOverlapping(lines[i], lines[j]), $"dimension lines {i} and {j} overlap");
+            DimensionModel.AssertNoneOverlap(lines);
             Assert.All(lines, l => Assert.True(l.GetEndPoint(0).Y < -0.25 || l.GetEndPoint(0).Y > 12.25 || l.GetEndPoint(0).X < -0.25 || l.GetEndPoint(0).X > 20.25));
-        }
-
-        private static bool SameLineOverlapping(Line a, Line b)
-        {
-            XYZ d = a.Direction;
-            if (Math.Abs(d.DotProduct(b.Direction)) < 0.999) return false;
-            XYZ n = new XYZ(-d.Y, d.X, 0);
-            if (Math.Abs((b.GetEndPoint(0) - a.GetEndPoint(0)).DotProduct(n)) > 0.05) return false;
-            double a0 = a.GetEndPoint(0).DotProduct(d), a1 = a.GetEndPoint(1).DotProduct(d);
-            double b0 = b.GetEndPoint(0).DotProduct(d), b1 = b.GetEndPoint(1).DotProduct(d);
-            return Math.Min(Math.Max(a0, a1), Math.Max(b0, b1)) - Math.Max(Math.Min(a0, a1), Math.Min(b0, b1)) > 0.05;
         }
     }
 }

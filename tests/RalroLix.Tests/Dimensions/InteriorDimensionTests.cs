@@ -60,7 +60,7 @@ namespace RalroLix.Tests.Dimensions
         }
 
         [Fact]
-        public void CreatePlacesDimensionsInsideTheRoomOnThePlannedReferencesAndSkipsDuplicates()
+        public void CreatePlacesDimensionsInsideTheRoomOnThePlannedReferencesSkippingOrShiftingRepeats()
         {
             var (m, walls, door) = RoomWithDoorAndWindow();
             var settings = new InteriorDimensionSettings();
@@ -81,6 +81,18 @@ namespace RalroLix.Tests.Dimensions
             Assert.Equal(new[] { 0.25, 19.75 }, faceX.Select(x => Math.Round(x, 6)));
             Assert.Equal(0.25 + settings.ConvertToFeet(settings.FirstOffsetValue), chain.Curve.GetEndPoint(0).Y, 6);
 
+            // A second run finds every string already there and changes nothing.
+            InteriorAnalysisResult again = DimensionAnalyzer.CreateDimensions(m.Doc, null, settings);
+            Assert.Contains(Messages.kgw(), again.Warnings);
+            Assert.Equal(6, Dimensions(m).Count);
+
+            // Without the duplicate check the new strings are moved off the old ones, into the room.
+            settings.AvoidDuplicateDimensions = false;
+            DimensionAnalyzer.CreateDimensions(m.Doc, null, settings);
+            dims = Dimensions(m);
+            Assert.Equal(12, dims.Count);
+            DimensionModel.AssertNoneOverlap(dims.Select(d => (Line)d.Curve).ToList());
+
             // Every line runs along its side, inside the room.
             foreach (Dimension d in dims)
             {
@@ -90,11 +102,6 @@ namespace RalroLix.Tests.Dimensions
                 double across = horizontal ? a.Y : a.X;
                 Assert.InRange(across, 0.25, horizontal ? 11.75 : 19.75);
             }
-
-            // A second run finds every string already there and changes nothing.
-            InteriorAnalysisResult again = DimensionAnalyzer.CreateDimensions(m.Doc, null, settings);
-            Assert.Contains(Messages.kgw(), again.Warnings);
-            Assert.Equal(6, Dimensions(m).Count);
         }
     }
 }
