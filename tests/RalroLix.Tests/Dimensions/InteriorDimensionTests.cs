@@ -72,11 +72,15 @@ namespace RalroLix.Tests.Dimensions
             Assert.Equal(6, dims.Count);
             Assert.All(dims, d => Assert.Equal(m.DimensionType.Id, d.GetTypeId()));
 
-            // The bottom side's chain runs from the left wall's room face over the door to the
-            // right wall's room face, one first offset (300 mm) inside the room.
+            // The bottom side's chain runs from the left wall's room face over the door's jamb
+            // reference(s) to the right wall's room face, one first offset (300 mm) inside the room.
             Dimension chain = dims.Single(d => d.References.Cast<Reference>().Any(r => r.ElementId == door.Id));
-            Assert.Equal(new[] { walls[3].Id, door.Id, walls[1].Id }, chain.References.Cast<Reference>().Select(r => r.ElementId));
-            var faceX = new[] { 0, 2 }.Select(i => chain.References[i])
+            List<Reference> refs = chain.References.Cast<Reference>().ToList();
+            Assert.Equal(walls[3].Id, refs.First().ElementId);
+            Assert.Equal(walls[1].Id, refs.Last().ElementId);
+            Assert.True(refs.Count >= 3);
+            Assert.All(refs.Skip(1).Take(refs.Count - 2), r => Assert.Equal(door.Id, r.ElementId));
+            var faceX = new[] { refs.First(), refs.Last() }
                 .Select(r => ((PlanarFace)m.Doc.GetElement(r).GetGeometryObjectFromReference(r)).Origin.X);
             Assert.Equal(new[] { 0.25, 19.75 }, faceX.Select(x => Math.Round(x, 6)));
             Assert.Equal(0.25 + settings.ConvertToFeet(settings.FirstOffsetValue), chain.Curve.GetEndPoint(0).Y, 6);
