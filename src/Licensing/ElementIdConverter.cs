@@ -19,6 +19,7 @@ namespace Licensing
         public static long ToInt64(this ElementId id) => id.Value;
         public static long GetIdValue(this ElementId id) => id.Value;
         public static long GetValue(this ElementId id) => id.Value;
+        public static long GetElementIdValue(this ElementId id) => id.Value;
         public static int GetIntegerValue(this ElementId id) => (int)id.Value;
         public static int ToInt(this ElementId id) => (int)id.Value;
         public static int FromElementId(this ElementId id) => (int)id.Value;

@@ -1,7 +1,7 @@
 /*
  * Splits compound walls into one wall per layer group inside a single Revit transaction, and also
- * offers a dry-run count and a separate join pass. Candidate walls come from the selection or the
- * whole model. Each wall's layers are read and grouped, a wall type is resolved per group, and
+ * offers a dry-run count and a separate join pass. Candidate walls come from the selection, the
+ * active view or the whole model. Each wall's layers are read and grouped, a wall type is resolved per group, and
  * offset placements are computed and reconciled across all sources before any new wall is created.
  * The new walls may then be joined to each other, and the originals are either deleted, with their
  * doors, windows and rectangular openings rebuilt on the thickest new wall, or hidden in the
@@ -36,8 +36,8 @@ namespace ScheduleExport
             if (doc == null) return candidates;
 
             // The selection is used only when the scope is ActiveSelection and a UIDocument is
-            // given. Every other scope, ActiveView included, and a selection scope with a null
-            // uiDoc, fall through to the whole-model scan below.
+            // given, the active view only when the scope is ActiveView and a view is open. Any
+            // other case falls through to the whole-model scan below.
             if (settings.Scope == SourceScope.ActiveSelection && uiDoc != null)
             {
                 var selectedIds = uiDoc.Selection.GetElementIds();
@@ -46,6 +46,20 @@ namespace ScheduleExport
                     Element el = doc.GetElement(id);
                     // Selected elements that are not walls, or are walls without layers, are
                     // skipped silently.
+                    if (el is Wall w && w.WallType.GetCompoundStructure() != null)
+                    {
+                        candidates.Add(w);
+                    }
+                }
+            }
+            else if (settings.Scope == SourceScope.ActiveView && uiDoc?.ActiveView != null)
+            {
+                var collector = new FilteredElementCollector(doc, uiDoc.ActiveView.Id)
+                    .OfClass(typeof(Wall))
+                    .WhereElementIsNotElementType();
+
+                foreach (Element el in collector)
+                {
                     if (el is Wall w && w.WallType.GetCompoundStructure() != null)
                     {
                         candidates.Add(w);

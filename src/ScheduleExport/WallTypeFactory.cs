@@ -54,10 +54,10 @@ namespace ScheduleExport
                 foreach (var layer in group.Layers)
                 {
                     double width = layer.ThicknessFeet;
-                    // Structure layers are written with width 0. Any other layer thinner than
+                    // Membrane layers are written with width 0. Any other layer thinner than
                     // 0.0001 ft gets 0.005 ft. For example, a 0.00005 ft finish becomes 0.005 ft,
                     // while a 0.05 ft finish is kept.
-                    if (layer.Function == MaterialFunctionAssignment.Structure)
+                    if (layer.Function == MaterialFunctionAssignment.Membrane)
                     {
                         width = 0.0;
                     }
