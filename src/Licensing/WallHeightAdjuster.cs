@@ -1,7 +1,7 @@
 /*
- * Raises each chosen wall so it reaches the lowest ceiling, floor, roof or roof-category family
- * instance found above it, then colours every processed wall in the active view by outcome and
- * returns a text summary. AdjustWallHeights drives the run: GetWallsToProcess picks the walls,
+ * Raises each chosen wall so it reaches the lowest ceiling, floor, roof or beam (structural
+ * framing instance) found above it, then colours every processed wall in the active view by
+ * outcome and returns a text summary. AdjustWallHeights drives the run: GetWallsToProcess picks the walls,
  * GetLinkedDoc and GetLinkTransform resolve the named link, GetNextPossibleHeight finds a target
  * height per wall, and NeedsAdjustment writes the wall's offset parameter. The constructor fixes
  * all options as fields, and every method reads them rather than taking them as arguments. All
@@ -59,7 +59,7 @@ namespace Licensing
         /// <summary>
         /// Stores the options one-to-one: option1 restricts walls to the active view, option2 to
         /// the selection, option4 only clears colours, and option8 to option11 switch the
-        /// roof-instance, floor, ceiling and roof searches on.
+        /// beam, floor, ceiling and roof searches on.
         /// </summary>
         public WallHeightAdjuster(Document document, UIDocument activeDocument, List<string> selectedTypes, string linkName, double margin, double margin2, double safetyMargin3,
             bool option1, bool option2, bool option3, bool option4, bool option8, bool option9, bool option10, bool option11)
@@ -456,28 +456,28 @@ namespace Licensing
                     }
                 }
 
-                // 检查屋顶板（当前文档和链接文档）
+                // 检查梁（当前文档和链接文档）
                 if (enableIgnore)
                 {
-                    // 收集屋顶板（包括当前文档和链接文档）
+                    // 收集梁（包括当前文档和链接文档）
                     List<FamilyInstance> roofings = new List<FamilyInstance>();
 
-                    // 当前文档的屋顶板
+                    // 当前文档的梁
                     List<FamilyInstance> currentRoofings = new FilteredElementCollector(doc)
                         .OfClass(typeof(FamilyInstance))
-                        .OfCategory(BuiltInCategory.OST_Roofs)
+                        .OfCategory(BuiltInCategory.OST_StructuralFraming)
                         .Cast<FamilyInstance>()
                         .ToList();
-                    // Roof-category family instances from the host are gathered first, and link
+                    // Beams (structural framing instances) from the host are gathered first, and link
                     // ones are added when a link document exists.
                     roofings.AddRange(currentRoofings);
 
-                    // 如果链接文档存在，也收集链接文档中的屋顶板
+                    // 如果链接文档存在，也收集链接文档中的梁
                     if (linkedDoc != null)
                     {
                         List<FamilyInstance> linkRoofings = new FilteredElementCollector(linkedDoc)
                             .OfClass(typeof(FamilyInstance))
-                            .OfCategory(BuiltInCategory.OST_Roofs)
+                            .OfCategory(BuiltInCategory.OST_StructuralFraming)
                             .Cast<FamilyInstance>()
                             .ToList();
                         roofings.AddRange(linkRoofings);
@@ -493,7 +493,7 @@ namespace Licensing
                             XYZ roofingMin = isLinkElement ? transform.OfPoint(roofingBoundingBox.Min) : roofingBoundingBox.Min;
                             XYZ roofingMax = isLinkElement ? transform.OfPoint(roofingBoundingBox.Max) : roofingBoundingBox.Max;
 
-                            // Same transform and lower-Z handling as for floors, so link roof
+                            // Same transform and lower-Z handling as for floors, so link beam
                             // instances are compared in host coordinates.
                             double roofingHeight = Math.Min(roofingMin.Z, roofingMax.Z);
                             if (roofingHeight > wallBottom && roofingHeight < searchTop)

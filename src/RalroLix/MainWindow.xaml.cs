@@ -1,5 +1,5 @@
 /*
- * Drives a two-tab window that gathers wall-middle and wall-height options from its controls,
+ * Drives a tabbed window that gathers wall-middle and wall-height options from its controls,
  * copies them onto a shared WallJobHandler and raises one ExternalEvent so the model work runs
  * inside Revit. Before each run the handler's Result is set to a pending value. A 500 ms
  * DispatcherTimer per tab then polls Result and restores that tab's buttons once it changes.
@@ -58,6 +58,7 @@ namespace RalroLix
             // Built from its own event and dispatcher, separate from the wall-middle and height
             // jobs handled here.
             WallFinishVM = new RalroLix.WallFinish.ViewModels.WallFinishViewModel(wallFinishEvent, wallFinishHandler);
+            wallFinishView.DataContext = WallFinishVM;
 
             _actionTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
             _actionTimer.Tick += new EventHandler(ActionTimer_Tick);
@@ -235,6 +236,7 @@ namespace RalroLix
             // Flags that other buttons may have set on the shared handler are cleared here so this
             // run does not inherit them.
             _handler.ListTypes = false;
+            _handler.HeightMode = false;
             _handler.JoinAll = joinAllCheck.IsChecked.GetValueOrDefault();
             _handler.ActiveView = activeViewCheck.IsChecked.GetValueOrDefault();
             _handler.UseSelection = useSelectionCheck.IsChecked.GetValueOrDefault();
