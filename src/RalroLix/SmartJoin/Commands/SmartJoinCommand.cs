@@ -1,6 +1,7 @@
 /*
- * Opens the Smart Join window (modeless): checks for a document and a licence, then creates the
- * handler, its external event and the view model that raises it.
+ * Opens the Smart Join window (modeless): checks for a document, then creates the handler, its
+ * external event and the view model that raises it. The handler checks the licence before it
+ * changes the model.
  */
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -22,14 +23,6 @@ namespace RalroLix.SmartJoin.Commands
             {
                 message = "No active document.";
                 return Autodesk.Revit.UI.Result.Failed;
-            }
-
-            if (!Licensing.LicenseGuard.ValidateLicense())
-            {
-                LicenseWindow licenseWindow = new LicenseWindow();
-                licenseWindow.ShowDialog();
-                if (!licenseWindow.IsActivated)
-                    return Autodesk.Revit.UI.Result.Cancelled;
             }
 
             var handler = new SmartJoinEventHandler();
