@@ -26,6 +26,15 @@ namespace RalroLix.Modify.CopyCrop.ViewModels
         }
 
         /// <summary>
+        /// For actions that take no parameter (the Smart Match palette's commands).
+        /// </summary>
+        public RelayCommand(Action execute)
+            : this(_ => execute(), null)
+        {
+            if (execute == null) throw new ArgumentNullException(nameof(execute));
+        }
+
+        /// <summary>
         /// With no predicate the command is always enabled.
         /// </summary>
         public bool CanExecute(object parameter)

@@ -20,6 +20,7 @@ using Autodesk.Revit.UI;
 using Licensing;
 using ScheduleExport;
 using RalroLix.Modify.SmartMatch.Models;
+using RalroLix.Modify.CopyCrop.ViewModels;
 
 namespace RalroLix.Modify.SmartMatch.ViewModels
 {
