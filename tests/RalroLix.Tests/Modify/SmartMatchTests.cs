@@ -106,7 +106,7 @@ namespace RalroLix.Tests.Modify
             OverrideMatchInfo info = OverrideMatcher.ReadCurrentOverrides(doc, view, source);
             Assert.True(info.HasOverrides);
             Assert.Equal("Halftone, Projection line weight", info.SummaryText);
-            Assert.False(OverrideMatcher.ReadCurrentOverrides(doc, view, kept).SummaryText.Contains("Halftone"));
+            Assert.Equal("Projection line color", OverrideMatcher.ReadCurrentOverrides(doc, view, kept).SummaryText);
 
             OverrideGraphicSettings sourceSettings = view.GetElementOverrides(source.Id);
             Assert.True(OverrideMatcher.ApplyOverrides(doc, view, sourceSettings, kept, new OverrideCopyOptions()).Success);
