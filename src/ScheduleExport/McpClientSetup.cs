@@ -167,7 +167,7 @@ namespace ScheduleExport
     ""mcpServers"": {
         ""revit-local"": {
             ""url"": """
-                , @"http://127.0.0.1:", port, "/mcp/rpc?token=", tok,
+                , @"http://127.0.0.1:", port, "/mcp?token=", tok,
                 @""",
             ""headers"": { ""Content-Type"": ""application/json"" },
             ""timeout"": 300000
@@ -461,7 +461,7 @@ namespace ScheduleExport
                 "[[servers]]", Environment.NewLine,
                 "name = \"revit-local\"", Environment.NewLine,
                 "type = \"http\"", Environment.NewLine,
-                "url = \"http://127.0.0.1:", port.ToString(), "/mcp/rpc\"", Environment.NewLine,
+                "url = \"http://127.0.0.1:", port.ToString(), "/mcp\"", Environment.NewLine,
                 "timeout = 300000", Environment.NewLine,
                 "[servers.headers]", Environment.NewLine,
                 "Content-Type = \"application/json\"", Environment.NewLine, Environment.NewLine,
