@@ -68,6 +68,7 @@ namespace RalroLix.Tests.Mcp
             Floor = Floor.Create(d, new List<CurveLoop> { loop }, Slab.Id, L1.Id);
             Floor.SetParameter(BuiltInParameter.HOST_AREA_COMPUTED, 300.0);
             Floor.SetParameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM, 0.5);
+            Floor.BoundingBox = new BoundingBoxXYZ(new XYZ(0, 0, -0.5), new XYZ(20, 15, 0));
 
             Desk = Symbol("Furniture", "Desk 1600", BuiltInCategory.OST_Furniture);
             DoorSymbol = Symbol("Single Door", "900 x 2100", BuiltInCategory.OST_Doors);
