@@ -65,15 +65,20 @@ namespace RalroLix.Tests.Mcp
         public async Task Dispatcher_runs_requests_on_the_host_behind_the_licence()
         {
             var m = new McpTestModel();
+            var host = ExternalEvent.HostApplication;
             ExternalEvent.HostApplication = m.UiDoc.Application;
-            ExternalEventDispatcher.EnsureEventCreated();
-            Assert.True(ExternalEventDispatcher.Instance.IsReady);
+            try
+            {
+                ExternalEventDispatcher.EnsureEventCreated();
+                Assert.True(ExternalEventDispatcher.Instance.IsReady);
 
-            bool ran = false;
-            var ex = await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
-                ExternalEventDispatcher.Instance.InvokeAsync(app => { ran = true; return app.ActiveUIDocument.Document.Title; }, 5000));
-            Assert.False(ran);
-            Assert.StartsWith("插件未激活", ex.Message);
+                bool ran = false;
+                var ex = await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
+                    ExternalEventDispatcher.Instance.InvokeAsync(app => { ran = true; return app.ActiveUIDocument.Document.Title; }, 5000));
+                Assert.False(ran);
+                Assert.StartsWith("插件未激活", ex.Message);
+            }
+            finally { ExternalEvent.HostApplication = host; }
         }
 
         [Fact]
