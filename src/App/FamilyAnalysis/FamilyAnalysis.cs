@@ -506,6 +506,9 @@ namespace App.FamilyAnalysis
                         Execute(connection, "CREATE INDEX IF NOT EXISTS idx_duplicate_relation_target ON duplicate_relation(targetFamilyId)");
                         Execute(connection, "CREATE INDEX IF NOT EXISTS idx_duplicate_relation_score ON duplicate_relation(similarityScore)");
 
+                        // The tables of the catalogue, duplicate groups, project audit and sync history.
+                        foreach (var statement in RalroLix.FamilyManager.Services.SqlQueries.CreateTables) Execute(connection, statement);
+
                         // Commit runs only after every table and index statement has succeeded.
                         transaction.Commit();
                     }

@@ -4,7 +4,7 @@
  * process-wide in-memory dictionary of decoded bitmaps keyed by path. GetThumbnailPath returns an
  * existing cached PNG or writes one from the first source that succeeds, and it records the path
  * on the item. LoadThumbnail decodes a path once and serves later calls from memory until
- * ClearThumbnails empties it.
+ * ClearCache empties it.
  */
 using System;
 using System.Collections.Concurrent;
@@ -23,7 +23,7 @@ namespace App.Health.Rules
     {
         /// <summary>
         /// The dictionary is static, so all instances share the same decoded bitmaps and
-        /// ClearThumbnails empties it for every one of them.
+        /// ClearCache empties it for every one of them.
         /// </summary>
         private static readonly ConcurrentDictionary<string, BitmapImage> _memoryCache = new ConcurrentDictionary<string, BitmapImage>();
         private readonly string _cacheFolder;
@@ -128,7 +128,7 @@ namespace App.Health.Rules
             if (string.IsNullOrEmpty(thumbPath) || !File.Exists(thumbPath)) return null;
 
             // Entries are keyed by path only, so a file rewritten at the same path keeps returning
-            // the old bitmap until ClearThumbnails runs.
+            // the old bitmap until ClearCache runs.
             if (_memoryCache.TryGetValue(thumbPath, out BitmapImage cachedImg))
             {
                 return cachedImg;
@@ -164,7 +164,7 @@ namespace App.Health.Rules
         /// <summary>
         /// Clears session memory cache entirely.
         /// </summary>
-        public void ClearThumbnails()
+        public void ClearCache()
         {
             _memoryCache.Clear();
         }

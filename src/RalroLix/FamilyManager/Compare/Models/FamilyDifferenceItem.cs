@@ -18,13 +18,13 @@ public class FamilyDifferenceItem
     /// equal content still have different Ids.
     /// </summary>
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
-    public DifferenceCategory Category { get; set; }
+    public DiffCategory Category { get; set; }
     public string Title { get; set; }
     public DiffStatus Status { get; set; }
 
     public string ValueA { get; set; } = "-";
     public string ValueB { get; set; } = "-";
-    public PriorityLevel Priority { get; set; } = PriorityLevel.Major;
+    public DiffPriority Priority { get; set; } = DiffPriority.Major;
 
     public string StatusBadgeText => Status switch
     {
@@ -56,8 +56,8 @@ public class FamilyDifferenceItem
     /// </summary>
     public string PriorityBadgeColor => Priority switch
     {
-        PriorityLevel.Critical => "#F38BA8",
-        PriorityLevel.Major => "#FAB387",
+        DiffPriority.Critical => "#F38BA8",
+        DiffPriority.Major => "#FAB387",
         _ => "#94E2D5"
     };
 }

@@ -17,7 +17,7 @@ public class MaterialComparisonItem
     public string ValueA { get; set; } = "-";
     public string ValueB { get; set; } = "-";
     public DiffStatus Status { get; set; }
-    public PriorityLevel Priority { get; set; } = PriorityLevel.Major;
+    public DiffPriority Priority { get; set; } = DiffPriority.Major;
 
     public string StatusBadgeText => Status switch
     {

@@ -21,7 +21,7 @@ public class NestedFamilyComparisonItem
     /// <summary>
     /// Starts at the enum's zero value, unlike the other item models, which start at Major.
     /// </summary>
-    public PriorityLevel Priority { get; set; }
+    public DiffPriority Priority { get; set; }
     public string Details { get; set; }
 
     public string StatusBadgeText => Status switch

@@ -19,7 +19,7 @@ public class ParameterComparisonItem
     public bool IsSharedA { get; set; }
     public bool IsSharedB { get; set; }
     public DiffStatus Status { get; set; }
-    public PriorityLevel Priority { get; set; } = PriorityLevel.Major;
+    public DiffPriority Priority { get; set; } = DiffPriority.Major;
     public string Details { get; set; }
 
     /// <summary>

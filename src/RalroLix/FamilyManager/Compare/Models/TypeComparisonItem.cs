@@ -53,7 +53,7 @@ public class TypeComparisonItem
     /// </summary>
     public bool ExistsInA { get; set; }
     public bool ExistsInB { get; set; }
-    public PriorityLevel Priority { get; set; } = PriorityLevel.Major;
+    public DiffPriority Priority { get; set; } = DiffPriority.Major;
 
     /// <summary>List of parameter-level changes inside this specific Type (e.g. Width: 900mm -> 1000mm).</summary>
     public List<TypePropertyDiff> Properties { get; set; } = [];
