@@ -357,7 +357,9 @@ namespace App.FamilyAnalysis
             bool? favoritesOnly = null,
             string? libraryId = null,
             string? folderPath = null,
-            string sortBy = "Name")
+            string sortBy = "Name",
+            string? revitVersion = null,
+            string? collectionId = null)
         {
             // Builds the SQL by appending text in a fixed order: the optional library clause comes
             // before WHERE, the filters follow "WHERE 1=1" so each one can start with AND, and
@@ -367,7 +369,7 @@ namespace App.FamilyAnalysis
 
             string sql = SqlQueries.SelectFamiliesBase;
 
-            if (!string.IsNullOrEmpty(libraryId)) {
+            if (!string.IsNullOrEmpty(libraryId) && libraryId != DatabaseConstants.TAG_ALL) {
                 // Appended before the WHERE keyword, so it extends whatever clause
                 // SelectFamiliesBase ends with.
                 sql += " AND lib.Id = @LibId";
@@ -398,6 +400,14 @@ namespace App.FamilyAnalysis
             if (!string.IsNullOrEmpty(hostType) && hostType != DatabaseConstants.HOST_ALL) {
                 sql += " AND f.HostType = @HostType";
                 ps.Add(new SQLiteParameter("@HostType", hostType));
+            }
+            if (!string.IsNullOrEmpty(revitVersion) && revitVersion != DatabaseConstants.VERSION_ALL) {
+                sql += " AND f.RevitVersion = @RevitVersion";
+                ps.Add(new SQLiteParameter("@RevitVersion", revitVersion));
+            }
+            if (!string.IsNullOrEmpty(collectionId)) {
+                sql += DatabaseConstants.SQL_COLLECTION_FILTER;
+                ps.Add(new SQLiteParameter("@CollectionId", collectionId));
             }
             // Both null and false mean no favourite filter. Only true restricts the results.
             if (favoritesOnly == true) {

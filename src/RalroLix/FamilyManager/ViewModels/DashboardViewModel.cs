@@ -236,7 +236,7 @@ public class DashboardViewModel : ViewModelBase
 
         // Recently Added
         RecentlyAddedFamilies.Clear();
-        var added = _repository.SearchFamilies(null, null, null, null, null, null, null, "Date Added", "Name");
+        var added = _repository.SearchFamilies(sortBy: "Date Added");
         // Caps the loop at the result size, so fewer than six results are copied without going out
         // of range; with 3 results, the limit is 3.
         int limit = Math.Min(6, added.Count);

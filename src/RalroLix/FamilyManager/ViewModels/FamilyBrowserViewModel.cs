@@ -604,12 +604,12 @@ public class FamilyBrowserViewModel : ViewModelBase
             SearchText,
             SelectedCategory,
             SelectedStatus,
-            SelectedLibraryId,
-            SelectedVersion,
-            _isFavoritesOnly ? true : null,
-            _selectedCollectionId,
-            SelectedFolder?.FullPath,
-            SelectedSort);
+            favoritesOnly: _isFavoritesOnly ? true : null,
+            libraryId: SelectedLibraryId,
+            folderPath: SelectedFolder?.FullPath,
+            sortBy: SelectedSort,
+            revitVersion: SelectedVersion,
+            collectionId: _selectedCollectionId);
 
         // Results are replaced as a whole on every pass.
         Families.Clear();

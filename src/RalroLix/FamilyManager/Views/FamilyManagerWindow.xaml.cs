@@ -66,6 +66,7 @@ namespace RalroLix.FamilyManager.Views
                 var dlg = new AddCollectionDialog { Owner = this };
                 if (dlg.ShowDialog() == true && dlg.CreatedCollection != null)
                 {
+                    _viewModel.AddCollection(dlg.CreatedCollection);
                     _viewModel.CollectionsVM.RefreshCollections();
                     _viewModel.RefreshSidebar();
                 }
