@@ -1,17 +1,16 @@
 /*
  * Small helpers of the Family Manager: plain texts used by the compare, duplicate and sync code (S),
- * texts by key for the duplicate service (LocalizationHelper), and the thumbnail bitmaps:
- * the Windows shell's thumbnail of a file, a category placeholder and saving a bitmap as PNG
- * (ThumbnailHelper).
+ * texts by key for the duplicate service (LocalizationHelper), and the thumbnail bitmaps
+ * (ThumbnailHelper): the Windows shell's thumbnail of a file, a plain tile coloured by category as
+ * placeholder, and saving a bitmap as PNG.
  */
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace RalroLix.FamilyManager.Helpers
@@ -71,15 +70,9 @@ namespace RalroLix.FamilyManager.Helpers
     /// <summary>A thumbnail image, held as its PNG bytes.</summary>
     public sealed class ThumbnailBitmap : IDisposable
     {
-        public ThumbnailBitmap(BitmapSource source)
+        public ThumbnailBitmap(byte[] pngBytes)
         {
-            var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(source));
-            using (var stream = new MemoryStream())
-            {
-                encoder.Save(stream);
-                PngBytes = stream.ToArray();
-            }
+            PngBytes = pngBytes;
         }
 
         public byte[] PngBytes { get; }
@@ -106,8 +99,7 @@ namespace RalroLix.FamilyManager.Helpers
                 // SIIGBF_THUMBNAILONLY (0x8): no icon in place of a missing thumbnail.
                 if (factory == null || factory.GetImage(new NativeSize { Width = width, Height = height }, 0x8, out hBitmap) != 0 || hBitmap == IntPtr.Zero)
                     return null;
-                var source = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-                return new ThumbnailBitmap(source);
+                return new ThumbnailBitmap(EncodeHBitmap(hBitmap));
             }
             catch
             {
@@ -119,39 +111,99 @@ namespace RalroLix.FamilyManager.Helpers
             }
         }
 
+        private static byte[] EncodeHBitmap(IntPtr hBitmap)
+        {
+            var source = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(source));
+            using (var stream = new MemoryStream())
+            {
+                encoder.Save(stream);
+                return stream.ToArray();
+            }
+        }
+
         public static void SaveBitmapToPng(ThumbnailBitmap bitmap, string path)
         {
             File.WriteAllBytes(path, bitmap.PngBytes);
         }
 
-        /// <summary>A grey tile with the category's initial and the family and category names.</summary>
+        /// <summary>A plain tile in a colour of the category (the same category always gives the same colour).</summary>
         public static ThumbnailBitmap GenerateCategoryPlaceholder(string familyName, string category, int width, int height)
         {
-            var visual = new DrawingVisual();
-            var typeface = new Typeface("Segoe UI");
-            using (DrawingContext dc = visual.RenderOpen())
-            {
-                dc.DrawRectangle(new SolidColorBrush(Color.FromRgb(236, 239, 241)), null, new Rect(0, 0, width, height));
-                string initial = string.IsNullOrEmpty(category) ? "?" : category.Substring(0, 1).ToUpperInvariant();
-                DrawCentered(dc, initial, typeface, height / 3.0, Brushes.SlateGray, width, height * 0.2);
-                DrawCentered(dc, category ?? "", typeface, height / 14.0, Brushes.Gray, width, height * 0.66);
-                DrawCentered(dc, familyName ?? "", typeface, height / 14.0, Brushes.DimGray, width, height * 0.8);
-            }
-            var target = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
-            target.Render(visual);
-            return new ThumbnailBitmap(target);
+            uint hash = 2166136261;
+            foreach (char c in category ?? "") hash = (hash ^ c) * 16777619;
+            // A light tint: each channel between 160 and 223.
+            byte r = (byte)(160 + (hash & 0x3F)), g = (byte)(160 + ((hash >> 8) & 0x3F)), b = (byte)(160 + ((hash >> 16) & 0x3F));
+            return new ThumbnailBitmap(SolidPng(width, height, r, g, b));
         }
 
-        private static void DrawCentered(DrawingContext dc, string text, Typeface typeface, double size, Brush brush, double width, double top)
+        /// <summary>A PNG of one colour (8-bit RGB).</summary>
+        private static byte[] SolidPng(int width, int height, byte r, byte g, byte b)
         {
-            var formatted = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, size, brush, 1.0)
+            var raw = new byte[height * (1 + width * 3)];
+            for (int y = 0; y < height; y++)
             {
-                MaxTextWidth = width,
-                TextAlignment = TextAlignment.Center,
-                MaxLineCount = 1,
-                Trimming = TextTrimming.CharacterEllipsis
-            };
-            dc.DrawText(formatted, new Point(0, top));
+                int row = y * (1 + width * 3);
+                for (int x = 0; x < width; x++)
+                {
+                    raw[row + 1 + x * 3] = r;
+                    raw[row + 2 + x * 3] = g;
+                    raw[row + 3 + x * 3] = b;
+                }
+            }
+            byte[] compressed;
+            using (var ms = new MemoryStream())
+            {
+                using (var z = new ZLibStream(ms, CompressionLevel.Optimal, true)) z.Write(raw, 0, raw.Length);
+                compressed = ms.ToArray();
+            }
+            using (var png = new MemoryStream())
+            {
+                png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 0, 8);
+                var header = new byte[13];
+                WriteBigEndian(header, 0, width);
+                WriteBigEndian(header, 4, height);
+                header[8] = 8;  // bit depth
+                header[9] = 2;  // colour type: RGB
+                WriteChunk(png, "IHDR", header);
+                WriteChunk(png, "IDAT", compressed);
+                WriteChunk(png, "IEND", new byte[0]);
+                return png.ToArray();
+            }
+        }
+
+        private static void WriteChunk(Stream stream, string type, byte[] data)
+        {
+            var length = new byte[4];
+            WriteBigEndian(length, 0, data.Length);
+            stream.Write(length, 0, 4);
+            var typeAndData = new byte[4 + data.Length];
+            System.Text.Encoding.ASCII.GetBytes(type, 0, 4, typeAndData, 0);
+            Array.Copy(data, 0, typeAndData, 4, data.Length);
+            stream.Write(typeAndData, 0, typeAndData.Length);
+            var crc = new byte[4];
+            WriteBigEndian(crc, 0, (int)Crc32(typeAndData));
+            stream.Write(crc, 0, 4);
+        }
+
+        private static void WriteBigEndian(byte[] buffer, int offset, int value)
+        {
+            buffer[offset] = (byte)(value >> 24);
+            buffer[offset + 1] = (byte)(value >> 16);
+            buffer[offset + 2] = (byte)(value >> 8);
+            buffer[offset + 3] = (byte)value;
+        }
+
+        private static uint Crc32(byte[] data)
+        {
+            uint crc = 0xFFFFFFFF;
+            foreach (byte d in data)
+            {
+                crc ^= d;
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
+            }
+            return ~crc;
         }
 
         [StructLayout(LayoutKind.Sequential)]
