@@ -36,7 +36,7 @@ namespace RalroLix.FamilyManager.Services
             "f.ParameterCount, f.NestedFamilyCount, f.FileSize, f.LastModified, f.FileHash, f.ThumbnailPath, f.Status, " +
             "f.Tags, f.HealthScore, f.IsFavorite, f.HostType, f.UsageCount, f.LastUsedAt, f.CreatedAt, f.UpdatedAt, lib.Name AS LibraryName";
 
-        /// <summary>Saves a family row: inserts it, or updates every column but CreatedAt.</summary>
+        /// <summary>Saves a family row: inserts it, or updates the row of the same FamilyId.</summary>
         public const string InsertFamily =
             "INSERT INTO FamilyItems (FamilyId, LibraryId, FilePath, FileName, FamilyName, Category, RevitVersion, TypeCount, " +
             "ParameterCount, NestedFamilyCount, FileSize, LastModified, FileHash, ThumbnailPath, Status, Tags, HealthScore, " +
@@ -50,7 +50,7 @@ namespace RalroLix.FamilyManager.Services
             "FileSize = excluded.FileSize, LastModified = excluded.LastModified, FileHash = excluded.FileHash, " +
             "ThumbnailPath = excluded.ThumbnailPath, Status = excluded.Status, Tags = excluded.Tags, " +
             "HealthScore = excluded.HealthScore, IsFavorite = excluded.IsFavorite, HostType = excluded.HostType, " +
-            "UsageCount = excluded.UsageCount, LastUsedAt = excluded.LastUsedAt, UpdatedAt = excluded.UpdatedAt";
+            "UsageCount = excluded.UsageCount, LastUsedAt = excluded.LastUsedAt, CreatedAt = excluded.CreatedAt, UpdatedAt = excluded.UpdatedAt";
 
         /// <summary>Run before a family's type rows are written again: removes the old ones.</summary>
         public const string InsertFamilyType = "DELETE FROM FamilyTypes WHERE FamilyId = @FamilyId";
