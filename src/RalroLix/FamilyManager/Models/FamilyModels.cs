@@ -6,12 +6,17 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 
 namespace RalroLix.FamilyManager.Models
 {
-    /// <summary>One family file of a library, as stored in the catalogue.</summary>
-    public class FamilyItem
+    /// <summary>One family file of a library, as stored in the catalogue. The favourite flag,
+    /// toggled on a shown card, tells its change.</summary>
+    public class FamilyItem : INotifyPropertyChanged
     {
+        private bool _isFavorite;
+        public event PropertyChangedEventHandler PropertyChanged;
+
         public string FamilyId { get; set; }
         public string LibraryId { get; set; }
         public string LibraryName { get; set; }
@@ -30,7 +35,16 @@ namespace RalroLix.FamilyManager.Models
         public string Status { get; set; }
         public string Tags { get; set; }
         public int HealthScore { get; set; }
-        public bool IsFavorite { get; set; }
+        public bool IsFavorite
+        {
+            get => _isFavorite;
+            set
+            {
+                if (_isFavorite == value) return;
+                _isFavorite = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsFavorite)));
+            }
+        }
         public string HostType { get; set; }
         public int UsageCount { get; set; }
         public DateTime? LastUsedAt { get; set; }
