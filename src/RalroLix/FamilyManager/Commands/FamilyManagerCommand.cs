@@ -23,12 +23,6 @@ namespace RalroLix.FamilyManager.Commands
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            if (!Licensing.LicenseGuard.ValidateLicense())
-            {
-                message = "The RalroLix licence is not active.";
-                return Result.Cancelled;
-            }
-
             if (_window != null)
             {
                 _window.Activate();
