@@ -64,6 +64,10 @@ namespace RalroLix.Tests.FamilyManager
             Assert.Equal((doorId, true, "2024", 2), (updated.FamilyId, updated.IsFavorite, updated.RevitVersion, updated.TypeCount));
             Assert.Equal(2, repo.GetFamilyTypes(doorId).Count);
             Assert.Equal(3, repo.GetLibraryItems().Single().FamilyCount);
+
+            Directory.Move(folder, folder + "-offline");
+            Assert.Equal(1, scanner.ScanLibrary(library).ErrorCount);
+            Assert.Equal(3, repo.GetAllFamilies().Count);
         }
 
         [Fact]

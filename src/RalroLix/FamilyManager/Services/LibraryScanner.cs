@@ -4,8 +4,9 @@
  * part-atom XML (its types with their parameter values, and the family parameters), and saves the
  * family rows, type rows and parameters through FamilyRepository. A file whose size and time are
  * unchanged since the last scan is kept as it is. A rescan keeps a family's id, favourite flag,
- * tags, status, scores and usage; families whose file is gone are removed. The library's family
- * count and scan time are updated at the end. Progress is reported as ScanProgressReport.
+ * tags, status, scores and usage; families whose file is gone are removed, unless the whole folder
+ * cannot be reached. The library's family count and scan time are updated at the end. Progress is
+ * reported as ScanProgressReport.
  */
 using System;
 using System.Collections.Generic;
@@ -42,9 +43,15 @@ namespace RalroLix.FamilyManager.Services
         public ScanProgressReport ScanLibrary(LibraryItem library, IProgress<ScanProgressReport> progress = null, CancellationToken cancellationToken = default)
         {
             var report = new ScanProgressReport { StatusMessage = $"Scanning {library.Name}..." };
-            var files = Directory.Exists(library.Path)
-                ? Directory.EnumerateFiles(library.Path, "*.rfa", SearchOption.AllDirectories).Where(f => !BackupFile.IsMatch(f)).ToList()
-                : new List<string>();
+            // A folder that cannot be reached (a network drive offline) leaves the catalogue as it is.
+            if (string.IsNullOrEmpty(library.Path) || !Directory.Exists(library.Path))
+            {
+                report.ErrorCount = 1;
+                report.StatusMessage = $"{library.Name}: folder not found ({library.Path}).";
+                progress?.Report(report);
+                return report;
+            }
+            var files = Directory.EnumerateFiles(library.Path, "*.rfa", SearchOption.AllDirectories).Where(f => !BackupFile.IsMatch(f)).ToList();
             report.TotalFiles = files.Count;
             progress?.Report(report);
 
