@@ -96,7 +96,7 @@ namespace App.FamilyAnalysis
             {
                 FamilyName = projectFamily.Name,
                 Category = projectFamily.Category,
-                Parameters = targetLibFamily.Parameters ?? new List<FamilyParameterItem>()
+                Parameters = projectFamily.Parameters ?? new List<FamilyParameterItem>()
             }, targetLibFamily);
             result.ParameterImpacts = paramImpacts;
 

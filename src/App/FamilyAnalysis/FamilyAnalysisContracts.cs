@@ -17,8 +17,8 @@ using RalroLix.FamilyManager.ProjectAudit.Models;
 namespace App.FamilyAnalysis
 {
     /// <summary>
-    /// One family health rule (the rules of App.Health.Rules). The rules name their two steps in
-    /// two ways, IsApplicable/Evaluate and AppliesTo/CreateIssues; each pair maps onto the other.
+    /// One family health rule (the rules of App.Health.Rules): HealthAnalyzer runs Evaluate only
+    /// where IsApplicable is true.
     /// </summary>
     public interface HealthRule
     {
@@ -29,10 +29,8 @@ namespace App.FamilyAnalysis
         IssueSeverity DefaultSeverity { get; }
         bool IsEnabled { get; set; }
 
-        bool IsApplicable(FamilyHealthContext context) => AppliesTo(context);
-        bool AppliesTo(FamilyHealthContext context) => IsApplicable(context);
-        List<FamilyHealthIssue> Evaluate(FamilyHealthContext context) => CreateIssues(context);
-        List<FamilyHealthIssue> CreateIssues(FamilyHealthContext context) => Evaluate(context);
+        bool IsApplicable(FamilyHealthContext context);
+        List<FamilyHealthIssue> Evaluate(FamilyHealthContext context);
     }
 
     /// <summary>One rule of the project audit (implemented by the *AuditRule classes).</summary>

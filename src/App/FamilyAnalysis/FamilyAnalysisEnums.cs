@@ -8,7 +8,7 @@ namespace App.FamilyAnalysis
     /// <summary>Order of the library folder tree (the "FolderSortOption" setting).</summary>
     public enum FolderSortOption { NameAsc, NameDesc, CountDesc, CountAsc }
 
-    public enum IssueCategory { Structure, Parameters, Types, Geometry, Performance, Standards, General, SizeAndPerformance, Naming, Metadata, Type }
+    public enum IssueCategory { Structure, Parameters, Types, Geometry, Performance, Standards, Metadata, General = Structure, SizeAndPerformance = Performance, Naming = Standards, Type = Types }
 
     public enum IssueSeverity { Info, Warning, Error, Critical }
 
@@ -16,19 +16,19 @@ namespace App.FamilyAnalysis
 
     public enum AuditSeverity { Critical, Warning, Review }
 
-    public enum FamilyUsageStatus { Used, NotPlaced, Unused }
+    public enum FamilyUsageStatus { Used, Unused, NotPlaced = Unused }
 
-    public enum LibraryMatchKind { NameExact, Strong, Possible, NotInLibrary, PossibleMatches, ExactNameMatch, ExactPathMatch, ExactMatchById }
+    public enum LibraryMatchKind { NameExact, Strong, Possible, NotInLibrary, ExactNameMatch = NameExact, ExactPathMatch = NameExact, ExactMatchById = NameExact, PossibleMatches = Possible }
 
-    public enum FamilyVersionStatus { UpToDate, Outdated, OutdatedNewerVersionAvailable, LibraryNewer, ProjectNewerThanLibrary, CannotCompare }
+    public enum FamilyVersionStatus { UpToDate, Outdated, ProjectNewerThanLibrary, CannotCompare, OutdatedNewerVersionAvailable = Outdated, LibraryNewer = Outdated }
 
-    public enum DuplicateStatus { NoDuplicate, PossibleDuplicate, LikelyDuplicate, Duplicate }
+    public enum DuplicateStatus { NoDuplicate, PossibleDuplicate, LikelyDuplicate = PossibleDuplicate, Duplicate = PossibleDuplicate }
 
-    public enum CompatibilityLevel { Unknown, Safe, Warning, Review, Incompatible, SameFamily }
+    public enum CompatibilityLevel { Safe, Warning, Review, Incompatible, Unknown, SameFamily = Safe }
 
-    public enum ParameterImpactType { Preserved, Changed, Mapped, Lost, New, ValuePreserved, DataTypeMismatch, WillBeOverwritten, NewParameter }
+    public enum ParameterImpactType { Preserved, Changed, Mapped, Lost, New, ValuePreserved = Preserved, DataTypeMismatch = Changed, WillBeOverwritten = Lost, NewParameter = New }
 
     public enum SyncResult { Success, PartialSuccess, Failed }
 
-    public enum SyncStatus { Compatible, UpdateAvailable, NeedsReview, Incompatible, Synced, Applied, Failed, Ignored, SafeToSync, LocalModified, Orphaned, ReplacedByNewVersion, RenamedInLibrary }
+    public enum SyncStatus { Compatible, UpdateAvailable, NeedsReview, Incompatible, Synced, Applied, Failed, Ignored, LocalModified, Orphaned, ReplacedByNewVersion, RenamedInLibrary, SafeToSync = Compatible }
 }

@@ -108,6 +108,19 @@ namespace App.FamilyAnalysis
                                     {
                                         info.TypeNames.Add(symbol.Name);
                                     }
+                                    // The types' parameters, each name once, for the sync's compatibility check.
+                                    foreach (Parameter p in symbol.Parameters)
+                                    {
+                                        string paramName = p.Definition?.Name;
+                                        if (string.IsNullOrEmpty(paramName) || info.Parameters.Any(x => x.ParameterName == paramName)) continue;
+                                        info.Parameters.Add(new RalroLix.FamilyManager.Models.FamilyParameterItem
+                                        {
+                                            ParameterName = paramName,
+                                            ParameterType = LabelUtils.GetLabelForSpec(p.Definition.GetDataType()),
+                                            Value = p.AsValueString(),
+                                            IsShared = p.IsShared
+                                        });
+                                    }
                                 }
                             }
                         }

@@ -1,8 +1,8 @@
 /*
  * Holds a batch of health rules that each inspect one FamilyHealthContext and return a list of
  * FamilyHealthIssue findings. Every rule follows the same two-step contract: IsApplicable checks
- * that the context pieces it reads are present, and CreateIssues then reads those pieces without
- * further null checks, so a caller must only call CreateIssues after IsApplicable returned true.
+ * that the context pieces it reads are present, and Evaluate then reads those pieces without
+ * further null checks, so a caller must only call Evaluate after IsApplicable returned true.
  * Rules keep no state between calls apart from IsEnabled, so one instance can be reused across
  * families. Thresholds and required lists come from ctx.Standards, with numeric defaults where it
  * is absent.
@@ -31,12 +31,12 @@ namespace App.Health.Rules
         public bool IsEnabled { get; set; } = true;
 
         /// <summary>
-        /// Requires a non-empty parameter list, so CreateIssues never sees a null or empty
+        /// Requires a non-empty parameter list, so Evaluate never sees a null or empty
         /// collection.
         /// </summary>
         public bool IsApplicable(FamilyHealthContext ctx) => ctx?.Parameters != null && ctx.Parameters.Count > 0;
 
-        public List<FamilyHealthIssue> CreateIssues(FamilyHealthContext ctx)
+        public List<FamilyHealthIssue> Evaluate(FamilyHealthContext ctx)
         {
             var issues = new List<FamilyHealthIssue>();
 
@@ -88,7 +88,7 @@ namespace App.Health.Rules
         /// </summary>
         public bool IsApplicable(FamilyHealthContext ctx) => ctx?.Parameters != null;
 
-        public List<FamilyHealthIssue> CreateIssues(FamilyHealthContext ctx)
+        public List<FamilyHealthIssue> Evaluate(FamilyHealthContext ctx)
         {
             var issues = new List<FamilyHealthIssue>();
             // IsNullOrWhiteSpace treats null, empty and spaces-only names all as blank, so three
@@ -128,7 +128,7 @@ namespace App.Health.Rules
 
         public bool IsApplicable(FamilyHealthContext ctx) => ctx?.Family != null && ctx?.Standards != null;
 
-        public List<FamilyHealthIssue> CreateIssues(FamilyHealthContext ctx)
+        public List<FamilyHealthIssue> Evaluate(FamilyHealthContext ctx)
         {
             var issues = new List<FamilyHealthIssue>();
             // A null category falls back to the D05 message value, so the lookup below still runs
@@ -184,7 +184,7 @@ namespace App.Health.Rules
 
         public bool IsApplicable(FamilyHealthContext ctx) => ctx?.Types != null && ctx.Types.Count > 0;
 
-        public List<FamilyHealthIssue> CreateIssues(FamilyHealthContext ctx)
+        public List<FamilyHealthIssue> Evaluate(FamilyHealthContext ctx)
         {
             var issues = new List<FamilyHealthIssue>();
 
@@ -227,7 +227,7 @@ namespace App.Health.Rules
 
         public bool IsApplicable(FamilyHealthContext ctx) => ctx?.Family != null;
 
-        public List<FamilyHealthIssue> CreateIssues(FamilyHealthContext ctx)
+        public List<FamilyHealthIssue> Evaluate(FamilyHealthContext ctx)
         {
             var issues = new List<FamilyHealthIssue>();
 
@@ -275,7 +275,7 @@ namespace App.Health.Rules
         /// </summary>
         public bool IsApplicable(FamilyHealthContext ctx) => ctx?.Family != null && ctx.Family.FileSize > 0;
 
-        public List<FamilyHealthIssue> CreateIssues(FamilyHealthContext ctx)
+        public List<FamilyHealthIssue> Evaluate(FamilyHealthContext ctx)
         {
             var issues = new List<FamilyHealthIssue>();
             // FileSize is taken as bytes and divided by 1,048,576; for example 20,971,520 bytes
@@ -338,7 +338,7 @@ namespace App.Health.Rules
 
         public bool IsApplicable(FamilyHealthContext ctx) => ctx?.Family != null;
 
-        public List<FamilyHealthIssue> CreateIssues(FamilyHealthContext ctx)
+        public List<FamilyHealthIssue> Evaluate(FamilyHealthContext ctx)
         {
             var issues = new List<FamilyHealthIssue>();
             int maxTypes = ctx.Standards?.MaxTypesWithoutCatalog ?? 50;
@@ -379,7 +379,7 @@ namespace App.Health.Rules
 
         public bool IsApplicable(FamilyHealthContext ctx) => ctx?.Family != null;
 
-        public List<FamilyHealthIssue> CreateIssues(FamilyHealthContext ctx)
+        public List<FamilyHealthIssue> Evaluate(FamilyHealthContext ctx)
         {
             var issues = new List<FamilyHealthIssue>();
             // The name checked is FamilyName, not a file name, and a null name falls back to the

@@ -18,7 +18,7 @@ public class OutdatedRevitVersionRule : HealthRule
     public string Description => Messages.ksh();
     public bool IsEnabled { get; set; } = true;
 
-    public bool AppliesTo(FamilyHealthContext context) => context?.Family != null;
+    public bool IsApplicable(FamilyHealthContext context) => context?.Family != null;
 
     public List<FamilyHealthIssue> Evaluate(FamilyHealthContext context)
     {

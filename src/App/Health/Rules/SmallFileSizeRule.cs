@@ -18,7 +18,7 @@ public class SmallFileSizeRule : HealthRule
     public string Description => Messages.kso();
     public bool IsEnabled { get; set; } = true;
 
-    public bool AppliesTo(FamilyHealthContext context) => context?.Family != null;
+    public bool IsApplicable(FamilyHealthContext context) => context?.Family != null;
 
     public List<FamilyHealthIssue> Evaluate(FamilyHealthContext context)
     {

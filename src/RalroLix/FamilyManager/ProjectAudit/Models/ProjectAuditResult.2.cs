@@ -213,5 +213,7 @@ namespace RalroLix.FamilyManager.ProjectAudit.Models
         public bool IsInPlace { get; set; }
         public List<string> TypeNames { get; set; } = new List<string>();
         public bool IsEditable { get; set; } = true;
+        /// <summary>The type parameters read from the family's types (the sync's compatibility check compares them with the library's).</summary>
+        public List<FamilyParameterItem> Parameters { get; set; } = new List<FamilyParameterItem>();
     }
 }
