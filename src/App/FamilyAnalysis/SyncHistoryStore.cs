@@ -139,6 +139,26 @@ namespace App.FamilyAnalysis
         }
 
         /// <summary>
+        /// Puts a family on the ignore list that LoadIgnoredNames reads: its OfficeLibraryFamilies
+        /// row gets the IGNORED_SYNC: marker (with the note) added to its keywords.
+        /// </summary>
+        public void SaveIgnoredName(string familyName, string note)
+        {
+            if (string.IsNullOrEmpty(familyName)) return;
+            using (var conn = _dbInitializer.OpenConnection())
+            {
+                using (var cmd = new SQLiteCommand(@"
+                    INSERT INTO OfficeLibraryFamilies (FamilyName, Keywords, IsLegacy) VALUES (@name, @keywords, 0)
+                    ON CONFLICT(FamilyName) DO UPDATE SET Keywords = COALESCE(Keywords, '') || ' ' || excluded.Keywords", conn))
+                {
+                    cmd.Parameters.AddWithValue("@name", familyName);
+                    cmd.Parameters.AddWithValue("@keywords", "IGNORED_SYNC:" + (note ?? ""));
+                    cmd.ExecuteNonQuery();
+                }
+            }
+        }
+
+        /// <summary>
         /// Retrieves family names marked as ignored for synchronization.
         /// </summary>
         public HashSet<string> LoadIgnoredNames(string category = null)

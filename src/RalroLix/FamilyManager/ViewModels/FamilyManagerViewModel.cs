@@ -3,8 +3,9 @@
  * the services behind them, wires the pages' callbacks (selection to the details pane, collections
  * and libraries to the browser's scope, compare requests to the compare dialog, dialogs to the
  * window) and navigates between pages. Library scans run the LibraryScanner on a worker thread.
- * The Revit work (load, place, open, batch load, purge, export) goes to FamilyService through
- * runInRevit, which the command backs with an ExternalEvent so that it runs in Revit's API context.
+ * The Revit work (load, place, open, batch load, purge, export, select, the project scans of the
+ * audit and the sync centre, and the syncs) goes to FamilyService, ProjectCollector and SyncService
+ * through runInRevit, which the command backs with an ExternalEvent so that it runs in Revit's API context.
  */
 using System;
 using System.Collections.Generic;
@@ -34,6 +35,7 @@ namespace RalroLix.FamilyManager.ViewModels
         private readonly IThumbnailService _thumbnails;
         private readonly LibraryScanner _scanner;
         private readonly FamilyService _familyService = new FamilyService();
+        private readonly SyncService _syncService;
         private readonly Action<Action<UIApplication>> _runInRevit;
         private FamilyItem _compareCandidate;
 
@@ -126,7 +128,8 @@ namespace RalroLix.FamilyManager.ViewModels
             var duplicateService = new DuplicateFamilyService(_repository, new DuplicateRepository(_database));
             DuplicatesV2VM = new DuplicateDetectionV2ViewModel(duplicateService);
             ProjectAuditVM = new ProjectAuditViewModel(new ProjectAuditor(_repository, health, duplicateService, null, new AuditRepository(_database)));
-            SyncCenterVM = new SyncCenterViewModel(null);
+            _syncService = new SyncService(_repository, new SyncHistoryStore(_database), null);
+            SyncCenterVM = new SyncCenterViewModel(_syncService);
 
             NavigateCommand = new RelayCommand(p => Navigate(p as string, null));
             SelectLibraryCommand = new RelayCommand(p =>
@@ -205,8 +208,38 @@ namespace RalroLix.FamilyManager.ViewModels
             ProjectAuditVM.OnPurgeDialogRequested = list => OnPurgeDialogRequested?.Invoke(list);
             ProjectAuditVM.OnExportDialogRequested = list => OnExportDialogRequested?.Invoke(list);
             ProjectAuditVM.OnPurgeFamiliesRequested = RequestPurgeFamilies;
+            ProjectAuditVM.OnAuditRequested = () => _runInRevit(app =>
+            {
+                var (identity, families) = ProjectCollector.CollectProject(app.ActiveUIDocument?.Document);
+                ProjectAuditVM.ProcessScanResults(identity, families);
+            });
+            ProjectAuditVM.OnSelectInRevitRequested = SelectInRevit;
+            ProjectAuditVM.OnLinkRequested = LinkToLibrary;
+            ProjectAuditVM.OnViewHealthRequested = f => DashboardVM.OnFamilySelected(f);
+            ProjectAuditVM.OnLocateLibraryRequested = f => DashboardVM.OnFamilySelected(f);
+            ProjectAuditVM.OnGoToSyncCenterRequested = () => Navigate("Sync", null);
+            ProjectAuditVM.OnSyncRequested = row =>
+            {
+                Navigate("Sync", null);
+                SyncCenterVM.SearchText = row.FamilyName;
+                SyncCenterVM.ScanSyncCommand.Execute(null);
+            };
             SyncCenterVM.OnCompareRequested = Compare;
-            SyncCenterVM.OnReviewRequested = c => OnSyncReviewDialogRequested?.Invoke(new SyncReviewViewModel(c));
+            SyncCenterVM.OnScanRequested = () => _runInRevit(app =>
+            {
+                var (identity, families) = ProjectCollector.CollectProject(app.ActiveUIDocument?.Document);
+                SyncCenterVM.ProcessScanResults(identity, families);
+            });
+            SyncCenterVM.OnReviewRequested = c =>
+            {
+                // The review dialog is modal: the request is there once the user applied it.
+                var review = new SyncReviewViewModel(c);
+                OnSyncReviewDialogRequested?.Invoke(review);
+                if (review.Request != null) ApplySync(new List<SyncRequest> { review.Request });
+            };
+            SyncCenterVM.OnBatchSafeSyncRequested = candidates => ApplySync(candidates
+                .Select(c => new SyncRequest { Candidate = c, ResolvedTypeMappings = c.Compatibility.TypeMappings })
+                .ToList());
             if (HealthVM != null)
             {
                 HealthVM.OnInspectFamilyRequested = f => DashboardVM.OnFamilySelected(f);
@@ -413,6 +446,42 @@ namespace RalroLix.FamilyManager.ViewModels
             {
                 bool ok = _familyService.ExportFamilies(app.ActiveUIDocument?.Document, familyNames, folder, out int count, out string error);
                 StatusMessage = ok ? $"{count} families exported to {folder}." : error;
+            });
+        }
+
+        public void SelectInRevit(string familyName)
+        {
+            _runInRevit(app =>
+            {
+                bool ok = _familyService.SelectFamilyInstances(app.ActiveUIDocument, familyName, out int count, out string error);
+                StatusMessage = ok ? $"{count} instances of '{familyName}' selected." : error;
+            });
+        }
+
+        /// <summary>Links the audit row to its proposed library family, else to the family chosen in the browser.</summary>
+        public void LinkToLibrary(ProjectFamilyAuditResult row)
+        {
+            var libraryFamily = row?.MatchedLibraryFamily ?? BrowserVM.SelectedFamily;
+            if (row == null || libraryFamily == null)
+            {
+                StatusMessage = "Choose the library family in the browser first.";
+                return;
+            }
+            ProjectAuditVM.SelectedFamily = row;
+            ProjectAuditVM.LinkSelectedFamilyToLibrary(libraryFamily);
+            StatusMessage = $"'{row.FamilyName}' linked to '{libraryFamily.FamilyName}'.";
+        }
+
+        /// <summary>Replaces each request's project family with its library version; one sync shows its report.</summary>
+        public void ApplySync(List<SyncRequest> requests)
+        {
+            if (requests == null || requests.Count == 0) return;
+            _runInRevit(app =>
+            {
+                var reports = requests.Select(r => _syncService.ApplySync(app.ActiveUIDocument?.Document, r)).ToList();
+                SyncCenterVM.ApplyFilters();
+                StatusMessage = $"{reports.Count(r => r.Result != SyncResult.Failed)} of {reports.Count} families synced with the library.";
+                if (reports.Count == 1) OnSyncReportDialogRequested?.Invoke(reports[0]);
             });
         }
 
