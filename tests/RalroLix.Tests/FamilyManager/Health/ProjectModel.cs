@@ -52,12 +52,20 @@ namespace RalroLix.Tests.FamilyManager.Health
             foreach (var f in files)
             {
                 var path = RfaWriter.Write(Path.Combine(folder, f.file + ".rfa"), f.category, f.version, RfaWriter.Types(f.types));
+                File.SetLastWriteTime(path, DateTime.Now.AddMinutes(-1));
                 if (application != null)
                     application.FamilyFiles[path] = new FamilyFileContent { Category = Cat(f.category), TypeNames = f.types.Select(t => t.type).ToList() };
             }
             var library = RfaWriter.Library("Office", folder);
             repo.InsertLibraryItem(library);
             new LibraryScanner(repo).ScanLibrary(library);
+            // The writer's files carry no parameter kinds: the catalogue gets them as a real file's would give them.
+            foreach (var family in repo.GetAllFamilies())
+            {
+                var parameters = repo.GetFamilyParameters(family.FamilyId);
+                parameters.ForEach(p => p.ParameterType = "Length");
+                repo.SaveFamilyParameters(family.FamilyId, parameters);
+            }
             return folder;
         }
     }
