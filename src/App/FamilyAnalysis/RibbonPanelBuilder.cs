@@ -70,7 +70,7 @@ namespace App.FamilyAnalysis
             return ribbonPanel;
         }
 
-        private static BitmapImage LoadEmbeddedBitmap(string resourcePath)
+        internal static BitmapImage LoadEmbeddedBitmap(string resourcePath)
         {
             try
             {
