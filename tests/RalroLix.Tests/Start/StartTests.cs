@@ -30,6 +30,16 @@ namespace RalroLix.Tests.Start
         }
 
         [Fact]
+        public void ManifestNamesTheAddInsApplicationClass()
+        {
+            var manifest = System.Xml.Linq.XDocument.Load(Path.Combine(AppContext.BaseDirectory, "RalroLix.addin"));
+            var addIn = manifest.Root.Element("AddIn");
+            Assert.Equal("Application", (string)addIn.Attribute("Type"));
+            Assert.Equal(Path.GetFileName(AddIn.Location), (string)addIn.Element("Assembly"));
+            Assert.True(typeof(IExternalApplication).IsAssignableFrom(AddIn.GetType((string)addIn.Element("FullClassName"))));
+        }
+
+        [Fact]
         public void ReadableRibbonBuildersNameTheirCommands()
         {
             var app = new UIControlledApplication();
