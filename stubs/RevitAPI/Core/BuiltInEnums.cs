@@ -74,6 +74,8 @@ namespace Autodesk.Revit.DB
         OST_DetailComponents = -2000064,
         OST_Parts = -2000065,
         OST_Assemblies = -2000066,
+        OST_Cornices = -2000157,
+        OST_ProfileFamilies = -2003000,
     }
 
     public enum BuiltInParameter

@@ -22,6 +22,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using RalroLix.Skirting.Helpers;
 using RalroLix.Skirting.Models;
+using RalroLix.WallFinish.ViewModels;
 using ScheduleExport;
 
 namespace RalroLix.Skirting.ViewModels
@@ -71,7 +72,7 @@ namespace RalroLix.Skirting.ViewModels
         /// Holds the project length unit read in ExecuteRefreshData. BuildSettingsModel converts
         /// the typed offsets with it, so until a refresh the default instance is used.
         /// </summary>
-        private ProjectUnitInfo _unitInfo = new ProjectUnitInfo();
+        private App.FamilyAnalysis.UnitInfo _unitInfo = new App.FamilyAnalysis.UnitInfo();
 
         // Options
         private bool _includeInnerLoops = true;
@@ -566,7 +567,7 @@ namespace RalroLix.Skirting.ViewModels
                 return;
 
             // Read project length unit
-            _unitInfo = SkirtingUnitUtils.GetProjectLengthUnit(doc);
+            _unitInfo = RalroLix.Helpers.UniversalUnitHelper.GetUnitInfo(doc);
             // The unit is read first so the symbol label and later offset conversions match the
             // open project.
             LengthUnitSymbol = _unitInfo.Symbol;
@@ -830,7 +831,7 @@ namespace RalroLix.Skirting.ViewModels
             else if (IsUpdateExisting) existingMode = ExistingSkirtingMode.UpdateExisting;
 
             // SelectedRoomIds is passed as the same list reference, not a copy. Offsets go through
-            // ProjectUnitToFeet with the unit held in _unitInfo.
+            // the factor of the unit held in _unitInfo.
             return new SkirtingSettingsModel
             {
                 SelectionMode = selectionMode,
@@ -838,8 +839,8 @@ namespace RalroLix.Skirting.ViewModels
                 SelectedSweepTypeId = SelectedSkirtingType != null ? SelectedSkirtingType.Id : ElementId.InvalidElementId,
                 SelectedProfileId = SelectedProfile != null ? SelectedProfile.Id : ElementId.InvalidElementId,
                 SelectedMaterialId = SelectedMaterial != null ? SelectedMaterial.Id : ElementId.InvalidElementId,
-                HorizontalOffsetFeet = SkirtingUnitUtils.ProjectUnitToFeet(HorizontalOffset, _unitInfo),
-                VerticalOffsetFeet = SkirtingUnitUtils.ProjectUnitToFeet(VerticalOffset, _unitInfo),
+                HorizontalOffsetFeet = HorizontalOffset * _unitInfo.FactorToFeet,
+                VerticalOffsetFeet = VerticalOffset * _unitInfo.FactorToFeet,
                 IncludeInnerLoops = IncludeInnerLoops,
                 IncludeLinkedModels = IncludeLinkedModels,
                 AutoJoinCorners = AutoJoinCorners,
