@@ -457,8 +457,10 @@ public static class ScheduleFieldPopulator
         Dictionary<string, ScheduleField> addedFields,
         IList<SchedulableField> availableFields)
     {
-        // A blank name or the "(Ninguno)" entry means no sort level, and nothing is added.
-        if (string.IsNullOrWhiteSpace(sortByField) || sortByField.Equals("(Ninguno)", StringComparison.OrdinalIgnoreCase))
+        // A blank name or the "(Ninguno)"/"None" entry (the panel's sort lists offer "None") means
+        // no sort level, and nothing is added.
+        if (string.IsNullOrWhiteSpace(sortByField) || sortByField.Equals("(Ninguno)", StringComparison.OrdinalIgnoreCase)
+            || sortByField.Equals("None", StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
