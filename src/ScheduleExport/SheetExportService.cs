@@ -120,9 +120,9 @@ namespace ScheduleExport
             }
 
             // === XML Combined Export ===
-            if (formats.HasFlag(ExportFormatType.XML) && settings.XmlExportType == "合并")
+            if (formats.HasFlag(ExportFormatType.XML) && (settings.XmlExportType == "合并" || settings.XmlExportType == "Document"))
             {
-                // Combined XML ("合并") writes one file for all items. On success no item status is
+                // Combined XML ("合并" or "Document") writes one file for all items. On success no item status is
                 // touched; only failure is recorded.
                 if (isCancelledFunc?.Invoke() == true) return;
 
@@ -154,10 +154,10 @@ namespace ScheduleExport
                 formats.HasFlag(ExportFormatType.IFC) ||
                 formats.HasFlag(ExportFormatType.NWC) ||
                 formats.HasFlag(ExportFormatType.IMG) ||
-                formats.HasFlag(ExportFormatType.XML) && settings.XmlExportType == "分散";
+                formats.HasFlag(ExportFormatType.XML) && (settings.XmlExportType == "分散" || settings.XmlExportType == "Fragments");
 
             // Operator precedence makes each "&&" bind before "||", so PDF counts only when not
-            // combined and XML only in separate ("分散") mode. With only combined formats chosen,
+            // combined and XML only in separate ("分散" or "Fragments") mode. With only combined formats chosen,
             // the run ends here with a completion report.
             if (!hasSingleItemFormats)
             {
@@ -319,7 +319,7 @@ namespace ScheduleExport
                 }
 
                 // === XML Per-Item ===
-                if (formats.HasFlag(ExportFormatType.XML) && settings.XmlExportType == "分散")
+                if (formats.HasFlag(ExportFormatType.XML) && (settings.XmlExportType == "分散" || settings.XmlExportType == "Fragments"))
                 {
                     try
                     {
@@ -428,9 +428,10 @@ namespace ScheduleExport
                 // A size text that GetExportPaperFormat cannot match becomes
                 // ExportPaperFormat.Default.
                 pdfOptions.PaperFormat = GetExportPaperFormat(paperSize);
-                // Only the text "竖向" gives portrait; any other value, including empty, gives
-                // landscape.
+                // "竖向" or "Portrait" (the detector's word) gives portrait; any other value,
+                // including empty, gives landscape.
                 pdfOptions.PaperOrientation = string.Equals(orientation, "竖向", StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(orientation, "Portrait", StringComparison.OrdinalIgnoreCase)
                     ? PageOrientationType.Portrait
                     : PageOrientationType.Landscape;
             }
@@ -445,14 +446,14 @@ namespace ScheduleExport
             // Color
             if (settings.PdfColors == "彩色" || settings.PdfColors == "Color")
                 pdfOptions.ColorDepth = ColorDepthType.Color;
-            else if (settings.PdfColors == "灰度" || settings.PdfColors == "Grayscale")
+            else if (settings.PdfColors == "灰度" || settings.PdfColors == "Grayscale" || settings.PdfColors == "Gray Scale")
                 pdfOptions.ColorDepth = ColorDepthType.GrayScale;
             else
                 pdfOptions.ColorDepth = ColorDepthType.BlackLine;
 
             // Resolution / Raster Quality
-            if (settings.PdfRasterQuality == "低 / Low") pdfOptions.RasterQuality = RasterQualityType.Low;
-            else if (settings.PdfRasterQuality == "中 / Medium") pdfOptions.RasterQuality = RasterQualityType.Medium;
+            if (settings.PdfRasterQuality == "低 / Low" || settings.PdfRasterQuality == "Low") pdfOptions.RasterQuality = RasterQualityType.Low;
+            else if (settings.PdfRasterQuality == "中 / Medium" || settings.PdfRasterQuality == "Medium") pdfOptions.RasterQuality = RasterQualityType.Medium;
             else if (settings.PdfRasterQuality == Messages.PresentationQuality()) pdfOptions.RasterQuality = RasterQualityType.Presentation;
             else pdfOptions.RasterQuality = RasterQualityType.High;
 
@@ -581,13 +582,13 @@ namespace ScheduleExport
             // Color & Raster
             if (settings.PdfColors == "彩色" || settings.PdfColors == "Color")
                 pdfOptions.ColorDepth = ColorDepthType.Color;
-            else if (settings.PdfColors == "灰度" || settings.PdfColors == "Grayscale")
+            else if (settings.PdfColors == "灰度" || settings.PdfColors == "Grayscale" || settings.PdfColors == "Gray Scale")
                 pdfOptions.ColorDepth = ColorDepthType.GrayScale;
             else
                 pdfOptions.ColorDepth = ColorDepthType.BlackLine;
 
-            if (settings.PdfRasterQuality == "低 / Low") pdfOptions.RasterQuality = RasterQualityType.Low;
-            else if (settings.PdfRasterQuality == "中 / Medium") pdfOptions.RasterQuality = RasterQualityType.Medium;
+            if (settings.PdfRasterQuality == "低 / Low" || settings.PdfRasterQuality == "Low") pdfOptions.RasterQuality = RasterQualityType.Low;
+            else if (settings.PdfRasterQuality == "中 / Medium" || settings.PdfRasterQuality == "Medium") pdfOptions.RasterQuality = RasterQualityType.Medium;
             else if (settings.PdfRasterQuality == Messages.PresentationQuality()) pdfOptions.RasterQuality = RasterQualityType.Presentation;
             else pdfOptions.RasterQuality = RasterQualityType.High;
 
@@ -712,21 +713,20 @@ namespace ScheduleExport
             string safeName = SanitizeExportFileName(fileName);
             if (string.IsNullOrWhiteSpace(safeName)) safeName = "Document";
 
-            // Only the exact lowercase "dwfx" selects DWFx; any other value, including "DWFX",
-            // exports classic DWF.
-            if (settings.DwfFormat == "dwfx")
+            // "dwfx" in any case selects DWFx; any other value exports classic DWF.
+            if (string.Equals(settings.DwfFormat, "dwfx", StringComparison.OrdinalIgnoreCase))
             {
                 var dwfxOptions = new DWFXExportOptions
                 {
                     MergedViews = settings.DwfCombineFiles,
                     ExportObjectData = settings.DwfExportElementProperties,
                     CropBoxVisible = settings.DwfCropboxVisible,
-                    ImageFormat = settings.DwfImageFormat == "png" ? DWFImageFormat.Lossless : DWFImageFormat.Lossy
+                    ImageFormat = (settings.DwfImageFormat == "png" || settings.DwfImageFormat == "Lossless") ? DWFImageFormat.Lossless : DWFImageFormat.Lossy
                 };
 
 
                 // The two option classes get identical settings; only the output container
-                // differs. "png" selects lossless images and everything else lossy.
+                // differs. "png" or "Lossless" selects lossless images and everything else lossy.
                 doc.Export(outputFolder, safeName, viewSet, dwfxOptions);
             }
             else
@@ -736,7 +736,7 @@ namespace ScheduleExport
                     MergedViews = settings.DwfCombineFiles,
                     ExportObjectData = settings.DwfExportElementProperties,
                     CropBoxVisible = settings.DwfCropboxVisible,
-                    ImageFormat = settings.DwfImageFormat == "png" ? DWFImageFormat.Lossless : DWFImageFormat.Lossy
+                    ImageFormat = (settings.DwfImageFormat == "png" || settings.DwfImageFormat == "Lossless") ? DWFImageFormat.Lossless : DWFImageFormat.Lossy
                 };
 
                 doc.Export(outputFolder, safeName, viewSet, dwfOptions);
@@ -982,7 +982,7 @@ namespace ScheduleExport
                 var imageOptions = new ImageExportOptions
                 {
                     FilePath = tempFilePath,
-                    FitDirection = settings.ImgFitDirection == "垂直" ? FitDirectionType.Vertical : FitDirectionType.Horizontal,
+                    FitDirection = (settings.ImgFitDirection == "垂直" || settings.ImgFitDirection == "Vertical") ? FitDirectionType.Vertical : FitDirectionType.Horizontal,
                     HLRandWFViewsFileType = GetImageFileType(settings.ImgNonShadedViewsFormat),
                     ShadowViewsFileType = GetImageFileType(settings.ImgShadedViewsFormat),
                     ExportRange = ExportRange.SetOfViews
@@ -1007,11 +1007,11 @@ namespace ScheduleExport
                     imageOptions.Zoom = Math.Min(10000, Math.Max(1, zoom));
                 }
                 // The text must match exactly. Any other value, including empty, gives 300 dpi.
-                if (settings.ImgRasterQuality == "低 (72 dpi) / Low")
+                if (settings.ImgRasterQuality == "低 (72 dpi) / Low" || settings.ImgRasterQuality == "DPI_72")
                     imageOptions.ImageResolution = ImageResolution.DPI_72;
-                else if (settings.ImgRasterQuality == "中 (150 dpi) / Medium")
+                else if (settings.ImgRasterQuality == "中 (150 dpi) / Medium" || settings.ImgRasterQuality == "DPI_150")
                     imageOptions.ImageResolution = ImageResolution.DPI_150;
-                else if (settings.ImgRasterQuality == "高 (600 dpi) / High")
+                else if (settings.ImgRasterQuality == "高 (600 dpi) / High" || settings.ImgRasterQuality == "DPI_600")
                     imageOptions.ImageResolution = ImageResolution.DPI_600;
                 else
                     imageOptions.ImageResolution = ImageResolution.DPI_300;

@@ -192,6 +192,7 @@ namespace RalroLix.Publish.ViewModels
             AddSheetNameCommand = new RelayCommand(_ => AddToken(new NamingToken(NamingTokenType.SheetName, "Sheet Name", "")));
             AddRevisionCommand = new RelayCommand(_ => AddToken(new NamingToken(NamingTokenType.CurrentRevision, "Revision", "")));
             AddProjectNameCommand = new RelayCommand(_ => AddToken(new NamingToken(NamingTokenType.ProjectName, "Project Name", "")));
+            AddProjectNumberCommand = new RelayCommand(_ => AddToken(new NamingToken(NamingTokenType.ProjectNumber, "Project Number", "")));
             
             // Takes the command parameter as the separator text and falls back to DefaultSeparator
             // when none is passed. "-" is stored with spaces around it as " - " but labelled "-".
