@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json;
+using RalroLix.Publish.Models;
+using ScheduleExport;
+using Xunit;
+
+namespace RalroLix.Tests.Publish
+{
+    /// <summary>
+    /// ProfileStorage keeps one file per user; the tests point the user's application data at a
+    /// temporary folder and run one at a time.
+    /// </summary>
+    [Collection("PublishProfiles")]
+    public class ProfileTests
+    {
+        internal static string ProfilesFile()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")))
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "ralrolix-tests-" + Environment.ProcessId));
+            var file = (string)typeof(ProfileStorage).GetField("ProfilesFile", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            if (File.Exists(file)) File.Delete(file);
+            return file;
+        }
+
+        [Fact]
+        public void Profiles_start_with_defaults_save_rename_and_delete()
+        {
+            string file = ProfilesFile();
+
+            var profiles = ProfileStorage.LoadProfiles();
+            Assert.Equal("Custom Profile", profiles[0].ProfileName);
+            Assert.Equal(ExportFormatType.DWG | ExportFormatType.IFC, profiles[2].SelectedFormats);
+            Assert.True(File.Exists(file));
+
+            var site = new PublishProfile { ProfileName = "Site", SelectedFormats = ExportFormatType.IMG, OutputDirectory = "/out" };
+            site.FormatSettings.ImgRasterQuality = "DPI_72";
+            profiles.Add(site);
+            ProfileStorage.SaveProfiles(profiles);
+
+            site.ProfileName = "Site plan";            // rename
+            profiles.RemoveAt(1);                       // delete
+            ProfileStorage.SaveProfiles(profiles);
+
+            var loaded = ProfileStorage.LoadProfiles();
+            Assert.Equal(new[] { "Custom Profile", "Structural DWG & IFC Model (S100-S901)", "Site plan" }, loaded.Select(p => p.ProfileName));
+            Assert.Equal("DPI_72", loaded[2].FormatSettings.ImgRasterQuality);
+            Assert.Equal(3, loaded[2].NamingRule.Tokens.Count);
+        }
+
+        [Fact]
+        public void Legacy_profiles_are_upgraded_on_load()
+        {
+            string file = ProfilesFile();
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, @"[
+              { ""ProfileName"": ""Site"", ""SelectedFormats"": 2 },
+              { ""ProfileName"": ""Default (Sheets Only)"", ""FormatSettings"": { ""PdfCombineFiles"": true },
+                ""NamingRule"": { ""DefaultSeparator"": ""___"", ""Tokens"": [
+                  { ""TokenType"": ""SheetNumber"" }, { ""TokenType"": ""Separator"", ""Value"": ""___"" }, { ""TokenType"": ""SheetName"" },
+                  { ""TokenType"": ""SheetNumber"" }, { ""TokenType"": ""Separator"" }, { ""TokenType"": ""SheetName"" } ] } } ]");
+
+            var profiles = ProfileStorage.LoadProfiles();
+
+            var custom = profiles[0];
+            Assert.Equal("Custom Profile", custom.ProfileName);
+            Assert.False(custom.FormatSettings.PdfCombineFiles);
+            Assert.Equal(" - ", custom.NamingRule.DefaultSeparator);
+            Assert.Equal(new[] { NamingTokenType.SheetNumber, NamingTokenType.Separator, NamingTokenType.SheetName }, custom.NamingRule.Tokens.Select(t => t.TokenType));
+            Assert.Equal(" - ", custom.NamingRule.Tokens[1].Value);
+            Assert.Equal(ExportFormatType.DWG, profiles[1].SelectedFormats);
+            Assert.Contains("Custom Profile", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void A_profile_file_imports_without_doubling_its_lists()
+        {
+            // Written the way the wizard's Save command writes one profile, read the way Import reads it.
+            var profile = new PublishProfile { ProfileName = "Shared", SelectedFormats = ExportFormatType.PDF | ExportFormatType.XML };
+            profile.NamingRule.Tokens.RemoveAt(2);
+            profile.FormatSettings.XmlParameterMappings.Add(new XmlParameterMapping("Sheet Number", "Sheet_Number", "A-101"));
+            string json = JsonConvert.SerializeObject(profile, Formatting.Indented);
+
+            var imported = JsonConvert.DeserializeObject<PublishProfile>(json, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
+
+            Assert.Equal(2, imported.NamingRule.Tokens.Count);
+            Assert.Equal("Sheet_Number", Assert.Single(imported.FormatSettings.XmlParameterMappings).XmlElement);
+            Assert.Equal(profile.SelectedFormats, imported.SelectedFormats);
+        }
+    }
+}
