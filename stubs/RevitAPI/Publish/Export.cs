@@ -1,5 +1,5 @@
 // Stand-in for Revit's API (RevitAPI.dll), written here from the add-in's calls: not Revit.
-// Export: each Document.Export overload and ExportImage writes the file it is asked for into the
+// Export: each Document.Export overload writes the file it is asked for into the
 // folder given. Nothing is rendered: the file holds a plain text list of the views and the options
 // it was called with.
 using System;
@@ -55,21 +55,6 @@ namespace Autodesk.Revit.DB
             var view = GetElement(options.FilterViewId) as View;
             WriteExport(folder, name, view == null ? new List<View>() : new List<View> { view }, options);
             return true;
-        }
-
-        /// <summary>One image per view of the set (or the active view): FilePath plus the view name, with the
-        /// extension of the file type chosen for the view's display style.</summary>
-        public void ExportImage(ImageExportOptions options)
-        {
-            var views = options.ExportRange == ExportRange.SetOfViews ? ViewsOf(options.GetViewsAndSheets()) : new List<View> { ActiveView };
-            foreach (var v in views.Where(v => v != null))
-            {
-                bool shaded = !(v is ViewSheet) && (v.DisplayStyle == DisplayStyle.Shading || v.DisplayStyle == DisplayStyle.ShadingWithEdges
-                    || v.DisplayStyle == DisplayStyle.Rendering || v.DisplayStyle == DisplayStyle.Realistic);
-                var type = shaded ? options.ShadowViewsFileType : options.HLRandWFViewsFileType;
-                string path = options.FilePath + (options.ExportRange == ExportRange.SetOfViews ? "-" + v.Name : "") + ImageExportOptions.GetExtension(type);
-                WriteExport(Path.GetDirectoryName(path), Path.GetFileName(path), new List<View> { v }, options);
-            }
         }
 
         private List<View> ViewsOf(IEnumerable<ElementId> ids) =>
@@ -149,35 +134,5 @@ namespace Autodesk.Revit.DB
         /// <summary>Named options for the IFC exporter, kept as given (a repeated name replaces the value).</summary>
         public void AddOption(string name, string value) => _options[name] = value;
         public string Options => string.Join(";", _options.Select(o => o.Key + ":" + o.Value));
-    }
-
-    public partial class ImageExportOptions
-    {
-        private List<ElementId> _views = new List<ElementId>();
-        public string FilePath { get; set; } = string.Empty;
-        public FitDirectionType FitDirection { get; set; } = FitDirectionType.Horizontal;
-        public ImageFileType HLRandWFViewsFileType { get; set; } = ImageFileType.PNG;
-        public ImageFileType ShadowViewsFileType { get; set; } = ImageFileType.PNG;
-        public ExportRange ExportRange { get; set; } = ExportRange.CurrentView;
-        public ZoomFitType ZoomType { get; set; } = ZoomFitType.FitToPage;
-        public int PixelSize { get; set; } = 512;
-        public int Zoom { get; set; } = 50;
-        public ImageResolution ImageResolution { get; set; } = ImageResolution.DPI_72;
-        public void SetViewsAndSheets(IList<ElementId> views) => _views = views?.ToList() ?? new List<ElementId>();
-        public IList<ElementId> GetViewsAndSheets() => _views.ToList();
-
-        internal static string GetExtension(ImageFileType type)
-        {
-            switch (type)
-            {
-                case ImageFileType.BMP: return ".bmp";
-                case ImageFileType.JPEGLossless:
-                case ImageFileType.JPEGMedium:
-                case ImageFileType.JPEGSmallest: return ".jpg";
-                case ImageFileType.TARGA: return ".tga";
-                case ImageFileType.TIFF: return ".tif";
-                default: return ".png";
-            }
-        }
     }
 }

@@ -1,7 +1,5 @@
 // Stand-in for Revit's API (RevitAPI.dll), written here from the add-in's calls: not Revit.
-// View/Sheet Sets: a ViewSet is a plain set of views; a ViewSheetSet is a saved, named set in the
-// document; PrintManager.ViewSheetSetting edits the current set and saves it.
-using System.Collections;
+// View/Sheet Sets: a ViewSheetSet is a saved, named set of views in the document; PrintManager.ViewSheetSetting edits the current set and saves it.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -11,21 +9,6 @@ namespace Autodesk.Revit.DB
     {
         private PrintManager _printManager;
         public PrintManager PrintManager => _printManager ??= new PrintManager(this);
-    }
-
-    public partial class ViewSet : IEnumerable
-    {
-        private readonly List<View> _views = new List<View>();
-        public int Size => _views.Count;
-        public bool IsEmpty => _views.Count == 0;
-        public bool Insert(View view)
-        {
-            if (view == null || _views.Any(v => v.Id == view.Id)) return false;
-            _views.Add(view);
-            return true;
-        }
-        public bool Contains(View view) => view != null && _views.Any(v => v.Id == view.Id);
-        public IEnumerator GetEnumerator() => _views.GetEnumerator();
     }
 
     /// <summary>What ViewSheetSetting.CurrentViewSheetSet holds: a saved set or the in-session one.</summary>

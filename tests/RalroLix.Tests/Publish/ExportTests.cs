@@ -77,7 +77,6 @@ namespace RalroLix.Tests.Publish
             var s = new ExportFormatSettings
             {
                 DwgVersion = "2013/2014/2015/2016/2017", DwfFormat = "DWFx", DwfImageFormat = "Lossless", IfcExportBaseQuantities = true,
-                ImgRasterQuality = "DPI_72", ImgFitDirection = "Vertical", ImgShadedViewsFormat = "JPEG",
                 XmlParameterMappings = { new XmlParameterMapping("Drawn By", "Drawn By", "-"), new XmlParameterMapping("Checked By", "Checker", "nobody") }
             };
 
@@ -91,9 +90,8 @@ namespace RalroLix.Tests.Publish
             Assert.Contains("ImageFormat=Lossless", Written("A101.dwfx"));
             Assert.Contains("FilterViewId=" + m.Level1.Id.Value, Written("L1.ifc"));
             Assert.Contains("ExportBaseQuantities=True", Written("L1.ifc"));
-            Assert.Equal(Path.Combine(Folder, "3D.jpg"), image);
-            Assert.Contains("ImageResolution=DPI_72", Written("3D.jpg"));
-            Assert.Contains("FitDirection=Vertical", Written("3D.jpg"));
+            Assert.Equal(Path.Combine(Folder, "3D.png"), image);
+            Assert.True(File.Exists(image));
             string xml = Written("A101.xml");
             Assert.Contains("<Drawn_By name=\"Drawn By\">JD</Drawn_By>", xml);
             Assert.Contains("<Checker name=\"Checked By\">nobody</Checker>", xml);
