@@ -10,25 +10,34 @@ using Xunit;
 namespace RalroLix.Tests.Publish
 {
     /// <summary>
-    /// ProfileStorage keeps one file per user; the tests point the user's application data at a
-    /// temporary folder and run one at a time.
+    /// ProfileStorage keeps one file per user; each test starts without it and puts back what was
+    /// there before. The tests that touch it run one at a time.
     /// </summary>
     [Collection("PublishProfiles")]
     public class ProfileTests
     {
-        internal static string ProfilesFile()
+        internal sealed class StoredProfiles : IDisposable
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")))
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "ralrolix-tests-" + Environment.ProcessId));
-            var file = (string)typeof(ProfileStorage).GetField("ProfilesFile", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            if (File.Exists(file)) File.Delete(file);
-            return file;
+            public readonly string File = (string)typeof(ProfileStorage).GetField("ProfilesFile", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            private readonly byte[] _before;
+
+            public StoredProfiles()
+            {
+                if (System.IO.File.Exists(File)) { _before = System.IO.File.ReadAllBytes(File); System.IO.File.Delete(File); }
+            }
+
+            public void Dispose()
+            {
+                if (_before != null) System.IO.File.WriteAllBytes(File, _before);
+                else if (System.IO.File.Exists(File)) System.IO.File.Delete(File);
+            }
         }
 
         [Fact]
         public void Profiles_start_with_defaults_save_rename_and_delete()
         {
-            string file = ProfilesFile();
+            using var stored = new StoredProfiles();
+            string file = stored.File;
 
             var profiles = ProfileStorage.LoadProfiles();
             Assert.Equal("Custom Profile", profiles[0].ProfileName);
@@ -53,7 +62,8 @@ namespace RalroLix.Tests.Publish
         [Fact]
         public void Legacy_profiles_are_upgraded_on_load()
         {
-            string file = ProfilesFile();
+            using var stored = new StoredProfiles();
+            string file = stored.File;
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, @"[
               { ""ProfileName"": ""Site"", ""SelectedFormats"": 2 },

@@ -1,9 +1,8 @@
 /*
  * Asks for a publish profile name, for both creating and renaming a profile. The caller gives the
  * window title, prompt, confirm button text, a suggested name and the names already in use; the
- * dialog closes with DialogResult true only for a non-blank name that no other profile has
- * (ignoring case). Keeping the suggested name unchanged is allowed, so a rename can be confirmed
- * without change.
+ * dialog closes with DialogResult true only for a non-blank name that no profile has yet
+ * (ignoring case).
  */
 using System;
 using System.Collections.Generic;
@@ -14,7 +13,6 @@ namespace RalroLix.Publish.Views.Dialogs
 {
     public partial class ProfileNameDialog : Window
     {
-        private readonly string _defaultName;
         private readonly List<string> _existingNames;
 
         public string ProfileName { get; private set; }
@@ -25,9 +23,8 @@ namespace RalroLix.Publish.Views.Dialogs
             Title = title;
             TxtPrompt.Text = prompt;
             BtnConfirm.Content = confirmButtonText;
-            _defaultName = defaultName ?? "";
             _existingNames = existingNames?.ToList() ?? new List<string>();
-            TxtProfileName.Text = _defaultName;
+            TxtProfileName.Text = defaultName ?? "";
             Loaded += (s, e) => { TxtProfileName.Focus(); TxtProfileName.SelectAll(); };
         }
 
@@ -40,9 +37,7 @@ namespace RalroLix.Publish.Views.Dialogs
                 return;
             }
 
-            bool taken = _existingNames.Any(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase))
-                && !string.Equals(name, _defaultName, StringComparison.Ordinal);
-            if (taken)
+            if (_existingNames.Any(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase)))
             {
                 ShowError("A profile with this name already exists.");
                 return;
