@@ -151,7 +151,10 @@ namespace App.FamilyAnalysis
                 // a missing category becomes Generic Models.
                 syncGroups.Add(new DuplicateGroup
                 {
-                    GroupId = Guid.NewGuid().ToString("N"),
+                    // The id comes from the members' ids, so a rescan that finds the same group
+                    // gives the same id and SaveGroups keeps its ignore decision.
+                    GroupId = new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(
+                        string.Join("|", clusterFamilies.Select(f => f.FamilyId).OrderBy(id => id, StringComparer.Ordinal))))).ToString("N"),
                     GroupName = $"{title} Cluster ({clusterFamilies.Count})",
                     Category = bestPrimary.Category ?? "Generic Models",
                     AverageSimilarity = avgScore,

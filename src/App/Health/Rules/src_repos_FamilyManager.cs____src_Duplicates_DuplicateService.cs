@@ -361,9 +361,14 @@ namespace App.Health.Rules
                 .ToList();
 
             // 1. Enviar archivos a la Papelera de Windows
-            RecycleBinHelper.SendToRecycleBin(filesToRecycle);
-            // DeletedFilePaths lists every path given to the recycle helper, whatever the helper
-            // did with each one.
+            // When the files could not be moved, the thumbnails, rows and group all stay.
+            if (!RecycleBinHelper.SendToRecycleBin(filesToRecycle))
+            {
+                result.FailedFilePaths.AddRange(filesToRecycle);
+                result.ErrorMessage = "The files could not be moved to the Recycle Bin.";
+                return result;
+            }
+            // DeletedFilePaths lists every path given to the recycle helper.
             result.DeletedFilePaths.AddRange(filesToRecycle);
             // Counts non-primary members with a family, including any that have no file path.
             result.DeletedCount = duplicates.Count;
@@ -452,7 +457,13 @@ namespace App.Health.Rules
             }
 
             // 1. Recycle Bin en lote
-            RecycleBinHelper.SendToRecycleBin(filesToRecycle);
+            // When the files could not be moved, the rows and groups all stay.
+            if (!RecycleBinHelper.SendToRecycleBin(filesToRecycle))
+            {
+                result.FailedFilePaths.AddRange(filesToRecycle);
+                result.ErrorMessage = "The files could not be moved to the Recycle Bin.";
+                return result;
+            }
             result.DeletedFilePaths.AddRange(filesToRecycle);
             // Unlike DeleteGroup, this counts collected file paths, so members without a FilePath
             // add nothing to DeletedCount.

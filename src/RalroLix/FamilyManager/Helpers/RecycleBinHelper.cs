@@ -80,14 +80,9 @@ namespace RalroLix.FamilyManager.Helpers
             }
             catch
             {
-                // Last resort fallback
-                foreach (var path in validPaths)
-                {
-                    // If the interop call throws, each file is deleted permanently instead, each
-                    // failure is ignored, and true is returned regardless.
-                    try { File.Delete(path); } catch { }
-                }
-                return true;
+                // Without the shell (the interop call throws) nothing was moved to the Recycle
+                // Bin: the files stay where they are and the caller keeps their records.
+                return false;
             }
         }
     }

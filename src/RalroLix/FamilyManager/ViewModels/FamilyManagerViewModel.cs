@@ -201,6 +201,7 @@ namespace RalroLix.FamilyManager.ViewModels
 
             DuplicatesVM.OnCompareRequested = Compare;
             DuplicatesV2VM.OnCompareRequested = Compare;
+            DuplicatesV2VM.OnNotificationRequested = message => StatusMessage = message;
             ProjectAuditVM.OnCompareRequested = Compare;
             ProjectAuditVM.OnPurgeDialogRequested = list => OnPurgeDialogRequested?.Invoke(list);
             ProjectAuditVM.OnExportDialogRequested = list => OnExportDialogRequested?.Invoke(list);
