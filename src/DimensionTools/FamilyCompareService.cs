@@ -64,8 +64,8 @@ namespace DimensionTools
 
             // 执行七类对比分析
             result.OverviewDiffs = CompareOverview(a, b, healthA, healthB);
-            // Types are compared against the whole parameter lists rather than per-type parameter
-            // sets, so the parameter lists are passed in alongside the type lists.
+            // Types are compared by their own parameter values; the parameter lists stand in for a
+            // type that has none stored, so they are passed in alongside the type lists.
             result.TypeDiffs = CompareTypes(typesA, typesB, paramsA, paramsB);
             result.ParameterDiffs = CompareParameters(paramsA, paramsB);
             // Nested families are compared only by the item counts, not by any list of names.
@@ -376,10 +376,9 @@ namespace DimensionTools
                 if (existsInA && existsInB)
                 {
                     // 类型存在于两边，对比关联参数值
-                    diff.Properties = CompareTypeProperties(typeName, paramsA, paramsB);
-                    // The property list is built from the whole parameter lists, so every type
-                    // present on both sides receives the same property comparison. A single added,
-                    // removed or changed property marks the type Changed with Medium priority.
+                    diff.Properties = CompareTypeProperties(typeName, TypeValues(typeDictA[typeName], paramsA), TypeValues(typeDictB[typeName], paramsB));
+                    // A single added, removed or changed property marks the type Changed with
+                    // Medium priority.
                     if (diff.Properties.Any(p => p.Status != DiffStatus.Unchanged))
                     {
                         diff.Status = DiffStatus.Changed;
@@ -411,6 +410,16 @@ namespace DimensionTools
             }
 
             return typeDiffs;
+        }
+
+        /// <summary>
+        /// A type's own parameter values as parameter items; a type with none stored takes the
+        /// family's parameters.
+        /// </summary>
+        private static List<FamilyParameterItem> TypeValues(FamilyTypeItem type, List<FamilyParameterItem> familyParameters)
+        {
+            if (type.Parameters == null || type.Parameters.Count == 0) return familyParameters;
+            return type.Parameters.Select(p => new FamilyParameterItem { ParameterName = p.Key, Value = p.Value }).ToList();
         }
 
         /// <summary>

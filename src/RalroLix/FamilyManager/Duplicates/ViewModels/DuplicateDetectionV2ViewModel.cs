@@ -473,7 +473,8 @@ namespace RalroLix.FamilyManager.Duplicates.ViewModels
                 var summary = await _service.AnalyzeAsync(progress, _cts.Token);
                 
                 _allGroups.Clear();
-                _allGroups.AddRange(summary.Groups);
+                // A group found again keeps its ignore decision, and is listed as ReloadCached lists it.
+                _allGroups.AddRange(summary.Groups.Where(g => ShowIgnored || !g.IsIgnored));
 
                 // Update categories dropdown
                 Categories.Clear();
