@@ -368,8 +368,10 @@ namespace ScheduleExport
                                 if (string.IsNullOrWhiteSpace(paramName)) continue;
 
                                 // The parameter is looked up on the instance only, by the header
-                                // text exactly as stored in the workbook.
-                                Parameter param = elem.LookupParameter(paramName);
+                                // text as stored in the workbook, or without the unit the export
+                                // appended to it (for example "Area (m²)" becomes "Area").
+                                Parameter param = elem.LookupParameter(paramName)
+                                    ?? elem.LookupParameter(System.Text.RegularExpressions.Regex.Replace(paramName, @"\s*[\(\[][^\(\[]*[\)\]]$", ""));
                                 if (param != null && !param.IsReadOnly)
                                 {
                                     // Only real changes are counted. A cell equal to the current
@@ -815,20 +817,14 @@ namespace ScheduleExport
                 string uniqueId = "";
                 if (schedElements.Count > 0)
                 {
-                    // The element is matched on level-like columns first. If that fails, the next
-                    // element in collector order is taken, so ids follow position in that case.
-                    // Either way the element is removed so it cannot be used twice.
+                    // The element is matched on the row's parameter values, since collector order
+                    // is not the schedule's sorted or grouped order. A row that matches no element
+                    // keeps an empty id, and a matched element is removed so it cannot be used twice.
                     Element matchedElem = FindBestElementMatch(schedElements, sheetData.Headers, splitVals);
                     if (matchedElem != null)
                     {
                         uniqueId = matchedElem.Id.Value.ToString();
                         schedElements.Remove(matchedElem);
-                    }
-                    else
-                    {
-                        matchedElem = schedElements[0];
-                        uniqueId = matchedElem.Id.Value.ToString();
-                        schedElements.RemoveAt(0);
                     }
                 }
 
@@ -926,9 +922,9 @@ namespace ScheduleExport
         }
 
         /// <summary>
-        /// Finds an element for an exported row by comparing level-like columns with the element's
-        /// parameters. It returns the first element that matches on the first such column with a
-        /// value, or null.
+        /// Finds an element for an exported row by comparing each column with the element's
+        /// parameter of the same name. It returns the element that agrees on the most columns and
+        /// disagrees on none, or null.
         /// </summary>
         private static Element FindBestElementMatch(List<Element> elements, List<string> headers, string[] values)
         {
@@ -937,57 +933,46 @@ namespace ScheduleExport
             // values[j] pairs with headers[j+1] because headers[0] is the id entry. The loop stops
             // at whichever list runs out first.
             int maxOffset = Math.Min(values.Length, headers.Count - 1);
-            for (int j = 0; j < maxOffset; j++)
+            Element best = null;
+            int bestScore = 0;
+            foreach (Element e in elements)
             {
-                string colName = headers[j + 1];
-                string searchVal = values[j].Trim('\t', ' ', '"', '\r', '\n');
-                if (string.IsNullOrWhiteSpace(searchVal)) continue;
-
-                // Only columns whose header contains "Level" or one of two right-to-left terms are
-                // used. Every other column is ignored for matching.
-                if (colName.IndexOf("Level", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    colName.IndexOf("الطابق", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    colName.IndexOf("المستوى", StringComparison.OrdinalIgnoreCase) >= 0)
+                int score = 0;
+                bool conflict = false;
+                for (int j = 0; j < maxOffset && !conflict; j++)
                 {
-                    var matched = elements.FirstOrDefault(e =>
+                    string colName = headers[j + 1];
+                    string searchVal = values[j].Trim('\t', ' ', '"', '\r', '\n');
+                    if (string.IsNullOrWhiteSpace(searchVal)) continue;
+
+                    // The instance is checked first and then the element's type, because a column
+                    // may show a type parameter. Columns that name no parameter of either are
+                    // ignored.
+                    bool found = false, equal = false;
+                    ElementId tid = e.GetTypeId();
+                    Element typeElem = tid != null && tid != ElementId.InvalidElementId ? e.Document.GetElement(tid) : null;
+                    foreach (Element src in new[] { e, typeElem })
                     {
-                        Parameter p = e.LookupParameter(colName);
-                        if (p != null)
-                        {
-                            // Text parameters are compared by raw string and others by their
-                            // formatted display value, since the exported cell shows display text.
-                            // The comparison ignores case.
-                            string pVal = p.StorageType == StorageType.String ? p.AsString() : p.AsValueString();
-                            if (string.Equals(pVal, searchVal, StringComparison.OrdinalIgnoreCase))
-                                return true;
-                        }
-
-                        // If the instance has no matching value, the element's type is checked
-                        // too, because a column may show a type parameter.
-                        ElementId tid = e.GetTypeId();
-                        if (tid != null && tid != ElementId.InvalidElementId)
-                        {
-                            Element typeElem = e.Document.GetElement(tid);
-                            if (typeElem != null)
-                            {
-                                Parameter tp = typeElem.LookupParameter(colName);
-                                if (tp != null)
-                                {
-                                    string tpVal = tp.StorageType == StorageType.String ? tp.AsString() : tp.AsValueString();
-                                    if (string.Equals(tpVal, searchVal, StringComparison.OrdinalIgnoreCase))
-                                        return true;
-                                }
-                            }
-                        }
-                        return false;
-                    });
-
-                    // The first column that yields a match decides the result. Later level-like
-                    // columns are tried only when this one matched nothing.
-                    if (matched != null) return matched;
+                        Parameter p = src?.LookupParameter(colName);
+                        if (p == null) continue;
+                        found = true;
+                        // Text parameters are compared by raw string and others by their formatted
+                        // display value, since the exported cell shows display text. The comparison
+                        // ignores case.
+                        string pVal = p.StorageType == StorageType.String ? p.AsString() : p.AsValueString();
+                        if (string.Equals(pVal, searchVal, StringComparison.OrdinalIgnoreCase)) { equal = true; break; }
+                    }
+                    if (!found) continue;
+                    if (equal) score++;
+                    else conflict = true;
+                }
+                if (!conflict && score > bestScore)
+                {
+                    best = e;
+                    bestScore = score;
                 }
             }
-            return null;
+            return best;
         }
 
         /// <summary>
@@ -1032,21 +1017,25 @@ namespace ScheduleExport
                 .WhereElementIsNotElementType()
                 .ToElements()
                 .ToList();
-            int eIdx = 0;
 
             for (int r = 1; r < rows; r++)
             {
                 var rowValues = new List<string>();
-                // Ids are handed out strictly by position in collector order, one per table row.
-                // Rows after the elements run out get an empty id, which SyncParameters skips.
-                string uniqueId = eIdx < elements.Count ? elements[eIdx++].Id.Value.ToString() : "";
-                rowValues.Add(uniqueId);
-
+                var cells = new List<string>();
                 for (int c = 0; c < cols; c++)
                 {
                     string val = bodySection.GetCellText(r, c);
-                    rowValues.Add(val ?? "");
+                    cells.Add(val ?? "");
                 }
+
+                // Ids come from matching the row's values with the elements' parameters, as in
+                // ParseScheduleLines. Rows that match no element get an empty id, which
+                // SyncParameters skips.
+                Element matched = FindBestElementMatch(elements, sheetData.Headers, cells.ToArray());
+                if (matched != null) elements.Remove(matched);
+                string uniqueId = matched != null ? matched.Id.Value.ToString() : "";
+                rowValues.Add(uniqueId);
+                rowValues.AddRange(cells);
                 sheetData.Rows.Add(rowValues);
 
                 // The same list object serves as both the plain row and the structured row's
@@ -1098,6 +1087,11 @@ namespace ScheduleExport
                         // same way.
                         if (double.TryParse(cleanVal, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double dVal))
                         {
+                            // The cell shows the number in the project's display units (for
+                            // example millimetres), while the parameter stores internal units.
+                            ForgeTypeId spec = param.Definition.GetDataType();
+                            if (UnitUtils.IsMeasurableSpec(spec))
+                                dVal = UnitUtils.ConvertToInternalUnits(dVal, param.Element.Document.GetUnits().GetFormatOptions(spec).GetUnitTypeId());
                             // Differences of 0.0001 or less are treated as equal, so values
                             // rounded in the sheet do not cause rewrites.
                             if (Math.Abs(param.AsDouble() - dVal) > 0.0001)
