@@ -33,7 +33,7 @@ namespace Autodesk.Revit.DB
             var lines = new List<string>();
             Func<IEnumerable<string>, string> line = cells => string.Join(options.FieldDelimiter, cells.Select(c => q + c + q));
 
-            if (options.Title) lines.Add(line(new[] { Name }));
+            if (options.Title) lines.Add(Name);
             if (options.ColumnHeaders != ExportColumnHeaders.None) lines.Add(line(fields.Select(f => f.ColumnHeading)));
 
             var groups = options.HeadersFootersBlanks
