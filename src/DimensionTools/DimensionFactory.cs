@@ -44,18 +44,9 @@ namespace DimensionTools
     }
 
     /// <summary>
-    /// Deletes every warning of the transaction and lets it go on.
+    /// Deletes every warning of the transaction and lets it go on, as the lintel transactions do.
     /// </summary>
-    public class FailureWarningPreprocessor : IFailuresPreprocessor
+    public class FailureWarningPreprocessor : App.FamilyAnalysis.WarningRemover
     {
-        public FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor)
-        {
-            foreach (FailureMessageAccessor failure in failuresAccessor.GetFailureMessages())
-            {
-                if (failure.GetSeverity() == FailureSeverity.Warning)
-                    failuresAccessor.DeleteWarning(failure);
-            }
-            return FailureProcessingResult.Continue;
-        }
     }
 }

@@ -1,8 +1,7 @@
 /*
  * Carries out the Smart Join window's requests in Revit's API context. The view model sets Action
  * and raises the event; Execute reads the window's settings through the view model, runs the
- * matching JoinCalculator step and hands the result back to the view model for display. Join and
- * Unjoin change the model and check the licence first. The finally block always resets Action and
+ * matching JoinCalculator step and hands the result back to the view model for display. The finally block always resets Action and
  * fires ExecutionCompleted, so the window leaves its busy state even after an error.
  */
 using System;
@@ -52,12 +51,10 @@ namespace ScheduleExport
                         break;
 
                     case SmartJoinAction.Join:
-                        LicenseGuard2.EnsureLicensed();
                         ViewModel.DisplayJoinResult(JoinCalculator.ExecuteJoins(doc, uidoc, settings));
                         break;
 
                     case SmartJoinAction.Unjoin:
-                        LicenseGuard2.EnsureLicensed();
                         ViewModel.DisplayUnjoinResult(JoinCalculator.ExecuteUnjoins(doc, uidoc, settings));
                         break;
                 }

@@ -583,8 +583,8 @@ namespace ScheduleExport
 
         /// <summary>
         /// Joins walls that touch or nearly touch, in layer-priority order. Unlike the splitter,
-        /// this accepts any wall, compound or not, and honours an ActiveView scope by collecting
-        /// only the walls visible in that view.
+        /// this accepts any wall, compound or not; an ActiveView scope collects only the walls
+        /// visible in that view.
         /// </summary>
         public static LayerSplitResult JoinIntersectingWalls(Document doc, UIDocument uiDoc, LayerSplitSettings settings)
         {

@@ -1,6 +1,7 @@
 /*
- * Stand-in for the licence server's client: the server can't be had here, so every call answers
- * as a server that refuses (no seat, no valid lease). Compiled into the add-in from stubs/.
+ * Stand-in for the licence server's client: the server can't be had here, so every call refuses:
+ * no seat is granted and no lease is returned (a lease check gets no answer, which leaves a stored
+ * activation as it is). Compiled into the add-in from stubs/.
  */
 namespace Licensing
 {
@@ -30,6 +31,6 @@ namespace Licensing
         }
 
         public static LeaseResult CheckLease(string licenseKey, string machineId) =>
-            new LeaseResult { Success = true, IsValid = false };
+            new LeaseResult { Success = false, IsValid = false };
     }
 }

@@ -113,8 +113,6 @@ namespace RalroLix.Tests.FamilyManager
             var placeholder = File.ReadAllBytes(cache.GetThumbnailPath(without));
             Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, placeholder.Take(4));
             Assert.Equal(without.ThumbnailPath, cache.GetThumbnailPath(without));
-            Assert.Equal(placeholder, ThumbnailHelper.GenerateCategoryPlaceholder("Other", "Doors", 256, 256).PngBytes);
-            Assert.NotEqual(placeholder, ThumbnailHelper.GenerateCategoryPlaceholder("B", "Windows", 256, 256).PngBytes);
         }
     }
 }

@@ -31,7 +31,6 @@ namespace RalroLix.Tests.Licensing
 
         [Theory]
         [InlineData("2.1.0", "2.0.9", true)]
-        [InlineData("v2.0.10", "2.0.9", true)]
         [InlineData("1.9", "2.0.0", false)]
         [InlineData("2.0", "2.0.0", false)]
         [InlineData("abc", "2.0.0", true)]

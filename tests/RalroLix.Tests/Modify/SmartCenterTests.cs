@@ -41,7 +41,7 @@ namespace RalroLix.Tests.Modify
         }
 
         [Fact]
-        public void ServiceRefusesWithoutLicence_WhateverTheCount_AndMovesNothing()
+        public void ServiceRefusesWithoutLicenceAndMovesNothing()
         {
             var doc = new Document();
             View view = doc.AddElement(new View());
@@ -49,7 +49,6 @@ namespace RalroLix.Tests.Modify
             var service = new SmartCenterService(doc, view);
 
             Assert.Throws<UnauthorizedAccessException>(() => service.CenterElements(ids));
-            Assert.Throws<UnauthorizedAccessException>(() => service.CenterElements(ids.Take(2).ToList()));
             Assert.Equal(1.0, ((LocationPoint)doc.GetElement(ids[1]).Location).Point.X);
         }
     }

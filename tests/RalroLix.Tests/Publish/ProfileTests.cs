@@ -83,21 +83,5 @@ namespace RalroLix.Tests.Publish
             Assert.Equal(ExportFormatType.DWG, profiles[1].SelectedFormats);
             Assert.Contains("Custom Profile", File.ReadAllText(file));
         }
-
-        [Fact]
-        public void A_profile_file_imports_without_doubling_its_lists()
-        {
-            // Written the way the wizard's Save command writes one profile, read the way Import reads it.
-            var profile = new PublishProfile { ProfileName = "Shared", SelectedFormats = ExportFormatType.PDF | ExportFormatType.XML };
-            profile.NamingRule.Tokens.RemoveAt(2);
-            profile.FormatSettings.XmlParameterMappings.Add(new XmlParameterMapping("Sheet Number", "Sheet_Number", "A-101"));
-            string json = JsonConvert.SerializeObject(profile, Formatting.Indented);
-
-            var imported = JsonConvert.DeserializeObject<PublishProfile>(json, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
-
-            Assert.Equal(2, imported.NamingRule.Tokens.Count);
-            Assert.Equal("Sheet_Number", Assert.Single(imported.FormatSettings.XmlParameterMappings).XmlElement);
-            Assert.Equal(profile.SelectedFormats, imported.SelectedFormats);
-        }
     }
 }

@@ -55,7 +55,7 @@ namespace RalroLix.Tests.Start
             {
                 Assert.Equal("RalroLix.dll", button.AssemblyName);
                 Type type = AddIn.GetType(button.ClassName);
-                if (type != null) Assert.True(typeof(IExternalCommand).IsAssignableFrom(type), button.ClassName);
+                Assert.True(type != null && typeof(IExternalCommand).IsAssignableFrom(type), button.ClassName);
             }
         }
     }

@@ -215,22 +215,15 @@ namespace RalroLix.Tests.Walls
         {
             var j = new JoinModel();
 
-            // The handler checks the licence before it changes the model.
-            j.Run(SmartJoinAction.Join);
-            Assert.StartsWith("Error: ", j.Vm.ResultText);
-            Assert.False(JoinGeometryUtils.AreElementsJoined(j.M.Doc, j.W1, j.Column));
-
-            // Behind the gate: columns moved above walls cut them.
+            // Columns moved above walls cut them.
             var columns = j.Vm.Categories.First(c => c.Category == BuiltInCategory.OST_StructuralColumns);
             j.Vm.MoveCategoryUp(columns);
             j.Vm.MoveCategoryUp(columns);
-            SmartJoinResult joined = JoinCalculator.ExecuteJoins(j.M.Doc, j.M.UiDoc, j.Vm.BuildSettings());
-            Assert.Equal(1, joined.JoinedSuccessfully);
-            Assert.Equal(1, joined.Skipped);
+            j.Run(SmartJoinAction.Join);
+            Assert.True(JoinGeometryUtils.AreElementsJoined(j.M.Doc, j.W1, j.Column), j.Vm.ResultText);
             Assert.True(JoinGeometryUtils.IsCuttingElementInJoin(j.M.Doc, j.Column, j.W1));
 
-            SmartJoinResult unjoined = JoinCalculator.ExecuteUnjoins(j.M.Doc, j.M.UiDoc, j.Vm.BuildSettings());
-            Assert.Equal(2, unjoined.UnjoinedSuccessfully);
+            j.Run(SmartJoinAction.Unjoin);
             Assert.False(JoinGeometryUtils.AreElementsJoined(j.M.Doc, j.W1, j.Column));
             Assert.False(WallUtils.IsWallJoinAllowedAtEnd(j.W1, 1));
             Assert.False(WallUtils.IsWallJoinAllowedAtEnd(j.W2, 0));

@@ -55,9 +55,6 @@ namespace RalroLix.Publish.ScheduleSync.Models
         private static List<ExcelStylingPreset> BuiltInPresets() => new List<ExcelStylingPreset>
         {
             Make("RalroLix Teal", "#0F4C5C", "#FFFFFF", "#127C8A", "#FFFFFF", "#D7EEF0", "#0F4C5C", "#E8F4F5", "#0F4C5C", "#0F4C5C", "#FFFFFF", "#F3F9FA", "#9CC9CF"),
-            Make("Classic Blue", "#1F4E79", "#FFFFFF", "#2E75B6", "#FFFFFF", "#DDEBF7", "#1F4E79", "#EEF4FB", "#1F4E79", "#1F4E79", "#FFFFFF", "#F2F7FC", "#9DC3E6"),
-            Make("Graphite", "#262626", "#FFFFFF", "#404040", "#FFFFFF", "#E7E6E6", "#262626", "#F2F2F2", "#262626", "#262626", "#FFFFFF", "#F7F7F7", "#A6A6A6"),
-            Make("Forest Green", "#274E13", "#FFFFFF", "#38761D", "#FFFFFF", "#D9EAD3", "#274E13", "#EDF5EA", "#274E13", "#274E13", "#FFFFFF", "#F4F9F2", "#93C47D"),
         };
 
         private static ExcelStylingPreset Make(string name, string titleBg, string titleText, string headerBg, string headerText,
