@@ -14,29 +14,15 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; set; } = "2025";
         public string VersionName { get; set; } = "Autodesk Revit 2025";
         public string VersionBuild { get; set; } = "25.0.0.0";
-        public string SubVersionNumber { get; set; } = "2025.0";
-        public string Username { get; set; } = Environment.UserName;
         public LanguageType Language { get; set; } = LanguageType.English_USA;
         public double ShortCurveTolerance => 0.00256026455729167;
-        public double VertexTolerance => 0.0005233832795;
-        public double AngleTolerance => 0.00174532925199433;
         public bool IsValidObject => true;
-        public string CurrentUsersDataFolderPath { get; set; } = System.IO.Path.GetTempPath();
 
         /// <summary>Documents the host has open (tests/example add them).</summary>
         public IList<Document> OpenDocuments { get; } = new List<Document>();
         public DocumentSet Documents { get { var s = new DocumentSet(); foreach (var d in OpenDocuments) s.Insert(d); return s; } }
 
-        public Document NewProjectDocument(UnitSystem unitSystem)
-        {
-            var d = new Document(this) { Units = new Units(unitSystem), DisplayUnitSystem = unitSystem == UnitSystem.Metric ? DisplayUnit.METRIC : DisplayUnit.IMPERIAL };
-            OpenDocuments.Add(d);
-            return d;
-        }
-
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentOpenedEventArgs> DocumentOpened;
-        public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
-        public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
     }
 
     public partial class DocumentSet : IEnumerable<Document>
@@ -49,7 +35,7 @@ namespace Autodesk.Revit.ApplicationServices
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 
-    public enum LanguageType { Unknown = -1, English_USA = 0, German = 1, Spanish = 2, French = 3, Italian = 4, Dutch = 5, Chinese_Simplified = 6, Chinese_Traditional = 7, Japanese = 8, Korean = 9, Russian = 10, Czech = 11, Polish = 12, Hungarian = 13, Brazilian_Portuguese = 14, English_GB = 15 }
+    public enum LanguageType { Unknown = -1, English_USA = 0, French = 3, Korean = 9 }
 
     /// <summary>The application seen at start-up; Raise* methods let the host fire its events.</summary>
     public partial class ControlledApplication
@@ -64,19 +50,6 @@ namespace Autodesk.Revit.ApplicationServices
         public bool IsLateAddinLoading { get; set; }
 
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentOpenedEventArgs> DocumentOpened;
-        public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosingEventArgs> DocumentClosing;
-        public event EventHandler<Autodesk.Revit.DB.Events.DocumentClosedEventArgs> DocumentClosed;
-        public event EventHandler<Autodesk.Revit.DB.Events.DocumentCreatedEventArgs> DocumentCreated;
-        public event EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
-        public event EventHandler<Autodesk.Revit.DB.Events.DocumentSavedEventArgs> DocumentSaved;
-        public event EventHandler<Autodesk.Revit.DB.Events.ApplicationInitializedEventArgs> ApplicationInitialized;
-
-        /// <summary>Host helper: fires DocumentOpened for <paramref name="document"/>.</summary>
-        public void RaiseDocumentOpened(Document document) => DocumentOpened?.Invoke(Application, new Autodesk.Revit.DB.Events.DocumentOpenedEventArgs(document));
-        public void RaiseDocumentClosing(Document document) => DocumentClosing?.Invoke(Application, new Autodesk.Revit.DB.Events.DocumentClosingEventArgs(document));
-        public void RaiseDocumentClosed(int documentId) => DocumentClosed?.Invoke(Application, new Autodesk.Revit.DB.Events.DocumentClosedEventArgs(documentId));
-        public void RaiseDocumentCreated(Document document) => DocumentCreated?.Invoke(Application, new Autodesk.Revit.DB.Events.DocumentCreatedEventArgs(document));
-        public void RaiseApplicationInitialized() => ApplicationInitialized?.Invoke(Application, new Autodesk.Revit.DB.Events.ApplicationInitializedEventArgs());
     }
 }
 
@@ -85,7 +58,6 @@ namespace Autodesk.Revit.DB.Events
     public partial class RevitAPIEventArgs : EventArgs
     {
         public bool Cancellable { get; protected set; }
-        public bool IsCancelled() => _cancelled;
         private bool _cancelled;
         public void Cancel() { if (Cancellable) _cancelled = true; }
     }
@@ -109,30 +81,6 @@ namespace Autodesk.Revit.DB.Events
     public partial class DocumentCreatedEventArgs : RevitAPIPostDocEventArgs { public DocumentCreatedEventArgs(Document document) : base(document) { } }
     public partial class DocumentSavedEventArgs : RevitAPIPostDocEventArgs { public DocumentSavedEventArgs(Document document) : base(document) { } }
     public partial class DocumentClosingEventArgs : RevitAPIPreDocEventArgs { public DocumentClosingEventArgs(Document document) : base(document) { Cancellable = true; } }
-
-    public partial class DocumentClosedEventArgs : RevitAPIEventArgs
-    {
-        public DocumentClosedEventArgs(int documentId) { DocumentId = documentId; }
-        public int DocumentId { get; }
-        public RevitAPIEventStatus Status { get; set; } = RevitAPIEventStatus.Succeeded;
-    }
-
-    public partial class DocumentChangedEventArgs : RevitAPIEventArgs
-    {
-        private readonly Document _document;
-        private readonly ICollection<ElementId> _added, _modified, _deleted;
-        public DocumentChangedEventArgs(Document document, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted)
-        {
-            _document = document; _added = added ?? new List<ElementId>(); _modified = modified ?? new List<ElementId>(); _deleted = deleted ?? new List<ElementId>();
-        }
-        public Document GetDocument() => _document;
-        public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
-        public ICollection<ElementId> GetModifiedElementIds() => _modified.ToList();
-        public ICollection<ElementId> GetDeletedElementIds() => _deleted.ToList();
-        public IList<string> GetTransactionNames() => new List<string>();
-    }
-
-    public partial class ApplicationInitializedEventArgs : RevitAPIEventArgs { }
 }
 
 namespace Autodesk.Revit.Exceptions
@@ -187,12 +135,6 @@ namespace Autodesk.Revit.Exceptions
         public ModificationOutsideTransactionException(string message) : base(message) { }
     }
 
-    public partial class InvalidObjectException : InvalidOperationException
-    {
-        public InvalidObjectException() { }
-        public InvalidObjectException(string message) : base(message) { }
-    }
-
     public partial class OperationCanceledException : System.OperationCanceledException
     {
         public OperationCanceledException() { }
@@ -203,12 +145,6 @@ namespace Autodesk.Revit.Exceptions
     {
         public FileNotFoundException() { }
         public FileNotFoundException(string message) : base(message) { }
-    }
-
-    public partial class InternalException : System.ApplicationException
-    {
-        public InternalException() { }
-        public InternalException(string message) : base(message) { }
     }
 }
 
@@ -227,18 +163,11 @@ namespace Autodesk.Revit.Attributes
         public RegenerationAttribute(RegenerationOption option) { Option = option; }
         public RegenerationOption Option { get; }
     }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-    public partial class JournalingAttribute : Attribute
-    {
-        public JournalingAttribute(JournalingMode mode) { Mode = mode; }
-        public JournalingMode Mode { get; }
-    }
 }
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public = 1, Application = 2, Vendor = 3 }
+    public enum AccessLevel { Public = 1, Application = 2 }
 
     /// <summary>A registered schema (Lookup finds schemas built with SchemaBuilder.Finish in this process).</summary>
     public partial class Schema
@@ -248,19 +177,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Guid GUID { get; }
         public string SchemaName { get; internal set; }
         public string VendorId { get; internal set; }
-        public string ApplicationGUID { get; internal set; }
-        public string Documentation { get; internal set; }
         public AccessLevel ReadAccessLevel { get; internal set; } = AccessLevel.Public;
         public AccessLevel WriteAccessLevel { get; internal set; } = AccessLevel.Public;
         public bool IsValidObject => true;
         internal List<Field> _fields = new List<Field>();
-        public IList<Field> ListFields() => _fields.ToList();
         public Field GetField(string fieldName) => _fields.FirstOrDefault(f => f.FieldName == fieldName);
         public static Schema Lookup(Guid guid) { lock (_registry) return _registry.TryGetValue(guid, out var s) ? s : null; }
-        public static IList<Schema> ListSchemas() { lock (_registry) return _registry.Values.ToList(); }
         internal static void Register(Schema s) { lock (_registry) _registry[s.GUID] = s; }
-        public bool ReadAccessGranted() => true;
-        public bool WriteAccessGranted() => true;
     }
 
     public partial class Field
@@ -269,16 +192,12 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Schema Schema { get; }
         public string FieldName { get; }
         public Type ValueType { get; }
-        public string Documentation { get; internal set; }
-        public ForgeTypeId GetSpecTypeId() => new ForgeTypeId();
     }
 
     public partial class FieldBuilder
     {
         private readonly Field _field;
         internal FieldBuilder(Field field) { _field = field; }
-        public FieldBuilder SetDocumentation(string documentation) { _field.Documentation = documentation; return this; }
-        public FieldBuilder SetSpec(ForgeTypeId spec) => this;
     }
 
     public partial class SchemaBuilder
@@ -286,9 +205,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private readonly Schema _schema;
         public SchemaBuilder(Guid guid) { _schema = new Schema(guid); }
         public SchemaBuilder SetSchemaName(string name) { _schema.SchemaName = name; return this; }
-        public SchemaBuilder SetVendorId(string vendorId) { _schema.VendorId = vendorId; return this; }
-        public SchemaBuilder SetApplicationGUID(Guid guid) { _schema.ApplicationGUID = guid.ToString(); return this; }
-        public SchemaBuilder SetDocumentation(string doc) { _schema.Documentation = doc; return this; }
         public SchemaBuilder SetReadAccessLevel(AccessLevel level) { _schema.ReadAccessLevel = level; return this; }
         public SchemaBuilder SetWriteAccessLevel(AccessLevel level) { _schema.WriteAccessLevel = level; return this; }
         public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
@@ -307,7 +223,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Entity(Schema schema) { Schema = schema; }
         public Entity(Guid schemaGuid) { Schema = Schema.Lookup(schemaGuid); }
         public Schema Schema { get; }
-        public Guid SchemaGUID => Schema?.GUID ?? Guid.Empty;
         public bool IsValid() => Schema != null;
         public bool IsValidObject => true;
 
@@ -424,22 +339,6 @@ namespace Autodesk.Revit.Creation
             room.Name = "Room";
             return room;
         }
-
-        public TextNote NewTextNote(View view, XYZ origin, string text) =>
-            _document.AddElement(new TextNote { OwnerViewId = view.Id, Coord = origin, Text = text });
-
-        public ModelCurve NewModelCurve(Curve curve, SketchPlane sketchPlane) =>
-            _document.AddElement(new ModelCurve { GeometryCurve = curve, SketchPlane = sketchPlane });
-
-        public DetailCurve NewDetailCurve(View view, Curve geometryCurve) =>
-            _document.AddElement(new DetailCurve { GeometryCurve = geometryCurve, OwnerViewId = view.Id });
-
-        public Group NewGroup(ICollection<ElementId> elementIds)
-        {
-            var g = _document.AddElement(new Group());
-            foreach (var id in elementIds) { var e = _document.GetElement(id); if (e != null) e.GroupId = g.Id; }
-            return g;
-        }
     }
 }
 
@@ -447,9 +346,7 @@ namespace Autodesk.Revit.DB
 {
     public partial class CurveElement : Element
     {
-        public Curve GeometryCurve { get; set; }
         public SketchPlane SketchPlane { get; set; }
-        public GraphicsStyle LineStyle { get; set; }
     }
 
     public partial class ModelCurve : CurveElement { public ModelCurve() { } protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Lines; }

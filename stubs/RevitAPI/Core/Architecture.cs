@@ -49,7 +49,6 @@ namespace Autodesk.Revit.DB
     public partial class SpatialElementBoundaryOptions
     {
         public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } = SpatialElementBoundaryLocation.Finish;
-        public bool StoreFreeBoundaryFaces { get; set; }
     }
 
     public partial class BoundarySegment
@@ -84,9 +83,6 @@ namespace Autodesk.Revit.DB.Architecture
         public double Volume { get; set; }
         public double UnboundedHeight { get; set; } = 10.0;
         public double BaseOffset { get; set; }
-        public double LimitOffset { get; set; }
-        public ElementId UpperLimitId { get; set; } = ElementId.InvalidElementId;
-        public Level UpperLimit => Document?.GetElement(UpperLimitId) as Level;
 
         /// <summary>Point-in-polygon on the finish boundary loops (even-odd), in plan, with the height range
         /// from the level elevation + BaseOffset up UnboundedHeight when the level is known.</summary>
@@ -113,13 +109,6 @@ namespace Autodesk.Revit.DB.Architecture
             return inside;
         }
 
-    }
-
-    public partial class RoomTag : Element
-    {
-        public RoomTag() { }
-        protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_RoomTags;
-        public Room Room { get; set; }
     }
 }
 

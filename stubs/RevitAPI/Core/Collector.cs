@@ -47,8 +47,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category != null && e.Category.Id == categoryId);
         public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => !(e is ElementType));
-        public FilteredElementCollector WhereElementIsViewIndependent() => Where(e => !e.ViewSpecific);
-        public FilteredElementCollector OwnedByView(ElementId viewId) => Where(e => e.OwnerViewId == viewId);
         public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
         public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude)
         {
@@ -56,27 +54,10 @@ namespace Autodesk.Revit.DB
             return Where(e => !set.Contains(e.Id.Value));
         }
 
-        public FilteredElementCollector IntersectWith(FilteredElementCollector other)
-        {
-            var ids = new HashSet<long>(other.Select(e => e.Id.Value));
-            return Where(e => ids.Contains(e.Id.Value));
-        }
-
-        public FilteredElementCollector UnionWith(FilteredElementCollector other)
-        {
-            var mine = _source.ToList();
-            var ids = new HashSet<long>(mine.Select(e => e.Id.Value));
-            _source = mine.Concat(other.Where(e => !ids.Contains(e.Id.Value))).ToList();
-            return this;
-        }
-
         public IList<Element> ToElements() => _source.ToList();
         public ICollection<ElementId> ToElementIds() => _source.Select(e => e.Id).ToList();
-        public Element FirstElement() => _source.FirstOrDefault();
         public ElementId FirstElementId() => _source.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
         public int GetElementCount() => _source.Count();
-        public FilteredElementIdIterator GetElementIdIterator() => new FilteredElementIdIterator(_source.Select(e => e.Id).ToList());
-        public FilteredElementIterator GetElementIterator() => new FilteredElementIterator(_source.ToList());
 
         public IEnumerator<Element> GetEnumerator() => _source.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -143,13 +124,6 @@ namespace Autodesk.Revit.DB
         protected override bool Matches(Element e) => _filters.All(f => f.PassesFilter(e));
     }
 
-    public partial class LogicalOrFilter : ElementLogicalFilter
-    {
-        public LogicalOrFilter(ElementFilter filter1, ElementFilter filter2) : base(new[] { filter1, filter2 }) { }
-        public LogicalOrFilter(IList<ElementFilter> filters) : base(filters) { }
-        protected override bool Matches(Element e) => _filters.Any(f => f.PassesFilter(e));
-    }
-
     public partial class ElementCategoryFilter : ElementQuickFilter
     {
         public ElementCategoryFilter(BuiltInCategory category) : this(new ElementId(category), false) { }
@@ -167,54 +141,7 @@ namespace Autodesk.Revit.DB
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories, bool inverted) : base(inverted) { _ids = new HashSet<long>(categories.Select(c => (long)c)); }
         public ElementMulticategoryFilter(ICollection<ElementId> categoryIds) : this(categoryIds, false) { }
         public ElementMulticategoryFilter(ICollection<ElementId> categoryIds, bool inverted) : base(inverted) { _ids = new HashSet<long>(categoryIds.Select(c => c.Value)); }
-        public ICollection<ElementId> GetCategoryIds() => _ids.Select(i => new ElementId(i)).ToList();
         protected override bool Matches(Element e) => e.Category != null && _ids.Contains(e.Category.Id.Value);
-    }
-
-    public partial class ElementClassFilter : ElementQuickFilter
-    {
-        public ElementClassFilter(Type type) : this(type, false) { }
-        public ElementClassFilter(Type type, bool inverted) : base(inverted) { ElementClass = type; }
-        public Type ElementClass { get; }
-        protected override bool Matches(Element e) => ElementClass.IsInstanceOfType(e);
-    }
-
-    public partial class ElementMulticlassFilter : ElementQuickFilter
-    {
-        private readonly List<Type> _types;
-        public ElementMulticlassFilter(IList<Type> types) : this(types, false) { }
-        public ElementMulticlassFilter(IList<Type> types, bool inverted) : base(inverted) { _types = types.ToList(); }
-        protected override bool Matches(Element e) => _types.Any(t => t.IsInstanceOfType(e));
-    }
-
-    public partial class ElementIsElementTypeFilter : ElementQuickFilter
-    {
-        public ElementIsElementTypeFilter() : this(false) { }
-        public ElementIsElementTypeFilter(bool inverted) : base(inverted) { }
-        protected override bool Matches(Element e) => e is ElementType;
-    }
-
-    public partial class ElementOwnerViewFilter : ElementQuickFilter
-    {
-        public ElementOwnerViewFilter(ElementId viewId) : this(viewId, false) { }
-        public ElementOwnerViewFilter(ElementId viewId, bool inverted) : base(inverted) { ViewId = viewId; }
-        public ElementId ViewId { get; }
-        protected override bool Matches(Element e) => e.OwnerViewId == ViewId;
-    }
-
-    public partial class ElementLevelFilter : ElementQuickFilter
-    {
-        public ElementLevelFilter(ElementId levelId) : this(levelId, false) { }
-        public ElementLevelFilter(ElementId levelId, bool inverted) : base(inverted) { LevelId = levelId; }
-        public ElementId LevelId { get; }
-        protected override bool Matches(Element e) => e.LevelId == LevelId;
-    }
-
-    public partial class ExclusionFilter : ElementQuickFilter
-    {
-        private readonly HashSet<long> _ids;
-        public ExclusionFilter(ICollection<ElementId> ids) { _ids = new HashSet<long>(ids.Select(i => i.Value)); }
-        protected override bool Matches(Element e) => !_ids.Contains(e.Id.Value);
     }
 
     /// <summary>Elements whose stored model bounding box intersects the outline (tolerance widens it).</summary>
@@ -231,36 +158,6 @@ namespace Autodesk.Revit.DB
             var b = e.get_BoundingBox(null);
             if (b == null) return false;
             return new Outline(b.Transform.OfPoint(b.Min), b.Transform.OfPoint(b.Max)).Intersects(Outline, Tolerance);
-        }
-    }
-
-    public partial class BoundingBoxIsInsideFilter : ElementQuickFilter
-    {
-        public BoundingBoxIsInsideFilter(Outline outline) : this(outline, 0, false) { }
-        public BoundingBoxIsInsideFilter(Outline outline, bool inverted) : this(outline, 0, inverted) { }
-        public BoundingBoxIsInsideFilter(Outline outline, double tolerance) : this(outline, tolerance, false) { }
-        public BoundingBoxIsInsideFilter(Outline outline, double tolerance, bool inverted) : base(inverted) { Outline = outline; Tolerance = tolerance; }
-        public Outline Outline { get; }
-        public double Tolerance { get; }
-        protected override bool Matches(Element e)
-        {
-            var b = e.get_BoundingBox(null);
-            if (b == null) return false;
-            return Outline.Contains(b.Transform.OfPoint(b.Min), Tolerance) && Outline.Contains(b.Transform.OfPoint(b.Max), Tolerance);
-        }
-    }
-
-    public partial class BoundingBoxContainsPointFilter : ElementQuickFilter
-    {
-        public BoundingBoxContainsPointFilter(XYZ point) : this(point, 0, false) { }
-        public BoundingBoxContainsPointFilter(XYZ point, double tolerance) : this(point, tolerance, false) { }
-        public BoundingBoxContainsPointFilter(XYZ point, double tolerance, bool inverted) : base(inverted) { Point = point; Tolerance = tolerance; }
-        public XYZ Point { get; }
-        public double Tolerance { get; }
-        protected override bool Matches(Element e)
-        {
-            var b = e.get_BoundingBox(null);
-            return b != null && new Outline(b.Transform.OfPoint(b.Min), b.Transform.OfPoint(b.Max)).Contains(Point, Tolerance);
         }
     }
 

@@ -42,7 +42,6 @@ namespace Autodesk.Revit.DB
         /// <summary>True while a transaction (or sub-transaction) is open on this document.</summary>
         public bool IsModifiable => OpenTransaction != null;
         internal Transaction OpenTransaction { get; set; }
-        internal TransactionGroup OpenGroup { get; set; }
 
         /// <summary>The view shown to the user; settable by the host (tests/example).</summary>
         public View ActiveView
@@ -62,7 +61,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Units GetUnits() => Units;
-        public void SetUnits(Units units) => Units = units;
 
         // ---- model building (public here so tests and the example can build a model) ----
 
@@ -82,9 +80,6 @@ namespace Autodesk.Revit.DB
             element.OnAdded();
             return element;
         }
-
-        /// <summary>Adds several elements, in order.</summary>
-        public void AddElements(params Element[] elements) { foreach (var e in elements) AddElement(e); }
 
         /// <summary>All elements of the model, in the order they were added.</summary>
         public IEnumerable<Element> Elements => _order;
@@ -165,8 +160,6 @@ namespace Autodesk.Revit.DB
             if (specTypeId == SpecTypeId.Angle) unit = UnitTypeId.Degrees;
             return new FormatOptions(unit);
         }
-
-        public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions options) => _formats[specTypeId.TypeId] = options;
     }
 
     public partial class FormatOptions
@@ -174,14 +167,9 @@ namespace Autodesk.Revit.DB
         public FormatOptions() { }
         public FormatOptions(ForgeTypeId unitTypeId) { UnitTypeId = unitTypeId; }
         public FormatOptions(ForgeTypeId unitTypeId, ForgeTypeId symbolTypeId) { UnitTypeId = unitTypeId; SymbolTypeId = symbolTypeId; }
-        public bool UseDefault { get; set; }
-        public double Accuracy { get; set; } = 1;
         public ForgeTypeId SymbolTypeId { get; set; } = new ForgeTypeId();
         private ForgeTypeId _unit = new ForgeTypeId();
         public ForgeTypeId UnitTypeId { get => _unit; set => _unit = value; }
         public ForgeTypeId GetUnitTypeId() => _unit;
-        public void SetUnitTypeId(ForgeTypeId unitTypeId) => _unit = unitTypeId;
-        public ForgeTypeId GetSymbolTypeId() => SymbolTypeId;
-        public void SetSymbolTypeId(ForgeTypeId s) => SymbolTypeId = s;
     }
 }

@@ -43,10 +43,6 @@ namespace Autodesk.Revit.DB
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
-        public ElementId AssemblyInstanceId { get; set; } = ElementId.InvalidElementId;
-        public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
-        public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
-        public ElementId WorksetId { get; set; } = ElementId.InvalidElementId;
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public bool Pinned { get; set; }
         public bool CanBeHidden(View view) => true;
@@ -57,8 +53,6 @@ namespace Autodesk.Revit.DB
         public virtual ElementId GetTypeId() => _typeId;
         public virtual ElementId ChangeTypeId(ElementId typeId) { _typeId = typeId; return Id; }
         public bool IsValidType(ElementId typeId) => Document?.GetElement(typeId) is ElementType;
-        public ICollection<ElementId> GetValidTypes() =>
-            Document?.Elements.OfType<ElementType>().Where(t => t.Category?.Id == Category?.Id).Select(t => t.Id).ToList() ?? new List<ElementId>();
 
         // ---- parameters ----
         public ParameterSet Parameters
@@ -73,7 +67,6 @@ namespace Autodesk.Revit.DB
             _parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameterId && parameterId != BuiltInParameter.INVALID);
         public Parameter get_Parameter(Guid guid) => _parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
         public Parameter get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition == definition || p.Definition.Name == definition?.Name);
-        public Parameter GetParameter(ForgeTypeId parameterTypeId) => _parameters.FirstOrDefault(p => p.Definition.GetTypeId() == parameterTypeId);
 
         /// <summary>Adds a parameter (model-building helper). Value may be null.</summary>
         public Parameter AddParameter(string name, StorageType storageType, object value = null, bool isReadOnly = false) =>
@@ -93,8 +86,6 @@ namespace Autodesk.Revit.DB
             _parameters.Add(parameter);
             return parameter;
         }
-
-        public void RemoveParameter(Parameter parameter) => _parameters.Remove(parameter);
 
         /// <summary>Sets (adding when missing) a named parameter; the storage type follows the value
         /// (double, int/bool, string, ElementId). Model-building helper: ignores read-only.</summary>
@@ -143,12 +134,8 @@ namespace Autodesk.Revit.DB
         private Dictionary<Guid, Entity> _entities = new Dictionary<Guid, Entity>();
         public Entity GetEntity(Schema schema) => schema != null && _entities.TryGetValue(schema.GUID, out var e) ? e : new Entity();
         public void SetEntity(Entity entity) { if (entity?.Schema != null) _entities[entity.Schema.GUID] = entity; }
-        public bool DeleteEntity(Schema schema) => schema != null && _entities.Remove(schema.GUID);
-        public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
 
         public virtual ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => new List<ElementId>();
-        public virtual ICollection<ElementId> GetDependentElements(ElementFilter filter) =>
-            Document?.Elements.Where(e => e.DependsOn(Id) && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList() ?? new List<ElementId>();
 
         /// <summary>True when deleting <paramref name="id"/> must delete this element too.</summary>
         internal protected virtual bool DependsOn(ElementId id) => OwnerViewId == id;
@@ -165,9 +152,6 @@ namespace Autodesk.Revit.DB
         public ElementType() { }
         public ElementType(Document document) : base(document) { }
         public string FamilyName { get; set; } = string.Empty;
-        public bool CanBeDeleted { get; set; } = true;
-        public bool CanBeRenamed { get; set; } = true;
-        public bool CanBeCopied { get; set; } = true;
 
         /// <summary>Copies the type (its name and parameters) into a new element of the same class.</summary>
         public virtual ElementType Duplicate(string name)
@@ -187,9 +171,6 @@ namespace Autodesk.Revit.DB
             c.ResetIdentity();
             return c;
         }
-
-        public ICollection<ElementId> GetSimilarTypes() =>
-            Document?.Elements.OfType<ElementType>().Where(t => t.GetType() == GetType() && t.Category?.Id == Category?.Id).Select(t => t.Id).ToList() ?? new List<ElementId>();
     }
 
     public partial class Element
@@ -262,7 +243,6 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public bool IsShared { get; set; }
         public Guid GUID { get; set; }
-        public bool UserModifiable { get; set; } = true;
         public bool HasValue => RawValue != null;
         /// <summary>Built-in parameters: the enum value; others: one id per name in the document (Revit's ParameterElement id).</summary>
         public ElementId Id => (Definition as InternalDefinition)?.BuiltInParameter is BuiltInParameter b && b != BuiltInParameter.INVALID
@@ -300,17 +280,6 @@ namespace Autodesk.Revit.DB
         public bool Set(int value) => SetChecked(StorageType.Integer, value);
         public bool Set(string value) => SetChecked(StorageType.String, value);
         public bool Set(ElementId value) => SetChecked(StorageType.ElementId, value);
-
-        public bool SetValueString(string text)
-        {
-            if (IsReadOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
-            if (StorageType == StorageType.String) { RawValue = text; return true; }
-            if (StorageType == StorageType.Double && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) { RawValue = d; ValueString = null; return true; }
-            if (StorageType == StorageType.Integer && int.TryParse(text, out var i)) { RawValue = i; return true; }
-            return false;
-        }
-
-        public bool ClearValue() { if (IsReadOnly) return false; RawValue = null; return true; }
 
         private bool SetChecked(StorageType type, object value)
         {
@@ -361,7 +330,6 @@ namespace Autodesk.Revit.DB
         public void Clear() => _items.Clear();
         public IEnumerator<Parameter> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-        public ParameterSetIterator ForwardIterator() => new ParameterSetIterator(_items);
     }
 
     public partial class ParameterSetIterator : IEnumerator<Parameter>
@@ -396,24 +364,11 @@ namespace Autodesk.Revit.DB
         public BuiltInCategory BuiltInCategory { get; }
         public CategoryType CategoryType { get; set; }
         public Category Parent { get; set; }
-        public bool AllowsBoundParameters { get; set; } = true;
-        public bool CanAddSubcategory { get; set; } = true;
-        public bool IsCuttable { get; set; }
-        public bool HasMaterialQuantities { get; set; }
-        public bool IsTagCategory { get; set; }
         public Material Material { get; set; }
-        public Color LineColor { get; set; } = new Color(0, 0, 0);
 
         public CategoryNameMap SubCategories
         {
             get { var m = new CategoryNameMap(); foreach (var s in _subs) m.Insert(s.Name, s); return m; }
-        }
-
-        public Category AddSubCategory(string name)
-        {
-            var s = new Category(BuiltInCategory.INVALID, name, CategoryType) { Parent = this, Id = new ElementId(-9000000L - _subs.Count - 1000L * Math.Abs((long)BuiltInCategory % 1000)) };
-            _subs.Add(s);
-            return s;
         }
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId)
@@ -472,7 +427,6 @@ namespace Autodesk.Revit.DB
                 .Select(c => Category.GetCategory(_document, c)).ToList();
         public IEnumerator<Category> GetEnumerator() => All().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public Category NewSubcategory(Category parent, string name) => parent.AddSubCategory(name);
     }
 
     public partial class CategoryNameMap : IEnumerable<Category>
@@ -497,7 +451,6 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _items.Count == 0;
         public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
         public bool Contains(Element e) => _items.Contains(e);
-        public int Erase(Element e) => _items.Remove(e) ? 1 : 0;
         public void Clear() => _items.Clear();
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
@@ -539,17 +492,5 @@ namespace Autodesk.Revit.DB
         private readonly bool[] _joinAllowed = { true, true };
         internal bool GetJoinAllowed(int end) => _joinAllowed[end];
         internal void SetJoinAllowed(int end, bool allowed) => _joinAllowed[end] = allowed;
-        public ElementArray get_ElementsAtJoin(int end) => new ElementArray();
-    }
-
-    public partial class ElementArray : IEnumerable<Element>
-    {
-        private readonly List<Element> _items = new List<Element>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Element get_Item(int i) => _items[i];
-        public void Append(Element e) => _items.Add(e);
-        public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 }

@@ -13,15 +13,12 @@ namespace Autodesk.Revit.DB
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Levels;
         /// <summary>Elevation in feet relative to the project base point.</summary>
         public double Elevation { get; set; }
-        public double ProjectElevation { get => Elevation; set => Elevation = value; }
 
         public static Level Create(Document document, double elevation)
         {
             int n = document.Elements.OfType<Level>().Count() + 1;
             return document.AddElement(new Level { Elevation = elevation, Name = "Level " + n });
         }
-
-        public Level GetNearestLevel() => Document?.Elements.OfType<Level>().Where(l => l.Id != Id).OrderBy(l => Math.Abs(l.Elevation - Elevation)).FirstOrDefault();
     }
 
     public partial class Phase : Element
@@ -35,7 +32,6 @@ namespace Autodesk.Revit.DB
         public Grid() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Grids;
         public Curve Curve { get; set; }
-        public bool IsCurved => Curve is Arc;
 
         public static Grid Create(Document document, Line line)
         {
@@ -54,7 +50,6 @@ namespace Autodesk.Revit.DB
     {
         public SketchPlane() { }
         public Plane Plane { get; set; } = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero);
-        public Plane GetPlane() => Plane;
         public static SketchPlane Create(Document document, Plane plane) => document.AddElement(new SketchPlane { Plane = plane });
         public static SketchPlane Create(Document document, ElementId levelId)
         {
@@ -68,14 +63,11 @@ namespace Autodesk.Revit.DB
         public Sketch() { }
         public CurveArrArray Profile { get; set; } = new CurveArrArray();
         public SketchPlane SketchPlane { get; set; }
-        public ElementId OwnerId { get; set; } = ElementId.InvalidElementId;
-        public IList<ElementId> GetAllElements() => new List<ElementId>();
     }
 
     public partial class GraphicsStyle : Element
     {
         public GraphicsStyle() { }
-        public Category GraphicsStyleCategory { get; set; }
         public GraphicsStyleType GraphicsStyleType { get; set; } = GraphicsStyleType.Projection;
     }
 
@@ -91,7 +83,6 @@ namespace Autodesk.Revit.DB
         public byte Blue { get; set; }
         public bool IsValid => _valid;
         public static Color InvalidColorValue => new Color();
-        public static Color FromRGB(byte r, byte g, byte b) => new Color(r, g, b);
     }
 
     public partial class Material : Element
@@ -100,20 +91,9 @@ namespace Autodesk.Revit.DB
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Materials;
         public Color Color { get; set; } = new Color(127, 127, 127);
         public string MaterialClass { get; set; } = string.Empty;
-        public string MaterialCategory { get; set; } = string.Empty;
         public int Transparency { get; set; }
-        public int Shininess { get; set; }
-        public int Smoothness { get; set; }
         public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color SurfaceForegroundPatternColor { get; set; } = new Color(0, 0, 0);
-        public ElementId SurfaceBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color SurfaceBackgroundPatternColor { get; set; } = new Color(0, 0, 0);
-        public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color CutForegroundPatternColor { get; set; } = new Color(0, 0, 0);
-        public ElementId CutBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color CutBackgroundPatternColor { get; set; } = new Color(0, 0, 0);
-        public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
-        public bool UseRenderAppearanceForShading { get; set; }
 
         public static ElementId Create(Document document, string name)
         {
@@ -137,10 +117,9 @@ namespace Autodesk.Revit.DB
         public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation orientation) { Name = name; Target = target; }
         public string Name { get; set; } = string.Empty;
         public FillPatternTarget Target { get; set; } = FillPatternTarget.Drafting;
-        public bool IsSolidFill { get; set; }
     }
 
-    public enum FillPatternHostOrientation { ToView = 0, ToHost = 1, AsText = 2 }
+    public enum FillPatternHostOrientation { ToView = 0 }
 
     public partial class FillPatternElement : Element
     {
@@ -164,9 +143,6 @@ namespace Autodesk.Revit.DB
     public partial class LinePatternElement : Element
     {
         public LinePatternElement() { }
-        public static ElementId GetSolidPatternId() => new ElementId(-3000010L);
-        public static LinePatternElement GetLinePatternElementByName(Document document, string name) =>
-            document.Elements.OfType<LinePatternElement>().FirstOrDefault(l => l.Name == name);
     }
 
     // ---------------- host objects ----------------
@@ -213,8 +189,6 @@ namespace Autodesk.Revit.DB
     public static partial class HostObjectUtils
     {
         public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType shellLayerType) => hostObject.GetSideFacesStored(shellLayerType);
-        public static IList<Reference> GetTopFaces(HostObject hostObject) => new List<Reference>();
-        public static IList<Reference> GetBottomFaces(HostObject hostObject) => new List<Reference>();
     }
 
     public partial class Wall : HostObject
@@ -234,9 +208,6 @@ namespace Autodesk.Revit.DB
         public bool Flipped { get; set; }
         public void Flip() => Flipped = !Flipped;
         public bool StructuralUsage { get; set; }
-        public bool IsStackedWall => WallType?.Kind == WallKind.Stacked;
-        public bool IsStackedWallMember { get; set; }
-        public ElementId StackedWallOwnerId { get; set; } = ElementId.InvalidElementId;
         private CurtainGrid _curtainGrid;
         /// <summary>Curtain grid of a curtain wall (made on first use); null for other walls, as in Revit.</summary>
         public CurtainGrid CurtainGrid
@@ -319,9 +290,6 @@ namespace Autodesk.Revit.DB
         public MaterialFunctionAssignment Function { get; set; }
         public ElementId MaterialId { get; set; } = ElementId.InvalidElementId;
         public int LayerId { get; set; }
-        public bool LayerCapFlag { get; set; } = true;
-        public bool IsStructuralDeck => Function == MaterialFunctionAssignment.StructuralDeck;
-        public ElementId DeckProfileId { get; set; } = ElementId.InvalidElementId;
         internal CompoundStructureLayer Copy() => (CompoundStructureLayer)MemberwiseClone();
     }
 
@@ -358,39 +326,10 @@ namespace Autodesk.Revit.DB
             _lastCore = last >= 0 ? last : Math.Max(0, _layers.Count - 1);
         }
 
-        public int LayerCount => _layers.Count;
         public double GetWidth() => _layers.Sum(l => l.Width);
-        public double GetLayerWidth(int layerIdx) => _layers[layerIdx].Width;
-        public void SetLayerWidth(int layerIdx, double width) => _layers[layerIdx].Width = width;
-        public MaterialFunctionAssignment GetLayerFunction(int layerIdx) => _layers[layerIdx].Function;
-        public void SetLayerFunction(int layerIdx, MaterialFunctionAssignment f) => _layers[layerIdx].Function = f;
-        public ElementId GetMaterialId(int layerIdx) => _layers[layerIdx].MaterialId;
-        public void SetMaterialId(int layerIdx, ElementId materialId) => _layers[layerIdx].MaterialId = materialId;
         public int GetFirstCoreLayerIndex() => _firstCore;
         public int GetLastCoreLayerIndex() => _lastCore;
-        public int GetNumberOfShellLayers(ShellLayerType shellLayerType) =>
-            shellLayerType == ShellLayerType.Exterior ? _firstCore : Math.Max(0, _layers.Count - 1 - _lastCore);
-        public void SetNumberOfShellLayers(ShellLayerType shellLayerType, int numLayers)
-        {
-            if (shellLayerType == ShellLayerType.Exterior) _firstCore = numLayers;
-            else _lastCore = _layers.Count - 1 - numLayers;
-        }
-        public double GetCoreBoundaryLayerWidth() => _layers.Skip(_firstCore).Take(_lastCore - _firstCore + 1).Sum(l => l.Width);
         public int StructuralMaterialIndex { get; set; } = -1;
-        public bool IsVerticallyCompound => false;
-        public double GetOffsetForLocationLine(WallLocationLine line)
-        {
-            double w = GetWidth(), ext = _layers.Take(_firstCore).Sum(l => l.Width), core = GetCoreBoundaryLayerWidth();
-            switch (line)
-            {
-                case WallLocationLine.FinishFaceExterior: return w / 2;
-                case WallLocationLine.FinishFaceInterior: return -w / 2;
-                case WallLocationLine.CoreExterior: return w / 2 - ext;
-                case WallLocationLine.CoreInterior: return w / 2 - ext - core;
-                case WallLocationLine.CoreCenterline: return w / 2 - ext - core / 2;
-                default: return 0;
-            }
-        }
         public bool IsValid(Document doc, out IDictionary<int, CompoundStructureError> errMap, out IDictionary<int, int> twoLayerErrorsMap)
         {
             errMap = new Dictionary<int, CompoundStructureError>(); twoLayerErrorsMap = new Dictionary<int, int>();
@@ -403,7 +342,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum CompoundStructureError { None = 0, NonPositiveWidth = 1 }
+    public enum CompoundStructureError { None = 0 }
 
     public partial class Floor : HostObject
     {
@@ -411,7 +350,6 @@ namespace Autodesk.Revit.DB
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Floors;
         public FloorType FloorType => Document?.GetElement(GetTypeId()) as FloorType;
         public IList<CurveLoop> Profile { get; set; } = new List<CurveLoop>();
-        public ElementId SketchId { get; set; } = ElementId.InvalidElementId;
 
         public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
         {
@@ -436,7 +374,6 @@ namespace Autodesk.Revit.DB
     {
         public FloorType() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Floors;
-        public bool IsFoundationSlab { get; set; }
     }
 
     public partial class Ceiling : HostObject
@@ -473,11 +410,8 @@ namespace Autodesk.Revit.DB
     {
         public Family() { }
         public Category FamilyCategory { get; set; }
-        public ElementId FamilyCategoryId => FamilyCategory?.Id ?? ElementId.InvalidElementId;
         public bool IsEditable { get; set; } = true;
         public bool IsInPlace { get; set; }
-        public bool IsParametric { get; set; } = true;
-        public bool IsUserCreated { get; set; } = true;
         public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
 
         /// <summary>Ids of the FamilySymbols whose Family is this one.</summary>
@@ -485,7 +419,7 @@ namespace Autodesk.Revit.DB
             new HashSet<ElementId>(Document?.Elements.OfType<FamilySymbol>().Where(s => s.Family?.Id == Id).Select(s => s.Id) ?? Enumerable.Empty<ElementId>());
     }
 
-    public enum FamilyPlacementType { Invalid = -1, OneLevelBased = 0, OneLevelBasedHosted = 1, TwoLevelsBased = 2, ViewBased = 3, WorkPlaneBased = 4, CurveBased = 5, CurveBasedDetail = 6, CurveDrivenStructural = 7, Adaptive = 8 }
+    public enum FamilyPlacementType { Invalid = -1, OneLevelBased = 0, Adaptive = 8 }
 
     public partial class FamilySymbol : ElementType
     {
@@ -516,8 +450,7 @@ namespace Autodesk.Revit.DB
 
     public enum FamilyInstanceReferenceType
     {
-        Left = 0, CenterLeftRight = 1, Right = 2, Front = 3, CenterFrontBack = 4, Back = 5, Bottom = 6, CenterElevation = 7, Top = 8,
-        NotAReference = 9, StrongReference = 10, WeakReference = 11
+        Left = 0, Right = 2, Back = 5, Bottom = 6, Top = 8,
     }
 
     public partial class FamilyInstance : Instance
@@ -542,19 +475,11 @@ namespace Autodesk.Revit.DB
 
         public Element Host { get; set; }
         public Reference HostFace { get; set; }
-        public double HostParameter { get; set; }
         public StructuralType StructuralType { get; set; } = StructuralType.NonStructural;
         public Autodesk.Revit.DB.Architecture.Room Room { get; set; }
         public Autodesk.Revit.DB.Architecture.Room FromRoom { get; set; }
         public Autodesk.Revit.DB.Architecture.Room ToRoom { get; set; }
-        public Autodesk.Revit.DB.Architecture.Room get_Room(Phase phase) => Room;
-        public Autodesk.Revit.DB.Architecture.Room get_FromRoom(Phase phase) => FromRoom;
-        public Autodesk.Revit.DB.Architecture.Room get_ToRoom(Phase phase) => ToRoom;
         public Element SuperComponent { get; set; }
-        public ICollection<ElementId> GetSubComponentIds() =>
-            Document?.Elements.OfType<FamilyInstance>().Where(f => f.SuperComponent?.Id == Id).Select(f => f.Id).ToList() ?? new List<ElementId>();
-        public bool Mirrored { get; set; }
-        public bool IsSlantedColumn { get; set; }
 
         public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
         public XYZ HandOrientation { get; set; } = XYZ.BasisX;
@@ -562,7 +487,6 @@ namespace Autodesk.Revit.DB
         public bool HandFlipped { get; private set; }
         public bool CanFlipFacing { get; set; } = true;
         public bool CanFlipHand { get; set; } = true;
-        public bool CanRotate { get; set; } = true;
 
         public bool flipFacing()
         {
@@ -602,7 +526,6 @@ namespace Autodesk.Revit.DB
     {
         public RevitLinkType() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_RvtLinks;
-        public bool IsNestedLink { get; set; }
         public static bool IsLoaded(Document document, ElementId typeId) =>
             document.Elements.OfType<RevitLinkInstance>().Any(i => i.GetTypeId() == typeId && i.LinkDocument != null);
     }
@@ -643,10 +566,7 @@ namespace Autodesk.Revit.DB
         public string ValueString { get; set; }
         public string Prefix { get; set; }
         public string Suffix { get; set; }
-        public string Above { get; set; }
         public string Below { get; set; }
-        public XYZ TextPosition { get; set; }
-        public bool AreSegmentsEqual { get; set; }
     }
 
     public partial class TextNoteType : ElementType
@@ -687,14 +607,6 @@ namespace Autodesk.Revit.DB
         public Group() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_IOSModelGroups;
         public GroupType GroupType => Document?.GetElement(GetTypeId()) as GroupType;
-        public IList<ElementId> GetMemberIds() => Document?.Elements.Where(e => e.GroupId == Id).Select(e => e.Id).ToList() ?? new List<ElementId>();
-        public ICollection<ElementId> UngroupMembers()
-        {
-            var ids = GetMemberIds();
-            foreach (var id in ids) Document.GetElement(id).GroupId = ElementId.InvalidElementId;
-            Document.Delete(Id);
-            return ids;
-        }
     }
 
     // ---------------- curtain walls (shells; the MCP area adds what it uses) ----------------

@@ -20,10 +20,6 @@ namespace Autodesk.Revit.DB
         private Document Doc => _host?.Document;
         internal ElementId HostId => _host?.Id ?? ElementId.InvalidElementId;
 
-        public int NumULines => GetUGridLineIds().Count;
-        public int NumVLines => GetVGridLineIds().Count;
-        public int NumPanels => GetPanelIds().Count;
-
         public ICollection<ElementId> GetUGridLineIds() => Lines(true);
         public ICollection<ElementId> GetVGridLineIds() => Lines(false);
         private ICollection<ElementId> Lines(bool u) =>
@@ -94,23 +90,13 @@ namespace Autodesk.Revit.DB
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_CurtainWallMullions;
         public LocationCurve LocationCurve { get; set; }
         public MullionType MullionType => Document?.GetElement(GetTypeId()) as MullionType;
-        public bool Lockable { get; set; } = true;
         public bool Lock { get; set; }
-    }
-
-    public partial class PanelType : FamilySymbol
-    {
-        public PanelType() { }
-        protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_CurtainWallPanels;
     }
 
     public partial class Panel : FamilyInstance
     {
         public Panel() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_CurtainWallPanels;
-        public bool Lockable { get; set; } = true;
-        public ElementId FindHostPanel() => Id;
-        public ElementId GetSubComponentParentId() => SuperComponent?.Id ?? ElementId.InvalidElementId;
     }
 
     // ---------------- paint ----------------
@@ -133,7 +119,6 @@ namespace Autodesk.Revit.DB
         public bool IsPainted(ElementId elementId, Face face) => _paint.ContainsKey((elementId.Value, FaceKey(face)));
         public ElementId GetPaintedMaterial(ElementId elementId, Face face) =>
             _paint.TryGetValue((elementId.Value, FaceKey(face)), out var m) ? m : ElementId.InvalidElementId;
-        public void RemovePaint(ElementId elementId, Face face) => _paint.Remove((elementId.Value, FaceKey(face)));
 
         // ---------------- phases ----------------
 
@@ -197,14 +182,10 @@ namespace Autodesk.Revit.DB
         public int PixelSize { get; set; } = 512;
         public int Zoom { get; set; } = 50;
         public FitDirectionType FitDirection { get; set; } = FitDirectionType.Horizontal;
-        public bool ShouldCreateWebSite { get; set; }
-        public string WebSiteName { get; set; }
         public ElementId ViewName { get; set; }
-        public bool ExportRangeIsValid => true;
         public void SetViewsAndSheets(IList<ElementId> views) => _views = views.ToList();
         public IList<ElementId> GetViewsAndSheets() => _views.ToList();
         public bool IsValidObject => true;
-        public static bool IsValidFileName(string fileName) => !string.IsNullOrEmpty(fileName) && fileName.IndexOfAny(Path.GetInvalidPathChars()) < 0;
 
         /// <summary>The file written for the view by the last ExportImage, else "kind - name".</summary>
         public static string GetFileName(Document document, ElementId viewId)
@@ -243,11 +224,9 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _items.Count == 0;
         public bool Insert(View v) { if (_items.Contains(v)) return false; _items.Add(v); return true; }
         public bool Contains(View v) => _items.Contains(v);
-        public int Erase(View v) => _items.Remove(v) ? 1 : 0;
         public void Clear() => _items.Clear();
         public IEnumerator<View> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-        public ViewSetIterator ForwardIterator() => new ViewSetIterator(_items);
     }
 
     public partial class ViewSetIterator : IEnumerator<View>

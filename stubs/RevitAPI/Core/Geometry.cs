@@ -31,11 +31,8 @@ namespace Autodesk.Revit.DB
         public XYZ Negate() => new XYZ(-X, -Y, -Z);
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
-        public double TripleProduct(XYZ middle, XYZ right) => DotProduct(middle.CrossProduct(right));
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double DistanceTo(XYZ o) => Subtract(o).GetLength();
-        public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1.0) < 1e-9;
 
         /// <summary>Unit vector; a zero vector stays zero (as in Revit).</summary>
         public XYZ Normalize()
@@ -47,25 +44,6 @@ namespace Autodesk.Revit.DB
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
         public bool IsAlmostEqualTo(XYZ o, double tolerance) =>
             Math.Abs(X - o.X) <= tolerance && Math.Abs(Y - o.Y) <= tolerance && Math.Abs(Z - o.Z) <= tolerance;
-
-        /// <summary>Angle in [0, pi] between the two vectors.</summary>
-        public double AngleTo(XYZ o)
-        {
-            double l = GetLength() * o.GetLength();
-            if (l < 1e-18) return 0;
-            return Math.Acos(Math.Max(-1.0, Math.Min(1.0, DotProduct(o) / l)));
-        }
-
-        /// <summary>Counter-clockwise angle in [0, 2pi) from this vector to <paramref name="right"/>, both projected on the plane of <paramref name="normal"/>.</summary>
-        public double AngleOnPlaneTo(XYZ right, XYZ normal)
-        {
-            XYZ n = normal.Normalize();
-            XYZ a = Subtract(n.Multiply(DotProduct(n)));
-            XYZ b = right.Subtract(n.Multiply(right.DotProduct(n)));
-            double ang = Math.Atan2(a.CrossProduct(b).DotProduct(n), a.DotProduct(b));
-            if (ang < 0) ang += 2 * Math.PI;
-            return ang;
-        }
 
         public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
@@ -87,8 +65,6 @@ namespace Autodesk.Revit.DB
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public double this[int idx] => idx == 0 ? U : idx == 1 ? V : throw new ArgumentOutOfRangeException(nameof(idx));
         public static UV Zero => new UV(0, 0);
-        public static UV BasisU => new UV(1, 0);
-        public static UV BasisV => new UV(0, 1);
         public UV Add(UV o) => new UV(U + o.U, V + o.V);
         public UV Subtract(UV o) => new UV(U - o.U, V - o.V);
         public UV Multiply(double d) => new UV(U * d, V * d);
@@ -99,10 +75,8 @@ namespace Autodesk.Revit.DB
         public double GetLength() => Math.Sqrt(U * U + V * V);
         public double DistanceTo(UV o) => Subtract(o).GetLength();
         public UV Normalize() { double l = GetLength(); return l < 1e-12 ? new UV(0, 0) : Divide(l); }
-        public bool IsZeroLength() => GetLength() < 1e-9;
         public bool IsAlmostEqualTo(UV o) => IsAlmostEqualTo(o, 1e-9);
         public bool IsAlmostEqualTo(UV o, double tol) => Math.Abs(U - o.U) <= tol && Math.Abs(V - o.V) <= tol;
-        public double AngleTo(UV o) { double a = Math.Atan2(CrossProduct(o), DotProduct(o)); return a < 0 ? a + 2 * Math.PI : a; }
         public static UV operator +(UV a, UV b) => a.Add(b);
         public static UV operator -(UV a, UV b) => a.Subtract(b);
         public static UV operator -(UV a) => a.Negate();
@@ -124,7 +98,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; } = XYZ.BasisX;
         public XYZ BasisY { get; set; } = XYZ.BasisY;
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
-        public XYZ get_Basis(int i) => i == 0 ? BasisX : i == 1 ? BasisY : BasisZ;
 
         public static Transform Identity => new Transform();
         public static Transform CreateTranslation(XYZ v) => new Transform { Origin = v };
@@ -142,15 +115,6 @@ namespace Autodesk.Revit.DB
             return t;
         }
 
-        public static Transform CreateReflection(Plane plane)
-        {
-            XYZ n = plane.Normal.Normalize();
-            XYZ Ref(XYZ v) => v.Subtract(n.Multiply(2 * v.DotProduct(n)));
-            var t = new Transform { BasisX = Ref(XYZ.BasisX), BasisY = Ref(XYZ.BasisY), BasisZ = Ref(XYZ.BasisZ) };
-            t.Origin = plane.Origin.Subtract(t.OfVector(plane.Origin));
-            return t;
-        }
-
         public XYZ OfVector(XYZ v) => BasisX.Multiply(v.X).Add(BasisY.Multiply(v.Y)).Add(BasisZ.Multiply(v.Z));
         public XYZ OfPoint(XYZ p) => Origin.Add(OfVector(p));
 
@@ -165,12 +129,9 @@ namespace Autodesk.Revit.DB
         public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
 
         public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
-        public bool HasReflection => Determinant < 0;
         public double Scale => BasisX.GetLength();
-        public bool IsConformal => Math.Abs(BasisX.DotProduct(BasisY)) < 1e-9 && Math.Abs(BasisY.DotProduct(BasisZ)) < 1e-9 && Math.Abs(BasisX.DotProduct(BasisZ)) < 1e-9;
         public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
         public bool IsIdentity => IsTranslation && Origin.IsAlmostEqualTo(XYZ.Zero);
-        public bool AlmostEqual(Transform o) => Origin.IsAlmostEqualTo(o.Origin) && BasisX.IsAlmostEqualTo(o.BasisX) && BasisY.IsAlmostEqualTo(o.BasisY) && BasisZ.IsAlmostEqualTo(o.BasisZ);
 
         public Transform Inverse
         {
@@ -192,9 +153,6 @@ namespace Autodesk.Revit.DB
                 return inv;
             }
         }
-
-        public Transform ScaleBasis(double s) => new Transform { Origin = Origin, BasisX = BasisX * s, BasisY = BasisY * s, BasisZ = BasisZ * s };
-        public Transform ScaleBasisAndOrigin(double s) => new Transform { Origin = Origin * s, BasisX = BasisX * s, BasisY = BasisY * s, BasisZ = BasisZ * s };
     }
 
     public partial class Plane : GeometryObject
@@ -215,16 +173,6 @@ namespace Autodesk.Revit.DB
             return new Plane { Origin = origin, Normal = n, XVec = x, YVec = n.CrossProduct(x).Normalize() };
         }
 
-        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY) =>
-            new Plane { Origin = origin, XVec = basisX.Normalize(), YVec = basisY.Normalize(), Normal = basisX.CrossProduct(basisY).Normalize() };
-
-        public static Plane CreateByThreePoints(XYZ a, XYZ b, XYZ c)
-        {
-            XYZ x = (b - a).Normalize();
-            XYZ n = x.CrossProduct(c - a).Normalize();
-            return new Plane { Origin = a, Normal = n, XVec = x, YVec = n.CrossProduct(x) };
-        }
-
         /// <summary>Projected point in plane coordinates and its signed distance along the normal.</summary>
         public void Project(XYZ point, out UV uv, out double distance)
         {
@@ -240,8 +188,6 @@ namespace Autodesk.Revit.DB
         public UV UVPoint { get; set; }
         public double Parameter { get; set; }
         public double Distance { get; set; }
-        public Edge EdgeObject { get; set; }
-        public double EdgeParameter { get; set; }
     }
 
     public partial class IntersectionResultArray : IEnumerable<IntersectionResult>
@@ -276,9 +222,7 @@ namespace Autodesk.Revit.DB
         public abstract Curve CreateTransformed(Transform transform);
         public abstract Curve CreateOffset(double offsetDist, XYZ referenceVector);
         public abstract double Length { get; }
-        public virtual double ApproximateLength => Length;
 
-        public double GetEndParameter(int index) => index == 0 ? _p0 : _p1;
         public XYZ GetEndPoint(int index)
         {
             if (!IsBound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve is unbound.");
@@ -286,10 +230,7 @@ namespace Autodesk.Revit.DB
             return PointAt(index == 0 ? _p0 : _p1);
         }
 
-        public Reference GetEndPointReference(int index) => Reference;
-
         public double ComputeRawParameter(double normalized) => _p0 + normalized * (_p1 - _p0);
-        public double ComputeNormalizedParameter(double raw) => Math.Abs(_p1 - _p0) < 1e-15 ? 0 : (raw - _p0) / (_p1 - _p0);
         public bool IsInside(double rawParam) => !IsBound || (rawParam >= _p0 - 1e-9 && rawParam <= _p1 + 1e-9);
 
         public XYZ Evaluate(double parameter, bool normalized) => PointAt(normalized ? ComputeRawParameter(parameter) : parameter);
@@ -328,14 +269,6 @@ namespace Autodesk.Revit.DB
         }
 
         protected abstract Curve ReversedCopy();
-
-        public void MakeBound(double startParameter, double endParameter)
-        {
-            if (endParameter <= startParameter) throw new Autodesk.Revit.Exceptions.ArgumentException("endParameter must be greater than startParameter.");
-            _p0 = startParameter; _p1 = endParameter; IsBound = true;
-        }
-
-        public void MakeUnbound() { IsBound = false; }
 
         public IList<XYZ> Tessellate()
         {
@@ -593,33 +526,11 @@ namespace Autodesk.Revit.DB
         }
 
         public void Append(Curve curve) => _curves.Add(curve);
-        public int NumberOfCurves() => _curves.Count;
-        public double GetExactLength() => _curves.Sum(c => c.Length);
 
         public bool IsOpen()
         {
             if (_curves.Count == 0) return true;
             return !_curves[_curves.Count - 1].GetEndPoint(1).IsAlmostEqualTo(_curves[0].GetEndPoint(0), 1e-6);
-        }
-
-        public bool HasPlane() => true;
-
-        public Plane GetPlane()
-        {
-            var pts = _curves.SelectMany(c => c.Tessellate()).ToList();
-            XYZ n = XYZ.Zero;
-            for (int i = 0; i < pts.Count; i++) n = n + pts[i].CrossProduct(pts[(i + 1) % pts.Count]);
-            if (n.IsZeroLength()) n = XYZ.BasisZ;
-            return Plane.CreateByNormalAndOrigin(n.Normalize(), pts.Count > 0 ? pts[0] : XYZ.Zero);
-        }
-
-        /// <summary>Signed area test of the loop's points projected along <paramref name="normal"/>.</summary>
-        public bool IsCounterclockwise(XYZ normal)
-        {
-            var pts = _curves.SelectMany(c => c.Tessellate()).ToList();
-            XYZ n = XYZ.Zero;
-            for (int i = 0; i < pts.Count; i++) n = n + pts[i].CrossProduct(pts[(i + 1) % pts.Count]);
-            return n.DotProduct(normal) > 0;
         }
 
         public void Flip()
@@ -633,10 +544,6 @@ namespace Autodesk.Revit.DB
             var moved = _curves.Select(c => c.CreateTransformed(t)).ToList();
             _curves.Clear(); _curves.AddRange(moved);
         }
-
-        public bool IsRectangular(Plane plane) =>
-            _curves.Count == 4 && _curves.All(c => c is Line) &&
-            Enumerable.Range(0, 4).All(i => Math.Abs(((Line)_curves[i]).Direction.DotProduct(((Line)_curves[(i + 1) % 4]).Direction)) < 1e-9);
 
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _curves.GetEnumerator();
@@ -681,12 +588,6 @@ namespace Autodesk.Revit.DB
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
         public bool Enabled { get; set; } = true;
-        public bool get_MinEnabled(int dim) => Enabled;
-        public void set_MinEnabled(int dim, bool v) { }
-        public bool get_MaxEnabled(int dim) => Enabled;
-        public void set_MaxEnabled(int dim, bool v) { }
-        public XYZ get_Bounds(int i) => i == 0 ? Min : Max;
-        public void set_Bounds(int i, XYZ v) { if (i == 0) Min = v; else Max = v; }
     }
 
     public partial class BoundingBoxUV
@@ -695,7 +596,6 @@ namespace Autodesk.Revit.DB
         public BoundingBoxUV(double minU, double minV, double maxU, double maxV) { Min = new UV(minU, minV); Max = new UV(maxU, maxV); }
         public UV Min { get; set; } = UV.Zero;
         public UV Max { get; set; } = UV.Zero;
-        public UV get_Bounds(int i) => i == 0 ? Min : Max;
     }
 
     public partial class Outline
@@ -715,16 +615,5 @@ namespace Autodesk.Revit.DB
             p.X >= MinimumPoint.X - tolerance && p.X <= MaximumPoint.X + tolerance &&
             p.Y >= MinimumPoint.Y - tolerance && p.Y <= MaximumPoint.Y + tolerance &&
             p.Z >= MinimumPoint.Z - tolerance && p.Z <= MaximumPoint.Z + tolerance;
-
-        public bool ContainsOtherOutline(Outline other, double tolerance) =>
-            Contains(other.MinimumPoint, tolerance) && Contains(other.MaximumPoint, tolerance);
-
-        public void AddPoint(XYZ p)
-        {
-            MinimumPoint = new XYZ(Math.Min(MinimumPoint.X, p.X), Math.Min(MinimumPoint.Y, p.Y), Math.Min(MinimumPoint.Z, p.Z));
-            MaximumPoint = new XYZ(Math.Max(MaximumPoint.X, p.X), Math.Max(MaximumPoint.Y, p.Y), Math.Max(MaximumPoint.Z, p.Z));
-        }
-
-        public double GetDiagonalLength() => MinimumPoint.DistanceTo(MaximumPoint);
     }
 }

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
     {
         public int Id { get; set; } = -1;
         public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-        public bool IsElementGeometry { get; set; } = true;
         /// <summary>Copy moved by <paramref name="t"/> (for instance geometry); objects without coordinates return themselves.</summary>
         internal virtual GeometryObject TransformedBy(Transform t) => this;
         internal virtual void AssignReferences(Element owner, ref int index) { }
@@ -33,7 +32,6 @@ namespace Autodesk.Revit.DB
         public GeometryElement(IEnumerable<GeometryObject> objects) { _objects.AddRange(objects); }
         public void Append(GeometryObject obj) => _objects.Add(obj);
         public Transform Transform { get; set; } = Transform.Identity;
-        public Material MaterialElement { get; set; }
         public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _objects.GetEnumerator();
         public GeometryElement GetTransformed(Transform t) => new GeometryElement(_objects.Select(o => o.TransformedBy(t)));
@@ -48,7 +46,6 @@ namespace Autodesk.Revit.DB
         /// <summary>The symbol's geometry in symbol coordinates.</summary>
         public GeometryElement SymbolGeometry { get; set; } = new GeometryElement();
         public Transform Transform { get; set; } = Transform.Identity;
-        public ElementId SymbolId => Symbol?.Id ?? ElementId.InvalidElementId;
         public Element Symbol { get; set; }
         public GeometryElement GetSymbolGeometry() => SymbolGeometry;
         public GeometryElement GetSymbolGeometry(Transform t) => SymbolGeometry.GetTransformed(t);
@@ -82,9 +79,7 @@ namespace Autodesk.Revit.DB
         public EdgeArray Edges { get; set; } = new EdgeArray();
         /// <summary>Stored volume (set by whoever built the solid; extrusions compute it).</summary>
         public double Volume { get; set; }
-        public double SurfaceArea => Faces.Sum(f => f.Area);
         public XYZ Centroid { get; set; }
-        public XYZ ComputeCentroid() => Centroid ?? (GetBoundingBox() is BoundingBoxXYZ b ? (b.Min + b.Max) / 2 : XYZ.Zero);
 
         public BoundingBoxXYZ GetBoundingBox()
         {
@@ -106,12 +101,6 @@ namespace Autodesk.Revit.DB
             foreach (var f in Faces) f.AssignReferences(owner, ref index);
             foreach (var e in Edges) e.AssignReferences(owner, ref index);
         }
-    }
-
-    public static partial class SolidUtils
-    {
-        public static Solid CreateTransformed(Solid solid, Transform transform) => (Solid)solid.TransformedBy(transform);
-        public static Solid Clone(Solid solid) => (Solid)solid.TransformedBy(Transform.Identity);
     }
 
     public static partial class GeometryCreationUtilities
@@ -153,8 +142,6 @@ namespace Autodesk.Revit.DB
         public Face() { }
         public Reference Reference { get; set; }
         public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
-        public bool IsTwoSided { get; set; }
-        public bool OrientationMatchesSurfaceOrientation { get; set; } = true;
         /// <summary>Boundary loops in model coordinates (outer loop first).</summary>
         public IList<CurveLoop> Loops { get; set; } = new List<CurveLoop>();
         /// <summary>Stored normal used by faces that are not planar.</summary>
@@ -168,8 +155,6 @@ namespace Autodesk.Revit.DB
         public virtual bool IsInside(UV point) => false;
         public virtual SetComparisonResult Intersect(Curve curve, out IntersectionResultArray results) { results = new IntersectionResultArray(); return SetComparisonResult.Disjoint; }
         public SetComparisonResult Intersect(Curve curve) => Intersect(curve, out _);
-
-        public IList<CurveLoop> GetEdgesAsCurveLoops() => Loops.Select(CurveLoop.CreateViaCopy).ToList();
 
         public EdgeArrayArray EdgeLoops
         {
@@ -297,13 +282,6 @@ namespace Autodesk.Revit.DB
         };
     }
 
-    public partial class CylindricalFace : Face
-    {
-        public XYZ Axis { get; set; } = XYZ.BasisZ;
-        public XYZ Origin { get; set; } = XYZ.Zero;
-        public XYZ get_Radius(int i) => i == 0 ? XYZ.BasisX : XYZ.BasisY;
-    }
-
     public partial class Edge : GeometryObject
     {
         private readonly Curve _curve;
@@ -311,8 +289,6 @@ namespace Autodesk.Revit.DB
         public Edge(Curve curve) { _curve = curve; }
         public Reference Reference { get; set; }
         public Curve AsCurve() => _curve;
-        public Curve AsCurveFollowingFace(Face face) => _curve;
-        public double ApproximateLength => _curve?.Length ?? 0;
         public XYZ Evaluate(double param) => _curve.Evaluate(param, true);
         public IList<XYZ> Tessellate() => _curve?.Tessellate() ?? new List<XYZ>();
         public Face GetFace(int index) => index == 0 ? Face0 : Face1;
@@ -375,7 +351,6 @@ namespace Autodesk.Revit.DB
 
         internal Reference() { }
         public ElementId ElementId { get; set; } = ElementId.InvalidElementId;
-        public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
         public ElementReferenceType ElementReferenceType { get; set; } = ElementReferenceType.REFERENCE_TYPE_NONE;
         public XYZ GlobalPoint { get; set; }
         public UV UVPoint { get; set; }
@@ -403,15 +378,6 @@ namespace Autodesk.Revit.DB
             }
             return r;
         }
-
-        public Reference CreateLinkReference(RevitLinkInstance linkInstance) =>
-            new Reference { ElementId = linkInstance.Id, LinkedElementId = ElementId, StableIndex = StableIndex, ElementReferenceType = ElementReferenceType, GlobalPoint = GlobalPoint };
-
-        public Reference CreateReferenceInLink() =>
-            new Reference { ElementId = LinkedElementId, StableIndex = StableIndex, ElementReferenceType = ElementReferenceType, GlobalPoint = GlobalPoint };
-
-        public bool EqualTo(Reference other) =>
-            other != null && other.ElementId == ElementId && other.LinkedElementId == LinkedElementId && other.StableIndex == StableIndex;
     }
 
     public partial class ReferenceArray : IEnumerable<Reference>

@@ -129,14 +129,7 @@ namespace Autodesk.Revit.DB
         public bool IsHidden { get; set; }
         public ScheduleHorizontalAlignment HorizontalAlignment { get; set; } = ScheduleHorizontalAlignment.Left;
         public ScheduleFieldDisplayType DisplayType { get; set; } = ScheduleFieldDisplayType.Standard;
-        public double SheetColumnWidth { get; set; } = 0.1;
-        public double GridColumnWidth { get; set; } = 0.1;
-        public bool IsCalculatedField => FieldType == ScheduleFieldType.Formula || FieldType == ScheduleFieldType.Percentage;
-        public bool CanTotal() => FieldType == ScheduleFieldType.Count || FieldType == ScheduleFieldType.Instance || FieldType == ScheduleFieldType.ElementType;
-        public bool HasSchedulableField => true;
-        public int FieldIndex => _definition.GetFieldOrder().IndexOf(FieldId);
         public string GetName() => ScheduleDefinition.NameOf(_definition.Document, FieldType, ParameterId);
-        public SchedulableField GetSchedulableField() => new SchedulableField(FieldType, ParameterId);
     }
 
     public partial class ScheduleSortGroupField
@@ -162,13 +155,6 @@ namespace Autodesk.Revit.DB
         public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, ElementId value) : this(fieldId, filterType) { _value = value; }
         public ScheduleFieldId FieldId { get; set; }
         public ScheduleFilterType FilterType { get; set; }
-        public bool IsStringValue => _value is string;
-        public bool IsDoubleValue => _value is double;
-        public bool IsIntegerValue => _value is int;
-        public bool IsElementIdValue => _value is ElementId;
-        public bool IsNullValue => _value == null;
-        public string GetStringValue() => _value as string;
-        public double GetDoubleValue() => _value is double d ? d : 0;
         public int GetIntegerValue() => _value is int i ? i : 0;
         public ElementId GetElementIdValue() => _value as ElementId ?? ElementId.InvalidElementId;
         public void SetValue(string v) => _value = v;
@@ -223,11 +209,7 @@ namespace Autodesk.Revit.DB
         public bool ShowGrandTotalCount { get; set; }
         public string GrandTotalTitle { get; set; } = "Grand total";
         public bool ShowHeaders { get; set; } = true;
-        public bool ShowTitle { get; set; } = true;
-        public bool ShowGridLines { get; set; } = true;
         public bool IsMaterialTakeoff { get; set; }
-        public bool IncludeLinkedFiles { get; set; }
-        public bool IsKeySchedule => false;
 
         /// <summary>Count, then every instance parameter and type parameter found on the category's elements.</summary>
         public IList<SchedulableField> GetSchedulableFields()
@@ -265,9 +247,6 @@ namespace Autodesk.Revit.DB
         public int GetFieldCount() => _fields.Count;
         public ScheduleField GetField(int index) => _fields[index];
         public ScheduleField GetField(ScheduleFieldId fieldId) => _fields.FirstOrDefault(f => f.FieldId == fieldId);
-        public ScheduleFieldId GetFieldId(int index) => _fields[index].FieldId;
-        public int GetFieldIndex(ScheduleFieldId fieldId) => _fields.FindIndex(f => f.FieldId == fieldId);
-        public IList<ScheduleFieldId> GetFieldOrder() => _fields.Select(f => f.FieldId).ToList();
 
         public void SetFieldOrder(IList<ScheduleFieldId> fieldIds)
         {
@@ -288,12 +267,10 @@ namespace Autodesk.Revit.DB
             if (!CanSortByField(field.FieldId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field cannot be sorted by.");
             _sort.Add(field);
         }
-        public void InsertSortGroupField(ScheduleSortGroupField field, int index) => _sort.Insert(index, field);
         public int GetSortGroupFieldCount() => _sort.Count;
         public ScheduleSortGroupField GetSortGroupField(int index) => _sort[index];
         internal IList<ScheduleSortGroupField> GetSortGroupFields() => _sort.ToList();
         public void ClearSortGroupFields() => _sort.Clear();
-        public void RemoveSortGroupField(int index) => _sort.RemoveAt(index);
 
         public bool CanFilterByField(ScheduleFieldId fieldId) => GetField(fieldId) != null;
         public void AddFilter(ScheduleFilter filter)
@@ -301,11 +278,8 @@ namespace Autodesk.Revit.DB
             if (!CanFilterByField(filter.FieldId)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field cannot be filtered by.");
             _filters.Add(filter);
         }
-        public int GetFilterCount() => _filters.Count;
-        public ScheduleFilter GetFilter(int index) => _filters[index];
         public IList<ScheduleFilter> GetFilters() => _filters.ToList();
         public void ClearFilters() => _filters.Clear();
-        public void RemoveFilter(int index) => _filters.RemoveAt(index);
 
         /// <summary>The text a cell shows for an element: "1" for Count, else the parameter's value text.</summary>
         internal string FieldText(Element e, ScheduleField field)
@@ -339,7 +313,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly TableSectionData _header, _body;
         internal TableData(TableSectionData header, TableSectionData body) { _header = header; _body = body; }
-        public int NumberOfSections => 2;
         public bool IsValidObject => true;
         public TableSectionData GetSectionData(SectionType sectionType) => sectionType == SectionType.Header ? _header : sectionType == SectionType.Body ? _body : null;
         public TableSectionData GetSectionData(int index) => index == 0 ? _header : index == 1 ? _body : null;
@@ -377,7 +350,6 @@ namespace Autodesk.Revit.DB
         public int LastRowNumber => _rows.Count - 1;
         public int FirstColumnNumber => 0;
         public int LastColumnNumber => _columns - 1;
-        public bool HideSection { get; set; }
         public bool IsValidObject => true;
 
         public string GetCellText(int row, int column)
@@ -400,22 +372,8 @@ namespace Autodesk.Revit.DB
             if (!CanInsertRow(index)) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(index));
             _rows.Insert(index, Enumerable.Repeat(string.Empty, _columns).ToList());
         }
-        public bool CanRemoveRow(int index) => index >= 0 && index < _rows.Count;
-        public void RemoveRow(int index) => _rows.RemoveAt(index);
-        public bool CanInsertColumn(int index) => index >= 0 && index <= _columns;
-        public void InsertColumn(int index)
-        {
-            foreach (var r in _rows) r.Insert(index, string.Empty);
-            _widths.Insert(index, 0.1);
-            _columns++;
-        }
-        public void RemoveColumn(int index) { foreach (var r in _rows) r.RemoveAt(index); _widths.RemoveAt(index); _columns--; }
-        public double GetColumnWidth(int column) => _widths[column];
         public void SetColumnWidth(int column, double width) => _widths[column] = width;
         public void MergeCells(TableMergedCell mergedCell) => _merged.Add(mergedCell);
-        public TableMergedCell GetMergedCell(int row, int column) =>
-            _merged.FirstOrDefault(m => row >= m.Top && row <= m.Bottom && column >= m.Left && column <= m.Right) ?? new TableMergedCell(row, column, row, column);
-        public void UnmergeCells(TableMergedCell mergedCell) => _merged.RemoveAll(m => m.Top == mergedCell.Top && m.Left == mergedCell.Left);
     }
 
     public partial class Document

@@ -15,11 +15,6 @@ namespace Autodesk.Revit.DB
             Move(e, translation);
         }
 
-        public static void MoveElements(Document document, ICollection<ElementId> elementIds, XYZ translation)
-        {
-            foreach (var id in elementIds) MoveElement(document, id, translation);
-        }
-
         private static void Move(Element e, XYZ translation)
         {
             e.Location?.Move(translation);
@@ -44,61 +39,6 @@ namespace Autodesk.Revit.DB
             if (e is Instance i && i.Transform != null) i.Transform = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin).Multiply(i.Transform);
         }
 
-        public static void RotateElements(Document document, ICollection<ElementId> elementIds, Line axis, double angle)
-        {
-            foreach (var id in elementIds) RotateElement(document, id, axis, angle);
-        }
-
-        public static ICollection<ElementId> CopyElement(Document document, ElementId elementId, XYZ translation) =>
-            CopyElements(document, new List<ElementId> { elementId }, translation);
-
-        /// <summary>Copies the elements (values, parameters, location) moved by <paramref name="translation"/>.</summary>
-        public static ICollection<ElementId> CopyElements(Document document, ICollection<ElementId> elementIds, XYZ translation)
-        {
-            var result = new List<ElementId>();
-            foreach (var id in elementIds)
-            {
-                var e = document.GetElement(id);
-                if (e == null) continue;
-                var c = Clone(e);
-                document.AddElement(c);
-                Move(c, translation);
-                result.Add(c.Id);
-            }
-            return result;
-        }
-
-        public static ICollection<ElementId> CopyElements(Document sourceDocument, ICollection<ElementId> elementsToCopy, Document destinationDocument, Transform transform, CopyPasteOptions options)
-        {
-            var result = new List<ElementId>();
-            foreach (var id in elementsToCopy)
-            {
-                var e = sourceDocument.GetElement(id);
-                if (e == null) continue;
-                var c = Clone(e);
-                destinationDocument.AddElement(c);
-                if (transform != null && !transform.IsIdentity) Move(c, transform.Origin);
-                result.Add(c.Id);
-            }
-            return result;
-        }
-
-        public static ICollection<ElementId> CopyElements(View sourceView, ICollection<ElementId> elementsToCopy, View destinationView, Transform additionalTransform, CopyPasteOptions options)
-        {
-            var result = new List<ElementId>();
-            foreach (var id in elementsToCopy)
-            {
-                var e = sourceView.Document.GetElement(id);
-                if (e == null) continue;
-                var c = Clone(e);
-                if (c.OwnerViewId == sourceView.Id) c.OwnerViewId = destinationView.Id;
-                destinationView.Document.AddElement(c);
-                if (additionalTransform != null && !additionalTransform.IsIdentity) Move(c, additionalTransform.Origin);
-                result.Add(c.Id);
-            }
-            return result;
-        }
-
         internal static void CopyOwned(Element owned, ElementId newViewId)
         {
             var c = Clone(owned);
@@ -115,42 +55,7 @@ namespace Autodesk.Revit.DB
             if (e.BoundingBox != null) c.BoundingBox = new BoundingBoxXYZ(e.BoundingBox.Min, e.BoundingBox.Max) { Transform = e.BoundingBox.Transform };
             return c;
         }
-
-        /// <summary>Mirrors the elements' locations across the plane (copies them when <paramref name="mirrorCopies"/>).</summary>
-        public static IList<ElementId> MirrorElements(Document document, ICollection<ElementId> elementIds, Plane plane, bool mirrorCopies)
-        {
-            var t = Transform.CreateReflection(plane);
-            var ids = mirrorCopies ? CopyElements(document, elementIds, XYZ.Zero).ToList() : elementIds.ToList();
-            foreach (var id in ids)
-            {
-                var e = document.GetElement(id);
-                if (e?.Location is LocationPoint lp) lp.Point = t.OfPoint(lp.Point);
-                else if (e?.Location is LocationCurve lc) lc.Curve = lc.Curve.CreateTransformed(t);
-                if (e is FamilyInstance fi) fi.Mirrored = !fi.Mirrored;
-            }
-            return mirrorCopies ? ids : new List<ElementId>();
-        }
-
-        public static void MirrorElement(Document document, ElementId elementId, Plane plane) =>
-            MirrorElements(document, new List<ElementId> { elementId }, plane, true);
-
-        public static bool CanMirrorElement(Document document, ElementId elementId) => document.GetElement(elementId) != null;
-        public static bool CanMirrorElements(Document document, ICollection<ElementId> ids) => ids.All(i => document.GetElement(i) != null);
     }
-
-    public partial class CopyPasteOptions
-    {
-        public CopyPasteOptions() { }
-        public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) { }
-    }
-
-    public partial interface IDuplicateTypeNamesHandler
-    {
-        DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args);
-    }
-
-    public enum DuplicateTypeAction { Abort = 0, UseDestinationTypes = 1 }
-    public partial class DuplicateTypeNamesHandlerArgs { }
 
     /// <summary>Geometry joins kept in the Document as ordered pairs (first element cuts the second).</summary>
     public static partial class JoinGeometryUtils
@@ -221,27 +126,13 @@ namespace Autodesk.Revit.DB
     {
         private static ForgeTypeId U(string n) => new ForgeTypeId("autodesk.unit.unit:" + n + "-1.0.1");
         public static ForgeTypeId Feet => U("feet");
-        public static ForgeTypeId Inches => U("inches");
-        public static ForgeTypeId FeetFractionalInches => U("feetFractionalInches");
-        public static ForgeTypeId FractionalInches => U("fractionalInches");
         public static ForgeTypeId Millimeters => U("millimeters");
-        public static ForgeTypeId Centimeters => U("centimeters");
-        public static ForgeTypeId Decimeters => U("decimeters");
         public static ForgeTypeId Meters => U("meters");
-        public static ForgeTypeId MetersCentimeters => U("metersCentimeters");
         public static ForgeTypeId SquareFeet => U("squareFeet");
-        public static ForgeTypeId SquareInches => U("squareInches");
-        public static ForgeTypeId SquareMillimeters => U("squareMillimeters");
-        public static ForgeTypeId SquareCentimeters => U("squareCentimeters");
         public static ForgeTypeId SquareMeters => U("squareMeters");
         public static ForgeTypeId CubicFeet => U("cubicFeet");
-        public static ForgeTypeId CubicInches => U("cubicInches");
-        public static ForgeTypeId CubicMillimeters => U("cubicMillimeters");
-        public static ForgeTypeId CubicCentimeters => U("cubicCentimeters");
         public static ForgeTypeId CubicMeters => U("cubicMeters");
-        public static ForgeTypeId Liters => U("liters");
         public static ForgeTypeId Degrees => U("degrees");
-        public static ForgeTypeId Radians => U("radians");
         public static ForgeTypeId General => U("general");
         public static ForgeTypeId Percentage => U("percentage");
         public static ForgeTypeId Custom => U("custom");
@@ -255,11 +146,7 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Volume => S("volume");
         public static ForgeTypeId Angle => S("angle");
         public static ForgeTypeId Number => new ForgeTypeId("autodesk.spec:spec.float64-2.0.0");
-        public static partial class Int { public static ForgeTypeId Integer => new ForgeTypeId("autodesk.spec:spec.int64-2.0.0"); }
         public static partial class String { public static ForgeTypeId Text => new ForgeTypeId("autodesk.spec:spec.string-2.0.0"); }
-        public static partial class Boolean { public static ForgeTypeId YesNo => new ForgeTypeId("autodesk.spec:spec.bool-1.0.0"); }
-        public static ForgeTypeId Currency => S("currency");
-        public static ForgeTypeId Slope => S("slope");
     }
 
     public static partial class GroupTypeId
@@ -267,12 +154,9 @@ namespace Autodesk.Revit.DB
         private static ForgeTypeId G(string n) => new ForgeTypeId("autodesk.parameter.group:" + n + "-1.0.0");
         public static ForgeTypeId Constraints => G("constraints");
         public static ForgeTypeId Geometry => G("geometry");
-        public static ForgeTypeId IdentityData => G("identityData");
         public static ForgeTypeId Data => G("data");
         public static ForgeTypeId Text => G("text");
         public static ForgeTypeId Materials => G("materials");
-        public static ForgeTypeId Graphics => G("graphics");
-        public static ForgeTypeId Phasing => G("phasing");
         public static ForgeTypeId General => G("general");
         public static ForgeTypeId Construction => G("construction");
         public static ForgeTypeId Dimensions => G("dimensions");
@@ -304,9 +188,6 @@ namespace Autodesk.Revit.DB
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
         public static double Convert(double value, ForgeTypeId currentUnitTypeId, ForgeTypeId desiredUnitTypeId) =>
             ConvertFromInternalUnits(ConvertToInternalUnits(value, currentUnitTypeId), desiredUnitTypeId);
-        public static bool IsUnit(ForgeTypeId id) => id != null && id.TypeId.StartsWith("autodesk.unit.unit:");
-        public static bool IsSymbol(ForgeTypeId id) => id != null && id.TypeId.StartsWith("autodesk.unit.symbol:");
-        public static string GetTypeCatalogStringForUnit(ForgeTypeId unitTypeId) => unitTypeId?.TypeId;
     }
 
     public static partial class LabelUtils
@@ -318,7 +199,5 @@ namespace Autodesk.Revit.DB
             string key = c >= 0 && d > c ? id.Substring(c + 1, d - c - 1) : id;
             return key.Length == 0 ? key : char.ToUpperInvariant(key[0]) + key.Substring(1);
         }
-        public static string GetLabelFor(BuiltInParameter p) => p.ToString();
-        public static string GetLabelFor(BuiltInCategory c) => Category.GetCategory(null, c)?.Name ?? c.ToString();
     }
 }

@@ -24,21 +24,15 @@ namespace Autodesk.Revit.DB
         public bool CropBoxVisible { get; set; }
         public Level GenLevel { get; set; }
         public bool IsTemplate { get; set; }
-        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
         public bool IsAssemblyView { get; set; }
         public bool CanBePrinted { get; set; } = true;
         public SketchPlane SketchPlane { get; set; }
         public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
-        public XYZ RightDirection { get; set; } = XYZ.BasisX;
-        public XYZ UpDirection { get; set; } = XYZ.BasisY;
         public XYZ Origin { get; set; } = XYZ.Zero;
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
-        public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Architectural;
         public string Title => ViewType + ": " + Name;
         public ElementId PrimaryViewId { get; set; } = ElementId.InvalidElementId;
-        public ElementId GetPrimaryViewId() => PrimaryViewId;
-        public bool IsCallout { get; set; }
         public bool CanViewBeDuplicated(ViewDuplicateOption option) => !IsTemplate && ViewType != ViewType.ProjectBrowser && ViewType != ViewType.SystemBrowser;
 
         // ---- visibility ----
@@ -46,14 +40,8 @@ namespace Autodesk.Revit.DB
         public void UnhideElements(ICollection<ElementId> elementIds) { foreach (var id in elementIds) _hidden.Remove(id.Value); }
         internal bool IsElementHidden(ElementId id) => _hidden.Contains(id.Value);
         public bool GetCategoryHidden(ElementId categoryId) => _hiddenCategories.Contains(categoryId.Value);
-        public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) _hiddenCategories.Add(categoryId.Value); else _hiddenCategories.Remove(categoryId.Value); }
-        public bool CanCategoryBeHidden(ElementId categoryId) => true;
 
-        public void HideElementsTemporary(ICollection<ElementId> ids) { foreach (var id in ids) _temporaryHidden.Add(id.Value); }
         public void IsolateElementsTemporary(ICollection<ElementId> ids) => _temporaryIsolated = new HashSet<long>(ids.Select(i => i.Value));
-        public void IsolateElementTemporary(ElementId id) => IsolateElementsTemporary(new[] { id });
-        public void DisableTemporaryViewMode(TemporaryViewMode mode) { _temporaryIsolated = null; _temporaryHidden.Clear(); }
-        public bool IsInTemporaryViewMode(TemporaryViewMode mode) => _temporaryIsolated != null || _temporaryHidden.Count > 0;
         public bool IsElementVisibleInTemporaryViewMode(TemporaryViewMode mode, ElementId id) =>
             !_temporaryHidden.Contains(id.Value) && (_temporaryIsolated == null || _temporaryIsolated.Contains(id.Value));
 
@@ -77,9 +65,6 @@ namespace Autodesk.Revit.DB
             _overrides.TryGetValue(elementId.Value, out var o) ? o : new OverrideGraphicSettings();
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings settings) => _overrides[elementId.Value] = settings;
         private Dictionary<long, OverrideGraphicSettings> _catOverrides = new Dictionary<long, OverrideGraphicSettings>();
-        public OverrideGraphicSettings GetCategoryOverrides(ElementId categoryId) =>
-            _catOverrides.TryGetValue(categoryId.Value, out var o) ? o : new OverrideGraphicSettings();
-        public void SetCategoryOverrides(ElementId categoryId, OverrideGraphicSettings settings) => _catOverrides[categoryId.Value] = settings;
 
         /// <summary>Copies the view (settings, hidden elements, overrides) as a new view in the document.</summary>
         public virtual ElementId Duplicate(ViewDuplicateOption option)
@@ -110,7 +95,7 @@ namespace Autodesk.Revit.DB
         internal protected override bool DependsOn(ElementId id) => base.DependsOn(id) || PrimaryViewId == id;
     }
 
-    public enum TemporaryViewMode { TemporaryHideIsolate = 1, RevealHiddenElements = 2, RevealConstraints = 3, WorksharingDisplay = 4, TemporaryViewProperties = 5 }
+    public enum TemporaryViewMode { TemporaryHideIsolate = 1 }
 
     public partial class TableView : View { }
 
@@ -133,7 +118,6 @@ namespace Autodesk.Revit.DB
         }
 
         public PlanViewRange GetViewRange() => _range;
-        public void SetViewRange(PlanViewRange range) => _range = range;
     }
 
     /// <summary>Plan view range: level ids and offsets (feet) per plane; default cut plane 4 ft above the view's level.</summary>
@@ -145,46 +129,18 @@ namespace Autodesk.Revit.DB
             { PlanViewPlane.TopClipPlane, 7.5 }, { PlanViewPlane.CutPlane, 4.0 }, { PlanViewPlane.BottomClipPlane, 0 }, { PlanViewPlane.ViewDepthPlane, 0 }, { PlanViewPlane.UnderlayBottom, 0 }
         };
         public static ElementId Current => new ElementId(-1L);
-        public static ElementId LevelAbove => new ElementId(-2L);
-        public static ElementId LevelBelow => new ElementId(-4L);
-        public static ElementId Unlimited => new ElementId(-3L);
         public ElementId GetLevelId(PlanViewPlane plane) => _levels.TryGetValue(plane, out var id) ? id : Current;
-        public void SetLevelId(PlanViewPlane plane, ElementId id) => _levels[plane] = id;
         public double GetOffset(PlanViewPlane plane) => _offsets.TryGetValue(plane, out var o) ? o : 0;
-        public void SetOffset(PlanViewPlane plane, double offset) => _offsets[plane] = offset;
     }
 
     public partial class ViewSection : View
     {
         public ViewSection() { ViewType = ViewType.Section; }
-        public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox)
-        {
-            var v = new ViewSection { CropBox = sectionBox, Origin = sectionBox.Transform.Origin, RightDirection = sectionBox.Transform.BasisX, UpDirection = sectionBox.Transform.BasisY, ViewDirection = sectionBox.Transform.BasisZ.Negate() };
-            v.ChangeTypeId(viewFamilyTypeId);
-            return document.AddElement(v);
-        }
     }
 
     public partial class View3D : View
     {
         public View3D() { ViewType = ViewType.ThreeD; ViewDirection = new XYZ(-1, 1, -1).Normalize(); }
-        public bool IsPerspective { get; set; }
-        public bool IsSectionBoxActive { get; set; }
-        private BoundingBoxXYZ _sectionBox;
-        public BoundingBoxXYZ GetSectionBox() => _sectionBox;
-        public void SetSectionBox(BoundingBoxXYZ box) { _sectionBox = box; IsSectionBoxActive = box != null; }
-        public bool IsLocked { get; set; }
-        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
-        {
-            var v = new View3D { Name = "{3D}" };
-            v.ChangeTypeId(viewFamilyTypeId);
-            return document.AddElement(v);
-        }
-    }
-
-    public partial class ViewDrafting : View
-    {
-        public ViewDrafting() { ViewType = ViewType.DraftingView; }
     }
 
     public partial class ViewSheet : View
@@ -193,7 +149,6 @@ namespace Autodesk.Revit.DB
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Sheets;
         private string _number = string.Empty;
         public string SheetNumber { get => _number; set => _number = value ?? string.Empty; }
-        public bool IsPlaceholder { get; set; }
 
         /// <summary>Creates a sheet numbered after the existing ones, with a title block instance when a type is given.</summary>
         public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
@@ -231,7 +186,6 @@ namespace Autodesk.Revit.DB
         private XYZ _center = XYZ.Zero;
         public XYZ GetBoxCenter() => _center;
         public void SetBoxCenter(XYZ center) => _center = center;
-        public Outline GetBoxOutline() => new Outline(_center - new XYZ(0.25, 0.25, 0), _center + new XYZ(0.25, 0.25, 0));
 
         public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId)
         {
@@ -265,7 +219,6 @@ namespace Autodesk.Revit.DB
     {
         public ViewFamilyType() { }
         public ViewFamily ViewFamily { get; set; } = ViewFamily.FloorPlan;
-        public ElementId DefaultTemplateId { get; set; } = ElementId.InvalidElementId;
     }
 
     public partial class OverrideGraphicSettings
@@ -280,20 +233,10 @@ namespace Autodesk.Revit.DB
         public ElementId ProjectionLinePatternId { get; private set; } = ElementId.InvalidElementId;
         public int ProjectionLineWeight { get; private set; } = -1;
         public Color CutLineColor { get; private set; } = Color.InvalidColorValue;
-        public ElementId CutLinePatternId { get; private set; } = ElementId.InvalidElementId;
         public int CutLineWeight { get; private set; } = -1;
         public Color SurfaceForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
         public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
         public bool IsSurfaceForegroundPatternVisible { get; private set; } = true;
-        public Color SurfaceBackgroundPatternColor { get; private set; } = Color.InvalidColorValue;
-        public ElementId SurfaceBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public bool IsSurfaceBackgroundPatternVisible { get; private set; } = true;
-        public Color CutForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
-        public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public bool IsCutForegroundPatternVisible { get; private set; } = true;
-        public Color CutBackgroundPatternColor { get; private set; } = Color.InvalidColorValue;
-        public ElementId CutBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public bool IsCutBackgroundPatternVisible { get; private set; } = true;
         public int Transparency { get; private set; }
         public bool Halftone { get; private set; }
         public ViewDetailLevel DetailLevel { get; private set; } = ViewDetailLevel.Undefined;
@@ -302,22 +245,11 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { ProjectionLinePatternId = id; return this; }
         public OverrideGraphicSettings SetProjectionLineWeight(int w) { ProjectionLineWeight = w; return this; }
         public OverrideGraphicSettings SetCutLineColor(Color c) { CutLineColor = c; return this; }
-        public OverrideGraphicSettings SetCutLinePatternId(ElementId id) { CutLinePatternId = id; return this; }
         public OverrideGraphicSettings SetCutLineWeight(int w) { CutLineWeight = w; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color c) { SurfaceForegroundPatternColor = c; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool v) { IsSurfaceForegroundPatternVisible = v; return this; }
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternColor(Color c) { SurfaceBackgroundPatternColor = c; return this; }
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternId(ElementId id) { SurfaceBackgroundPatternId = id; return this; }
-        public OverrideGraphicSettings SetSurfaceBackgroundPatternVisible(bool v) { IsSurfaceBackgroundPatternVisible = v; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternColor(Color c) { CutForegroundPatternColor = c; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternVisible(bool v) { IsCutForegroundPatternVisible = v; return this; }
-        public OverrideGraphicSettings SetCutBackgroundPatternColor(Color c) { CutBackgroundPatternColor = c; return this; }
-        public OverrideGraphicSettings SetCutBackgroundPatternId(ElementId id) { CutBackgroundPatternId = id; return this; }
-        public OverrideGraphicSettings SetCutBackgroundPatternVisible(bool v) { IsCutBackgroundPatternVisible = v; return this; }
         public OverrideGraphicSettings SetSurfaceTransparency(int t) { Transparency = t; return this; }
         public OverrideGraphicSettings SetHalftone(bool h) { Halftone = h; return this; }
-        public OverrideGraphicSettings SetDetailLevel(ViewDetailLevel d) { DetailLevel = d; return this; }
     }
 }

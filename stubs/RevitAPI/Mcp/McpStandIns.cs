@@ -11,11 +11,11 @@ using Autodesk.Revit.DB.Architecture;
 
 namespace Autodesk.Revit.DB
 {
-    public enum TagOrientation { Horizontal = 0, Vertical = 1, AnyModelDirection = 2 }
+    public enum TagOrientation { Horizontal = 0, Vertical = 1 }
 
     public enum TagMode { TM_ADDBY_CATEGORY = 0, TM_ADDBY_MULTICATEGORY = 1, TM_ADDBY_MATERIAL = 2 }
 
-    public enum ElementTypeGroup { WallType, FloorType, RoofType, CeilingType, TextNoteType, LinearDimensionType, ViewTypeFloorPlan, TitleBlock }
+    public enum ElementTypeGroup { WallType, FloorType, RoofType, CeilingType, TextNoteType, TitleBlock = 7 }
 
     /// <summary>A tag of one element, owned by a view.</summary>
     public partial class IndependentTag : Element
@@ -91,8 +91,6 @@ namespace Autodesk.Revit.DB
         public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId) =>
             _defaultTypes.TryGetValue(defaultTypeId, out var id) && GetElement(id) != null ? id : ElementId.InvalidElementId;
 
-        public void SetDefaultElementTypeId(ElementTypeGroup defaultTypeId, ElementId typeId) => _defaultTypes[defaultTypeId] = typeId;
-
         /// <summary>Model-building helper: one closed wall circuit on a level, as Revit's plan topology would find it.</summary>
         public PlanCircuit AddPlanCircuit(Level level, IList<Curve> boundary, double area)
         {
@@ -136,7 +134,6 @@ namespace Autodesk.Revit.DB
         public ElementId LevelId { get; }
         public IList<Curve> Boundary { get; }
         public double Area { get; }
-        public int SideNum => Boundary.Count;
         internal Room Room { get; set; }
 
         /// <summary>True when a room of this level stands inside the loop.</summary>

@@ -44,7 +44,6 @@ namespace Autodesk.Revit.DB
         private readonly InSessionViewSheetSet _inSession = new InSessionViewSheetSet();
         internal ViewSheetSetting(Document document) { _document = document; CurrentViewSheetSet = _inSession; }
 
-        public InSessionViewSheetSet InSession => _inSession;
         public IViewSheetSet CurrentViewSheetSet { get; set; }
 
         /// <summary>Keeps the edits made to the current saved set (in a transaction).</summary>

@@ -14,16 +14,10 @@ namespace Autodesk.Revit.UI
         Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
     }
 
-    public partial interface IExternalCommandAvailability
-    {
-        bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
-    }
-
     public partial class ExternalCommandData
     {
         public ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; set; }
-        public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
         public View View { get => Application?.ActiveUIDocument?.ActiveView; }
     }
 
@@ -37,7 +31,6 @@ namespace Autodesk.Revit.UI
         public UIApplication(Document document) : this(document.Application) { ActiveUIDocument = new UIDocument(document); }
 
         public Application Application { get; }
-        public AddInId ActiveAddInId { get; set; } = new AddInId(Guid.Empty);
         public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
         public bool IsValidObject => true;
 
@@ -62,14 +55,10 @@ namespace Autodesk.Revit.UI
         public bool CanPostCommand(RevitCommandId commandId) => commandId != null && commandId.CanHaveBinding;
 
         public event EventHandler<Autodesk.Revit.UI.Events.ViewActivatedEventArgs> ViewActivated;
-        public event EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs> Idling;
 
         /// <summary>Host helper: fires ViewActivated.</summary>
         public void RaiseViewActivated(View previous, View current) =>
             ViewActivated?.Invoke(this, new Autodesk.Revit.UI.Events.ViewActivatedEventArgs(current?.Document, previous, current));
-
-        /// <summary>Host helper: fires Idling once.</summary>
-        public void RaiseIdling() => Idling?.Invoke(this, new Autodesk.Revit.UI.Events.IdlingEventArgs());
     }
 
     public partial class UIDocument
@@ -99,40 +88,19 @@ namespace Autodesk.Revit.UI
             }
         }
 
-        public View ActiveGraphicalView => Document.ActiveView is View v && v.ViewType != ViewType.Schedule && v.ViewType != ViewType.ProjectBrowser ? v : null;
-
-        public int RefreshCount { get; private set; }
-        public void RefreshActiveView() => RefreshCount++;
-
         /// <summary>Elements last zoomed to by ShowElements.</summary>
         public ICollection<ElementId> ShownElementIds { get; private set; } = new List<ElementId>();
         public void ShowElements(ElementId elementId) => ShownElementIds = new List<ElementId> { elementId };
         public void ShowElements(ICollection<ElementId> elementIds) => ShownElementIds = elementIds.ToList();
         public void ShowElements(Element element) => ShowElements(element.Id);
         public void ShowElements(ElementSet elements) => ShownElementIds = elements.Select(e => e.Id).ToList();
-
-        public IList<UIView> GetOpenUIViews() => Document.ActiveView == null ? new List<UIView>() : new List<UIView> { new UIView(Document.ActiveView) };
     }
 
     public partial class UIView
     {
         internal UIView(View view) { ViewId = view.Id; }
         public ElementId ViewId { get; }
-        public void ZoomToFit() { }
-        public void ZoomAndCenterRectangle(XYZ corner1, XYZ corner2) { }
         public void Close() { }
-        public IList<XYZ> GetZoomCorners() => new List<XYZ> { XYZ.Zero, XYZ.Zero };
-    }
-
-    public partial class CategorySet : IEnumerable<Category>
-    {
-        private readonly List<Category> _items = new List<Category>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Category c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
-        public bool Contains(Category c) => _items.Contains(c);
-        public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 
     // ---------------- posted commands ----------------
@@ -146,10 +114,8 @@ namespace Autodesk.Revit.UI
         public int Id { get; }
         public string Name { get; }
         public bool CanHaveBinding => true;
-        public bool HasBinding => false;
         public static RevitCommandId LookupPostableCommandId(PostableCommand postableCommand) =>
             new RevitCommandId((int)postableCommand, "ID_" + (Enum.IsDefined(typeof(PostableCommand), postableCommand) ? postableCommand.ToString().ToUpperInvariant() : ((int)postableCommand).ToString()));
-        public static RevitCommandId LookupCommandId(string name) => string.IsNullOrEmpty(name) ? null : new RevitCommandId(-1, name);
         public override string ToString() => Name;
     }
 
@@ -161,7 +127,7 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
+    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2 }
 
     /// <summary>Raise() runs the handler on <see cref="HostApplication"/> at once; with <see cref="Deferred"/>
     /// set it waits until the host calls <see cref="RunPending"/> (as Revit runs it when idle).</summary>
@@ -187,8 +153,6 @@ namespace Autodesk.Revit.UI
             if (handler == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(handler));
             return new ExternalEvent(handler);
         }
-
-        public static ExternalEvent CreateJournalable(IExternalEventHandler handler) => Create(handler);
 
         public ExternalEventRequest Raise()
         {
@@ -232,39 +196,22 @@ namespace Autodesk.Revit.UI
 
     [Flags]
     public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
-    public enum TaskDialogIcon { TaskDialogIconNone = 0, TaskDialogIconWarning = 1, TaskDialogIconError = 2, TaskDialogIconInformation = 3, TaskDialogIconShield = 4 }
-    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8 }
 
-    /// <summary>Writes each dialog to the console. The answer is the next one the host queued
-    /// (<see cref="QueueAnswer"/>), else the first offered of Ok, Yes, Close, Cancel, No, Retry.</summary>
+    /// <summary>Writes each dialog to the console. The answer is the first offered of Ok, Yes, Close,
+    /// Cancel, No, Retry.</summary>
     public partial class TaskDialog
     {
-        private static readonly Queue<TaskDialogResult> _answers = new Queue<TaskDialogResult>();
-        private readonly Dictionary<TaskDialogCommandLinkId, string> _links = new Dictionary<TaskDialogCommandLinkId, string>();
 
         public TaskDialog(string title) { Title = title; }
         public string Title { get; set; }
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
-        public string ExpandedContent { get; set; }
-        public string FooterText { get; set; }
-        public string VerificationText { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.None;
         public TaskDialogResult DefaultButton { get; set; } = TaskDialogResult.None;
-        public TaskDialogIcon MainIcon { get; set; }
-        public bool AllowCancellation { get; set; } = true;
-        public bool TitleAutoPrefix { get; set; } = true;
-        public bool EnableMarqueeProgressBar { get; set; }
-        public bool WasVerificationChecked() => false;
-        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) => _links[id] = mainContent;
-        public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent, string supportingContent) => _links[id] = mainContent;
 
         /// <summary>Every dialog shown so far: title and text.</summary>
         public static IList<(string Title, string Text)> ShownDialogs { get; } = new List<(string, string)>();
-
-        /// <summary>Host helper: the answer the next dialog gets.</summary>
-        public static void QueueAnswer(TaskDialogResult result) { lock (_answers) _answers.Enqueue(result); }
 
         public TaskDialogResult Show()
         {
@@ -272,7 +219,6 @@ namespace Autodesk.Revit.UI
             var offered = new List<TaskDialogResult>();
             foreach (TaskDialogCommonButtons b in new[] { TaskDialogCommonButtons.Ok, TaskDialogCommonButtons.Yes, TaskDialogCommonButtons.Close, TaskDialogCommonButtons.Cancel, TaskDialogCommonButtons.No, TaskDialogCommonButtons.Retry })
                 if ((CommonButtons & b) != 0) offered.Add((TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), b.ToString()));
-            offered.AddRange(_links.Keys.Select(k => (TaskDialogResult)(int)k));
             if (offered.Count == 0) offered.Add(TaskDialogResult.Close);
             return Record(Title, text, offered);
         }
@@ -290,8 +236,6 @@ namespace Autodesk.Revit.UI
         {
             lock (ShownDialogs) ShownDialogs.Add((title, text));
             Console.WriteLine("[TaskDialog] " + title + ": " + text);
-            lock (_answers)
-                if (_answers.Count > 0) return _answers.Dequeue();
             return offered[0];
         }
     }
@@ -299,8 +243,8 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing = 0, Element = 1, PointOnElement = 2, Edge = 3, Face = 4, LinkedElement = 5, Subelement = 6 }
-    public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32, Perpendicular = 128, Tangents = 256, Quadrants = 512, Points = 1024, CenterMarks = 2048 }
+    public enum ObjectType { Nothing = 0, Element = 1, Edge = 3, Face = 4 }
+    public enum ObjectSnapTypes { None = 0, Endpoints = 1, Points = 1024 }
 
     public partial interface ISelectionFilter
     {
@@ -325,10 +269,6 @@ namespace Autodesk.Revit.UI.Selection
         public IList<Reference> GetReferences() => _selected.Select(id => _document.GetElement(id)).Where(e => e != null).Select(e => new Reference(e)).ToList();
         public void SetReferences(IList<Reference> references) => _selected = references.Select(r => r.ElementId).ToList();
 
-        /// <summary>Host helper: references the user will pick (in order).</summary>
-        public void QueuePick(params Reference[] references) => _picks.AddRange(references);
-        /// <summary>Host helper: elements the user will pick (in order).</summary>
-        public void QueuePick(params Element[] elements) => _picks.AddRange(elements.Select(e => new Reference(e)));
         /// <summary>Host helper: points the user will click (in order).</summary>
         public void QueuePoint(params XYZ[] points) { foreach (var p in points) _points.Enqueue(p); }
 

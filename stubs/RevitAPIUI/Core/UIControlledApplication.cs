@@ -15,14 +15,6 @@ namespace Autodesk.Revit.UI
 
     public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
 
-    public partial class AddInId
-    {
-        public AddInId(Guid guid) { Guid = guid; }
-        public Guid Guid { get; }
-        public Guid GetGUID() => Guid;
-        public string GetAddInName() => string.Empty;
-    }
-
     public partial class UIControlledApplication
     {
         /// <summary>Name of the built-in tab used by CreateRibbonPanel(name).</summary>
@@ -34,7 +26,6 @@ namespace Autodesk.Revit.UI
         public UIControlledApplication(ControlledApplication controlledApplication) { ControlledApplication = controlledApplication; }
 
         public ControlledApplication ControlledApplication { get; }
-        public AddInId ActiveAddInId { get; set; } = new AddInId(Guid.Empty);
         public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
         public bool IsLateAddinLoading => ControlledApplication.IsLateAddinLoading;
 
@@ -71,8 +62,6 @@ namespace Autodesk.Revit.UI
         }
 
         public event EventHandler<Autodesk.Revit.UI.Events.ViewActivatedEventArgs> ViewActivated;
-        public event EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs> Idling;
-        public event EventHandler<Autodesk.Revit.UI.Events.ApplicationClosingEventArgs> ApplicationClosing;
     }
 
     // ---------------- ribbon ----------------
@@ -87,7 +76,6 @@ namespace Autodesk.Revit.UI
         public string Title { get; set; }
         public bool Visible { get; set; } = true;
         public bool Enabled { get; set; } = true;
-        public int SeparatorCount { get; private set; }
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
@@ -97,14 +85,10 @@ namespace Autodesk.Revit.UI
             return item;
         }
 
-        public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2) => new List<RibbonItem> { AddItem(item1), AddItem(item2) };
-        public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2, RibbonItemData item3) => new List<RibbonItem> { AddItem(item1), AddItem(item2), AddItem(item3) };
-        public void AddSeparator() => SeparatorCount++;
-        public void AddSlideOut() { }
         public IList<RibbonItem> GetItems() => _items.ToList();
     }
 
-    public enum RibbonItemType { PushButton = 0, PulldownButton = 1, SplitButton = 2, ToggleButton = 3, RadioButtonGroup = 4, ComboBoxMember = 5, ComboBox = 6, TextBox = 7 }
+    public enum RibbonItemType { PushButton = 0, PulldownButton = 1, SplitButton = 2, ComboBox = 6, TextBox = 7 }
 
     public abstract partial class RibbonItemData
     {
@@ -114,9 +98,6 @@ namespace Autodesk.Revit.UI
         public string LongDescription { get; set; }
         public System.Windows.Media.ImageSource ToolTipImage { get; set; }
         internal abstract RibbonItem CreateItem();
-        private ContextualHelp _help;
-        public void SetContextualHelp(ContextualHelp help) => _help = help;
-        public ContextualHelp GetContextualHelp() => _help;
     }
 
     public abstract partial class ButtonData : RibbonItemData
@@ -150,15 +131,6 @@ namespace Autodesk.Revit.UI
         public SplitButtonData(string name, string text) : base(name, text) { }
         internal override RibbonItem CreateItem() => new SplitButton(this);
     }
-
-    public partial class ContextualHelp
-    {
-        public ContextualHelp(ContextualHelpType helpType, string helpPath) { HelpType = helpType; HelpPath = helpPath; }
-        public ContextualHelpType HelpType { get; }
-        public string HelpPath { get; }
-    }
-
-    public enum ContextualHelpType { None = 0, Url = 1, ContextId = 2, ChmFile = 3 }
 
     public partial class RibbonItem
     {
@@ -198,16 +170,12 @@ namespace Autodesk.Revit.UI
     {
         private readonly List<PushButton> _buttons = new List<PushButton>();
         internal PulldownButton(ButtonData data) : base(data, RibbonItemType.PulldownButton) { }
-        public PushButton AddPushButton(PushButtonData data) { var b = new PushButton(data); _buttons.Add(b); return b; }
-        public void AddSeparator() { }
         public IList<PushButton> GetItems() => _buttons.ToList();
     }
 
     public partial class SplitButton : PulldownButton
     {
         internal SplitButton(SplitButtonData data) : base(data) { }
-        public bool IsSynchronizedWithCurrentItem { get; set; } = true;
-        public PushButton CurrentButton { get; set; }
     }
 }
 
@@ -223,11 +191,4 @@ namespace Autodesk.Revit.UI.Events
         public Autodesk.Revit.DB.View PreviousActiveView { get; }
         public Autodesk.Revit.DB.View CurrentActiveView { get; }
     }
-
-    public partial class IdlingEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs
-    {
-        public void SetRaiseWithoutDelay() { }
-    }
-
-    public partial class ApplicationClosingEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs { }
 }
