@@ -13,41 +13,16 @@ namespace Autodesk.Revit.ApplicationServices
         public Application() { }
         public string VersionNumber { get; set; } = "2025";
         public string VersionName { get; set; } = "Autodesk Revit 2025";
-        public string VersionBuild { get; set; } = "25.0.0.0";
-        public LanguageType Language { get; set; } = LanguageType.English_USA;
         public double ShortCurveTolerance => 0.00256026455729167;
-        public bool IsValidObject => true;
 
         /// <summary>Documents the host has open (tests/example add them).</summary>
         public IList<Document> OpenDocuments { get; } = new List<Document>();
-        public DocumentSet Documents { get { var s = new DocumentSet(); foreach (var d in OpenDocuments) s.Insert(d); return s; } }
-
-        public event EventHandler<Autodesk.Revit.DB.Events.DocumentOpenedEventArgs> DocumentOpened;
     }
-
-    public partial class DocumentSet : IEnumerable<Document>
-    {
-        private readonly List<Document> _items = new List<Document>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Document d) { if (_items.Contains(d)) return false; _items.Add(d); return true; }
-        public IEnumerator<Document> GetEnumerator() => _items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _items.GetEnumerator();
-    }
-
-    public enum LanguageType { Unknown = -1, English_USA = 0, French = 3, Korean = 9 }
 
     /// <summary>The application seen at start-up; Raise* methods let the host fire its events.</summary>
     public partial class ControlledApplication
     {
-        public ControlledApplication() : this(new Application()) { }
-        public ControlledApplication(Application application) { Application = application; }
         internal Application Application { get; }
-        public string VersionNumber => Application.VersionNumber;
-        public string VersionName => Application.VersionName;
-        public string VersionBuild => Application.VersionBuild;
-        public LanguageType Language => Application.Language;
-        public bool IsLateAddinLoading { get; set; }
 
         public event EventHandler<Autodesk.Revit.DB.Events.DocumentOpenedEventArgs> DocumentOpened;
     }
@@ -58,8 +33,6 @@ namespace Autodesk.Revit.DB.Events
     public partial class RevitAPIEventArgs : EventArgs
     {
         public bool Cancellable { get; protected set; }
-        private bool _cancelled;
-        public void Cancel() { if (Cancellable) _cancelled = true; }
     }
 
     public partial class RevitAPIPreDocEventArgs : RevitAPIEventArgs
@@ -89,24 +62,16 @@ namespace Autodesk.Revit.Exceptions
     // so that code catching either kind behaves as with Revit.
     public partial class ApplicationException : System.ApplicationException
     {
-        public ApplicationException() { }
-        public ApplicationException(string message) : base(message) { }
-        public ApplicationException(string message, Exception inner) : base(message, inner) { }
     }
 
     public partial class ArgumentException : System.ArgumentException
     {
-        public ArgumentException() { }
         public ArgumentException(string message) : base(message) { }
-        public ArgumentException(string message, string paramName) : base(message, paramName) { }
-        public ArgumentException(string message, Exception inner) : base(message, inner) { }
     }
 
     public partial class ArgumentNullException : System.ArgumentNullException
     {
-        public ArgumentNullException() { }
         public ArgumentNullException(string paramName) : base(paramName) { }
-        public ArgumentNullException(string paramName, string message) : base(paramName, message) { }
     }
 
     public partial class ArgumentOutOfRangeException : System.ArgumentOutOfRangeException
@@ -124,14 +89,11 @@ namespace Autodesk.Revit.Exceptions
 
     public partial class InvalidOperationException : System.InvalidOperationException
     {
-        public InvalidOperationException() { }
         public InvalidOperationException(string message) : base(message) { }
-        public InvalidOperationException(string message, Exception inner) : base(message, inner) { }
     }
 
     public partial class ModificationOutsideTransactionException : InvalidOperationException
     {
-        public ModificationOutsideTransactionException() { }
         public ModificationOutsideTransactionException(string message) : base(message) { }
     }
 
@@ -176,10 +138,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal Schema(Guid guid) { GUID = guid; }
         public Guid GUID { get; }
         public string SchemaName { get; internal set; }
-        public string VendorId { get; internal set; }
         public AccessLevel ReadAccessLevel { get; internal set; } = AccessLevel.Public;
         public AccessLevel WriteAccessLevel { get; internal set; } = AccessLevel.Public;
-        public bool IsValidObject => true;
         internal List<Field> _fields = new List<Field>();
         public Field GetField(string fieldName) => _fields.FirstOrDefault(f => f.FieldName == fieldName);
         public static Schema Lookup(Guid guid) { lock (_registry) return _registry.TryGetValue(guid, out var s) ? s : null; }
@@ -224,12 +184,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Entity(Guid schemaGuid) { Schema = Schema.Lookup(schemaGuid); }
         public Schema Schema { get; }
         public bool IsValid() => Schema != null;
-        public bool IsValidObject => true;
 
         public T Get<T>(string fieldName) => _values.TryGetValue(fieldName, out var v) && v is T t ? t : default;
-        public T Get<T>(Field field) => Get<T>(field.FieldName);
-        public T Get<T>(string fieldName, ForgeTypeId unitTypeId) => Get<T>(fieldName);
-        public T Get<T>(Field field, ForgeTypeId unitTypeId) => Get<T>(field.FieldName);
 
         public void Set<T>(string fieldName, T value)
         {
@@ -239,7 +195,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public void Set<T>(Field field, T value) => Set(field.FieldName, value);
         public void Set<T>(string fieldName, T value, ForgeTypeId unitTypeId) => Set(fieldName, value);
         public void Set<T>(Field field, T value, ForgeTypeId unitTypeId) => Set(field.FieldName, value);
-        public void Clear(string fieldName) => _values.Remove(fieldName);
     }
 }
 
@@ -279,7 +234,6 @@ namespace Autodesk.Revit.Creation
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) => Place(location, symbol, null, null, structuralType);
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) => Place(location, symbol, null, level, structuralType);
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, StructuralType structuralType) => Place(location, symbol, host, null, structuralType);
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) => Place(location, symbol, host, level, structuralType);
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, XYZ referenceDirection, Element host, StructuralType structuralType)
         {
@@ -287,33 +241,17 @@ namespace Autodesk.Revit.Creation
             fi.HandOrientation = referenceDirection.Normalize();
             return fi;
         }
-        public FamilyInstance NewFamilyInstance(XYZ origin, FamilySymbol symbol, View specView) => Place(origin, symbol, null, null, StructuralType.NonStructural, specView);
         public FamilyInstance NewFamilyInstance(Curve curve, FamilySymbol symbol, Level level, StructuralType structuralType)
         {
             var fi = Place(curve.Evaluate(0.5, true), symbol, null, level, structuralType);
             fi.Location = new LocationCurve(curve);
             return fi;
         }
-        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol)
-        {
-            var fi = Place(location, symbol, _document.GetElement(reference), null, StructuralType.NonStructural);
-            fi.HostFace = reference;
-            fi.HandOrientation = referenceDirection.Normalize();
-            return fi;
-        }
-        public FamilyInstance NewFamilyInstance(Face face, XYZ location, XYZ referenceDirection, FamilySymbol symbol) =>
-            NewFamilyInstance(face.Reference, location, referenceDirection, symbol);
 
         /// <summary>Rectangular wall opening between two corner points.</summary>
         public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
         {
             var op = new Opening { Host = wall, IsRectBoundary = true, BoundaryRect = new List<XYZ> { pntStart, pntEnd }, LevelId = wall.LevelId };
-            return _document.AddElement(op);
-        }
-
-        public Opening NewOpening(Element hostElement, CurveArray profile, bool bPerpendicularFace)
-        {
-            var op = new Opening { Host = hostElement, IsRectBoundary = false, BoundaryCurves = profile, LevelId = hostElement?.LevelId ?? ElementId.InvalidElementId };
             return _document.AddElement(op);
         }
 
@@ -329,16 +267,6 @@ namespace Autodesk.Revit.Creation
             if (type != null) dim.ChangeTypeId(type.Id);
             return _document.AddElement(dim);
         }
-
-        public Autodesk.Revit.DB.Architecture.Room NewRoom(Level level, UV point)
-        {
-            int n = _document.Elements.OfType<Autodesk.Revit.DB.Architecture.Room>().Count() + 1;
-            var room = new Autodesk.Revit.DB.Architecture.Room { LevelId = level?.Id ?? ElementId.InvalidElementId, Location = new LocationPoint(new XYZ(point.U, point.V, level?.Elevation ?? 0)) };
-            _document.AddElement(room);
-            room.Number = n.ToString();
-            room.Name = "Room";
-            return room;
-        }
     }
 }
 
@@ -346,7 +274,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class CurveElement : Element
     {
-        public SketchPlane SketchPlane { get; set; }
     }
 
     public partial class ModelCurve : CurveElement { public ModelCurve() { } protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Lines; }

@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class SpatialElement : Element
     {
-        public SpatialElement() { }
         private readonly Dictionary<SpatialElementBoundaryLocation, IList<IList<BoundarySegment>>> _boundaries =
             new Dictionary<SpatialElementBoundaryLocation, IList<IList<BoundarySegment>>>();
 
@@ -124,7 +123,6 @@ namespace Autodesk.Revit.DB.Plumbing
 {
     public partial class Pipe : Element
     {
-        public Pipe() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_PipeCurves;
     }
 }
@@ -133,6 +131,5 @@ namespace Autodesk.Revit.DB.Electrical
 {
     public partial class Wire : Element
     {
-        public Wire() { }
     }
 }

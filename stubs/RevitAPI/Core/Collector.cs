@@ -28,13 +28,6 @@ namespace Autodesk.Revit.DB
             _source = document.Elements.Where(e => view.IsElementVisible(e));
         }
 
-        public FilteredElementCollector(Document document, ICollection<ElementId> elementIds) : this(document)
-        {
-            if (elementIds == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(elementIds));
-            var set = new HashSet<long>(elementIds.Select(i => i.Value));
-            _source = document.Elements.Where(e => set.Contains(e.Id.Value));
-        }
-
         private FilteredElementCollector Where(Func<Element, bool> predicate)
         {
             var src = _source;
@@ -64,28 +57,6 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public partial class FilteredElementIterator : IEnumerator<Element>
-    {
-        private readonly IEnumerator<Element> _e;
-        internal FilteredElementIterator(IList<Element> items) { _e = items.GetEnumerator(); }
-        public Element Current => _e.Current;
-        object IEnumerator.Current => _e.Current;
-        public bool MoveNext() => _e.MoveNext();
-        public void Reset() => _e.Reset();
-        public void Dispose() { }
-    }
-
-    public partial class FilteredElementIdIterator : IEnumerator<ElementId>
-    {
-        private readonly IEnumerator<ElementId> _e;
-        internal FilteredElementIdIterator(IList<ElementId> items) { _e = items.GetEnumerator(); }
-        public ElementId Current => _e.Current;
-        object IEnumerator.Current => _e.Current;
-        public bool MoveNext() => _e.MoveNext();
-        public void Reset() => _e.Reset();
-        public void Dispose() { }
-    }
-
     // ---------------- filters ----------------
 
     public abstract partial class ElementFilter : IDisposable
@@ -94,8 +65,6 @@ namespace Autodesk.Revit.DB
         public bool Inverted { get; }
         protected abstract bool Matches(Element element);
         public bool PassesFilter(Element element) => element != null && Matches(element) != Inverted;
-        public bool PassesFilter(Document document, ElementId elementId) => PassesFilter(document.GetElement(elementId));
-        public bool IsValidObject => true;
         public void Dispose() { }
     }
 
@@ -113,14 +82,11 @@ namespace Autodesk.Revit.DB
     {
         protected readonly List<ElementFilter> _filters;
         protected ElementLogicalFilter(IEnumerable<ElementFilter> filters) { _filters = filters.ToList(); }
-        public IList<ElementFilter> GetFilters() => _filters.ToList();
-        public void AddFilter(ElementFilter filter) => _filters.Add(filter);
     }
 
     public partial class LogicalAndFilter : ElementLogicalFilter
     {
         public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2) : base(new[] { filter1, filter2 }) { }
-        public LogicalAndFilter(IList<ElementFilter> filters) : base(filters) { }
         protected override bool Matches(Element e) => _filters.All(f => f.PassesFilter(e));
     }
 

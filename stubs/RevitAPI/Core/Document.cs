@@ -126,9 +126,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Revit recomputes the model; here nothing is derived, so nothing happens.</summary>
         public void Regenerate() { }
 
-        public void Close() { IsValidObject = false; }
         public bool Close(bool saveModified) { IsValidObject = false; return true; }
-        public void Save() { IsModified = false; }
         public void Dispose() { }
 
         // ---- geometry joins (JoinGeometryUtils); the first id cuts the second ----

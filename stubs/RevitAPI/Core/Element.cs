@@ -61,7 +61,6 @@ namespace Autodesk.Revit.DB
         }
 
         public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
-        public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
         public Parameter get_Parameter(BuiltInParameter parameterId) =>
             _parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameterId && parameterId != BuiltInParameter.INVALID);
@@ -150,7 +149,6 @@ namespace Autodesk.Revit.DB
     public partial class ElementType : Element
     {
         public ElementType() { }
-        public ElementType(Document document) : base(document) { }
         public string FamilyName { get; set; } = string.Empty;
 
         /// <summary>Copies the type (its name and parameters) into a new element of the same class.</summary>
@@ -211,7 +209,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId GroupTypeId { get; set; } = new ForgeTypeId();
         public ForgeTypeId GetDataType() => TypeId;
         public ForgeTypeId GetGroupTypeId() => GroupTypeId;
-        public ForgeTypeId GetTypeId() => TypeId;
     }
 
     public partial class InternalDefinition : Definition
@@ -219,14 +216,12 @@ namespace Autodesk.Revit.DB
         public InternalDefinition(string name, BuiltInParameter builtInParameter) : base(name) { BuiltInParameter = builtInParameter; }
         public BuiltInParameter BuiltInParameter { get; }
         public ElementId Id => BuiltInParameter != BuiltInParameter.INVALID ? new ElementId(BuiltInParameter) : ElementId.InvalidElementId;
-        public bool Visible { get; set; } = true;
     }
 
     public partial class ExternalDefinition : Definition
     {
         public ExternalDefinition(string name, Guid guid) : base(name) { GUID = guid; }
         public Guid GUID { get; }
-        public bool Visible { get; set; } = true;
         public string Description { get; set; } = string.Empty;
     }
 
@@ -273,8 +268,6 @@ namespace Autodesk.Revit.DB
                 default: return null;
             }
         }
-
-        public string AsValueString(FormatOptions options) => AsValueString();
 
         public bool Set(double value) => SetChecked(StorageType.Double, value);
         public bool Set(int value) => SetChecked(StorageType.Integer, value);
@@ -323,24 +316,9 @@ namespace Autodesk.Revit.DB
     public partial class ParameterSet : IEnumerable<Parameter>
     {
         private readonly List<Parameter> _items = new List<Parameter>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(Parameter p) { if (_items.Contains(p)) return false; _items.Add(p); return true; }
-        public bool Contains(Parameter p) => _items.Contains(p);
-        public void Clear() => _items.Clear();
         public IEnumerator<Parameter> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-    }
-
-    public partial class ParameterSetIterator : IEnumerator<Parameter>
-    {
-        private readonly IEnumerator<Parameter> _inner;
-        internal ParameterSetIterator(IEnumerable<Parameter> items) { _inner = items.GetEnumerator(); }
-        public Parameter Current => _inner.Current;
-        object IEnumerator.Current => _inner.Current;
-        public bool MoveNext() => _inner.MoveNext();
-        public void Reset() => _inner.Reset();
-        public void Dispose() => _inner.Dispose();
     }
 
     // ---------------- categories ----------------
@@ -363,7 +341,6 @@ namespace Autodesk.Revit.DB
         public string Name { get; set; }
         public BuiltInCategory BuiltInCategory { get; }
         public CategoryType CategoryType { get; set; }
-        public Category Parent { get; set; }
         public Material Material { get; set; }
 
         public CategoryNameMap SubCategories
@@ -416,12 +393,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document _document;
         internal Categories(Document document) { _document = document; }
-        public int Size => All().Count;
-        public bool IsEmpty => false;
-        public Category get_Item(BuiltInCategory c) => Category.GetCategory(_document, c);
-        public Category get_Item(string name) => All().FirstOrDefault(c => c.Name == name);
-        public Category get_Item(ElementId id) => Category.GetCategory(_document, id);
-        public bool Contains(string name) => get_Item(name) != null;
         private List<Category> All() =>
             Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>().Where(c => c != BuiltInCategory.INVALID)
                 .Select(c => Category.GetCategory(_document, c)).ToList();
@@ -432,11 +403,7 @@ namespace Autodesk.Revit.DB
     public partial class CategoryNameMap : IEnumerable<Category>
     {
         private readonly Dictionary<string, Category> _items = new Dictionary<string, Category>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(string key, Category c) { if (_items.ContainsKey(key)) return false; _items[key] = c; return true; }
-        public bool Contains(string key) => _items.ContainsKey(key);
-        public Category get_Item(string key) => _items.TryGetValue(key, out var c) ? c : null;
         public IEnumerator<Category> GetEnumerator() => _items.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -448,10 +415,7 @@ namespace Autodesk.Revit.DB
         private readonly List<Element> _items = new List<Element>();
         public ElementSet() { }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
-        public bool Contains(Element e) => _items.Contains(e);
-        public void Clear() => _items.Clear();
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
@@ -466,7 +430,6 @@ namespace Autodesk.Revit.DB
 
     public partial class LocationPoint : Location
     {
-        public LocationPoint() { }
         public LocationPoint(XYZ point, double rotation = 0) { Point = point; Rotation = rotation; }
         public XYZ Point { get; set; } = XYZ.Zero;
         /// <summary>Rotation about Z in radians.</summary>

@@ -29,7 +29,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Grid : Element
     {
-        public Grid() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Grids;
         public Curve Curve { get; set; }
 
@@ -48,7 +47,6 @@ namespace Autodesk.Revit.DB
 
     public partial class SketchPlane : Element
     {
-        public SketchPlane() { }
         public Plane Plane { get; set; } = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero);
         public static SketchPlane Create(Document document, Plane plane) => document.AddElement(new SketchPlane { Plane = plane });
         public static SketchPlane Create(Document document, ElementId levelId)
@@ -60,18 +58,11 @@ namespace Autodesk.Revit.DB
 
     public partial class Sketch : Element
     {
-        public Sketch() { }
-        public CurveArrArray Profile { get; set; } = new CurveArrArray();
-        public SketchPlane SketchPlane { get; set; }
     }
 
     public partial class GraphicsStyle : Element
     {
-        public GraphicsStyle() { }
-        public GraphicsStyleType GraphicsStyleType { get; set; } = GraphicsStyleType.Projection;
     }
-
-    public enum GraphicsStyleType { Projection = 1, Cut = 2 }
 
     public partial class Color
     {
@@ -92,8 +83,6 @@ namespace Autodesk.Revit.DB
         public Color Color { get; set; } = new Color(127, 127, 127);
         public string MaterialClass { get; set; } = string.Empty;
         public int Transparency { get; set; }
-        public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color SurfaceForegroundPatternColor { get; set; } = new Color(0, 0, 0);
 
         public static ElementId Create(Document document, string name)
         {
@@ -114,16 +103,12 @@ namespace Autodesk.Revit.DB
     public partial class FillPattern
     {
         public FillPattern() { }
-        public FillPattern(string name, FillPatternTarget target, FillPatternHostOrientation orientation) { Name = name; Target = target; }
         public string Name { get; set; } = string.Empty;
         public FillPatternTarget Target { get; set; } = FillPatternTarget.Drafting;
     }
 
-    public enum FillPatternHostOrientation { ToView = 0 }
-
     public partial class FillPatternElement : Element
     {
-        public FillPatternElement() { }
         private FillPattern _pattern = new FillPattern();
         public FillPattern GetFillPattern() => _pattern;
         public void SetFillPattern(FillPattern pattern) { _pattern = pattern; Name = pattern.Name; }
@@ -142,15 +127,12 @@ namespace Autodesk.Revit.DB
 
     public partial class LinePatternElement : Element
     {
-        public LinePatternElement() { }
     }
 
     // ---------------- host objects ----------------
 
     public partial class HostObject : Element
     {
-        public HostObject() { }
-
         /// <summary>Instances hosted by this element (doors, windows, openings...).</summary>
         public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts)
         {
@@ -173,7 +155,6 @@ namespace Autodesk.Revit.DB
 
     public partial class HostObjAttributes : ElementType
     {
-        public HostObjAttributes() { }
         private CompoundStructure _structure;
         public CompoundStructure GetCompoundStructure() => _structure?.Copy();
         public void SetCompoundStructure(CompoundStructure structure) => _structure = structure?.Copy();
@@ -281,7 +262,6 @@ namespace Autodesk.Revit.DB
 
     public partial class CompoundStructureLayer
     {
-        public CompoundStructureLayer() { }
         public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)
         {
             Width = width; Function = function; MaterialId = materialId;
@@ -310,9 +290,6 @@ namespace Autodesk.Revit.DB
         public static CompoundStructure CreateSingleLayerCompoundStructure(MaterialFunctionAssignment function, double width, ElementId materialId) =>
             CreateSimpleCompoundStructure(new List<CompoundStructureLayer> { new CompoundStructureLayer(width, function, materialId) });
 
-        public static CompoundStructure CreateSingleLayerCompoundStructure(double sampleHeight, MaterialFunctionAssignment function, double width, ElementId materialId) =>
-            CreateSingleLayerCompoundStructure(function, width, materialId);
-
         public IList<CompoundStructureLayer> GetLayers() => _layers.Select(l => l.Copy()).ToList();
 
         /// <summary>Replaces the layers; the core becomes the structure layers (all layers when none).</summary>
@@ -330,11 +307,6 @@ namespace Autodesk.Revit.DB
         public int GetFirstCoreLayerIndex() => _firstCore;
         public int GetLastCoreLayerIndex() => _lastCore;
         public int StructuralMaterialIndex { get; set; } = -1;
-        public bool IsValid(Document doc, out IDictionary<int, CompoundStructureError> errMap, out IDictionary<int, int> twoLayerErrorsMap)
-        {
-            errMap = new Dictionary<int, CompoundStructureError>(); twoLayerErrorsMap = new Dictionary<int, int>();
-            return _layers.All(l => l.Width >= 0);
-        }
         internal CompoundStructure Copy()
         {
             var c = new CompoundStructure { _layers = _layers.Select(l => l.Copy()).ToList(), _firstCore = _firstCore, _lastCore = _lastCore, StructuralMaterialIndex = StructuralMaterialIndex };
@@ -342,13 +314,10 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum CompoundStructureError { None = 0 }
-
     public partial class Floor : HostObject
     {
         public Floor() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Floors;
-        public FloorType FloorType => Document?.GetElement(GetTypeId()) as FloorType;
         public IList<CurveLoop> Profile { get; set; } = new List<CurveLoop>();
 
         public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
@@ -384,7 +353,6 @@ namespace Autodesk.Revit.DB
 
     public partial class CeilingType : HostObjAttributes
     {
-        public CeilingType() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Ceilings;
     }
 
@@ -392,7 +360,6 @@ namespace Autodesk.Revit.DB
     {
         public RoofBase() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Roofs;
-        public RoofType RoofType => Document?.GetElement(GetTypeId()) as RoofType;
     }
 
     public partial class FootPrintRoof : RoofBase { public FootPrintRoof() { } }
@@ -400,7 +367,6 @@ namespace Autodesk.Revit.DB
 
     public partial class RoofType : HostObjAttributes
     {
-        public RoofType() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Roofs;
     }
 
@@ -412,14 +378,11 @@ namespace Autodesk.Revit.DB
         public Category FamilyCategory { get; set; }
         public bool IsEditable { get; set; } = true;
         public bool IsInPlace { get; set; }
-        public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
 
         /// <summary>Ids of the FamilySymbols whose Family is this one.</summary>
         public ISet<ElementId> GetFamilySymbolIds() =>
             new HashSet<ElementId>(Document?.Elements.OfType<FamilySymbol>().Where(s => s.Family?.Id == Id).Select(s => s.Id) ?? Enumerable.Empty<ElementId>());
     }
-
-    public enum FamilyPlacementType { Invalid = -1, OneLevelBased = 0, Adaptive = 8 }
 
     public partial class FamilySymbol : ElementType
     {
@@ -434,7 +397,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Instance : Element
     {
-        public Instance() { }
         public Transform Transform { get; set; }
         /// <summary>The placement transform: stored, or built from the location point and its rotation.</summary>
         public virtual Transform GetTransform()
@@ -474,7 +436,6 @@ namespace Autodesk.Revit.DB
         public override Category Category { get => base.Category ?? _symbol?.Category; set => base.Category = value; }
 
         public Element Host { get; set; }
-        public Reference HostFace { get; set; }
         public StructuralType StructuralType { get; set; } = StructuralType.NonStructural;
         public Autodesk.Revit.DB.Architecture.Room Room { get; set; }
         public Autodesk.Revit.DB.Architecture.Room FromRoom { get; set; }
@@ -524,10 +485,7 @@ namespace Autodesk.Revit.DB
 
     public partial class RevitLinkType : ElementType
     {
-        public RevitLinkType() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_RvtLinks;
-        public static bool IsLoaded(Document document, ElementId typeId) =>
-            document.Elements.OfType<RevitLinkInstance>().Any(i => i.GetTypeId() == typeId && i.LinkDocument != null);
     }
 
     public partial class RevitLinkInstance : Instance
@@ -552,9 +510,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Dimension : Element
     {
-        public Dimension() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Dimensions;
-        public DimensionType DimensionType { get => Document?.GetElement(GetTypeId()) as DimensionType; set { if (value != null) ChangeTypeId(value.Id); } }
         public DimensionShape DimensionShape { get; set; } = DimensionShape.Linear;
         public ReferenceArray References { get; set; } = new ReferenceArray();
         public Curve Curve { get; set; }
@@ -563,10 +519,8 @@ namespace Autodesk.Revit.DB
         public XYZ Origin => Curve != null && Curve.IsBound ? Curve.Evaluate(0.5, true) : (Curve as Line)?.Origin;
         /// <summary>Distance between the two outermost references, stored by the creator (null for multi-segment dimensions).</summary>
         public double? Value { get; set; }
-        public string ValueString { get; set; }
         public string Prefix { get; set; }
         public string Suffix { get; set; }
-        public string Below { get; set; }
     }
 
     public partial class TextNoteType : ElementType
@@ -584,9 +538,7 @@ namespace Autodesk.Revit.DB
 
     public partial class TextNote : TextElement
     {
-        public TextNote() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_TextNotes;
-        public TextNoteType TextNoteType => Document?.GetElement(GetTypeId()) as TextNoteType;
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId)
         {
@@ -596,17 +548,9 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class GroupType : ElementType
-    {
-        public GroupType() { }
-        protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_IOSModelGroups;
-    }
-
     public partial class Group : Element
     {
-        public Group() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_IOSModelGroups;
-        public GroupType GroupType => Document?.GetElement(GetTypeId()) as GroupType;
     }
 
     // ---------------- curtain walls (shells; the MCP area adds what it uses) ----------------

@@ -39,7 +39,7 @@ namespace Autodesk.Revit.DB
     public enum DimensionStyleType { Linear = 0 }
     public enum DimensionShape { Unknown = -1, Linear = 0 }
     public enum ElementReferenceType { REFERENCE_TYPE_NONE = 0, REFERENCE_TYPE_LINEAR = 1, REFERENCE_TYPE_SURFACE = 2 }
-    public enum SetComparisonResult { Subset = 8, Superset = 16, Equal = 24, Disjoint = 32, Overlap = 64 }
+    public enum SetComparisonResult { Equal = 24, Disjoint = 32, Overlap = 64 }
     public enum SpatialElementBoundaryLocation { Finish = 0, Center = 1, CoreBoundary = 2 }
     public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Pending = 4, Error = 5, Proceed = 6 }
     public enum FailureSeverity { None = 0, Warning = 1, Error = 2 }

@@ -15,7 +15,6 @@ namespace Autodesk.Revit.DB
     public partial class CurtainGrid
     {
         private readonly Wall _host;
-        public CurtainGrid() { }
         public CurtainGrid(Wall host) { _host = host; }
         private Document Doc => _host?.Document;
         internal ElementId HostId => _host?.Id ?? ElementId.InvalidElementId;
@@ -57,11 +56,9 @@ namespace Autodesk.Revit.DB
 
     public partial class CurtainGridLine : Element
     {
-        public CurtainGridLine() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_CurtainGrids;
         public bool IsUGridLine { get; set; }
         public Curve FullCurve { get; set; }
-        public bool Lock { get; set; }
         internal ElementId GridHostId { get; set; } = ElementId.InvalidElementId;
 
         /// <summary>Places one mullion along the curve on this line's host.</summary>
@@ -86,11 +83,8 @@ namespace Autodesk.Revit.DB
 
     public partial class Mullion : FamilyInstance
     {
-        public Mullion() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_CurtainWallMullions;
         public LocationCurve LocationCurve { get; set; }
-        public MullionType MullionType => Document?.GetElement(GetTypeId()) as MullionType;
-        public bool Lock { get; set; }
     }
 
     public partial class Panel : FamilyInstance
@@ -161,9 +155,6 @@ namespace Autodesk.Revit.DB
     public partial class PhaseArray : IEnumerable<Phase>
     {
         private readonly List<Phase> _items = new List<Phase>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Phase get_Item(int i) => _items[i];
         public void Append(Phase p) => _items.Add(p);
         public IEnumerator<Phase> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
@@ -185,7 +176,6 @@ namespace Autodesk.Revit.DB
         public ElementId ViewName { get; set; }
         public void SetViewsAndSheets(IList<ElementId> views) => _views = views.ToList();
         public IList<ElementId> GetViewsAndSheets() => _views.ToList();
-        public bool IsValidObject => true;
 
         /// <summary>The file written for the view by the last ExportImage, else "kind - name".</summary>
         public static string GetFileName(Document document, ElementId viewId)
@@ -221,23 +211,9 @@ namespace Autodesk.Revit.DB
         private readonly List<View> _items = new List<View>();
         public ViewSet() { }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(View v) { if (_items.Contains(v)) return false; _items.Add(v); return true; }
-        public bool Contains(View v) => _items.Contains(v);
-        public void Clear() => _items.Clear();
         public IEnumerator<View> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-    }
-
-    public partial class ViewSetIterator : IEnumerator<View>
-    {
-        private readonly IEnumerator<View> _e;
-        internal ViewSetIterator(List<View> items) { _e = items.GetEnumerator(); }
-        public View Current => _e.Current;
-        object IEnumerator.Current => _e.Current;
-        public bool MoveNext() => _e.MoveNext();
-        public void Reset() => _e.Reset();
-        public void Dispose() => _e.Dispose();
     }
 
     public partial class Element

@@ -10,14 +10,11 @@ namespace Autodesk.Revit.DB
 {
     public partial class XYZ
     {
-        public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        [System.Runtime.CompilerServices.IndexerName("ItemAt")]
-        public double this[int idx] => idx == 0 ? X : idx == 1 ? Y : idx == 2 ? Z : throw new ArgumentOutOfRangeException(nameof(idx));
 
         public static XYZ Zero => new XYZ(0, 0, 0);
         public static XYZ BasisX => new XYZ(1, 0, 0);
@@ -58,25 +55,15 @@ namespace Autodesk.Revit.DB
 
     public partial class UV
     {
-        public UV() { }
         public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
-        [System.Runtime.CompilerServices.IndexerName("ItemAt")]
-        public double this[int idx] => idx == 0 ? U : idx == 1 ? V : throw new ArgumentOutOfRangeException(nameof(idx));
         public static UV Zero => new UV(0, 0);
         public UV Add(UV o) => new UV(U + o.U, V + o.V);
         public UV Subtract(UV o) => new UV(U - o.U, V - o.V);
         public UV Multiply(double d) => new UV(U * d, V * d);
         public UV Divide(double d) => new UV(U / d, V / d);
         public UV Negate() => new UV(-U, -V);
-        public double DotProduct(UV o) => U * o.U + V * o.V;
-        public double CrossProduct(UV o) => U * o.V - V * o.U;
-        public double GetLength() => Math.Sqrt(U * U + V * V);
-        public double DistanceTo(UV o) => Subtract(o).GetLength();
-        public UV Normalize() { double l = GetLength(); return l < 1e-12 ? new UV(0, 0) : Divide(l); }
-        public bool IsAlmostEqualTo(UV o) => IsAlmostEqualTo(o, 1e-9);
-        public bool IsAlmostEqualTo(UV o, double tol) => Math.Abs(U - o.U) <= tol && Math.Abs(V - o.V) <= tol;
         public static UV operator +(UV a, UV b) => a.Add(b);
         public static UV operator -(UV a, UV b) => a.Subtract(b);
         public static UV operator -(UV a) => a.Negate();
@@ -89,10 +76,6 @@ namespace Autodesk.Revit.DB
     public partial class Transform
     {
         public Transform() { }
-        public Transform(Transform source)
-        {
-            Origin = source.Origin; BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ;
-        }
 
         public XYZ Origin { get; set; } = XYZ.Zero;
         public XYZ BasisX { get; set; } = XYZ.BasisX;
@@ -194,12 +177,9 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<IntersectionResult> _items = new List<IntersectionResult>();
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public IntersectionResult get_Item(int index) => _items[index];
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public IntersectionResult this[int index] => _items[index];
         public void Append(IntersectionResult r) => _items.Add(r);
-        public void Clear() => _items.Clear();
         public IEnumerator<IntersectionResult> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
@@ -231,7 +211,6 @@ namespace Autodesk.Revit.DB
         }
 
         public double ComputeRawParameter(double normalized) => _p0 + normalized * (_p1 - _p0);
-        public bool IsInside(double rawParam) => !IsBound || (rawParam >= _p0 - 1e-9 && rawParam <= _p1 + 1e-9);
 
         public XYZ Evaluate(double parameter, bool normalized) => PointAt(normalized ? ComputeRawParameter(parameter) : parameter);
 
@@ -279,28 +258,6 @@ namespace Autodesk.Revit.DB
         }
 
         protected virtual int TessellationCount() => 1;
-
-        public SetComparisonResult Intersect(Curve curve) => Intersect(curve, out _);
-
-        public SetComparisonResult Intersect(Curve curve, out IntersectionResultArray resultArray)
-        {
-            resultArray = new IntersectionResultArray();
-            if (this is Line l1 && curve is Line l2) return Line.IntersectLines(l1, l2, resultArray);
-            // other curve kinds: intersect their tessellations (arcs are split finely)
-            IList<XYZ> a = Tessellate(), b = curve.Tessellate();
-            var found = new List<XYZ>();
-            for (int i = 0; i + 1 < a.Count; i++)
-                for (int j = 0; j + 1 < b.Count; j++)
-                {
-                    var tmp = new IntersectionResultArray();
-                    var r = Line.IntersectLines(Line.Segment(a[i], a[i + 1]), Line.Segment(b[j], b[j + 1]), tmp);
-                    foreach (var ir in tmp)
-                        if (!found.Any(f => f.IsAlmostEqualTo(ir.XYZPoint, 1e-6))) found.Add(ir.XYZPoint);
-                }
-            foreach (var p in found)
-                resultArray.Append(new IntersectionResult { XYZPoint = p, Parameter = Project(p).Parameter });
-            return found.Count > 0 ? SetComparisonResult.Overlap : SetComparisonResult.Disjoint;
-        }
     }
 
     public partial class Line : Curve
@@ -348,49 +305,6 @@ namespace Autodesk.Revit.DB
             XYZ shift = Direction.CrossProduct(referenceVector).Normalize() * offsetDist;
             if (!IsBound) return CreateUnbound(Origin + shift, Direction);
             return CreateBound(GetEndPoint(0) + shift, GetEndPoint(1) + shift);
-        }
-
-        internal static SetComparisonResult IntersectLines(Line a, Line b, IntersectionResultArray results)
-        {
-            const double tol = 1e-9;
-            XYZ d1 = a.Direction, d2 = b.Direction;
-            XYZ w = a.Origin - b.Origin;
-            XYZ cross = d1.CrossProduct(d2);
-            if (cross.GetLength() < 1e-9)
-            {
-                // parallel: disjoint unless collinear
-                XYZ perp = w - d2 * w.DotProduct(d2);
-                if (perp.GetLength() > 1e-6) return SetComparisonResult.Disjoint;
-                if (!a.IsBound && !b.IsBound) return SetComparisonResult.Equal;
-                if (!b.IsBound) return SetComparisonResult.Subset;
-                if (!a.IsBound) return SetComparisonResult.Superset;
-                // overlap range of b's ends on a
-                double s0 = a.ClosestParam(b.GetEndPoint(0)), s1 = a.ClosestParam(b.GetEndPoint(1));
-                double lo = Math.Max(a._p0, Math.Min(s0, s1)), hi = Math.Min(a._p1, Math.Max(s0, s1));
-                if (hi < lo - 1e-6) return SetComparisonResult.Disjoint;
-                if (a.GetEndPoint(0).IsAlmostEqualTo(b.GetEndPoint(0), 1e-6) && a.GetEndPoint(1).IsAlmostEqualTo(b.GetEndPoint(1), 1e-6)
-                    || a.GetEndPoint(0).IsAlmostEqualTo(b.GetEndPoint(1), 1e-6) && a.GetEndPoint(1).IsAlmostEqualTo(b.GetEndPoint(0), 1e-6))
-                    return SetComparisonResult.Equal;
-                if (hi - lo <= 1e-6)
-                {
-                    results.Append(new IntersectionResult { XYZPoint = a.PointAt(lo), Parameter = lo });
-                    return SetComparisonResult.Subset;
-                }
-                results.Append(new IntersectionResult { XYZPoint = a.PointAt(lo), Parameter = lo });
-                results.Append(new IntersectionResult { XYZPoint = a.PointAt(hi), Parameter = hi });
-                return SetComparisonResult.Overlap;
-            }
-            // closest points of the two infinite lines
-            double dd = d1.DotProduct(d2), e = d1.DotProduct(w), f = d2.DotProduct(w);
-            double denom = 1 - dd * dd;
-            double t1 = (dd * f - e) / denom;
-            double t2 = (f - dd * e) / denom;
-            XYZ p1 = a.PointAt(t1), p2 = b.PointAt(t2);
-            if (p1.DistanceTo(p2) > 1e-6) return SetComparisonResult.Disjoint;
-            if (a.IsBound && (t1 < a._p0 - tol - 1e-7 || t1 > a._p1 + tol + 1e-7)) return SetComparisonResult.Disjoint;
-            if (b.IsBound && (t2 < b._p0 - tol - 1e-7 || t2 > b._p1 + tol + 1e-7)) return SetComparisonResult.Disjoint;
-            results.Append(new IntersectionResult { XYZPoint = p1, Parameter = t1, Distance = 0 });
-            return SetComparisonResult.Overlap;
         }
     }
 
@@ -489,60 +403,12 @@ namespace Autodesk.Revit.DB
         public static CurveLoop CreateViaCopy(CurveLoop original) => Create(original._curves.Select(c => c.Clone()).ToList());
         public static CurveLoop CreateViaTransform(CurveLoop loop, Transform t) => Create(loop._curves.Select(c => c.CreateTransformed(t)).ToList());
 
-        /// <summary>Offsets every curve to the right (tangent x normal) and trims neighbouring lines at their intersection.</summary>
-        public static CurveLoop CreateViaOffset(CurveLoop original, double offsetDist, XYZ normal) =>
-            CreateViaOffset(original, original._curves.Select(_ => offsetDist).ToList(), normal);
-
-        public static CurveLoop CreateViaOffset(CurveLoop original, IList<double> offsetDists, XYZ normal)
-        {
-            var off = original._curves.Select((c, i) => c.CreateOffset(offsetDists[i], normal)).ToList();
-            int n = off.Count;
-            if (n < 2) return Create(off);
-            var corners = new XYZ[n]; // corner i = between curve i-1 and i
-            for (int i = 0; i < n; i++)
-            {
-                Curve prev = off[(i - 1 + n) % n], cur = off[i];
-                if (!original.IsOpen() || i > 0)
-                {
-                    if (prev is Line lp && cur is Line lc)
-                    {
-                        var ul = Line.CreateUnbound(lp.Origin, lp.Direction);
-                        var r = new IntersectionResultArray();
-                        Line.IntersectLines(ul, Line.CreateUnbound(lc.Origin, lc.Direction), r);
-                        corners[i] = r.Size > 0 ? r[0].XYZPoint : cur.GetEndPoint(0);
-                    }
-                    else corners[i] = cur.GetEndPoint(0);
-                }
-                else corners[i] = cur.GetEndPoint(0);
-            }
-            var loop = new CurveLoop();
-            for (int i = 0; i < n; i++)
-            {
-                XYZ s = corners[i];
-                XYZ e = (i == n - 1 && original.IsOpen()) ? off[i].GetEndPoint(1) : corners[(i + 1) % n];
-                loop._curves.Add(off[i] is Line ? Line.CreateBound(s, e) : off[i]);
-            }
-            return loop;
-        }
-
         public void Append(Curve curve) => _curves.Add(curve);
 
         public bool IsOpen()
         {
             if (_curves.Count == 0) return true;
             return !_curves[_curves.Count - 1].GetEndPoint(1).IsAlmostEqualTo(_curves[0].GetEndPoint(0), 1e-6);
-        }
-
-        public void Flip()
-        {
-            var rev = _curves.Select(c => c.CreateReversed()).Reverse().ToList();
-            _curves.Clear(); _curves.AddRange(rev);
-        }
-
-        public void Transform(Transform t)
-        {
-            var moved = _curves.Select(c => c.CreateTransformed(t)).ToList();
-            _curves.Clear(); _curves.AddRange(moved);
         }
 
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
@@ -552,31 +418,11 @@ namespace Autodesk.Revit.DB
     public partial class CurveArray : IEnumerable<Curve>
     {
         private readonly List<Curve> _items = new List<Curve>();
-        public CurveArray() { }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Curve get_Item(int index) => _items[index];
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Curve this[int index] { get => _items[index]; set => _items[index] = value; }
-        public void Append(Curve c) => _items.Add(c);
         public void Insert(Curve c, int index) => _items.Insert(index, c);
-        public void Clear() => _items.Clear();
         public IEnumerator<Curve> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-    }
-
-    public partial class CurveArrArray : IEnumerable<CurveArray>
-    {
-        private readonly List<CurveArray> _items = new List<CurveArray>();
-        public CurveArrArray() { }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public CurveArray get_Item(int index) => _items[index];
-        [System.Runtime.CompilerServices.IndexerName("ItemAt")]
-        public CurveArray this[int index] => _items[index];
-        public void Append(CurveArray c) => _items.Add(c);
-        public void Clear() => _items.Clear();
-        public IEnumerator<CurveArray> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -601,19 +447,12 @@ namespace Autodesk.Revit.DB
     public partial class Outline
     {
         public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
-        public Outline(Outline other) { MinimumPoint = other.MinimumPoint; MaximumPoint = other.MaximumPoint; }
         public XYZ MinimumPoint { get; set; }
         public XYZ MaximumPoint { get; set; }
-        public bool IsEmpty => MinimumPoint.X > MaximumPoint.X || MinimumPoint.Y > MaximumPoint.Y || MinimumPoint.Z > MaximumPoint.Z;
 
         public bool Intersects(Outline other, double tolerance) =>
             MinimumPoint.X <= other.MaximumPoint.X + tolerance && MaximumPoint.X >= other.MinimumPoint.X - tolerance &&
             MinimumPoint.Y <= other.MaximumPoint.Y + tolerance && MaximumPoint.Y >= other.MinimumPoint.Y - tolerance &&
             MinimumPoint.Z <= other.MaximumPoint.Z + tolerance && MaximumPoint.Z >= other.MinimumPoint.Z - tolerance;
-
-        public bool Contains(XYZ p, double tolerance) =>
-            p.X >= MinimumPoint.X - tolerance && p.X <= MaximumPoint.X + tolerance &&
-            p.Y >= MinimumPoint.Y - tolerance && p.Y <= MaximumPoint.Y + tolerance &&
-            p.Z >= MinimumPoint.Z - tolerance && p.Z <= MaximumPoint.Z + tolerance;
     }
 }

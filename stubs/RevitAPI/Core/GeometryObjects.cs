@@ -30,8 +30,6 @@ namespace Autodesk.Revit.DB
         private readonly List<GeometryObject> _objects = new List<GeometryObject>();
         public GeometryElement() { }
         public GeometryElement(IEnumerable<GeometryObject> objects) { _objects.AddRange(objects); }
-        public void Append(GeometryObject obj) => _objects.Add(obj);
-        public Transform Transform { get; set; } = Transform.Identity;
         public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _objects.GetEnumerator();
         public GeometryElement GetTransformed(Transform t) => new GeometryElement(_objects.Select(o => o.TransformedBy(t)));
@@ -41,16 +39,13 @@ namespace Autodesk.Revit.DB
 
     public partial class GeometryInstance : GeometryObject
     {
-        public GeometryInstance() { }
         public GeometryInstance(GeometryElement symbolGeometry, Transform transform) { SymbolGeometry = symbolGeometry; Transform = transform; }
         /// <summary>The symbol's geometry in symbol coordinates.</summary>
         public GeometryElement SymbolGeometry { get; set; } = new GeometryElement();
         public Transform Transform { get; set; } = Transform.Identity;
         public Element Symbol { get; set; }
         public GeometryElement GetSymbolGeometry() => SymbolGeometry;
-        public GeometryElement GetSymbolGeometry(Transform t) => SymbolGeometry.GetTransformed(t);
         public GeometryElement GetInstanceGeometry() => SymbolGeometry.GetTransformed(Transform);
-        public GeometryElement GetInstanceGeometry(Transform t) => SymbolGeometry.GetTransformed(t.Multiply(Transform));
         internal override GeometryObject TransformedBy(Transform t) => new GeometryInstance(SymbolGeometry, t.Multiply(Transform)) { Symbol = Symbol };
         internal override void AssignReferences(Element owner, ref int index) => SymbolGeometry.AssignReferences(owner, ref index);
     }
@@ -80,13 +75,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Stored volume (set by whoever built the solid; extrusions compute it).</summary>
         public double Volume { get; set; }
         public XYZ Centroid { get; set; }
-
-        public BoundingBoxXYZ GetBoundingBox()
-        {
-            var pts = Edges.SelectMany(e => e.Tessellate()).ToList();
-            if (pts.Count == 0) return null;
-            return new BoundingBoxXYZ(new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z)), new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z)));
-        }
 
         internal override GeometryObject TransformedBy(Transform t)
         {
@@ -154,7 +142,6 @@ namespace Autodesk.Revit.DB
         public virtual BoundingBoxUV GetBoundingBox() => new BoundingBoxUV();
         public virtual bool IsInside(UV point) => false;
         public virtual SetComparisonResult Intersect(Curve curve, out IntersectionResultArray results) { results = new IntersectionResultArray(); return SetComparisonResult.Disjoint; }
-        public SetComparisonResult Intersect(Curve curve) => Intersect(curve, out _);
 
         public EdgeArrayArray EdgeLoops
         {
@@ -285,12 +272,10 @@ namespace Autodesk.Revit.DB
     public partial class Edge : GeometryObject
     {
         private readonly Curve _curve;
-        public Edge() { }
         public Edge(Curve curve) { _curve = curve; }
         public Reference Reference { get; set; }
         public Curve AsCurve() => _curve;
         public XYZ Evaluate(double param) => _curve.Evaluate(param, true);
-        public IList<XYZ> Tessellate() => _curve?.Tessellate() ?? new List<XYZ>();
         public Face GetFace(int index) => index == 0 ? Face0 : Face1;
         public Face Face0 { get; set; }
         public Face Face1 { get; set; }
@@ -305,8 +290,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Edge> _items = new List<Edge>();
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Edge get_Item(int i) => _items[i];
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Edge this[int i] => _items[i];
         public void Append(Edge e) => _items.Add(e);
@@ -317,9 +300,6 @@ namespace Autodesk.Revit.DB
     public partial class EdgeArrayArray : IEnumerable<EdgeArray>
     {
         private readonly List<EdgeArray> _items = new List<EdgeArray>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public EdgeArray get_Item(int i) => _items[i];
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public EdgeArray this[int i] => _items[i];
         public void Append(EdgeArray e) => _items.Add(e);
@@ -332,7 +312,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Face> _items = new List<Face>();
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
-        public Face get_Item(int i) => _items[i];
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Face this[int i] => _items[i];
         public void Append(Face f) => _items.Add(f);
@@ -353,7 +332,6 @@ namespace Autodesk.Revit.DB
         public ElementId ElementId { get; set; } = ElementId.InvalidElementId;
         public ElementReferenceType ElementReferenceType { get; set; } = ElementReferenceType.REFERENCE_TYPE_NONE;
         public XYZ GlobalPoint { get; set; }
-        public UV UVPoint { get; set; }
         /// <summary>Index of the referenced geometry object within the element (0 = the element itself).</summary>
         public int StableIndex { get; set; }
         internal string UniqueId { get; set; }
@@ -385,13 +363,10 @@ namespace Autodesk.Revit.DB
         private readonly List<Reference> _items = new List<Reference>();
         public ReferenceArray() { }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Reference get_Item(int i) => _items[i];
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Reference this[int i] { get => _items[i]; set => _items[i] = value; }
         public void Append(Reference r) => _items.Add(r);
         public void Insert(Reference r, int index) => _items.Insert(index, r);
-        public void Clear() => _items.Clear();
         public IEnumerator<Reference> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }

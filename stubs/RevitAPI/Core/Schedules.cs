@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB
         public ScheduleDefinition Definition { get; private set; }
 
         public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) => Make(document, categoryId, false);
-        public static ViewSchedule CreateSchedule(Document document, ElementId categoryId, ElementId areaSchemeId) => Make(document, categoryId, false);
         public static ViewSchedule CreateMaterialTakeoff(Document document, ElementId categoryId) => Make(document, categoryId, true);
 
         private static ViewSchedule Make(Document document, ElementId categoryId, bool takeoff)
@@ -134,7 +133,6 @@ namespace Autodesk.Revit.DB
 
     public partial class ScheduleSortGroupField
     {
-        public ScheduleSortGroupField() { }
         public ScheduleSortGroupField(ScheduleFieldId fieldId) : this(fieldId, ScheduleSortOrder.Ascending) { }
         public ScheduleSortGroupField(ScheduleFieldId fieldId, ScheduleSortOrder sortOrder) { FieldId = fieldId; SortOrder = sortOrder; }
         public ScheduleFieldId FieldId { get; set; }
@@ -155,12 +153,6 @@ namespace Autodesk.Revit.DB
         public ScheduleFilter(ScheduleFieldId fieldId, ScheduleFilterType filterType, ElementId value) : this(fieldId, filterType) { _value = value; }
         public ScheduleFieldId FieldId { get; set; }
         public ScheduleFilterType FilterType { get; set; }
-        public int GetIntegerValue() => _value is int i ? i : 0;
-        public ElementId GetElementIdValue() => _value as ElementId ?? ElementId.InvalidElementId;
-        public void SetValue(string v) => _value = v;
-        public void SetValue(double v) => _value = v;
-        public void SetValue(int v) => _value = v;
-        public void SetValue(ElementId v) => _value = v;
 
         /// <summary>Text comparisons on the field's value text (case-insensitive, as Revit's).</summary>
         internal bool Passes(string text)
@@ -256,8 +248,6 @@ namespace Autodesk.Revit.DB
             _fields.Clear(); _fields.AddRange(ordered);
         }
 
-        public void RemoveField(ScheduleFieldId fieldId) { _fields.RemoveAll(f => f.FieldId == fieldId); _sort.RemoveAll(s => s.FieldId == fieldId); _filters.RemoveAll(s => s.FieldId == fieldId); }
-        public void RemoveField(int index) => RemoveField(_fields[index].FieldId);
         public void ClearFields() { _fields.Clear(); _sort.Clear(); _filters.Clear(); }
         internal IList<ScheduleField> GetVisibleFields() => _fields.Where(f => !f.IsHidden).ToList();
 
@@ -313,14 +303,11 @@ namespace Autodesk.Revit.DB
     {
         private readonly TableSectionData _header, _body;
         internal TableData(TableSectionData header, TableSectionData body) { _header = header; _body = body; }
-        public bool IsValidObject => true;
         public TableSectionData GetSectionData(SectionType sectionType) => sectionType == SectionType.Header ? _header : sectionType == SectionType.Body ? _body : null;
-        public TableSectionData GetSectionData(int index) => index == 0 ? _header : index == 1 ? _body : null;
     }
 
     public partial class TableMergedCell
     {
-        public TableMergedCell() { }
         public TableMergedCell(int top, int left, int bottom, int right) { Top = top; Left = left; Bottom = bottom; Right = right; }
         public int Top { get; set; }
         public int Left { get; set; }
@@ -350,7 +337,6 @@ namespace Autodesk.Revit.DB
         public int LastRowNumber => _rows.Count - 1;
         public int FirstColumnNumber => 0;
         public int LastColumnNumber => _columns - 1;
-        public bool IsValidObject => true;
 
         public string GetCellText(int row, int column)
         {

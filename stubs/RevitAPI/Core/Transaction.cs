@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
         private readonly Document _document;
         private FailureHandlingOptions _options = new FailureHandlingOptions();
 
-        public Transaction(Document document) : this(document, null) { }
         public Transaction(Document document, string name)
         {
             _document = document ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(document));
@@ -25,8 +24,6 @@ namespace Autodesk.Revit.DB
         public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public string GetName() => Name;
         public void SetName(string name) => Name = name;
-
-        public TransactionStatus Start(string name) { Name = name; return Start(); }
 
         public TransactionStatus Start()
         {
@@ -104,14 +101,11 @@ namespace Autodesk.Revit.DB
 
     public partial class FailureDefinitionId
     {
-        public FailureDefinitionId(Guid guid) { Guid = guid; }
-        public Guid Guid { get; }
     }
 
     /// <summary>A warning or error posted to the document (see Document.PostFailure).</summary>
     public partial class FailureMessage
     {
-        public FailureMessage(FailureDefinitionId id) { Id = id; }
         public FailureDefinitionId Id { get; }
         public FailureSeverity Severity { get; set; } = FailureSeverity.Warning;
         public string Description { get; set; } = string.Empty;
@@ -136,14 +130,8 @@ namespace Autodesk.Revit.DB
         }
 
         internal List<FailureMessage> Remaining => _failures;
-        public bool IsValidObject => true;
         public IList<FailureMessageAccessor> GetFailureMessages() => _failures.Select(f => new FailureMessageAccessor(f)).ToList();
-        public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity severity) => _failures.Where(f => f.Severity == severity).Select(f => new FailureMessageAccessor(f)).ToList();
-        public FailureSeverity GetSeverity() => _failures.Count == 0 ? FailureSeverity.None : _failures.Max(f => f.Severity);
         public void DeleteWarning(FailureMessageAccessor message) { if (message.GetSeverity() == FailureSeverity.Warning) _failures.Remove(message.Message); }
-        public void DeleteElements(IList<ElementId> ids) => _document.Delete(ids.ToList());
-        public FailureHandlingOptions GetFailureHandlingOptions() => _transaction?.GetFailureHandlingOptions() ?? new FailureHandlingOptions();
-        public void SetFailureHandlingOptions(FailureHandlingOptions options) => _transaction?.SetFailureHandlingOptions(options);
     }
 
     public partial class Document

@@ -127,14 +127,11 @@ namespace Autodesk.Revit.DB
         private static ForgeTypeId U(string n) => new ForgeTypeId("autodesk.unit.unit:" + n + "-1.0.1");
         public static ForgeTypeId Feet => U("feet");
         public static ForgeTypeId Millimeters => U("millimeters");
-        public static ForgeTypeId Meters => U("meters");
         public static ForgeTypeId SquareFeet => U("squareFeet");
         public static ForgeTypeId SquareMeters => U("squareMeters");
         public static ForgeTypeId CubicFeet => U("cubicFeet");
         public static ForgeTypeId CubicMeters => U("cubicMeters");
         public static ForgeTypeId Degrees => U("degrees");
-        public static ForgeTypeId General => U("general");
-        public static ForgeTypeId Percentage => U("percentage");
         public static ForgeTypeId Custom => U("custom");
     }
 
@@ -153,13 +150,8 @@ namespace Autodesk.Revit.DB
     {
         private static ForgeTypeId G(string n) => new ForgeTypeId("autodesk.parameter.group:" + n + "-1.0.0");
         public static ForgeTypeId Constraints => G("constraints");
-        public static ForgeTypeId Geometry => G("geometry");
-        public static ForgeTypeId Data => G("data");
         public static ForgeTypeId Text => G("text");
         public static ForgeTypeId Materials => G("materials");
-        public static ForgeTypeId General => G("general");
-        public static ForgeTypeId Construction => G("construction");
-        public static ForgeTypeId Dimensions => G("dimensions");
     }
 
     /// <summary>Internal units are feet, square feet, cubic feet and radians, as in Revit.</summary>
@@ -185,9 +177,6 @@ namespace Autodesk.Revit.DB
         }
 
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
-        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
-        public static double Convert(double value, ForgeTypeId currentUnitTypeId, ForgeTypeId desiredUnitTypeId) =>
-            ConvertFromInternalUnits(ConvertToInternalUnits(value, currentUnitTypeId), desiredUnitTypeId);
     }
 
     public static partial class LabelUtils

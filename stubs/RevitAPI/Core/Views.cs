@@ -26,10 +26,8 @@ namespace Autodesk.Revit.DB
         public bool IsTemplate { get; set; }
         public bool IsAssemblyView { get; set; }
         public bool CanBePrinted { get; set; } = true;
-        public SketchPlane SketchPlane { get; set; }
         public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
         public XYZ Origin { get; set; } = XYZ.Zero;
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
         public string Title => ViewType + ": " + Name;
         public ElementId PrimaryViewId { get; set; } = ElementId.InvalidElementId;
@@ -179,7 +177,6 @@ namespace Autodesk.Revit.DB
     /// <summary>A view placed on a sheet.</summary>
     public partial class Viewport : Element
     {
-        public Viewport() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Viewports;
         public ElementId SheetId { get; set; } = ElementId.InvalidElementId;
         public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
@@ -239,7 +236,6 @@ namespace Autodesk.Revit.DB
         public bool IsSurfaceForegroundPatternVisible { get; private set; } = true;
         public int Transparency { get; private set; }
         public bool Halftone { get; private set; }
-        public ViewDetailLevel DetailLevel { get; private set; } = ViewDetailLevel.Undefined;
 
         public OverrideGraphicSettings SetProjectionLineColor(Color c) { ProjectionLineColor = c; return this; }
         public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { ProjectionLinePatternId = id; return this; }

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
 
     public partial class DimensionSegment
     {
-        public DimensionSegment() { }
         public XYZ Origin { get; set; }
         public double? Value { get; set; }
     }
@@ -20,9 +19,6 @@ namespace Autodesk.Revit.DB
     public partial class DimensionSegmentArray : IEnumerable<DimensionSegment>
     {
         private readonly List<DimensionSegment> _items = new List<DimensionSegment>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Append(DimensionSegment segment) => _items.Add(segment);
         public IEnumerator<DimensionSegment> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

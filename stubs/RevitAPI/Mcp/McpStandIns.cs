@@ -69,7 +69,6 @@ namespace Autodesk.Revit.DB
     /// <summary>A schedule placed on a sheet.</summary>
     public partial class ScheduleSheetInstance : Element
     {
-        public ScheduleSheetInstance() { }
         public ElementId ScheduleId { get; set; } = ElementId.InvalidElementId;
         public XYZ Point { get; set; }
 
@@ -118,8 +117,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<PlanCircuit> _items;
         internal PlanCircuitSet(IEnumerable<PlanCircuit> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 

@@ -133,6 +133,5 @@ namespace Autodesk.Revit.DB
         public ElementId FilterViewId { get; set; } = ElementId.InvalidElementId;
         /// <summary>Named options for the IFC exporter, kept as given (a repeated name replaces the value).</summary>
         public void AddOption(string name, string value) => _options[name] = value;
-        public string Options => string.Join(";", _options.Select(o => o.Key + ":" + o.Value));
     }
 }

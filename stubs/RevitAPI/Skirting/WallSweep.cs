@@ -25,7 +25,6 @@ namespace Autodesk.Revit.DB
         private WallSweepInfo _info;
         private readonly List<ElementId> _hostIds = new List<ElementId>();
 
-        public WallSweep() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Cornices;
 
         /// <summary>A sweep of type <paramref name="wallSweepType"/> along <paramref name="wall"/>, placed as the info says.</summary>

@@ -32,7 +32,6 @@ namespace Autodesk.Revit.UI
 
         public Application Application { get; }
         public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
-        public bool IsValidObject => true;
 
         /// <summary>The active document's UI (settable by the host).</summary>
         public UIDocument ActiveUIDocument
@@ -90,17 +89,7 @@ namespace Autodesk.Revit.UI
 
         /// <summary>Elements last zoomed to by ShowElements.</summary>
         public ICollection<ElementId> ShownElementIds { get; private set; } = new List<ElementId>();
-        public void ShowElements(ElementId elementId) => ShownElementIds = new List<ElementId> { elementId };
         public void ShowElements(ICollection<ElementId> elementIds) => ShownElementIds = elementIds.ToList();
-        public void ShowElements(Element element) => ShowElements(element.Id);
-        public void ShowElements(ElementSet elements) => ShownElementIds = elements.Select(e => e.Id).ToList();
-    }
-
-    public partial class UIView
-    {
-        internal UIView(View view) { ViewId = view.Id; }
-        public ElementId ViewId { get; }
-        public void Close() { }
     }
 
     // ---------------- posted commands ----------------
@@ -145,8 +134,6 @@ namespace Autodesk.Revit.UI
         public static bool Deferred { get; set; }
         /// <summary>The last exception a handler threw (Revit reports it instead of passing it to the raiser).</summary>
         public static Exception LastHandlerException { get; private set; }
-
-        public bool IsPending { get { lock (_pending) return _pending.Contains(this); } }
 
         public static ExternalEvent Create(IExternalEventHandler handler)
         {
@@ -202,7 +189,6 @@ namespace Autodesk.Revit.UI
     /// Cancel, No, Retry.</summary>
     public partial class TaskDialog
     {
-
         public TaskDialog(string title) { Title = title; }
         public string Title { get; set; }
         public string MainInstruction { get; set; }
@@ -225,12 +211,6 @@ namespace Autodesk.Revit.UI
 
         public static TaskDialogResult Show(string title, string mainInstruction) =>
             Record(title, mainInstruction, new List<TaskDialogResult> { TaskDialogResult.Close });
-
-        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) =>
-            new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons }.Show();
-
-        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons, TaskDialogResult defaultButton) =>
-            new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons, DefaultButton = defaultButton }.Show();
 
         private static TaskDialogResult Record(string title, string text, IList<TaskDialogResult> offered)
         {
@@ -266,9 +246,11 @@ namespace Autodesk.Revit.UI.Selection
 
         public ICollection<ElementId> GetElementIds() => _selected.ToList();
         public void SetElementIds(ICollection<ElementId> elementIds) => _selected = elementIds?.ToList() ?? new List<ElementId>();
-        public IList<Reference> GetReferences() => _selected.Select(id => _document.GetElement(id)).Where(e => e != null).Select(e => new Reference(e)).ToList();
-        public void SetReferences(IList<Reference> references) => _selected = references.Select(r => r.ElementId).ToList();
 
+        /// <summary>Host helper: references the user will pick (in order).</summary>
+        public void QueuePick(params Reference[] references) => _picks.AddRange(references);
+        /// <summary>Host helper: elements the user will pick (in order).</summary>
+        public void QueuePick(params Element[] elements) => _picks.AddRange(elements.Select(e => new Reference(e)));
         /// <summary>Host helper: points the user will click (in order).</summary>
         public void QueuePoint(params XYZ[] points) { foreach (var p in points) _points.Enqueue(p); }
 
@@ -297,9 +279,7 @@ namespace Autodesk.Revit.UI.Selection
             throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
         }
 
-        public IList<Reference> PickObjects(ObjectType objectType) => PickObjects(objectType, null, null);
         public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => PickObjects(objectType, null, statusPrompt);
-        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter) => PickObjects(objectType, selectionFilter, null);
 
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
         {
@@ -308,15 +288,6 @@ namespace Autodesk.Revit.UI.Selection
             _picks.Clear();
             return result;
         }
-
-        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt, IList<Reference> pPreSelected) =>
-            PickObjects(objectType, selectionFilter, statusPrompt);
-
-        public IList<Element> PickElementsByRectangle() => PickElementsByRectangle(null, null);
-        public IList<Element> PickElementsByRectangle(string statusPrompt) => PickElementsByRectangle(null, statusPrompt);
-        public IList<Element> PickElementsByRectangle(ISelectionFilter selectionFilter) => PickElementsByRectangle(selectionFilter, null);
-        public IList<Element> PickElementsByRectangle(ISelectionFilter selectionFilter, string statusPrompt) =>
-            PickObjects(ObjectType.Element, selectionFilter, statusPrompt).Select(r => _document.GetElement(r.ElementId)).ToList();
 
         public XYZ PickPoint() => PickPoint(ObjectSnapTypes.None, null);
         public XYZ PickPoint(string statusPrompt) => PickPoint(ObjectSnapTypes.None, statusPrompt);

@@ -26,8 +26,6 @@ namespace Autodesk.Revit.UI
         public UIControlledApplication(ControlledApplication controlledApplication) { ControlledApplication = controlledApplication; }
 
         public ControlledApplication ControlledApplication { get; }
-        public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
-        public bool IsLateAddinLoading => ControlledApplication.IsLateAddinLoading;
 
         /// <summary>Tabs created so far (the built-in Add-Ins tab first).</summary>
         public IReadOnlyList<string> Tabs => _tabs;
@@ -41,8 +39,6 @@ namespace Autodesk.Revit.UI
             _tabs.Add(tabName);
         }
 
-        public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel(AddInsTab, panelName);
-
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             if (!_tabs.Contains(tabName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The tab does not exist.");
@@ -52,8 +48,6 @@ namespace Autodesk.Revit.UI
             _panels.Add(panel);
             return panel;
         }
-
-        public List<RibbonPanel> GetRibbonPanels() => GetRibbonPanels(AddInsTab);
 
         public List<RibbonPanel> GetRibbonPanels(string tabName)
         {
@@ -74,7 +68,6 @@ namespace Autodesk.Revit.UI
         /// <summary>Stand-in helper: the tab holding this panel.</summary>
         public string TabName { get; }
         public string Title { get; set; }
-        public bool Visible { get; set; } = true;
         public bool Enabled { get; set; } = true;
 
         public RibbonItem AddItem(RibbonItemData itemData)
@@ -145,7 +138,6 @@ namespace Autodesk.Revit.UI
         public string LongDescription { get; set; }
         public System.Windows.Media.ImageSource ToolTipImage { get; set; }
         public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
     }
 
     public partial class RibbonButton : RibbonItem
@@ -168,9 +160,7 @@ namespace Autodesk.Revit.UI
 
     public partial class PulldownButton : RibbonButton
     {
-        private readonly List<PushButton> _buttons = new List<PushButton>();
         internal PulldownButton(ButtonData data) : base(data, RibbonItemType.PulldownButton) { }
-        public IList<PushButton> GetItems() => _buttons.ToList();
     }
 
     public partial class SplitButton : PulldownButton
