@@ -35,12 +35,6 @@ namespace Autodesk.Revit.DB.Events
         public bool Cancellable { get; protected set; }
     }
 
-    public partial class RevitAPIPreDocEventArgs : RevitAPIEventArgs
-    {
-        public RevitAPIPreDocEventArgs(Document document) { Document = document; }
-        public Document Document { get; }
-    }
-
     public partial class RevitAPIPostDocEventArgs : RevitAPIEventArgs
     {
         public RevitAPIPostDocEventArgs(Document document) { Document = document; }
@@ -48,22 +42,15 @@ namespace Autodesk.Revit.DB.Events
         public RevitAPIEventStatus Status { get; set; } = RevitAPIEventStatus.Succeeded;
     }
 
-    public enum RevitAPIEventStatus { Cancelled = -2, Failed = -1, Succeeded = 0 }
+    public enum RevitAPIEventStatus { Succeeded = 0 }
 
     public partial class DocumentOpenedEventArgs : RevitAPIPostDocEventArgs { public DocumentOpenedEventArgs(Document document) : base(document) { } }
-    public partial class DocumentCreatedEventArgs : RevitAPIPostDocEventArgs { public DocumentCreatedEventArgs(Document document) : base(document) { } }
-    public partial class DocumentSavedEventArgs : RevitAPIPostDocEventArgs { public DocumentSavedEventArgs(Document document) : base(document) { } }
-    public partial class DocumentClosingEventArgs : RevitAPIPreDocEventArgs { public DocumentClosingEventArgs(Document document) : base(document) { Cancellable = true; } }
 }
 
 namespace Autodesk.Revit.Exceptions
 {
     // Revit's exceptions derive from ApplicationException; here each derives from the matching System exception
     // so that code catching either kind behaves as with Revit.
-    public partial class ApplicationException : System.ApplicationException
-    {
-    }
-
     public partial class ArgumentException : System.ArgumentException
     {
         public ArgumentException(string message) : base(message) { }
@@ -268,16 +255,4 @@ namespace Autodesk.Revit.Creation
             return _document.AddElement(dim);
         }
     }
-}
-
-namespace Autodesk.Revit.DB
-{
-    public partial class CurveElement : Element
-    {
-    }
-
-    public partial class ModelCurve : CurveElement { public ModelCurve() { } protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Lines; }
-    public partial class DetailCurve : CurveElement { public DetailCurve() { } protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Lines; }
-    public partial class DetailLine : DetailCurve { public DetailLine() { } }
-    public partial class ModelLine : ModelCurve { public ModelLine() { } }
 }

@@ -45,17 +45,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class SketchPlane : Element
-    {
-        public Plane Plane { get; set; } = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero);
-        public static SketchPlane Create(Document document, Plane plane) => document.AddElement(new SketchPlane { Plane = plane });
-        public static SketchPlane Create(Document document, ElementId levelId)
-        {
-            var level = document.GetElement(levelId) as Level;
-            return document.AddElement(new SketchPlane { Plane = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, level?.Elevation ?? 0)), LevelId = levelId });
-        }
-    }
-
     public partial class Sketch : Element
     {
     }
@@ -362,9 +351,6 @@ namespace Autodesk.Revit.DB
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Roofs;
     }
 
-    public partial class FootPrintRoof : RoofBase { public FootPrintRoof() { } }
-    public partial class ExtrusionRoof : RoofBase { public ExtrusionRoof() { } }
-
     public partial class RoofType : HostObjAttributes
     {
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Roofs;
@@ -412,7 +398,7 @@ namespace Autodesk.Revit.DB
 
     public enum FamilyInstanceReferenceType
     {
-        Left = 0, Right = 2, Back = 5, Bottom = 6, Top = 8,
+        Left = 0, Right = 2, Top = 8,
     }
 
     public partial class FamilyInstance : Instance
@@ -546,11 +532,6 @@ namespace Autodesk.Revit.DB
             t.ChangeTypeId(typeId);
             return document.AddElement(t);
         }
-    }
-
-    public partial class Group : Element
-    {
-        protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_IOSModelGroups;
     }
 
     // ---------------- curtain walls (shells; the MCP area adds what it uses) ----------------

@@ -9,8 +9,7 @@ namespace Autodesk.Revit.DB
     public enum ViewType
     {
         Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6,
-        ProjectBrowser = 7, Report = 8, Legend = 11, SystemBrowser = 12,
-        Rendering = 19,
+        ProjectBrowser = 7, Legend = 11, SystemBrowser = 12,
         EngineeringPlan = 115, AreaPlan = 116, Section = 117, Detail = 118, Internal = 214
     }
 
@@ -18,7 +17,7 @@ namespace Autodesk.Revit.DB
     {
         Invalid = 0, Schedule = 4,
         StructuralPlan = 10, Elevation, Section, Detail, FloorPlan, CeilingPlan,
-        AreaPlan, Drafting, Sheet, Legend
+        AreaPlan, Sheet = 18, Legend
     }
 
     public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
@@ -30,7 +29,7 @@ namespace Autodesk.Revit.DB
     public enum WallKind { Unknown = -1, Basic = 0, Curtain = 1, Stacked = 2 }
     public enum WallLocationLine { WallCenterline = 0, CoreCenterline = 1, FinishFaceExterior = 2, FinishFaceInterior = 3, CoreExterior = 4, CoreInterior = 5 }
     public enum WallSide { Exterior = 0, Interior = 1 }
-    public enum WallFunction { Interior = 0, Exterior = 1, Soffit = 4 }
+    public enum WallFunction { Interior = 0, Exterior = 1 }
     public enum ShellLayerType { Exterior = 0, Interior = 1 }
     public enum MaterialFunctionAssignment { None = 0, Structure = 1, Finish1 = 4, Finish2 = 5, Membrane = 100 }
     public enum DistanceMeasuredFrom { Base = 0, Top = 1 }
@@ -39,18 +38,18 @@ namespace Autodesk.Revit.DB
     public enum DimensionStyleType { Linear = 0 }
     public enum DimensionShape { Unknown = -1, Linear = 0 }
     public enum ElementReferenceType { REFERENCE_TYPE_NONE = 0, REFERENCE_TYPE_LINEAR = 1, REFERENCE_TYPE_SURFACE = 2 }
-    public enum SetComparisonResult { Equal = 24, Disjoint = 32, Overlap = 64 }
+    public enum SetComparisonResult { Disjoint = 32, Overlap = 64 }
     public enum SpatialElementBoundaryLocation { Finish = 0, Center = 1, CoreBoundary = 2 }
-    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Pending = 4, Error = 5, Proceed = 6 }
+    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Pending = 4, Error = 5 }
     public enum FailureSeverity { None = 0, Warning = 1, Error = 2 }
     public enum FailureProcessingResult { Continue = 0, ProceedWithRollBack = 1 }
     public enum DisplayUnit { IMPERIAL = 0, METRIC = 1 }
     public enum UnitSystem { Imperial = 0, Metric = 1 }
 
     // Schedules
-    public enum ScheduleFieldType { Instance = 0, ElementType = 1, Count = 2, Formula = 4, Percentage = 5, Room = 6, FromRoom = 7, ToRoom = 8, ProjectInfo = 9, Material = 10, RevitLinkInstance = 12, RevitLinkType = 13, Space = 15 }
+    public enum ScheduleFieldType { Instance = 0, ElementType = 1, Count = 2, Room = 6, ProjectInfo = 9, Material = 10, Space = 15 }
     public enum ScheduleHorizontalAlignment { Left = 0, Center = 1, Right = 2 }
-    public enum ScheduleFieldDisplayType { Standard = 0, Totals = 1, Max = 3, Min = 4 }
+    public enum ScheduleFieldDisplayType { Standard = 0, Totals = 1 }
     public enum ScheduleSortOrder { Ascending = 0, Descending = 1 }
     public enum ScheduleFilterType { Equal = 0, NotEqual, GreaterThan, GreaterThanOrEqual, LessThan, LessThanOrEqual, Contains, NotContains, BeginsWith, NotBeginsWith, EndsWith, NotEndsWith, HasValue = 13, HasNoValue }
     public enum SectionType { None = -1, Header = 0, Body = 1, Summary = 2 }

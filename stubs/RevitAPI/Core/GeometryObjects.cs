@@ -50,23 +50,6 @@ namespace Autodesk.Revit.DB
         internal override void AssignReferences(Element owner, ref int index) => SymbolGeometry.AssignReferences(owner, ref index);
     }
 
-    public partial class Point : GeometryObject
-    {
-        public XYZ Coord { get; private set; }
-        public Reference Reference { get; set; }
-        public static Point Create(XYZ coord) => new Point { Coord = coord };
-        internal override GeometryObject TransformedBy(Transform t) => new Point { Coord = t.OfPoint(Coord), Reference = Reference };
-    }
-
-    public partial class Mesh : GeometryObject
-    {
-        public IList<XYZ> Vertices { get; set; } = new List<XYZ>();
-        public int NumTriangles { get; set; }
-        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
-        internal override GeometryObject TransformedBy(Transform t) =>
-            new Mesh { Vertices = Vertices.Select(t.OfPoint).ToList(), NumTriangles = NumTriangles, MaterialElementId = MaterialElementId };
-    }
-
     public partial class Solid : GeometryObject
     {
         public Solid() { }

@@ -143,15 +143,6 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Volume => S("volume");
         public static ForgeTypeId Angle => S("angle");
         public static ForgeTypeId Number => new ForgeTypeId("autodesk.spec:spec.float64-2.0.0");
-        public static partial class String { public static ForgeTypeId Text => new ForgeTypeId("autodesk.spec:spec.string-2.0.0"); }
-    }
-
-    public static partial class GroupTypeId
-    {
-        private static ForgeTypeId G(string n) => new ForgeTypeId("autodesk.parameter.group:" + n + "-1.0.0");
-        public static ForgeTypeId Constraints => G("constraints");
-        public static ForgeTypeId Text => G("text");
-        public static ForgeTypeId Materials => G("materials");
     }
 
     /// <summary>Internal units are feet, square feet, cubic feet and radians, as in Revit.</summary>

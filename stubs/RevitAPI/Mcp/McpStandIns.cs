@@ -15,7 +15,7 @@ namespace Autodesk.Revit.DB
 
     public enum TagMode { TM_ADDBY_CATEGORY = 0, TM_ADDBY_MULTICATEGORY = 1, TM_ADDBY_MATERIAL = 2 }
 
-    public enum ElementTypeGroup { WallType, FloorType, RoofType, CeilingType, TextNoteType, TitleBlock = 7 }
+    public enum ElementTypeGroup { WallType, TextNoteType = 4 }
 
     /// <summary>A tag of one element, owned by a view.</summary>
     public partial class IndependentTag : Element

@@ -223,8 +223,8 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing = 0, Element = 1, Edge = 3, Face = 4 }
-    public enum ObjectSnapTypes { None = 0, Endpoints = 1, Points = 1024 }
+    public enum ObjectType { Nothing = 0, Element = 1, Face = 4 }
+    public enum ObjectSnapTypes { None = 0 }
 
     public partial interface ISelectionFilter
     {

@@ -81,7 +81,7 @@ namespace Autodesk.Revit.UI
         public IList<RibbonItem> GetItems() => _items.ToList();
     }
 
-    public enum RibbonItemType { PushButton = 0, PulldownButton = 1, SplitButton = 2, ComboBox = 6, TextBox = 7 }
+    public enum RibbonItemType { PushButton = 0 }
 
     public abstract partial class RibbonItemData
     {
@@ -111,18 +111,6 @@ namespace Autodesk.Revit.UI
         public string ClassName { get; set; }
         public string AvailabilityClassName { get; set; }
         internal override RibbonItem CreateItem() => new PushButton(this);
-    }
-
-    public partial class PulldownButtonData : ButtonData
-    {
-        public PulldownButtonData(string name, string text) : base(name, text) { }
-        internal override RibbonItem CreateItem() => new PulldownButton(this);
-    }
-
-    public partial class SplitButtonData : PulldownButtonData
-    {
-        public SplitButtonData(string name, string text) : base(name, text) { }
-        internal override RibbonItem CreateItem() => new SplitButton(this);
     }
 
     public partial class RibbonItem
@@ -156,16 +144,6 @@ namespace Autodesk.Revit.UI
         public string AssemblyName { get; }
         public string ClassName { get; }
         public string AvailabilityClassName { get; set; }
-    }
-
-    public partial class PulldownButton : RibbonButton
-    {
-        internal PulldownButton(ButtonData data) : base(data, RibbonItemType.PulldownButton) { }
-    }
-
-    public partial class SplitButton : PulldownButton
-    {
-        internal SplitButton(SplitButtonData data) : base(data) { }
     }
 }
 
