@@ -32,7 +32,6 @@ namespace Autodesk.Revit.DB.Events
 {
     public partial class RevitAPIEventArgs : EventArgs
     {
-        public bool Cancellable { get; protected set; }
     }
 
     public partial class RevitAPIPostDocEventArgs : RevitAPIEventArgs

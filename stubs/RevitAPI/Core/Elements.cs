@@ -347,7 +347,6 @@ namespace Autodesk.Revit.DB
 
     public partial class RoofBase : HostObject
     {
-        public RoofBase() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Roofs;
     }
 

@@ -140,7 +140,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Plane : GeometryObject
     {
-        public Plane() { }
         public XYZ Origin { get; set; } = XYZ.Zero;
         public XYZ Normal { get; set; } = XYZ.BasisZ;
         public XYZ XVec { get; set; } = XYZ.BasisX;
