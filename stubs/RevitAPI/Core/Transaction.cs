@@ -103,7 +103,7 @@ namespace Autodesk.Revit.DB
     {
     }
 
-    /// <summary>A warning or error posted to the document (see Document.PostFailure).</summary>
+    /// <summary>A warning or error posted to the document.</summary>
     public partial class FailureMessage
     {
         public FailureDefinitionId Id { get; }
