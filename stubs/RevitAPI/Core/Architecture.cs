@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class SpatialElement : Element
     {
-        public SpatialElement() { }
         private readonly Dictionary<SpatialElementBoundaryLocation, IList<IList<BoundarySegment>>> _boundaries =
             new Dictionary<SpatialElementBoundaryLocation, IList<IList<BoundarySegment>>>();
 
@@ -49,7 +48,6 @@ namespace Autodesk.Revit.DB
     public partial class SpatialElementBoundaryOptions
     {
         public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } = SpatialElementBoundaryLocation.Finish;
-        public bool StoreFreeBoundaryFaces { get; set; }
     }
 
     public partial class BoundarySegment
@@ -84,9 +82,6 @@ namespace Autodesk.Revit.DB.Architecture
         public double Volume { get; set; }
         public double UnboundedHeight { get; set; } = 10.0;
         public double BaseOffset { get; set; }
-        public double LimitOffset { get; set; }
-        public ElementId UpperLimitId { get; set; } = ElementId.InvalidElementId;
-        public Level UpperLimit => Document?.GetElement(UpperLimitId) as Level;
 
         /// <summary>Point-in-polygon on the finish boundary loops (even-odd), in plan, with the height range
         /// from the level elevation + BaseOffset up UnboundedHeight when the level is known.</summary>
@@ -114,13 +109,6 @@ namespace Autodesk.Revit.DB.Architecture
         }
 
     }
-
-    public partial class RoomTag : Element
-    {
-        public RoomTag() { }
-        protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_RoomTags;
-        public Room Room { get; set; }
-    }
 }
 
 namespace Autodesk.Revit.DB.Mechanical
@@ -135,7 +123,6 @@ namespace Autodesk.Revit.DB.Plumbing
 {
     public partial class Pipe : Element
     {
-        public Pipe() { }
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_PipeCurves;
     }
 }
@@ -144,6 +131,5 @@ namespace Autodesk.Revit.DB.Electrical
 {
     public partial class Wire : Element
     {
-        public Wire() { }
     }
 }

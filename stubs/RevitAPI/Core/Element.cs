@@ -43,10 +43,6 @@ namespace Autodesk.Revit.DB
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
-        public ElementId AssemblyInstanceId { get; set; } = ElementId.InvalidElementId;
-        public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
-        public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
-        public ElementId WorksetId { get; set; } = ElementId.InvalidElementId;
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public bool Pinned { get; set; }
         public bool CanBeHidden(View view) => true;
@@ -57,8 +53,6 @@ namespace Autodesk.Revit.DB
         public virtual ElementId GetTypeId() => _typeId;
         public virtual ElementId ChangeTypeId(ElementId typeId) { _typeId = typeId; return Id; }
         public bool IsValidType(ElementId typeId) => Document?.GetElement(typeId) is ElementType;
-        public ICollection<ElementId> GetValidTypes() =>
-            Document?.Elements.OfType<ElementType>().Where(t => t.Category?.Id == Category?.Id).Select(t => t.Id).ToList() ?? new List<ElementId>();
 
         // ---- parameters ----
         public ParameterSet Parameters
@@ -67,13 +61,11 @@ namespace Autodesk.Revit.DB
         }
 
         public IList<Parameter> GetOrderedParameters() => _parameters.ToList();
-        public IList<Parameter> GetParameters(string name) => _parameters.Where(p => p.Definition.Name == name).ToList();
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
         public Parameter get_Parameter(BuiltInParameter parameterId) =>
             _parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameterId && parameterId != BuiltInParameter.INVALID);
         public Parameter get_Parameter(Guid guid) => _parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
         public Parameter get_Parameter(Definition definition) => _parameters.FirstOrDefault(p => p.Definition == definition || p.Definition.Name == definition?.Name);
-        public Parameter GetParameter(ForgeTypeId parameterTypeId) => _parameters.FirstOrDefault(p => p.Definition.GetTypeId() == parameterTypeId);
 
         /// <summary>Adds a parameter (model-building helper). Value may be null.</summary>
         public Parameter AddParameter(string name, StorageType storageType, object value = null, bool isReadOnly = false) =>
@@ -93,8 +85,6 @@ namespace Autodesk.Revit.DB
             _parameters.Add(parameter);
             return parameter;
         }
-
-        public void RemoveParameter(Parameter parameter) => _parameters.Remove(parameter);
 
         /// <summary>Sets (adding when missing) a named parameter; the storage type follows the value
         /// (double, int/bool, string, ElementId). Model-building helper: ignores read-only.</summary>
@@ -143,12 +133,8 @@ namespace Autodesk.Revit.DB
         private Dictionary<Guid, Entity> _entities = new Dictionary<Guid, Entity>();
         public Entity GetEntity(Schema schema) => schema != null && _entities.TryGetValue(schema.GUID, out var e) ? e : new Entity();
         public void SetEntity(Entity entity) { if (entity?.Schema != null) _entities[entity.Schema.GUID] = entity; }
-        public bool DeleteEntity(Schema schema) => schema != null && _entities.Remove(schema.GUID);
-        public IList<Guid> GetEntitySchemaGuids() => _entities.Keys.ToList();
 
         public virtual ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => new List<ElementId>();
-        public virtual ICollection<ElementId> GetDependentElements(ElementFilter filter) =>
-            Document?.Elements.Where(e => e.DependsOn(Id) && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList() ?? new List<ElementId>();
 
         /// <summary>True when deleting <paramref name="id"/> must delete this element too.</summary>
         internal protected virtual bool DependsOn(ElementId id) => OwnerViewId == id;
@@ -163,11 +149,7 @@ namespace Autodesk.Revit.DB
     public partial class ElementType : Element
     {
         public ElementType() { }
-        public ElementType(Document document) : base(document) { }
         public string FamilyName { get; set; } = string.Empty;
-        public bool CanBeDeleted { get; set; } = true;
-        public bool CanBeRenamed { get; set; } = true;
-        public bool CanBeCopied { get; set; } = true;
 
         /// <summary>Copies the type (its name and parameters) into a new element of the same class.</summary>
         public virtual ElementType Duplicate(string name)
@@ -187,9 +169,6 @@ namespace Autodesk.Revit.DB
             c.ResetIdentity();
             return c;
         }
-
-        public ICollection<ElementId> GetSimilarTypes() =>
-            Document?.Elements.OfType<ElementType>().Where(t => t.GetType() == GetType() && t.Category?.Id == Category?.Id).Select(t => t.Id).ToList() ?? new List<ElementId>();
     }
 
     public partial class Element
@@ -230,7 +209,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId GroupTypeId { get; set; } = new ForgeTypeId();
         public ForgeTypeId GetDataType() => TypeId;
         public ForgeTypeId GetGroupTypeId() => GroupTypeId;
-        public ForgeTypeId GetTypeId() => TypeId;
     }
 
     public partial class InternalDefinition : Definition
@@ -238,14 +216,12 @@ namespace Autodesk.Revit.DB
         public InternalDefinition(string name, BuiltInParameter builtInParameter) : base(name) { BuiltInParameter = builtInParameter; }
         public BuiltInParameter BuiltInParameter { get; }
         public ElementId Id => BuiltInParameter != BuiltInParameter.INVALID ? new ElementId(BuiltInParameter) : ElementId.InvalidElementId;
-        public bool Visible { get; set; } = true;
     }
 
     public partial class ExternalDefinition : Definition
     {
         public ExternalDefinition(string name, Guid guid) : base(name) { GUID = guid; }
         public Guid GUID { get; }
-        public bool Visible { get; set; } = true;
         public string Description { get; set; } = string.Empty;
     }
 
@@ -262,7 +238,6 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public bool IsShared { get; set; }
         public Guid GUID { get; set; }
-        public bool UserModifiable { get; set; } = true;
         public bool HasValue => RawValue != null;
         /// <summary>Built-in parameters: the enum value; others: one id per name in the document (Revit's ParameterElement id).</summary>
         public ElementId Id => (Definition as InternalDefinition)?.BuiltInParameter is BuiltInParameter b && b != BuiltInParameter.INVALID
@@ -294,23 +269,10 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public string AsValueString(FormatOptions options) => AsValueString();
-
         public bool Set(double value) => SetChecked(StorageType.Double, value);
         public bool Set(int value) => SetChecked(StorageType.Integer, value);
         public bool Set(string value) => SetChecked(StorageType.String, value);
         public bool Set(ElementId value) => SetChecked(StorageType.ElementId, value);
-
-        public bool SetValueString(string text)
-        {
-            if (IsReadOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
-            if (StorageType == StorageType.String) { RawValue = text; return true; }
-            if (StorageType == StorageType.Double && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) { RawValue = d; ValueString = null; return true; }
-            if (StorageType == StorageType.Integer && int.TryParse(text, out var i)) { RawValue = i; return true; }
-            return false;
-        }
-
-        public bool ClearValue() { if (IsReadOnly) return false; RawValue = null; return true; }
 
         private bool SetChecked(StorageType type, object value)
         {
@@ -354,25 +316,9 @@ namespace Autodesk.Revit.DB
     public partial class ParameterSet : IEnumerable<Parameter>
     {
         private readonly List<Parameter> _items = new List<Parameter>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(Parameter p) { if (_items.Contains(p)) return false; _items.Add(p); return true; }
-        public bool Contains(Parameter p) => _items.Contains(p);
-        public void Clear() => _items.Clear();
         public IEnumerator<Parameter> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-        public ParameterSetIterator ForwardIterator() => new ParameterSetIterator(_items);
-    }
-
-    public partial class ParameterSetIterator : IEnumerator<Parameter>
-    {
-        private readonly IEnumerator<Parameter> _inner;
-        internal ParameterSetIterator(IEnumerable<Parameter> items) { _inner = items.GetEnumerator(); }
-        public Parameter Current => _inner.Current;
-        object IEnumerator.Current => _inner.Current;
-        public bool MoveNext() => _inner.MoveNext();
-        public void Reset() => _inner.Reset();
-        public void Dispose() => _inner.Dispose();
     }
 
     // ---------------- categories ----------------
@@ -395,25 +341,11 @@ namespace Autodesk.Revit.DB
         public string Name { get; set; }
         public BuiltInCategory BuiltInCategory { get; }
         public CategoryType CategoryType { get; set; }
-        public Category Parent { get; set; }
-        public bool AllowsBoundParameters { get; set; } = true;
-        public bool CanAddSubcategory { get; set; } = true;
-        public bool IsCuttable { get; set; }
-        public bool HasMaterialQuantities { get; set; }
-        public bool IsTagCategory { get; set; }
         public Material Material { get; set; }
-        public Color LineColor { get; set; } = new Color(0, 0, 0);
 
         public CategoryNameMap SubCategories
         {
             get { var m = new CategoryNameMap(); foreach (var s in _subs) m.Insert(s.Name, s); return m; }
-        }
-
-        public Category AddSubCategory(string name)
-        {
-            var s = new Category(BuiltInCategory.INVALID, name, CategoryType) { Parent = this, Id = new ElementId(-9000000L - _subs.Count - 1000L * Math.Abs((long)BuiltInCategory % 1000)) };
-            _subs.Add(s);
-            return s;
         }
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId)
@@ -461,28 +393,17 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document _document;
         internal Categories(Document document) { _document = document; }
-        public int Size => All().Count;
-        public bool IsEmpty => false;
-        public Category get_Item(BuiltInCategory c) => Category.GetCategory(_document, c);
-        public Category get_Item(string name) => All().FirstOrDefault(c => c.Name == name);
-        public Category get_Item(ElementId id) => Category.GetCategory(_document, id);
-        public bool Contains(string name) => get_Item(name) != null;
         private List<Category> All() =>
             Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>().Where(c => c != BuiltInCategory.INVALID)
                 .Select(c => Category.GetCategory(_document, c)).ToList();
         public IEnumerator<Category> GetEnumerator() => All().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public Category NewSubcategory(Category parent, string name) => parent.AddSubCategory(name);
     }
 
     public partial class CategoryNameMap : IEnumerable<Category>
     {
         private readonly Dictionary<string, Category> _items = new Dictionary<string, Category>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(string key, Category c) { if (_items.ContainsKey(key)) return false; _items[key] = c; return true; }
-        public bool Contains(string key) => _items.ContainsKey(key);
-        public Category get_Item(string key) => _items.TryGetValue(key, out var c) ? c : null;
         public IEnumerator<Category> GetEnumerator() => _items.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -494,11 +415,7 @@ namespace Autodesk.Revit.DB
         private readonly List<Element> _items = new List<Element>();
         public ElementSet() { }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
-        public bool Contains(Element e) => _items.Contains(e);
-        public int Erase(Element e) => _items.Remove(e) ? 1 : 0;
-        public void Clear() => _items.Clear();
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
@@ -513,7 +430,6 @@ namespace Autodesk.Revit.DB
 
     public partial class LocationPoint : Location
     {
-        public LocationPoint() { }
         public LocationPoint(XYZ point, double rotation = 0) { Point = point; Rotation = rotation; }
         public XYZ Point { get; set; } = XYZ.Zero;
         /// <summary>Rotation about Z in radians.</summary>
@@ -539,17 +455,5 @@ namespace Autodesk.Revit.DB
         private readonly bool[] _joinAllowed = { true, true };
         internal bool GetJoinAllowed(int end) => _joinAllowed[end];
         internal void SetJoinAllowed(int end, bool allowed) => _joinAllowed[end] = allowed;
-        public ElementArray get_ElementsAtJoin(int end) => new ElementArray();
-    }
-
-    public partial class ElementArray : IEnumerable<Element>
-    {
-        private readonly List<Element> _items = new List<Element>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Element get_Item(int i) => _items[i];
-        public void Append(Element e) => _items.Add(e);
-        public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 }

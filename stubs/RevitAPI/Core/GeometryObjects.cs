@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
     {
         public int Id { get; set; } = -1;
         public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-        public bool IsElementGeometry { get; set; } = true;
         /// <summary>Copy moved by <paramref name="t"/> (for instance geometry); objects without coordinates return themselves.</summary>
         internal virtual GeometryObject TransformedBy(Transform t) => this;
         internal virtual void AssignReferences(Element owner, ref int index) { }
@@ -31,9 +30,6 @@ namespace Autodesk.Revit.DB
         private readonly List<GeometryObject> _objects = new List<GeometryObject>();
         public GeometryElement() { }
         public GeometryElement(IEnumerable<GeometryObject> objects) { _objects.AddRange(objects); }
-        public void Append(GeometryObject obj) => _objects.Add(obj);
-        public Transform Transform { get; set; } = Transform.Identity;
-        public Material MaterialElement { get; set; }
         public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _objects.GetEnumerator();
         public GeometryElement GetTransformed(Transform t) => new GeometryElement(_objects.Select(o => o.TransformedBy(t)));
@@ -43,36 +39,15 @@ namespace Autodesk.Revit.DB
 
     public partial class GeometryInstance : GeometryObject
     {
-        public GeometryInstance() { }
         public GeometryInstance(GeometryElement symbolGeometry, Transform transform) { SymbolGeometry = symbolGeometry; Transform = transform; }
         /// <summary>The symbol's geometry in symbol coordinates.</summary>
         public GeometryElement SymbolGeometry { get; set; } = new GeometryElement();
         public Transform Transform { get; set; } = Transform.Identity;
-        public ElementId SymbolId => Symbol?.Id ?? ElementId.InvalidElementId;
         public Element Symbol { get; set; }
         public GeometryElement GetSymbolGeometry() => SymbolGeometry;
-        public GeometryElement GetSymbolGeometry(Transform t) => SymbolGeometry.GetTransformed(t);
         public GeometryElement GetInstanceGeometry() => SymbolGeometry.GetTransformed(Transform);
-        public GeometryElement GetInstanceGeometry(Transform t) => SymbolGeometry.GetTransformed(t.Multiply(Transform));
         internal override GeometryObject TransformedBy(Transform t) => new GeometryInstance(SymbolGeometry, t.Multiply(Transform)) { Symbol = Symbol };
         internal override void AssignReferences(Element owner, ref int index) => SymbolGeometry.AssignReferences(owner, ref index);
-    }
-
-    public partial class Point : GeometryObject
-    {
-        public XYZ Coord { get; private set; }
-        public Reference Reference { get; set; }
-        public static Point Create(XYZ coord) => new Point { Coord = coord };
-        internal override GeometryObject TransformedBy(Transform t) => new Point { Coord = t.OfPoint(Coord), Reference = Reference };
-    }
-
-    public partial class Mesh : GeometryObject
-    {
-        public IList<XYZ> Vertices { get; set; } = new List<XYZ>();
-        public int NumTriangles { get; set; }
-        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
-        internal override GeometryObject TransformedBy(Transform t) =>
-            new Mesh { Vertices = Vertices.Select(t.OfPoint).ToList(), NumTriangles = NumTriangles, MaterialElementId = MaterialElementId };
     }
 
     public partial class Solid : GeometryObject
@@ -82,16 +57,7 @@ namespace Autodesk.Revit.DB
         public EdgeArray Edges { get; set; } = new EdgeArray();
         /// <summary>Stored volume (set by whoever built the solid; extrusions compute it).</summary>
         public double Volume { get; set; }
-        public double SurfaceArea => Faces.Sum(f => f.Area);
         public XYZ Centroid { get; set; }
-        public XYZ ComputeCentroid() => Centroid ?? (GetBoundingBox() is BoundingBoxXYZ b ? (b.Min + b.Max) / 2 : XYZ.Zero);
-
-        public BoundingBoxXYZ GetBoundingBox()
-        {
-            var pts = Edges.SelectMany(e => e.Tessellate()).ToList();
-            if (pts.Count == 0) return null;
-            return new BoundingBoxXYZ(new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z)), new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z)));
-        }
 
         internal override GeometryObject TransformedBy(Transform t)
         {
@@ -106,12 +72,6 @@ namespace Autodesk.Revit.DB
             foreach (var f in Faces) f.AssignReferences(owner, ref index);
             foreach (var e in Edges) e.AssignReferences(owner, ref index);
         }
-    }
-
-    public static partial class SolidUtils
-    {
-        public static Solid CreateTransformed(Solid solid, Transform transform) => (Solid)solid.TransformedBy(transform);
-        public static Solid Clone(Solid solid) => (Solid)solid.TransformedBy(Transform.Identity);
     }
 
     public static partial class GeometryCreationUtilities
@@ -153,8 +113,6 @@ namespace Autodesk.Revit.DB
         public Face() { }
         public Reference Reference { get; set; }
         public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
-        public bool IsTwoSided { get; set; }
-        public bool OrientationMatchesSurfaceOrientation { get; set; } = true;
         /// <summary>Boundary loops in model coordinates (outer loop first).</summary>
         public IList<CurveLoop> Loops { get; set; } = new List<CurveLoop>();
         /// <summary>Stored normal used by faces that are not planar.</summary>
@@ -167,9 +125,6 @@ namespace Autodesk.Revit.DB
         public virtual BoundingBoxUV GetBoundingBox() => new BoundingBoxUV();
         public virtual bool IsInside(UV point) => false;
         public virtual SetComparisonResult Intersect(Curve curve, out IntersectionResultArray results) { results = new IntersectionResultArray(); return SetComparisonResult.Disjoint; }
-        public SetComparisonResult Intersect(Curve curve) => Intersect(curve, out _);
-
-        public IList<CurveLoop> GetEdgesAsCurveLoops() => Loops.Select(CurveLoop.CreateViaCopy).ToList();
 
         public EdgeArrayArray EdgeLoops
         {
@@ -297,24 +252,13 @@ namespace Autodesk.Revit.DB
         };
     }
 
-    public partial class CylindricalFace : Face
-    {
-        public XYZ Axis { get; set; } = XYZ.BasisZ;
-        public XYZ Origin { get; set; } = XYZ.Zero;
-        public XYZ get_Radius(int i) => i == 0 ? XYZ.BasisX : XYZ.BasisY;
-    }
-
     public partial class Edge : GeometryObject
     {
         private readonly Curve _curve;
-        public Edge() { }
         public Edge(Curve curve) { _curve = curve; }
         public Reference Reference { get; set; }
         public Curve AsCurve() => _curve;
-        public Curve AsCurveFollowingFace(Face face) => _curve;
-        public double ApproximateLength => _curve?.Length ?? 0;
         public XYZ Evaluate(double param) => _curve.Evaluate(param, true);
-        public IList<XYZ> Tessellate() => _curve?.Tessellate() ?? new List<XYZ>();
         public Face GetFace(int index) => index == 0 ? Face0 : Face1;
         public Face Face0 { get; set; }
         public Face Face1 { get; set; }
@@ -329,8 +273,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Edge> _items = new List<Edge>();
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Edge get_Item(int i) => _items[i];
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Edge this[int i] => _items[i];
         public void Append(Edge e) => _items.Add(e);
@@ -341,9 +283,6 @@ namespace Autodesk.Revit.DB
     public partial class EdgeArrayArray : IEnumerable<EdgeArray>
     {
         private readonly List<EdgeArray> _items = new List<EdgeArray>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public EdgeArray get_Item(int i) => _items[i];
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public EdgeArray this[int i] => _items[i];
         public void Append(EdgeArray e) => _items.Add(e);
@@ -356,7 +295,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Face> _items = new List<Face>();
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
-        public Face get_Item(int i) => _items[i];
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Face this[int i] => _items[i];
         public void Append(Face f) => _items.Add(f);
@@ -375,10 +313,8 @@ namespace Autodesk.Revit.DB
 
         internal Reference() { }
         public ElementId ElementId { get; set; } = ElementId.InvalidElementId;
-        public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
         public ElementReferenceType ElementReferenceType { get; set; } = ElementReferenceType.REFERENCE_TYPE_NONE;
         public XYZ GlobalPoint { get; set; }
-        public UV UVPoint { get; set; }
         /// <summary>Index of the referenced geometry object within the element (0 = the element itself).</summary>
         public int StableIndex { get; set; }
         internal string UniqueId { get; set; }
@@ -403,15 +339,6 @@ namespace Autodesk.Revit.DB
             }
             return r;
         }
-
-        public Reference CreateLinkReference(RevitLinkInstance linkInstance) =>
-            new Reference { ElementId = linkInstance.Id, LinkedElementId = ElementId, StableIndex = StableIndex, ElementReferenceType = ElementReferenceType, GlobalPoint = GlobalPoint };
-
-        public Reference CreateReferenceInLink() =>
-            new Reference { ElementId = LinkedElementId, StableIndex = StableIndex, ElementReferenceType = ElementReferenceType, GlobalPoint = GlobalPoint };
-
-        public bool EqualTo(Reference other) =>
-            other != null && other.ElementId == ElementId && other.LinkedElementId == LinkedElementId && other.StableIndex == StableIndex;
     }
 
     public partial class ReferenceArray : IEnumerable<Reference>
@@ -419,13 +346,10 @@ namespace Autodesk.Revit.DB
         private readonly List<Reference> _items = new List<Reference>();
         public ReferenceArray() { }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Reference get_Item(int i) => _items[i];
         [System.Runtime.CompilerServices.IndexerName("ItemAt")]
         public Reference this[int i] { get => _items[i]; set => _items[i] = value; }
         public void Append(Reference r) => _items.Add(r);
         public void Insert(Reference r, int index) => _items.Insert(index, r);
-        public void Clear() => _items.Clear();
         public IEnumerator<Reference> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
