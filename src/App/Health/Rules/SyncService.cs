@@ -1,6 +1,6 @@
 /*
  * The sync centre's engine (ISyncService). A scan matches each project family with the library
- * (FamilyMatcher), loads the library family's types and parameters, grades the swap
+ * (FamilyMatcher, with the audit's aliases), loads the library family's types and parameters, grades the swap
  * (CompatibilityChecker) and gives the candidate a status from that grade, from the ignore list
  * and from the sync history. ApplySync does the Revit side of one sync: it loads the library
  * family's file into the project, moves every instance of the project family onto the library
@@ -26,13 +26,15 @@ namespace App.Health.Rules
         private readonly FamilyRepository _repository;
         private readonly SyncHistoryStore _historyStore;
         private readonly CompatibilityChecker _compatibilityChecker;
+        private readonly AuditRepository _auditRepository;
         private readonly FamilyService _familyService = new FamilyService();
 
-        public SyncService(FamilyRepository repository, SyncHistoryStore historyStore, CompatibilityChecker compatibilityChecker)
+        public SyncService(FamilyRepository repository, SyncHistoryStore historyStore, CompatibilityChecker compatibilityChecker, AuditRepository auditRepository = null)
         {
             _repository = repository ?? new FamilyRepository();
             _historyStore = historyStore ?? new SyncHistoryStore();
             _compatibilityChecker = compatibilityChecker ?? new CompatibilityChecker();
+            _auditRepository = auditRepository ?? new AuditRepository();
         }
 
         /// <summary>
@@ -50,10 +52,11 @@ namespace App.Health.Rules
             var library = _repository.GetAllFamilies() ?? new List<FamilyItem>();
             var ignored = _historyStore.LoadIgnoredNames();
             var history = _historyStore.LoadHistoryRecords();
+            var aliases = _auditRepository.LoadKeyValues();
 
             foreach (var projectFamily in projectFamilies)
             {
-                var (kind, match, confidence) = FamilyMatcher.FindBestMatch(projectFamily, library);
+                var (kind, match, confidence) = FamilyMatcher.FindBestMatch(projectFamily, library, aliases);
                 var candidate = new FamilySyncCandidate
                 {
                     ProjectFamilyId = projectFamily.FamilyId,

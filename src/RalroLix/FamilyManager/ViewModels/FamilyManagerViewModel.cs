@@ -128,7 +128,7 @@ namespace RalroLix.FamilyManager.ViewModels
             var duplicateService = new DuplicateFamilyService(_repository, new DuplicateRepository(_database));
             DuplicatesV2VM = new DuplicateDetectionV2ViewModel(duplicateService);
             ProjectAuditVM = new ProjectAuditViewModel(new ProjectAuditor(_repository, health, duplicateService, null, new AuditRepository(_database)));
-            _syncService = new SyncService(_repository, new SyncHistoryStore(_database), null);
+            _syncService = new SyncService(_repository, new SyncHistoryStore(_database), null, new AuditRepository(_database));
             SyncCenterVM = new SyncCenterViewModel(_syncService);
 
             NavigateCommand = new RelayCommand(p => Navigate(p as string, null));

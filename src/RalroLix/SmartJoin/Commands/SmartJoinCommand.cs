@@ -1,7 +1,7 @@
 /*
  * Opens the Smart Join window (modeless): checks for a document, then creates the handler, its
- * external event and the view model that raises it. The handler checks the licence before it
- * changes the model.
+ * external event and the view model that raises it. No licence check stands on this path: the
+ * handler changes the model as it is asked.
  */
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;

@@ -67,6 +67,20 @@ namespace RalroLix.Tests.FamilyManager.Health
         }
 
         [Fact]
+        public void AFamilyLinkedOnTheAuditPageBecomesACandidateOfTheLibraryFamilyItWasLinkedTo()
+        {
+            var (_, vm) = Scanned();
+            vm.ProjectAuditVM.ScanProjectCommand.Execute(null);
+            vm.BrowserVM.SelectedFamily = new FamilyRepository().GetAllFamilies().Single(f => f.FamilyName == "Chair-Office");
+            vm.LinkToLibrary(vm.ProjectAuditVM.AuditResult.FamilyResults.Single(r => r.FamilyName == "Sofa Lounge"));
+
+            vm.ProjectAuditVM.SyncWithLibraryCommand.Execute(null);
+
+            var sofa = Candidate(vm, "Sofa Lounge");
+            Assert.Equal(("Chair-Office", SyncStatus.UpdateAvailable), (sofa.TargetFamilyName, sofa.Status));
+        }
+
+        [Fact]
         public void ApplyingASyncReplacesTheProjectFamilyWithTheLibraryVersionAndRecordsIt()
         {
             var (model, vm) = Scanned();
