@@ -2,10 +2,10 @@
  * The sync centre's engine (ISyncService). A scan matches each project family with the library
  * (FamilyMatcher, with the audit's aliases), loads the library family's types and parameters,
  * grades the swap (CompatibilityChecker) and gives the candidate a status from that grade, from
- * the ignore list and from the sync history. ApplySync does the Revit side of one sync: it loads the library
- * family's file into the project, moves every instance of the project family onto the library
- * type its own type maps to, deletes the project family once nothing uses it, and records the
- * outcome in the sync history.
+ * the ignore list and from the sync history. ApplySync does the Revit side of one sync: it loads
+ * the library family's file into the project, moves every instance of the project family onto the
+ * library type its own type maps to, deletes the project family once nothing uses it, and records
+ * the outcome in the sync history.
  */
 using System;
 using System.Collections.Generic;
