@@ -36,8 +36,8 @@ namespace App.FamilyAnalysis
 
         /// <summary>
         /// Inserts the session row and then one row per family result in one transaction, so either
-        /// all of them commit or none do. If any insert throws, the catch rolls back and the method
-        /// returns normally, and the caller gets no sign that nothing was written.
+        /// all of them commit or none do. If any insert throws, the catch rolls back and passes the
+        /// exception on to the caller.
         /// </summary>
         public void SaveAuditResult(ProjectAuditResult sessionResult)
         {
@@ -148,6 +148,7 @@ namespace App.FamilyAnalysis
                     catch
                     {
                         transaction.Rollback();
+                        throw;
                     }
                 }
             }
