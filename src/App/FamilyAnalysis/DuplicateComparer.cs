@@ -169,9 +169,9 @@ namespace App.FamilyAnalysis
             }
 
             // Other Minor details
-            if (!factors.IsExactFileHashMatch)
+            if (!factors.IsExactFileHashMatch && !string.IsNullOrEmpty(a.FileHash) && !string.IsNullOrEmpty(b.FileHash))
             {
-                reasons.Add(AppConstants.DupDifferentFileHashesBinaryNotEqual);
+                diffs.Add(AppConstants.DupDifferentFileHashesBinaryNotEqual);
             }
             // Reported only when both versions are known and differ; it has no effect on the
             // score.
