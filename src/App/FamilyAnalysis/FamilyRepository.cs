@@ -179,7 +179,7 @@ namespace App.FamilyAnalysis
             if (items == null || items.Count == 0) return;
 
             var sqlFamily = SqlQueries.InsertFamily;
-            var sqlType = SqlQueries.InsertFamilyType;
+            var sqlType = SqlQueries.DeleteFamilyTypesByFamilyId;
             var sqlParam = SqlQueries.InsertFamilyParameter;
 
             // All inserts share one connection and one transaction. If any insert throws, Commit
@@ -219,7 +219,7 @@ namespace App.FamilyAnalysis
                 cmdFamily.Parameters.Add("@UpdatedAt", System.Data.DbType.String);
 
                 // 预编译：族类型子表插入参数
-                cmdType.Parameters.Add("@FamilyId", System.Data.DbType.String);
+                cmdType.Parameters.Add("@Id", System.Data.DbType.String);
 
                 // 预编译：族参数子表插入参数
                 cmdParam.Parameters.Add("@Id", System.Data.DbType.String);
@@ -271,7 +271,7 @@ namespace App.FamilyAnalysis
                     if (item.Types != null && item.Types.Count > 0)
                     {
                         // 确保先删后增
-                        cmdType.Parameters["@FamilyId"].Value = item.FamilyId;
+                        cmdType.Parameters["@Id"].Value = item.FamilyId;
                         // Runs once per family, keyed only by FamilyId, before that family's type
                         // rows are inserted. A family whose Types is null or empty skips this
                         // whole block, so its existing child rows are left untouched.
