@@ -575,10 +575,16 @@ namespace App.FamilyAnalysis
                             // replaced.
                             string outputPath = Path.Combine(outputDir, safeName + Resources2.Messages.jid());
                             SaveAsOptions saveOptions = new SaveAsOptions { OverwriteExistingFile = true };
-                            famDoc.SaveAs(outputPath, saveOptions);
-                            // Close(false) discards the family document without a further save,
-                            // since SaveAs has already written it.
-                            famDoc.Close(false);
+                            try
+                            {
+                                famDoc.SaveAs(outputPath, saveOptions);
+                            }
+                            finally
+                            {
+                                // Close(false) discards the family document without a further
+                                // save, whether or not SaveAs succeeded.
+                                famDoc.Close(false);
+                            }
 
                             // A family is counted only after both save and close succeed. One that
                             // throws is skipped by the catch below and not counted.
