@@ -179,7 +179,7 @@ namespace App.FamilyAnalysis
                 if (bBox != null && bBox.Min != null && bBox.Max != null)
                 {
                     XYZ bCenter = (bBox.Min + bBox.Max) * 0.5;
-                    if (openingCenter == XYZ.Zero)
+                    if (openingCenter.IsZeroLength())
                     {
                         openingCenter = bCenter;
                     }

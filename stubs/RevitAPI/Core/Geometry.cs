@@ -30,6 +30,7 @@ namespace Autodesk.Revit.DB
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double DistanceTo(XYZ o) => Subtract(o).GetLength();
+        public bool IsZeroLength() => GetLength() < 1e-9;
 
         /// <summary>Unit vector; a zero vector stays zero (as in Revit).</summary>
         public XYZ Normalize()
