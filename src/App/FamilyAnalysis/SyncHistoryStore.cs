@@ -79,9 +79,12 @@ namespace App.FamilyAnalysis
             var list = new List<SyncHistoryRecord>();
             using (var conn = _dbInitializer.OpenConnection())
             {
-                // Returns every row, newest first.
-                using (var cmd = new SQLiteCommand("SELECT * FROM FamilySyncHistory ORDER BY Timestamp DESC", conn))
+                // Returns every row, or only the given project's rows, newest first.
+                using (var cmd = new SQLiteCommand(filterProject == null
+                    ? "SELECT * FROM FamilySyncHistory ORDER BY Timestamp DESC"
+                    : "SELECT * FROM FamilySyncHistory WHERE ProjectName = @projName ORDER BY Timestamp DESC", conn))
                 {
+                    if (filterProject != null) cmd.Parameters.AddWithValue("@projName", filterProject);
                     using (var reader = cmd.ExecuteReader())
                     {
                         while (reader.Read())
