@@ -142,7 +142,7 @@ namespace App.Health.Rules
                 // Existing names are trimmed and matched case-insensitively, so a parameter "width
                 // " satisfies a required "Width"; the required names themselves are used as
                 // stored, without trimming.
-                var existingNames = new HashSet<string>(ctx.Parameters.Select(p => p.ParameterName?.Trim()), StringComparer.OrdinalIgnoreCase);
+                var existingNames = new HashSet<string>(ctx.Parameters?.Select(p => p.ParameterName?.Trim()) ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
 
                 foreach (var reqParam in requiredParams)
                 {
