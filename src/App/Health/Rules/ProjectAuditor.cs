@@ -152,7 +152,7 @@ namespace App.Health.Rules
                 else
                 {
                     // Fallback de saúde para famílias sem match: estima baseado em heurísticas básicas
-                    famResult.HealthScore = loadedFam.TypeNames.Count > 0 ? 85 : 70;
+                    famResult.HealthScore = famResult.TypeNames.Count > 0 ? 85 : 70;
                     // An unmatched family gets an estimated score of 85 (Excellent) if any type
                     // name was collected, otherwise 70 (Critical), so such a family is later
                     // counted among health issues.
@@ -283,7 +283,7 @@ namespace App.Health.Rules
             if (stripped1.Length >= 4 && stripped1 == stripped2)
                 return true;
 
-            if (stripped1.Length >= 4)
+            if (stripped1.Length >= 4 && stripped2.Length >= 4)
             {
                 if (stripped1.StartsWith(stripped2) || stripped2.StartsWith(stripped1))
                     return true;
