@@ -65,14 +65,15 @@ namespace DimensionTools
             foreach (Autodesk.Revit.DB.Architecture.Room room in rooms)
             {
                 // If a room's boundary lookup throws, that room is skipped and adds nothing. The
-                // list can therefore cover fewer rooms than rooms.Count, and no warning is raised.
+                // list can therefore cover fewer rooms than rooms.Count, and a warning is raised.
                 try
                 {
                     List<RalroLix.Dimensions.Interior.Models.RoomBoundaryInfo> roomBoundaries = RoomDimensionAnalyzer.GetRoomBoundaries(doc, room, settings);
                     boundaries.AddRange(roomBoundaries);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    result.AddWarning("Room boundaries could not be read for room " + room.Id + ": " + ex.Message);
                 }
             }
             // These are stored only on the success path, and CreateDimensions depends on
