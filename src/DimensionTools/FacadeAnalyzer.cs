@@ -745,13 +745,13 @@ namespace DimensionTools
             {
                 if (activeView is ViewPlan vp)
                 {
-                    // The elevation is the top clip plane's level plus that plane's offset: a
-                    // level at 12 ft with an offset of 8 ft gives 20 ft. If the level cannot be
-                    // found, the offset alone is used.
+                    // The elevation is the cut plane's level plus that plane's offset: a
+                    // level at 12 ft with an offset of 8 ft gives 20 ft. If that level cannot be
+                    // found, the view's own level is used, and failing that the offset alone.
                     var range = vp.GetViewRange();
-                    var levelId = range.GetLevelId(PlanViewPlane.TopClipPlane);
-                    var level = doc.GetElement(levelId) as Level;
-                    double offset = range.GetOffset(PlanViewPlane.TopClipPlane);
+                    var levelId = range.GetLevelId(PlanViewPlane.CutPlane);
+                    var level = doc.GetElement(levelId) as Level ?? vp.GenLevel;
+                    double offset = range.GetOffset(PlanViewPlane.CutPlane);
                     return (level != null ? level.Elevation : 0) + offset;
                 }
             }
@@ -1151,9 +1151,10 @@ namespace DimensionTools
 
                     // Grid must be roughly perpendicular to the facade and pass near its midpoint
                     double dot = Math.Abs(gridDir.DotProduct(segment.Direction));
-                    // The midpoint carries the footprint's Z, and the distance below is measured
-                    // in 3D.
+                    // The midpoint is moved to the grid's Z, so the distance below is measured
+                    // in plan.
                     var facadeMid = (segment.StartPoint + segment.EndPoint) / 2;
+                    facadeMid = new XYZ(facadeMid.X, facadeMid.Y, gridStart.Z);
                     // Grids must be within about 17.5 degrees of perpendicular (the arccosine of
                     // 0.3 is about 72.5 degrees) and pass within half the facade length plus 5 ft
                     // of its midpoint. For a 40 ft facade that is 25 ft, so grids up to 5 ft
