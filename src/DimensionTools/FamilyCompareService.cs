@@ -434,12 +434,12 @@ namespace DimensionTools
             List<TypePropertyDiff> propDiffs = new List<TypePropertyDiff>();
 
             // 先将参数列表转为 字典 → typeValue 映射（O(n)，然后查找 O(1)）
-            Dictionary<string, string> typeValueMapA = paramsA.GroupBy(p => p.ParameterName?.Trim(), StringComparer.OrdinalIgnoreCase)
+            Dictionary<string, string> typeValueMapA = paramsA.Where(p => p.ParameterName != null).GroupBy(p => p.ParameterName.Trim(), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase);
             // Names are trimmed and grouped case-insensitively, and the first value in each group
             // is kept. For example, " Width" = 10 and "width" = 12 in A collapse to one key with
             // value 10.
-            Dictionary<string, string> typeValueMapB = paramsB.GroupBy(p => p.ParameterName?.Trim(), StringComparer.OrdinalIgnoreCase)
+            Dictionary<string, string> typeValueMapB = paramsB.Where(p => p.ParameterName != null).GroupBy(p => p.ParameterName.Trim(), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase);
 
             // 对比类型本身的属性值（参数名、值）
