@@ -274,7 +274,8 @@ namespace DimensionTools { public static class RoomDimensioner { /// <summary>
             // wins. First come curtain-wall corners for points described by kei or kej. Next are
             // face pairs of non-panel family instances and of openings. Then comes a scored
             // planar-face search over gathered elements, and finally edge and wall-face fallbacks.
-            // Any exception in the whole search returns null.
+            // An exception in one of the first two is recorded in errors and the search goes on;
+            // one in the later steps is recorded and null is returned.
             if (doc == null || point == null || side == null) return null;
 
             try
@@ -282,6 +283,8 @@ namespace DimensionTools { public static class RoomDimensioner { /// <summary>
                 // Points at the start or end of the side
                 bool isLoopStart = point.Description == Resources2.Messages.kei() || point.Description == Resources2.Messages.kej();
 
+                try
+                {
                 if (isLoopStart)
                 {
                     // The associated element is kept as primaryWall only if it is a curtain wall.
@@ -358,8 +361,15 @@ namespace DimensionTools { public static class RoomDimensioner { /// <summary>
                         }
                     }
                 }
+                }
+                catch (Exception ex)
+                {
+                    errors.Add(string.Format(Resources2.Messages.kgb(), side.SideName, ex.Message));
+                }
 
                 // Restituisco il riferimento all'oggetto ausiliario per uno snap coerente
+                try
+                {
                 if (point.AssociatedElement is FamilyInstance fi2 &&
                     (fi2.Category == null || ElementIdConverter.ahr(fi2.Category.Id) != (long)BuiltInCategory.OST_CurtainWallPanels))
                 {
@@ -390,6 +400,11 @@ namespace DimensionTools { public static class RoomDimensioner { /// <summary>
                         if (point.Description == Resources2.Messages.kej() && refs.Item2 != null) return refs.Item2;
                         return refs.Item1 ?? refs.Item2;
                     }
+                }
+                }
+                catch (Exception ex)
+                {
+                    errors.Add(string.Format(Resources2.Messages.kgb(), side.SideName, ex.Message));
                 }
 
                 // The search box is a cube extending 6 ft from the point on every axis, 12 ft
@@ -648,7 +663,10 @@ namespace DimensionTools { public static class RoomDimensioner { /// <summary>
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                errors.Add(string.Format(Resources2.Messages.kgb(), side.SideName, ex.Message));
+            }
 
             return null;
         }
