@@ -489,17 +489,12 @@ namespace Licensing
                         }
 
                         // Tái tạo join mới
-                        try
+                        // JoinGeometry is called only on unjoined pairs. Any exception it throws
+                        // goes to the per-pair handlers below.
+                        if (!JoinGeometryUtils.AreElementsJoined(doc, e1, e2))
                         {
-                            // JoinGeometry is called only on unjoined pairs. Any exception it
-                            // throws is swallowed, and the outcome is judged by the final
-                            // AreElementsJoined check.
-                            if (!JoinGeometryUtils.AreElementsJoined(doc, e1, e2))
-                            {
-                                JoinGeometryUtils.JoinGeometry(doc, e1, e2);
-                            }
+                            JoinGeometryUtils.JoinGeometry(doc, e1, e2);
                         }
-                        catch { }
 
                         // Xây dựng lại thứ tự cắt (SwitchJoinOrder) theo priority
                         if (settings.AutoFixJoinOrder)
@@ -534,7 +529,7 @@ namespace Licensing
                     }
                     catch (Autodesk.Revit.Exceptions.ArgumentException)
                     {
-                        // A Revit argument exception thrown outside the inner try blocks marks the
+                        // A Revit argument exception thrown outside the order-fix try block marks the
                         // pair unsupported, and IgnoreUnsupportedPairs decides whether it is a
                         // skip or a listed failure. This catch must stay ahead of the general
                         // Exception catch.
