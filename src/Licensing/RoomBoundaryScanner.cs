@@ -83,8 +83,8 @@ namespace Licensing
             foreach (Room room in _targetRooms)
             {
                 IList<IList<BoundarySegment>> boundaries = room.GetBoundarySegments(options);
-                // Rooms without boundaries contribute nothing. Segments whose element does not
-                // resolve in this document are skipped below.
+                // Rooms without boundaries contribute nothing. Segments whose element cannot be
+                // resolved are skipped below.
                 if (boundaries == null) continue;
 
                 foreach (IList<BoundarySegment> loop in boundaries)
@@ -92,6 +92,8 @@ namespace Licensing
                     foreach (BoundarySegment segment in loop)
                     {
                         Element element = doc.GetElement(segment.ElementId);
+                        if (settings.IncludeLinkedModels && segment.LinkElementId != ElementId.InvalidElementId && element is RevitLinkInstance link)
+                            element = link.GetLinkDocument()?.GetElement(segment.LinkElementId);
                         if (element != null)
                         {
                             bool isLinked = false;
