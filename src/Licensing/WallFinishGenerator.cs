@@ -178,7 +178,8 @@ namespace Licensing
                                     {
                                         ParentWall = segInfo.ParentWall,
                                         NewWall = newWall,
-                                        LayerIndex = layer.Order.GetValueOrDefault()
+                                        LayerIndex = layer.Order.GetValueOrDefault(),
+                                        SourceEdge = segInfo
                                     };
                                     layerNewWalls.Add(record);
                                     if (segInfo.ParentWall != null && _config.JoinNewWallsAutomatically)
@@ -230,6 +231,7 @@ namespace Licensing
             public Wall ParentWall { get; set; }
             public Wall NewWall { get; set; }
             public int LayerIndex { get; set; }
+            public RoomBoundaryEdge SourceEdge { get; set; }
         }
 
         /// <summary>
@@ -263,6 +265,8 @@ namespace Licensing
                 if (seg == null) continue;
 
                 Element boundingElem = _doc.GetElement(seg.ElementId);
+                if (_config.IncludeLinkedModels && boundingElem is RevitLinkInstance linkInst && seg.LinkElementId != ElementId.InvalidElementId)
+                    boundingElem = linkInst.GetLinkDocument()?.GetElement(seg.LinkElementId) ?? boundingElem;
                 Wall parentWall = boundingElem as Wall;
 
                 bool isLinked = false;
@@ -350,6 +354,12 @@ namespace Licensing
                 var protoB = loopSegments[(i + 1) % N];
                 // The modulo wraps the last edge to the first and closes the chain. Example: with
                 // N = 4, the corner of edges 3 and 0 becomes edge 3's end and edge 0's start.
+                if (protoA.EndPoint.DistanceTo(protoB.StartPoint) > _doc.Application.ShortCurveTolerance)
+                {
+                    NewStarts[i] = protoA.EndPoint + protoA.InwardNormal * offsetDist;
+                    NewEndpoints[(i + 1) % N] = protoB.StartPoint + protoB.InwardNormal * offsetDist;
+                    continue;
+                }
                 XYZ iPt = CalculateIntersectionPoint(protoA, protoB, offsetDist);
 
                 NewStarts[i] = iPt;
@@ -594,11 +604,11 @@ namespace Licensing
                     catch (Exception ex) { _logger.AppendError("Join Target: " + ex.Message); }
                 }
 
-                // Records are grouped by the value ElementIdConverter.ahr gives for the host id,
-                // so every layer built against one host lands in the same group.
+                // Records are grouped by the boundary edge they were offset from, so every layer
+                // built against one edge of one room lands in the same group.
                 var generatedChains = chainWalls
                     .Where(w => w.ParentWall != null)
-                    .GroupBy(w => ElementIdConverter.ahr(w.ParentWall.Id))
+                    .GroupBy(w => w.SourceEdge)
                     .ToList();
 
                 foreach (var cGroup in generatedChains)
