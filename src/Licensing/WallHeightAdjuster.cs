@@ -557,7 +557,7 @@ namespace Licensing
                         Level level = doc.GetElement(levelId) as Level;
                         if (level != null)
                         {
-                            double levelElevation = level.Elevation;
+                            double levelElevation = level.ProjectElevation;
                             // Offset is measured from the level, e.g. target 3.2, level 3.0 and
                             // margin 0.05 give 0.25.
                             double newOffset = nextHeight - levelElevation + safetyMargin2;
@@ -573,13 +573,13 @@ namespace Licensing
                     }
                     else
                     {
-                        // 如果没有顶部约束标高，使用底部偏移
-                        Parameter baseOffsetParam = wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET);
-                        // Without a top level the base offset is set to the whole gap, which moves
-                        // the wall up by that amount.
-                        if (baseOffsetParam != null && !baseOffsetParam.IsReadOnly)
+                        // 如果没有顶部约束标高，使用无连接高度
+                        Parameter unconnectedHeightParam = wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM);
+                        // Without a top level the unconnected height is set to the whole gap, so
+                        // the wall top reaches the target while its base stays in place.
+                        if (unconnectedHeightParam != null && !unconnectedHeightParam.IsReadOnly)
                         {
-                            baseOffsetParam.Set(heightDifference);
+                            unconnectedHeightParam.Set(heightDifference);
                             return true;
                         }
                     }

@@ -13,6 +13,8 @@ namespace Autodesk.Revit.DB
         protected override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Levels;
         /// <summary>Elevation in feet relative to the project base point.</summary>
         public double Elevation { get; set; }
+        /// <summary>Elevation from the internal origin; the stand-in's base points sit there, so it equals Elevation.</summary>
+        public double ProjectElevation => Elevation;
 
         public static Level Create(Document document, double elevation)
         {

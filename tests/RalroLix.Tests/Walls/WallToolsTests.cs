@@ -71,6 +71,20 @@ namespace RalroLix.Tests.Walls
         }
 
         [Fact]
+        public void WallHeightWithoutTopLevelSetsUnconnectedHeightAndKeepsTheBase()
+        {
+            var m = new WallModel();
+            Wall wall = m.Wall(m.Type("Block", 0.5), 0, 0, 10, 0);
+            m.Boxed(new Floor { LevelId = m.L1.Id }, new XYZ(-5, -5, 12.5), new XYZ(15, 5, 13));
+
+            Height(m, Messages.ftd(), false, false, true, false, false).AdjustWallHeights();
+
+            // Floor underside 12.5 above the wall's bottom at 0, plus the 0.1 offset.
+            Assert.Equal(12.6, wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble(), 9);
+            Assert.Equal(0.0, wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).AsDouble());
+        }
+
+        [Fact]
         public void WallHeightReadsLinkedFloorsInHostCoordinates()
         {
             var m = new WallModel();
