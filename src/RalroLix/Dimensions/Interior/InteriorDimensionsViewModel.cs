@@ -98,7 +98,7 @@ namespace RalroLix.Dimensions.Interior
         public bool AvoidDuplicateDimensions { get => _avoidDuplicateDimensions; set { _avoidDuplicateDimensions = value; OnPropertyChanged("AvoidDuplicateDimensions"); } }
 
         private bool _ignoreFinishLayers = true;
-        public bool IgnoreFinishLayers { get => _ignoreFinishLayers; set { _ignoreFinishLayers = value; OnPropertyChanged("IgnoreFinishLayers"); } }
+        public bool IgnoreFinishLayers { get => _ignoreFinishLayers; set { _ignoreFinishLayers = value; OnPropertyChanged("IgnoreFinishLayers"); OnPropertyChanged("IgnoreFinishes"); } }
         /// <summary>
         /// Second name for the same backing field as IgnoreFinishLayers, so setting either one
         /// changes both. BuildSettings copies the one value into both settings fields.
