@@ -263,10 +263,26 @@ namespace RalroLix.FamilyManager.Duplicates.ViewModels
                     // The file deletion runs on a thread-pool thread so the window stays
                     // responsive. The await resumes on the UI context, which allows the
                     // collections below to be changed.
-                    var result = await Task.Run(() =>
+                    var deleteTask = Task.Run(() =>
                     {
                         return _service.DeleteGroups(exactGroups);
                     });
+                    try
+                    {
+                        await deleteTask;
+                    }
+                    catch (Exception ex)
+                    {
+                        IsAnalyzing = false;
+                        StatusMessage = "Ready";
+                        System.Windows.MessageBox.Show(
+                            "Failed to delete exact duplicates: " + ex.Message,
+                            "Error",
+                            System.Windows.MessageBoxButton.OK,
+                            System.Windows.MessageBoxImage.Error);
+                        return;
+                    }
+                    var result = deleteTask.Result;
 
                     IsAnalyzing = false;
                     StatusMessage = "Ready";
@@ -350,10 +366,26 @@ namespace RalroLix.FamilyManager.Duplicates.ViewModels
 
                         // Runs off the UI thread like the bulk delete, and IsAnalyzing is held
                         // meanwhile so the analyze and bulk-delete commands stay disabled.
-                        var result = await Task.Run(() =>
+                        var deleteTask = Task.Run(() =>
                         {
                             return _service.DeleteGroup(group);
                         });
+                        try
+                        {
+                            await deleteTask;
+                        }
+                        catch (Exception ex)
+                        {
+                            IsAnalyzing = false;
+                            StatusMessage = "Ready";
+                            System.Windows.MessageBox.Show(
+                                "Failed to delete duplicate files: " + ex.Message,
+                                "Error",
+                                System.Windows.MessageBoxButton.OK,
+                                System.Windows.MessageBoxImage.Error);
+                            return;
+                        }
+                        var result = deleteTask.Result;
 
                         IsAnalyzing = false;
                         StatusMessage = "Ready";
@@ -378,7 +410,7 @@ namespace RalroLix.FamilyManager.Duplicates.ViewModels
                         }
                     }
                 }
-            });
+            }, _ => !IsAnalyzing);
 
             ToggleIgnoreGroupCommand = new RelayCommand(param =>
             {
@@ -398,6 +430,8 @@ namespace RalroLix.FamilyManager.Duplicates.ViewModels
                         _allGroups.Remove(group);
                         Groups.Remove(group);
                         UpdateSummaryMetrics();
+                        OnPropertyChanged(nameof(HasResults));
+                        OnPropertyChanged(nameof(ShowEmptyState));
                     }
                 }
             });
@@ -410,6 +444,8 @@ namespace RalroLix.FamilyManager.Duplicates.ViewModels
                 _allGroups.Clear();
                 Groups.Clear();
                 UpdateSummaryMetrics();
+                OnPropertyChanged(nameof(HasResults));
+                OnPropertyChanged(nameof(ShowEmptyState));
             });
 
             // Auto-load cached
