@@ -103,7 +103,7 @@ namespace RalroLix.FamilyManager.Health.ViewModels
         public bool IsAnalyzing
         {
             get => _isAnalyzing;
-            set => SetField(ref _isAnalyzing, value);
+            set { if (SetField(ref _isAnalyzing, value)) OnPropertyChanged(nameof(ShowEmptyState)); }
         }
 
         public string StatusMessage
