@@ -158,9 +158,9 @@ namespace RalroLix.FamilyManager.Helpers
         private static readonly char[] WordDelimiters = new[] { ' ', '_', '-', '.', ',', '(', ')', '[', ']', '{', '}', '+', '~', '&', '#', '!', '@' };
 
         /// <summary>
-        /// Returns true as soon as any keyword hits any segment. A keyword with a space is matched
-        /// as a case-sensitive substring of the whole segment, which works because callers pass
-        /// lowercased segments and lowercase keywords. Any other keyword must equal the whole
+        /// Returns true as soon as any keyword hits any segment. A keyword with a space or other
+        /// delimiter is matched as a case-sensitive substring of the whole segment, which works
+        /// because callers pass lowercased segments and lowercase keywords. Any other keyword must equal the whole
         /// segment or one delimiter-split word, ignoring case. So "chair" matches "office_chair"
         /// but not "chairman", and "wall light" matches "big wall light 2" but not "wall_light".
         /// </summary>
@@ -173,7 +173,7 @@ namespace RalroLix.FamilyManager.Helpers
                 var segmentWords = segment.Split(WordDelimiters, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var kw in keywords)
                 {
-                    if (kw.Contains(" "))
+                    if (kw.IndexOfAny(WordDelimiters) >= 0)
                     {
                         if (segment.Contains(kw)) return true;
                     }
