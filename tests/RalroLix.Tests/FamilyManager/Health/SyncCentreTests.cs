@@ -81,6 +81,26 @@ namespace RalroLix.Tests.FamilyManager.Health
         }
 
         [Fact]
+        public void SyncAllSafeSendsOnlySelectedCandidatesThatAreNotIgnored()
+        {
+            string[] Families(ProjectModel model) => new FilteredElementCollector(model.Doc).OfClass(typeof(Family)).Select(f => f.Name).Order().ToArray();
+            var (model, vm) = Scanned();
+            var sync = vm.SyncCenterVM;
+            sync.FilterMode = SyncFilterMode.All;
+            sync.BatchSafeSyncCommand.Execute(null);
+            Assert.Contains("Door_Single", Families(model));
+            sync.ToggleSelectAllSafeCommand.Execute(null);
+            sync.BatchSafeSyncCommand.Execute(null);
+            Assert.Equal(new[] { "Chair-Office", "Door-Single", "Sofa Lounge" }, Families(model));
+
+            (model, vm) = Scanned();
+            vm.SyncCenterVM.ToggleSelectAllSafeCommand.Execute(null);
+            vm.SyncCenterVM.IgnoreCandidateCommand.Execute(Candidate(vm, "Door_Single"));
+            vm.SyncCenterVM.BatchSafeSyncCommand.Execute(null);
+            Assert.Contains("Door_Single", Families(model));
+        }
+
+        [Fact]
         public void ApplyingASyncReplacesTheProjectFamilyWithTheLibraryVersionAndRecordsIt()
         {
             var (model, vm) = Scanned();

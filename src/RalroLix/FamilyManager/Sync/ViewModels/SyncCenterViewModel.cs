@@ -193,11 +193,11 @@ namespace RalroLix.FamilyManager.Sync.ViewModels
 
             BatchSafeSyncCommand = new RelayCommand(_ =>
             {
-                // Only candidates visible under the current filters count, and IsSelected is not
-                // checked. Every visible SameFamily candidate with a library family is sent, and
-                // nothing is sent when none qualify.
+                // Only candidates visible under the current filters count. Every visible, selected,
+                // not ignored SameFamily candidate with a library family is sent, and nothing is
+                // sent when none qualify.
                 var safeCandidates = FilteredCandidates
-                    .Where(c => c.Compatibility.Level == CompatibilityLevel.SameFamily && c.TargetLibraryFamily != null)
+                    .Where(c => c.IsSelected && !c.IsIgnored && c.Compatibility.Level == CompatibilityLevel.SameFamily && c.TargetLibraryFamily != null)
                     .ToList();
 
                 if (safeCandidates.Count > 0)
