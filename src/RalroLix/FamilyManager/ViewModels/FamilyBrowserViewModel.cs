@@ -131,6 +131,8 @@ public class FamilyBrowserViewModel : ViewModelBase
             // The folder tree is rebuilt for the new library before the results are queried.
             if (SetField(ref _selectedLibraryId, value))
             {
+                _selectedFolder = null;
+                OnPropertyChanged(nameof(SelectedFolder));
                 ReloadFolderTree();
                 ApplyFilter();
             }
