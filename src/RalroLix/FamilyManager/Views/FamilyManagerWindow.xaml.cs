@@ -228,7 +228,7 @@ namespace RalroLix.FamilyManager.Views
                             try
                             {
                                 // DoDragDrop blocks until the drop completes or is cancelled.
-                                System.Windows.DragDrop.DoDragDrop(FamilyListBox, dragData, DragDropEffects.Copy | DragDropEffects.Move);
+                                System.Windows.DragDrop.DoDragDrop(FamilyListBox, dragData, DragDropEffects.Copy);
                             }
                             finally
                             {
