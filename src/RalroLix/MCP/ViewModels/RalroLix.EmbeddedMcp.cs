@@ -535,7 +535,7 @@ namespace ScheduleExport
                     return result;
                 }
 
-                var instance = Activator.CreateInstance(scriptType);
+                var instance = (scriptType.IsAbstract && scriptType.IsSealed) ? null : Activator.CreateInstance(scriptType);
 
                 // IExternalCommand support
                 if (typeof(IExternalCommand).IsAssignableFrom(scriptType))
