@@ -268,7 +268,7 @@ namespace RalroLix
             // HeightMode is cleared because the height buttons set it to true on the same shared
             // handler.
             _handler.HeightMode = false;
-            _handler.Result = Messages.ftj();
+            _handler.Result = Messages.ftf();
             statusBox.Text = Messages.ftj();
 
             runButton.IsEnabled = false;
@@ -458,9 +458,8 @@ namespace RalroLix
                 _handler.HeightAllWalls = heightAllWallsCheck.IsChecked.GetValueOrDefault();
                 _handler.HeightWallTypes = heightWallTypesList.SelectedItems.Cast<string>().ToList();
 
-                // This message differs from the pending value, which is what HeightTimer_Tick
-                // tests to decide that the run is finished.
-                _handler.Result = Messages.ftw();
+                // Set to the pending value so HeightTimer_Tick waits for this run's result.
+                _handler.Result = Messages.ftf();
 
                 heightStatusBox.Text = Messages.ftw();
                 heightApplyButton.IsEnabled = false;
