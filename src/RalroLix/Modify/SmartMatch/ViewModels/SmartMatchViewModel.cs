@@ -537,7 +537,7 @@ namespace RalroLix.Modify.SmartMatch.ViewModels
         /// <summary>
         /// Stores the name first so the preset flags update even with no parameters, then sets
         /// every item's selection by a rule on its group or name. presetName must be non-null
-        /// because ToLower is called on it. An unknown name changes only ActivePreset and the
+        /// because ToLowerInvariant is called on it. An unknown name changes only ActivePreset and the
         /// trailing notices.
         /// </summary>
         public void ApplyPreset(string presetName)
@@ -548,7 +548,7 @@ namespace RalroLix.Modify.SmartMatch.ViewModels
             if (InstanceParameters == null) return;
 
             // Lower-casing makes the match ignore case, so "ALL" and "all" select the same items.
-            switch (presetName.ToLower())
+            switch (presetName.ToLowerInvariant())
             {
                 case "recommended":
                     foreach (var p in InstanceParameters)
