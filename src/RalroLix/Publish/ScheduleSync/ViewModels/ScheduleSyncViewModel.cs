@@ -95,6 +95,7 @@ public class ScheduleSyncViewModel : INotifyPropertyChanged
             OnPropertyChanged(nameof(PreviewZebraBg));
             OnPropertyChanged(nameof(IsCustomPresetSelected));
             OnPropertyChanged(nameof(CanDeleteSelectedPreset));
+            SaveSettings();
         }
     }
 
@@ -172,21 +173,21 @@ public class ScheduleSyncViewModel : INotifyPropertyChanged
     public bool ZebraStriping
     {
         get => _zebraStriping;
-        set { _zebraStriping = value; OnPropertyChanged(); OnPropertyChanged(nameof(PreviewZebraBg)); }
+        set { _zebraStriping = value; OnPropertyChanged(); OnPropertyChanged(nameof(PreviewZebraBg)); SaveSettings(); }
     }
 
     private bool _autoFitColumns = true;
     public bool AutoFitColumns
     {
         get => _autoFitColumns;
-        set { _autoFitColumns = value; OnPropertyChanged(); }
+        set { _autoFitColumns = value; OnPropertyChanged(); SaveSettings(); }
     }
 
     private bool _boldHeaders = true;
     public bool BoldHeaders
     {
         get => _boldHeaders;
-        set { _boldHeaders = value; OnPropertyChanged(); OnPropertyChanged(nameof(PreviewHeaderFontWeight)); }
+        set { _boldHeaders = value; OnPropertyChanged(); OnPropertyChanged(nameof(PreviewHeaderFontWeight)); SaveSettings(); }
     }
 
     private bool _showHorizontalGridlines = true;
@@ -195,14 +196,14 @@ public class ScheduleSyncViewModel : INotifyPropertyChanged
         get => _showHorizontalGridlines;
         // Both gridline setters raise the thickness properties, because those are rebuilt from the
         // two flags on every read.
-        set { _showHorizontalGridlines = value; OnPropertyChanged(); OnPropertyChanged(nameof(PreviewHeaderBorderThickness)); OnPropertyChanged(nameof(PreviewRowBorderThickness)); }
+        set { _showHorizontalGridlines = value; OnPropertyChanged(); OnPropertyChanged(nameof(PreviewHeaderBorderThickness)); OnPropertyChanged(nameof(PreviewRowBorderThickness)); SaveSettings(); }
     }
 
     private bool _showVerticalGridlines = true;
     public bool ShowVerticalGridlines
     {
         get => _showVerticalGridlines;
-        set { _showVerticalGridlines = value; OnPropertyChanged(); OnPropertyChanged(nameof(PreviewHeaderBorderThickness)); OnPropertyChanged(nameof(PreviewRowBorderThickness)); OnPropertyChanged(nameof(PreviewVerticalLineVisibility)); }
+        set { _showVerticalGridlines = value; OnPropertyChanged(); OnPropertyChanged(nameof(PreviewHeaderBorderThickness)); OnPropertyChanged(nameof(PreviewRowBorderThickness)); OnPropertyChanged(nameof(PreviewVerticalLineVisibility)); SaveSettings(); }
     }
 
     /// <summary>
@@ -587,7 +588,7 @@ public class ScheduleSyncViewModel : INotifyPropertyChanged
 
     private void SaveSettings()
     {
-        // Any failure while persisting is swallowed, so the alignment change already applied stays
+        // Any failure while persisting is swallowed, so the option change already applied stays
         // in effect.
         try
         {
