@@ -1583,6 +1583,7 @@ namespace RalroLix.Publish.ViewModels
         /// </summary>
         public void RequestDataReload()
         {
+            if (IsExporting) return;
             _eventHandler.PendingAction = ExportActionKind.LoadData;
             _eventHandler.NamingRule = NamingRule;
             // The callback may come from the handler's context, so every change to the bound
@@ -1667,26 +1668,17 @@ namespace RalroLix.Publish.ViewModels
         private void RunOnUIThread(Action action)
         {
             if (action == null) return;
-            try
+            // Falls back to the current thread's dispatcher when there is no WPF Application
+            // object, for example when the code is hosted without one. An exception from the
+            // action goes to the caller, and the action is not run again.
+            var disp = Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
+            if (disp != null && !disp.CheckAccess())
             {
-                // Falls back to the current thread's dispatcher when there is no WPF Application
-                // object, for example when the code is hosted without one.
-                var disp = Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
-                if (disp != null && !disp.CheckAccess())
-                {
-                    disp.Invoke(action);
-                }
-                else
-                {
-                    action();
-                }
+                disp.Invoke(action);
             }
-            catch
+            else
             {
-                // If anything in the dispatch throws, including the action itself inside Invoke,
-                // the action is run once more directly and any exception from that second run is
-                // discarded.
-                try { action(); } catch { }
+                action();
             }
         }
 
@@ -1917,15 +1909,30 @@ namespace RalroLix.Publish.ViewModels
                 });
             };
             // Completion is the only place that sets IsExporting back to false, and it sets the
-            // bar to 100%.
+            // bar to 100% unless the run was cancelled.
             _eventHandler.OnExportCompleted = () =>
             {
                 RunOnUIThread(() =>
                 {
                     IsExporting = false;
-                    ExportProgressPercent = 100;
-                    ProgressStatusText = "Export process completed.";
-                    ShowToast("Export finished successfully!");
+                    int failedCount = selectedItems.Count(i => i.IsFailed);
+                    if (_isCancelled)
+                    {
+                        ProgressStatusText = "Export cancelled.";
+                        ShowToast("Export was cancelled.");
+                    }
+                    else if (failedCount > 0)
+                    {
+                        ExportProgressPercent = 100;
+                        ProgressStatusText = "Export process completed with errors.";
+                        ShowToast($"Export finished with {failedCount} failed item(s).");
+                    }
+                    else
+                    {
+                        ExportProgressPercent = 100;
+                        ProgressStatusText = "Export process completed.";
+                        ShowToast("Export finished successfully!");
+                    }
                 });
             };
 
