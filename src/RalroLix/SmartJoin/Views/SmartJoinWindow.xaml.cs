@@ -87,7 +87,13 @@ namespace RalroLix.SmartJoin.Views
             // Capture keeps MouseMove and the button-up routed to this handle even when the
             // pointer leaves it, which the move and release handlers rely on.
             fe.CaptureMouse();
+            fe.LostMouseCapture += CategoryDragHandle_LostMouseCapture;
             e.Handled = true;
+        }
+
+        private void CategoryDragHandle_LostMouseCapture(object sender, MouseEventArgs e)
+        {
+            ReleaseCategoryDrag();
         }
 
         private void CategoryDragHandle_MouseMove(object sender, MouseEventArgs e)
@@ -139,6 +145,11 @@ namespace RalroLix.SmartJoin.Views
                 _activeCatBorder.BorderBrush = new SolidColorBrush(Color.FromRgb(69, 71, 90));
             }
 
+            if (_activeCatHandle != null)
+            {
+                _activeCatHandle.LostMouseCapture -= CategoryDragHandle_LostMouseCapture;
+            }
+
             if (_activeCatHandle != null && _activeCatHandle.IsMouseCaptured)
             {
                 _activeCatHandle.ReleaseMouseCapture();
@@ -167,7 +178,13 @@ namespace RalroLix.SmartJoin.Views
             }
 
             fe.CaptureMouse();
+            fe.LostMouseCapture += TypeDragHandle_LostMouseCapture;
             e.Handled = true;
+        }
+
+        private void TypeDragHandle_LostMouseCapture(object sender, MouseEventArgs e)
+        {
+            ReleaseTypeDrag();
         }
 
         private void TypeDragHandle_MouseMove(object sender, MouseEventArgs e)
@@ -224,6 +241,11 @@ namespace RalroLix.SmartJoin.Views
             {
                 _activeTypeBorder.Background = new SolidColorBrush(Color.FromRgb(17, 17, 27));
                 _activeTypeBorder.BorderBrush = new SolidColorBrush(Color.FromRgb(49, 50, 72));
+            }
+
+            if (_activeTypeHandle != null)
+            {
+                _activeTypeHandle.LostMouseCapture -= TypeDragHandle_LostMouseCapture;
             }
 
             if (_activeTypeHandle != null && _activeTypeHandle.IsMouseCaptured)
