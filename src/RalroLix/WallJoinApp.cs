@@ -259,7 +259,7 @@ namespace RalroLix
             try
             {
                 var asm = Assembly.GetExecutingAssembly();
-                var stream = asm.GetManifestResourceStream(resourcePath);
+                using var stream = asm.GetManifestResourceStream(resourcePath);
                 if (stream == null)
                     return null;
 
