@@ -120,7 +120,7 @@ namespace ScheduleExport
             {
                 case ViewType.FloorPlan: return "Floor Plan";
                 case ViewType.CeilingPlan: return "Ceiling Plan";
-                case ViewType.EngineeringPlan: return "Area Plan";
+                case ViewType.EngineeringPlan: return "Structural Plan";
                 case ViewType.Section: return "Section";
                 case ViewType.Elevation: return "Elevation";
                 case ViewType.Detail: return "Detail";
