@@ -171,14 +171,17 @@ namespace ScheduleExport
                         var tgtBB = tgt.get_BoundingBox(null);
                         if (tgtBB == null) continue;
 
-                        // Only the two stored corners are transformed, so the result is a box in
-                        // host coordinates built from them.
-                        var tMin = xf.OfPoint(tgtBB.Min);
-                        var tMax = xf.OfPoint(tgtBB.Max);
-                        // A rotation or mirror can swap which transformed corner is smaller on an
-                        // axis, so min and max are re-sorted per axis before comparing.
-                        var tNormMin = new XYZ(Math.Min(tMin.X, tMax.X), Math.Min(tMin.Y, tMax.Y), Math.Min(tMin.Z, tMax.Z));
-                        var tNormMax = new XYZ(Math.Max(tMin.X, tMax.X), Math.Max(tMin.Y, tMax.Y), Math.Max(tMin.Z, tMax.Z));
+                        // All eight corners are transformed, so the result is a box in host
+                        // coordinates that encloses them.
+                        var corners = new List<XYZ>();
+                        foreach (var cx in new[] { tgtBB.Min.X, tgtBB.Max.X })
+                            foreach (var cy in new[] { tgtBB.Min.Y, tgtBB.Max.Y })
+                                foreach (var cz in new[] { tgtBB.Min.Z, tgtBB.Max.Z })
+                                    corners.Add(xf.OfPoint(new XYZ(cx, cy, cz)));
+                        // A rotation or mirror can move any corner to an extreme on an axis, so
+                        // min and max are taken per axis over all corners before comparing.
+                        var tNormMin = new XYZ(corners.Min(c => c.X), corners.Min(c => c.Y), corners.Min(c => c.Z));
+                        var tNormMax = new XYZ(corners.Max(c => c.X), corners.Max(c => c.Y), corners.Max(c => c.Z));
 
                         // Inclusive comparisons mean boxes that only touch count as a clash: a
                         // source with Max.X 10 and a target with Min.X 10 overlap on X.
