@@ -567,12 +567,13 @@ namespace ScheduleExport
                     // list leaves the name Revit assigned.
                     string name = (sheetNames != null && i < sheetNames.Count) ? sheetNames[i] : Resources2.Messages.ivy() + number;
 
+                    ViewSheet newSheet = null;
                     try
                     {
                         // A failure while creating the sheet or setting its number or name is
                         // caught and recorded with the number and exception message, and the loop
                         // moves on to the next entry.
-                        ViewSheet newSheet = ViewSheet.Create(doc, titleblockTypeId);
+                        newSheet = ViewSheet.Create(doc, titleblockTypeId);
                         newSheet.SheetNumber = number;
                         if (!string.IsNullOrEmpty(name))
                             newSheet.Name = name;
@@ -587,6 +588,8 @@ namespace ScheduleExport
                     }
                     catch (Exception ex)
                     {
+                        if (newSheet != null && newSheet.IsValidObject)
+                            doc.Delete(newSheet.Id);
                         results.Add(new { number, error = ex.Message });
                     }
                 }
