@@ -78,6 +78,7 @@ namespace ScheduleExport
 
             // 3. 执行墙体闭合环探测与房间创建
             var createdRooms = new System.Collections.Generic.List<object>();
+            var failures = new System.Collections.Generic.List<string>();
             // Creating rooms modifies the model, so everything from the topology query to the
             // commit has to run inside this transaction.
             using (var trans = new Autodesk.Revit.DB.Transaction(doc, "RalroLix: Auto-Create Room"))
@@ -118,6 +119,7 @@ namespace ScheduleExport
                                     // Area comes in square feet, and 0.09290304 converts it to
                                     // square metres. For example, 100 sq ft becomes 9.290304 and
                                     // is reported as 9.29.
+                                    doc.Regenerate();
                                     double areaM2 = room.Area * 0.09290304;
                                     createdRooms.Add(new
                                     {
@@ -134,7 +136,7 @@ namespace ScheduleExport
                                     roomNum++;
                                 }
                             }
-                            catch { }
+                            catch (Exception ex) { failures.Add($"Circuit skipped: {ex.Message}"); }
                         }
                     }
                 }
@@ -158,6 +160,7 @@ namespace ScheduleExport
                 level = lvlName,
                 created_count = count,
                 rooms = rList,
+                errors = failures,
                 message = msg
             };
         }
