@@ -93,6 +93,13 @@ namespace ScheduleExport
                     .Cast<WallType>()
                     .FirstOrDefault(wt => wt.Kind == WallKind.Basic);
 
+            if (wallType == null)
+            {
+                result.Success = false;
+                result.Message = "벽 타입을 찾을 수 없습니다. 벽 타입을 직접 지정해주세요.";
+                return result;
+            }
+
             // ---- 벽 생성 ----
             using (var t = new Transaction(doc, "AI Wall 스케치 생성"))
             {
