@@ -168,10 +168,10 @@ namespace ScheduleExport
             else
             {
                 FilteredElementCollector collector;
-                // Scope: a positive level id is passed to the collector, else the active view,
+                // Scope: a positive level id filters the document by level, else the active view,
                 // else the whole document.
                 if (levelId.HasValue && levelId.Value > 0)
-                    collector = new FilteredElementCollector(doc, ToElementId(levelId.Value));
+                    collector = new FilteredElementCollector(doc).WherePasses(new ElementLevelFilter(ToElementId(levelId.Value)));
                 else if (uidoc?.ActiveView != null)
                     collector = new FilteredElementCollector(doc, uidoc.ActiveView.Id);
                 else collector = new FilteredElementCollector(doc);

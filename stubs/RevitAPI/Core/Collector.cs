@@ -100,6 +100,14 @@ namespace Autodesk.Revit.DB
         protected override bool Matches(Element e) => e.Category != null && e.Category.Id == CategoryId;
     }
 
+    public partial class ElementLevelFilter : ElementQuickFilter
+    {
+        public ElementLevelFilter(ElementId levelId) : this(levelId, false) { }
+        public ElementLevelFilter(ElementId levelId, bool inverted) : base(inverted) { LevelId = levelId; }
+        public ElementId LevelId { get; }
+        protected override bool Matches(Element e) => e.LevelId == LevelId;
+    }
+
     public partial class ElementMulticategoryFilter : ElementQuickFilter
     {
         private readonly HashSet<long> _ids;
