@@ -110,7 +110,8 @@ namespace ScheduleExport
                     {
                         // 신규 벽 직접 생성 (m -> feet 변환)
                         var startPoint = new Autodesk.Revit.DB.XYZ(startX / 0.3048, startY / 0.3048, 0.0);
-                        // Points are placed at Z = 0 after the metre-to-feet division. Later
+                        // Points are placed at Z = 0 after the metre-to-feet division, and the line
+                        // is moved to the level's elevation once the level is known. Later
                         // heights are measured from this line's Z.
                         var endPoint = new Autodesk.Revit.DB.XYZ(endX / 0.3048, endY / 0.3048, 0.0);
                         // The 0.3 threshold is compared in feet because both points are already
@@ -138,6 +139,7 @@ namespace ScheduleExport
                             transaction.RollBack();
                             return new RalroLix.MCP.Models.McpCurtainWallResult { Success = false, Message = "벽을 생성할 기준(Level) 레벨을 찾을 수 없습니다." };
                         }
+                        line = Autodesk.Revit.DB.Line.CreateBound(new Autodesk.Revit.DB.XYZ(startPoint.X, startPoint.Y, level.Elevation), new Autodesk.Revit.DB.XYZ(endPoint.X, endPoint.Y, level.Elevation));
 
                         // The same two-step type search as the host-wall path: first by Kind
                         // Curtain, then by name keyword.
@@ -187,11 +189,11 @@ namespace ScheduleExport
                     var origin = line.GetEndPoint(0);
                     double lengthFeet = line.Length;
                     // The height used for horizontal lines starts at 4 m. It is replaced by the
-                    // WALL_BASE_OFFSET value when that exceeds 0.5 ft, or else by the height input
+                    // WALL_USER_HEIGHT_PARAM value when that exceeds 0.5 ft, or else by the height input
                     // when it exceeds 0.5 m.
                     double heightFeet = 4.0 / 0.3048; // 실제 계산에 사용되는 feet 높이
 
-                    var heightParam = wall.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.WALL_BASE_OFFSET);
+                    var heightParam = wall.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.WALL_USER_HEIGHT_PARAM);
                     if (heightParam != null && heightParam.HasValue && heightParam.AsDouble() > 0.5)
                     {
                         heightFeet = heightParam.AsDouble();
@@ -235,11 +237,11 @@ namespace ScheduleExport
                         var point = origin + (direction * offset);
                         try
                         {
-                            // The first argument selects the grid direction; true is used for
+                            // The first argument selects the grid direction; false is used for
                             // points stepped along the wall. The last argument, false, requests a
                             // full-length line rather than one segment. A failed line is skipped
                             // silently and not counted.
-                            grid.AddGridLine(true, point, false);
+                            grid.AddGridLine(false, point, false);
                             verticalCount++;
                         }
                         catch { }
@@ -258,7 +260,7 @@ namespace ScheduleExport
                         var gridPoint = origin + (Autodesk.Revit.DB.XYZ.BasisZ * elevation);
                         try
                         {
-                            grid.AddGridLine(false, gridPoint, false);
+                            grid.AddGridLine(true, gridPoint, false);
                             horizontalCount++;
                         }
                         catch { }
@@ -405,7 +407,12 @@ namespace ScheduleExport
 
                     // Commit comes before Success is set, so a throwing Commit lands in the catch
                     // block with Success still false.
-                    transaction.Commit();
+                    if (transaction.Commit() != Autodesk.Revit.DB.TransactionStatus.Committed)
+                    {
+                        result.Success = false;
+                        result.Message = "커튼월 생성 트랜잭션이 커밋되지 않았습니다.";
+                        return result;
+                    }
                     result.Success = true;
 
                     result.Message = $"커튼월 생성 및 패턴 설정 완료.Wid: {Licensing.ElementIdConverter.ToLong(wall.Id)}, " +

@@ -60,8 +60,14 @@ namespace RalroLix.Tests.Mcp
             Assert.Equal(m.CurtainType.Id, wall.GetTypeId());
             // 6 m wall: vertical lines every 1.2 m short of the end (4); 4 m high: lines at 0.9, 2.7, 3.6 m (3).
             Assert.Equal((6.0, 4.0, 4, 3, 7), (result.WallLengthMeters, result.WallHeightMeters, result.VerticalGridsCount, result.HorizontalGridsCount, result.MullionsCreatedCount));
-            Assert.Equal(7, wall.CurtainGrid.GetUGridLineIds().Count + wall.CurtainGrid.GetVGridLineIds().Count);
+            // Horizontal lines are U lines, vertical lines V lines.
+            Assert.Equal((3, 4), (wall.CurtainGrid.GetUGridLineIds().Count, wall.CurtainGrid.GetVGridLineIds().Count));
             Assert.Equal(7, m.All<Mullion>().Count());
+
+            // On L2 (10 ft) the lowest horizontal line is 0.9 m above that level.
+            var upper = (McpCurtainWallResult)m.Tool(Messages.ilw(), (Messages.iht(), 0), (Messages.ihv(), 20), (Messages.ihx(), 6), (Messages.ihz(), 20), (Messages.ihn(), m.L2.Id.Value));
+            double lowest = m.Get<Wall>(upper.WallId).CurtainGrid.GetUGridLineIds().Select(id => ((CurtainGridLine)m.Doc.GetElement(id)).FullCurve.GetEndPoint(0).Z).Min();
+            Assert.Equal(10 + 0.9 / 0.3048, lowest, 6);
         }
 
         [Fact]
