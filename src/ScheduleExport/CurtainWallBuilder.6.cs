@@ -62,12 +62,12 @@ namespace ScheduleExport
             // 1. 找 ViewSchedule
             ViewSchedule targetSchedule = null;
             // A positive id takes priority over the name. If the id does not resolve to a
-            // schedule, the name is not tried and the lookup falls through to the active view.
+            // schedule, the name is tried before falling through to the active view.
             if (scheduleId.HasValue && scheduleId.Value > 0)
             {
                 targetSchedule = doc.GetElement(ToElementId(scheduleId.Value)) as ViewSchedule;
             }
-            else if (!string.IsNullOrEmpty(scheduleName))
+            if (targetSchedule == null && !string.IsNullOrEmpty(scheduleName))
             {
                 // An exact match, ignoring case, wins. Only if there is none does a substring
                 // match run, and it returns the first schedule that contains the text, so "Door"
@@ -209,12 +209,15 @@ namespace ScheduleExport
                         {
                             // 构建 fieldName → column index 映射（排序后的位置）
                             var colIndexByName = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                            // This map is built after reordering, so a field's index here is its
-                            // current column position.
+                            // This map is built after reordering and skips hidden fields, so a
+                            // field's index here is its current column position.
+                            int visibleCol = 0;
                             for (int i = 0; i < definition.GetFieldCount(); i++)
                             {
                                 var f = definition.GetField(i);
-                                colIndexByName[f.GetName()] = i;
+                                if (f.IsHidden)
+                                    continue;
+                                colIndexByName[f.GetName()] = visibleCol++;
                             }
 
                             foreach (var merge in merges)
