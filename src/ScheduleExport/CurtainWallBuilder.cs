@@ -586,7 +586,7 @@ namespace ScheduleExport
             // is kept and reports 0.
             var floors = collector.OfCategory(BuiltInCategory.OST_Floors)
                                   .WhereElementIsNotElementType()
-                                  .Cast<Floor>()
+                                  .OfType<Floor>()
                                   .ToList();
 
             foreach (var floor in floors)
