@@ -299,7 +299,7 @@ namespace ScheduleExport
             // Power iteration: repeatedly multiplying by the covariance matrix and renormalizing
             // turns the start vector toward the eigenvector with the largest eigenvalue, over a
             // fixed 20 rounds.
-            XYZ vector = new XYZ(1.0, 1.0, 1.0).Normalize();
+            XYZ vector = (szz >= sxx && szz >= syy ? new XYZ(sxz, syz, szz) : (sxx >= syy ? new XYZ(sxx, sxy, sxz) : new XYZ(sxy, syy, syz))).Normalize();
             for (int i = 0; i < 20; i++)
             {
                 double nextX = sxx * vector.X + sxy * vector.Y + sxz * vector.Z;

@@ -38,6 +38,12 @@ namespace RalroLix.Tests.Modify
             Assert.Equal(DistributionAxisType.Diagonal, diagonalAxis.AxisType);
             Assert.Equal(45, diagonalAxis.AngleDegrees, 6);
             Assert.True(spaced[1].TargetCenter.IsAlmostEqualTo(new XYZ(2, 2, 0)));
+
+            // A row that falls as it runs (x up, z down) is fitted in 3D along its own slope.
+            var sloped = new[] { new XYZ(0, 0, 4), new XYZ(1, 0, 3), new XYZ(4, 0, 0) }
+                .Select(p => new SmartCenterItem { OriginalCenter = p }).ToList();
+            DistributionAxis slopedAxis = DistributionMath.ComputeDistributionAxis(sloped.Select(i => i.OriginalCenter).ToList(), view);
+            Assert.True(DistributionMath.DistributeEvenly(sloped, slopedAxis)[1].TargetCenter.IsAlmostEqualTo(new XYZ(2, 0, 2)));
         }
 
         [Fact]
