@@ -200,8 +200,8 @@ namespace ScheduleExport
                         // CORS 预检：直接 204
                         context.Response.StatusCode = 204;
                         context.Response.Close();
-                        sw.Stop();
-                        LogEvent("OPTIONS", path, 204, "预检响应", sw.Elapsed.TotalMilliseconds);
+                        statusCode = 204;
+                        message = "预检响应";
                         return;
                     }
 
@@ -626,7 +626,9 @@ namespace ScheduleExport
                     ms.Write(buffer, 0, read);
                 }
                 // Decodes with the request's declared encoding, falling back to UTF-8.
-                return (request.ContentEncoding ?? Encoding.UTF8).GetString(ms.ToArray());
+                bool hasCharset = request.ContentType != null &&
+                    request.ContentType.IndexOf("charset", StringComparison.OrdinalIgnoreCase) >= 0;
+                return (hasCharset ? request.ContentEncoding : Encoding.UTF8).GetString(ms.ToArray());
             }
         }
 
