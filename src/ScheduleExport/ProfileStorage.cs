@@ -2,8 +2,9 @@
  * Persists publish profiles as indented JSON in profiles.json under the user's application data
  * folder. LoadProfiles reads the stored profiles and upgrades them in place: it rewrites old
  * naming values, moves the Custom Profile to the front and forces its PDF settings. It then saves
- * through SaveProfiles only if something changed. When the file is missing, empty or fails to read
- * or parse, a fresh default list is built and written over it. Both methods swallow every
+ * through SaveProfiles only if something changed. When the file is missing or empty, a fresh
+ * default list is built and written over it; when it fails to read or parse, the defaults are
+ * returned and the file is left untouched. Both methods swallow every
  * exception, so callers never see I/O or JSON errors.
  */
 using System;
@@ -36,6 +37,7 @@ namespace ScheduleExport
         /// </summary>
         public static List<PublishProfile> LoadProfiles()
         {
+            bool loadFailed = false;
             try
             {
                 if (File.Exists(ProfilesFile))
@@ -156,6 +158,7 @@ namespace ScheduleExport
             catch
             {
                 // If loading fails, fall through to return default
+                loadFailed = true;
             }
 
             // Return default profiles when no saved profiles exist
@@ -182,9 +185,11 @@ namespace ScheduleExport
                 NamingRule = NamingRuleConfig.CreateDefault()
             });
 
-            // This also runs when profiles.json existed but could not be read or parsed, so that
-            // file is replaced by the defaults.
-            SaveProfiles(defaults);
+            // When profiles.json existed but could not be read or parsed, it is kept as it is.
+            if (!loadFailed)
+            {
+                SaveProfiles(defaults);
+            }
             return defaults;
         }
 

@@ -82,6 +82,11 @@ namespace RalroLix.Tests.Publish
             Assert.Equal(" - ", custom.NamingRule.Tokens[1].Value);
             Assert.Equal(ExportFormatType.DWG, profiles[1].SelectedFormats);
             Assert.Contains("Custom Profile", File.ReadAllText(file));
+
+            // A file that cannot be parsed is left as it is; only the defaults are returned.
+            File.WriteAllText(file, "[ { \"ProfileName\": ");
+            Assert.Equal("Custom Profile", ProfileStorage.LoadProfiles()[0].ProfileName);
+            Assert.Equal("[ { \"ProfileName\": ", File.ReadAllText(file));
         }
     }
 }
