@@ -189,12 +189,18 @@ namespace ScheduleExport
                             // 数值解析与比较
                             double actualNum = 0;
                             bool elNumOk = false;
-                            // Double-stored values are multiplied by 0.3048 so they are compared
-                            // in metres rather than feet. Example: an internal 10.0 becomes 3.048,
-                            // so "gt 3" matches.
+                            // Double-stored lengths are multiplied by 0.3048 so they are compared
+                            // in metres rather than feet; areas, volumes and angles are converted to
+                            // square metres, cubic metres and degrees, and other doubles are used as
+                            // stored. Example: an internal length 10.0 becomes 3.048, so "gt 3" matches.
                             if (param.StorageType == StorageType.Double)
                             {
-                                actualNum = param.AsDouble() * 0.3048; // 默认存储转米，方便工程师直接输入米数
+                                var spec = param.Definition.GetDataType();
+                                actualNum = SpecTypeId.Length.Equals(spec) ? param.AsDouble() * 0.3048 // 默认存储转米，方便工程师直接输入米数
+                                    : SpecTypeId.Area.Equals(spec) ? UnitUtils.ConvertFromInternalUnits(param.AsDouble(), UnitTypeId.SquareMeters)
+                                    : SpecTypeId.Volume.Equals(spec) ? UnitUtils.ConvertFromInternalUnits(param.AsDouble(), UnitTypeId.CubicMeters)
+                                    : SpecTypeId.Angle.Equals(spec) ? UnitUtils.ConvertFromInternalUnits(param.AsDouble(), UnitTypeId.Degrees)
+                                    : param.AsDouble();
                                 elNumOk = true;
                             }
                             else if (param.StorageType == StorageType.Integer)
@@ -394,15 +400,15 @@ namespace ScheduleExport
             }
             if (symbol == null && !string.IsNullOrWhiteSpace(familySymbolNameOrId))
             {
-                // A symbol matches when its type name contains the text, ignoring case. The first
-                // one in collector order wins, so a short text can pick any of several types.
+                // A symbol matches when its type name or family name contains the text, ignoring
+                // case. The first one in collector order wins, so a short text can pick any of
+                // several types.
                 symbol = new FilteredElementCollector(doc)
                     .OfClass(typeof(FamilySymbol))
                     .Cast<FamilySymbol>()
                     .FirstOrDefault(s => 
                         (s.Name ?? "").IndexOf(familySymbolNameOrId, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                        ((s.Family?.Name ?? "").IndexOf(familySymbolNameOrId, StringComparison.OrdinalIgnoreCase) >= 0 && 
-                         (s.Name ?? "").IndexOf(familySymbolNameOrId, StringComparison.OrdinalIgnoreCase) >= 0));
+                        (s.Family?.Name ?? "").IndexOf(familySymbolNameOrId, StringComparison.OrdinalIgnoreCase) >= 0);
             }
 
             if (symbol == null)
@@ -451,7 +457,7 @@ namespace ScheduleExport
                 }
 
                 // 单位换算：输入参数为米，API 原生单位为英尺 (1 m = 3.28084 ft)
-                double elevationFeet = zOffset.HasValue ? zOffset.Value / 0.3048 : (level?.Elevation ?? 0.0);
+                double elevationFeet = (level?.Elevation ?? 0.0) + (zOffset.HasValue ? zOffset.Value / 0.3048 : 0.0);
                 // Metres are divided by 0.3048, so 3 m becomes 9.843 ft.
                 XYZ insertPoint = new XYZ(pointX_Meters / 0.3048, pointY_Meters / 0.3048, elevationFeet);
 

@@ -168,6 +168,7 @@ namespace Autodesk.Revit.DB
         }
 
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
+        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
     }
 
     public static partial class LabelUtils

@@ -51,7 +51,7 @@ namespace RalroLix.Tests.Mcp
             {
                 var w = Wall.Create(d, l, Basic.Id, L1.Id, 10, 0, false, false);
                 w.SetParameter("Mark", "W" + (i + 1));
-                w.SetParameter("Length", l.Length);
+                w.SetParameter("Length", l.Length).Definition.TypeId = SpecTypeId.Length;
                 XYZ a = l.GetEndPoint(0), b = l.GetEndPoint(1);
                 w.BoundingBox = new BoundingBoxXYZ(new XYZ(Math.Min(a.X, b.X) - 0.5, Math.Min(a.Y, b.Y) - 0.5, 0), new XYZ(Math.Max(a.X, b.X) + 0.5, Math.Max(a.Y, b.Y) + 0.5, 10));
                 return w;
