@@ -95,7 +95,7 @@ namespace ScheduleExport
                     if (IsFileLocked(combinedFilePath))
                         throw new IOException("无法完成合并 PDF 导出：目标文件 \"" + combinedFileName + "\" 正被其他进程或预览锁占用。请关闭所有已打开的相关 PDF 文件。");
 
-                    // Success here only means doc.Export returned without throwing. No output file
+                    // Success here only means doc.Export returned true without throwing. No output file
                     // is checked afterwards, unlike the per-item PDF path.
                     ExecuteCombinedPdfExport(doc, items, outputFolder, combinedFileName, settings);
 
@@ -141,6 +141,7 @@ namespace ScheduleExport
                         item.ProgressStatus = "失败";
                         item.ErrorMessage = "合并 XML 失败: " + ex.Message;
                         item.IsFailed = true;
+                        item.IsSuccess = false;
                     }
                 }
             }
@@ -341,6 +342,7 @@ namespace ScheduleExport
                     item.ProgressStatus = "成功";
                     item.IsSuccess = true;
                     item.IsFailed = false;
+                    item.ErrorMessage = string.Empty;
                 }
                 else
                 {
@@ -595,12 +597,18 @@ namespace ScheduleExport
             pdfOptions.PaperPlacement = settings.PdfCenter ? PaperPlacementType.Center : PaperPlacementType.LowerLeft;
             pdfOptions.ZoomType = settings.PdfFitToPage ? ZoomType.FitToPage : ZoomType.Zoom;
 
+            if (!settings.PdfFitToPage)
+            {
+                pdfOptions.ZoomPercentage = settings.PdfZoomPercent;
+            }
+
             if (settings.PdfOffsetX != 0) pdfOptions.OriginOffsetX = settings.PdfOffsetX;
             if (settings.PdfOffsetY != 0) pdfOptions.OriginOffsetY = settings.PdfOffsetY;
 
             // No lock or file-existence check follows, so any failure is visible only through an
-            // exception from Revit.
-            doc.Export(outputFolder, elementIds, pdfOptions);
+            // exception or a false result from Revit.
+            if (!doc.Export(outputFolder, elementIds, pdfOptions))
+                throw new IOException("合并 PDF 导出失败: " + safeName + " 无法导出。");
         }
 
 
@@ -688,7 +696,8 @@ namespace ScheduleExport
                 dwgOptions.FileVersion = ACADVersion.R2010;
 
             // Revit appends the extension itself, so safeName is passed without one.
-            doc.Export(outputFolder, safeName, viewIds, dwgOptions);
+            if (!doc.Export(outputFolder, safeName, viewIds, dwgOptions))
+                throw new IOException("DWG 导出失败: " + safeName + " 无法导出。");
         }
 
         // ========== DWF Export ==========
@@ -727,7 +736,8 @@ namespace ScheduleExport
 
                 // The two option classes get identical settings; only the output container
                 // differs. "png" or "Lossless" selects lossless images and everything else lossy.
-                doc.Export(outputFolder, safeName, viewSet, dwfxOptions);
+                if (!doc.Export(outputFolder, safeName, viewSet, dwfxOptions))
+                    throw new IOException("DWFx 导出失败: " + safeName + " 无法导出。");
             }
             else
             {
@@ -739,7 +749,8 @@ namespace ScheduleExport
                     ImageFormat = (settings.DwfImageFormat == "png" || settings.DwfImageFormat == "Lossless") ? DWFImageFormat.Lossless : DWFImageFormat.Lossy
                 };
 
-                doc.Export(outputFolder, safeName, viewSet, dwfOptions);
+                if (!doc.Export(outputFolder, safeName, viewSet, dwfOptions))
+                    throw new IOException("DWF 导出失败: " + safeName + " 无法导出。");
             }
         }
 
@@ -754,7 +765,8 @@ namespace ScheduleExport
 
             var dgnOptions = new DGNExportOptions();
             // DGN export in Revit API takes (directory, fileName, elementIds, options)
-            doc.Export(outputFolder, safeName, viewIds, dgnOptions);
+            if (!doc.Export(outputFolder, safeName, viewIds, dgnOptions))
+                throw new IOException("DGN 导出失败: " + safeName + " 无法导出。");
         }
 
         // ========== IFC Export ==========
@@ -830,10 +842,11 @@ namespace ScheduleExport
             }
 
             // Execute native Export
-            doc.Export(
+            if (!doc.Export(
                 outputFolder, 
                 ifcFileName, 
-                ifcOptions);
+                ifcOptions))
+                throw new IOException("IFC 导出失败: " + ifcFileName + " 无法导出。");
         }
 
 
