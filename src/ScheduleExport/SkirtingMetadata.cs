@@ -46,8 +46,8 @@ namespace ScheduleExport
             builder.AddSimpleField(Resources2.Messages.gbb(), typeof(int)); // Sweep Profile ElementId
             builder.AddSimpleField(Resources2.Messages.gbc(), typeof(string));
             builder.AddSimpleField(Resources2.Messages.gbd(), typeof(string));
-            builder.AddSimpleField(Resources2.Messages.gbe(), typeof(double));
-            builder.AddSimpleField(Resources2.Messages.gbf(), typeof(double));
+            builder.AddSimpleField(Resources2.Messages.gbe(), typeof(double)).SetSpec(SpecTypeId.Length);
+            builder.AddSimpleField(Resources2.Messages.gbf(), typeof(double)).SetSpec(SpecTypeId.Length);
 
             builder.AddSimpleField(Resources2.Messages.fxs(), typeof(string));
             builder.AddSimpleField(Resources2.Messages.fxt(), typeof(string));
@@ -77,8 +77,8 @@ namespace ScheduleExport
                 entity.Set(Resources2.Messages.gbb(), profileId != null ? ElementIdConverter.ahr(profileId) : 0);
                 entity.Set(Resources2.Messages.gbc(), profileName ?? Resources2.Messages.gae());
                 entity.Set(Resources2.Messages.gbd(), materialName ?? Resources2.Messages.gae());
-                entity.Set(Resources2.Messages.gbe(), horizontalOffset);
-                entity.Set(Resources2.Messages.gbf(), verticalOffset);
+                entity.Set(Resources2.Messages.gbe(), horizontalOffset, UnitTypeId.Feet);
+                entity.Set(Resources2.Messages.gbf(), verticalOffset, UnitTypeId.Feet);
 
                 // The timestamp is local time, formatted with a resource format string.
                 entity.Set(Resources2.Messages.fxs(), DateTime.Now.ToString(Resources2.Messages.fxw()));

@@ -138,12 +138,14 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Schema Schema { get; }
         public string FieldName { get; }
         public Type ValueType { get; }
+        internal ForgeTypeId Spec { get; set; }
     }
 
     public partial class FieldBuilder
     {
         private readonly Field _field;
         internal FieldBuilder(Field field) { _field = field; }
+        public FieldBuilder SetSpec(ForgeTypeId specTypeId) { _field.Spec = specTypeId; return this; }
     }
 
     public partial class SchemaBuilder
