@@ -509,12 +509,8 @@ namespace ScheduleExport
                                     }
                                     else
                                     {
-                                        // Không có tường tách được: Xóa tường gốc và các lỗ mở nhúng sẽ tự xóa theo
-                                        if (el.Pinned)
-                                        {
-                                            el.Pinned = false;
-                                        }
-                                        doc.Delete(wallId);
+                                        // Không có tường tách được: giữ lại tường gốc cùng các lỗ mở nhúng
+                                        result.Warnings.Add($"Giữ lại tường nguồn #{wallId.GetElementIdValue()} vì không tạo được tường tách nào.");
                                     }
                                 }
                                 else if (el != null)
