@@ -245,10 +245,9 @@ namespace ScheduleExport
                     bool isAtEndB = Math.Abs(distBtoB0 - curveB.Length) < connectionTolerance;
                     bool bConnected = isAtStartB || isAtEndB;
 
-                    // Both walls end at the joint, as at an L corner. Every A layer is paired with
-                    // every B layer of the same label, and both lines are cut at their
-                    // intersection. Because each pairing moves the same end again, the last
-                    // matching B layer sets where an A layer stops.
+                    // Both walls end at the joint, as at an L corner. A layers are paired in
+                    // order of offset with B layers of the same label, and both lines of each
+                    // pair are cut at their intersection.
                     if (aConnected && bConnected)
                     {
                         // True when the joint is not at the start, so the ternaries below move end
@@ -261,26 +260,24 @@ namespace ScheduleExport
 
                         foreach (var sideType in new[] { LayerSide.Core, LayerSide.Exterior, LayerSide.Interior })
                         {
-                            var aLayersOnSide = layersA.Where(o => o.Side == sideType).ToList();
-                            var bLayersOnSide = layersB.Where(o => o.Side == sideType).ToList();
+                            var aLayersOnSide = layersA.Where(o => o.Side == sideType).OrderBy(o => o.OffsetDistanceFeet).ToList();
+                            var bLayersOnSide = layersB.Where(o => o.Side == sideType).OrderBy(o => o.OffsetDistanceFeet).ToList();
 
-                            foreach (var aLayer in aLayersOnSide)
+                            for (int k = 0; k < Math.Min(aLayersOnSide.Count, bLayersOnSide.Count); k++)
                             {
-                                foreach (var bLayer in bLayersOnSide)
+                                var aLayer = aLayersOnSide[k];
+                                var bLayer = bLayersOnSide[k];
+                                if (adjustedCurves.TryGetValue(aLayer, out var aLine) && 
+                                    adjustedCurves.TryGetValue(bLayer, out var bLine))
                                 {
-                                    if (adjustedCurves.TryGetValue(aLayer, out var aLine) && 
-                                        adjustedCurves.TryGetValue(bLayer, out var bLine))
+                                    // Lines are read back from adjustedCurves, so each trim builds
+                                    // on earlier ones. GetIntersection uses the unbounded lines, so
+                                    // it finds a point even beyond the current ends.
+                                    var layerIntersection = GetIntersection(aLine, bLine);
+                                    if (layerIntersection != null)
                                     {
-                                        // Lines are read back from adjustedCurves, so each trim
-                                        // builds on earlier ones. GetIntersection uses the
-                                        // unbounded lines, so it finds a point even beyond the
-                                        // current ends.
-                                        var layerIntersection = GetIntersection(aLine, bLine);
-                                        if (layerIntersection != null)
-                                        {
-                                            adjustedCurves[aLayer] = MoveLineEnd(aLine, aConnectedAtStart ? 1 : 0, layerIntersection);
-                                            adjustedCurves[bLayer] = MoveLineEnd(bLine, bConnectedAtStart ? 1 : 0, layerIntersection);
-                                        }
+                                        adjustedCurves[aLayer] = MoveLineEnd(aLine, aConnectedAtStart ? 1 : 0, layerIntersection);
+                                        adjustedCurves[bLayer] = MoveLineEnd(bLine, bConnectedAtStart ? 1 : 0, layerIntersection);
                                     }
                                 }
                             }
@@ -337,12 +334,12 @@ namespace ScheduleExport
             var startA = curveA.GetEndPoint(0);
             var dirA = (curveA.GetEndPoint(1) - startA).Normalize();
             // wallA's direction turned a quarter turn anticlockwise in plan. A positive dot
-            // product puts wallB on that side, which selects wallA's Interior layers; otherwise
-            // its Exterior layers are used.
+            // product puts wallB on that side, which selects wallA's Exterior layers; otherwise
+            // its Interior layers are used.
             var dirAPerp = new Autodesk.Revit.DB.XYZ(-dirA.Y, dirA.X, 0).Normalize();
 
             double dotProduct = dirB.DotProduct(dirAPerp);
-            LayerSide connectionSide = dotProduct > 0 ? LayerSide.Interior : LayerSide.Exterior;
+            LayerSide connectionSide = dotProduct > 0 ? LayerSide.Exterior : LayerSide.Interior;
 
             var layersASameSide = layersA.Where(o => o.Side == connectionSide).ToList();
 
