@@ -423,7 +423,7 @@ namespace ScheduleExport
                                 // characters are stripped before the prefix is added, and a target
                                 // already starting with goj() is kept as it is. A repeated id
                                 // overwrites the earlier target.
-                                if (!target.StartsWith(Resources2.Messages.goj())) target = Resources2.Messages.goj() + target.TrimStart('/');
+                                target = target.TrimStart('/'); if (!target.StartsWith(Resources2.Messages.goj())) target = Resources2.Messages.goj() + target;
                                 relationships[id] = target;
                             }
                         }
@@ -1165,10 +1165,10 @@ namespace ScheduleExport
                     // A plain row counts as a total row when any of its cells contains one of
                     // three marker texts, case-insensitive. gvg() is the same text used above as
                     // the right-to-left subtotal label. A marker in any cell styles the whole row.
-                    bool isTotalRow = rowValues.Any(text => 
+                    bool isTotalRow = rowValues.Any(text => text != null && (
                         text.IndexOf(Resources2.Messages.gxj(), StringComparison.OrdinalIgnoreCase) >= 0 ||
                         text.IndexOf(Resources2.Messages.gxk(), StringComparison.OrdinalIgnoreCase) >= 0 ||
-                        text.IndexOf(Resources2.Messages.gvg(), StringComparison.OrdinalIgnoreCase) >= 0);
+                        text.IndexOf(Resources2.Messages.gvg(), StringComparison.OrdinalIgnoreCase) >= 0));
                         
                     writer.WriteLine(Resources2.Messages.gux() + plainExcelRow + Resources2.Messages.gvp());
                     for (int plainColumn = 0; plainColumn < rowValues.Count && plainColumn < columnCount; plainColumn++)
