@@ -172,11 +172,11 @@ namespace DimensionTools { public static class RoomDimensioner { /// <summary>
             // Any I/O failure there is swallowed so the dimensioning run continues.
             if (validCount < 2)
             {
-                errors.Add(string.Format(Resources2.Messages.kgc(), side.SideName, ElementIdConverter.ahp(side.RoomId)));
+                errors.Add(string.Format(Resources2.Messages.kgc(), side.SideName, ElementIdConverter.GetIdValue(side.RoomId)));
                 try { 
                     string diagLogPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Resources2.Messages.kgd());
                     var sb = new System.Text.StringBuilder();
-                    sb.AppendLine(string.Format(Resources2.Messages.kge(), System.DateTime.Now, ElementIdConverter.ahp(side.RoomId), side.SideName, side.Points.Count, validCount));
+                    sb.AppendLine(string.Format(Resources2.Messages.kge(), System.DateTime.Now, ElementIdConverter.GetIdValue(side.RoomId), side.SideName, side.Points.Count, validCount));
                     // Each diagnostic line records the point's X and Y, its projected distance,
                     // its description and the type name of its associated element. The type name
                     // is null when there is no associated element.
@@ -189,11 +189,11 @@ namespace DimensionTools { public static class RoomDimensioner { /// <summary>
             // With openings or breaks the side needs a segmented dimension; two references alone are not enough.
             if (side.Points.Count > 2 && side.HasBreaksOrOpenings && validCount <= 2)
             {
-                errors.Add(string.Format(Resources2.Messages.kgg(), side.SideName, ElementIdConverter.ahp(side.RoomId)));
+                errors.Add(string.Format(Resources2.Messages.kgg(), side.SideName, ElementIdConverter.GetIdValue(side.RoomId)));
                 try { 
                     string diagLogPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Resources2.Messages.kgd());
                     var sb = new System.Text.StringBuilder();
-                    sb.AppendLine(string.Format(Resources2.Messages.kgh(), System.DateTime.Now, ElementIdConverter.ahp(side.RoomId), side.SideName, side.Points.Count, validCount));
+                    sb.AppendLine(string.Format(Resources2.Messages.kgh(), System.DateTime.Now, ElementIdConverter.GetIdValue(side.RoomId), side.SideName, side.Points.Count, validCount));
                     foreach (var sp in side.Points) { sb.AppendLine(string.Format(Resources2.Messages.kgf(), sp.Point.X, sp.Point.Y, sp.ProjectedDistance, sp.Description, sp.AssociatedElement?.GetType().Name)); }
                     System.IO.File.AppendAllText(diagLogPath, sb.ToString());
                 } catch {}
@@ -216,7 +216,7 @@ namespace DimensionTools { public static class RoomDimensioner { /// <summary>
             {
                 DimensionLine = dimLine,
                 References = refArray,
-                Description = string.Format(Resources2.Messages.kgi(), side.SideName, ElementIdConverter.ahp(side.RoomId))
+                Description = string.Format(Resources2.Messages.kgi(), side.SideName, ElementIdConverter.GetIdValue(side.RoomId))
             };
         }
 
@@ -239,7 +239,7 @@ namespace DimensionTools { public static class RoomDimensioner { /// <summary>
             // request. A segmented request for the same side may still have been added.
             if (startRef == null || endRef == null)
             {
-                errors.Add(string.Format(Resources2.Messages.kgj(), side.SideName, ElementIdConverter.ahp(side.RoomId)));
+                errors.Add(string.Format(Resources2.Messages.kgj(), side.SideName, ElementIdConverter.GetIdValue(side.RoomId)));
                 return null;
             }
 
@@ -260,7 +260,7 @@ namespace DimensionTools { public static class RoomDimensioner { /// <summary>
             {
                 DimensionLine = dimLine,
                 References = refArray,
-                Description = string.Format(Resources2.Messages.kgk(), side.SideName, ElementIdConverter.ahp(side.RoomId))
+                Description = string.Format(Resources2.Messages.kgk(), side.SideName, ElementIdConverter.GetIdValue(side.RoomId))
             };
         }
 
@@ -302,7 +302,7 @@ namespace DimensionTools { public static class RoomDimensioner { /// <summary>
                         // wall panels or its host is a curtain wall. Its host wall is then used,
                         // or, without a wall host, the side's first curtain wall.
                         if (point.AssociatedElement is FamilyInstance fi &&
-                            ((fi.Category != null && ElementIdConverter.ahr(fi.Category.Id) == (long)BuiltInCategory.OST_CurtainWallPanels) ||
+                            ((fi.Category != null && ElementIdConverter.GetIntegerValue(fi.Category.Id) == (long)BuiltInCategory.OST_CurtainWallPanels) ||
                              (fi.Host as Wall)?.WallType?.Kind == WallKind.Curtain))
                         {
                             primaryWall = (fi.Host as Wall) ?? side.AssociatedWalls.FirstOrDefault(w => w.WallType != null && w.WallType.Kind == WallKind.Curtain);
@@ -371,7 +371,7 @@ namespace DimensionTools { public static class RoomDimensioner { /// <summary>
                 try
                 {
                 if (point.AssociatedElement is FamilyInstance fi2 &&
-                    (fi2.Category == null || ElementIdConverter.ahr(fi2.Category.Id) != (long)BuiltInCategory.OST_CurtainWallPanels))
+                    (fi2.Category == null || ElementIdConverter.GetIntegerValue(fi2.Category.Id) != (long)BuiltInCategory.OST_CurtainWallPanels))
                 {
                     // The face pair is sought against the instance's host wall, or the side's
                     // first wall when there is no wall host. A kei point takes Item1 and a kej

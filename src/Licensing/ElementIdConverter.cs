@@ -8,10 +8,6 @@ namespace Licensing
 {
     public static class ElementIdConverter
     {
-        public static long ahp(this ElementId id) => id.Value;
-        public static ElementId ahp(long value) => new ElementId(value);
-        public static long ahq(this ElementId id) => id.Value;
-        public static int ahr(this ElementId id) => (int)id.Value;
         public static long AsLong(this ElementId id) => id.Value;
         public static long ToLong(this ElementId id) => id.Value;
         public static long LongValue(this ElementId id) => id.Value;

@@ -125,11 +125,11 @@ namespace Licensing
             {
                 // Type filtering applies only when FilterByTypes is on and the type set is
                 // non-empty, so an empty set keeps every element. Type ids go through
-                // ElementIdConverter.ahp before lookup, so EnabledTypeIds must hold values in that
+                // ElementIdConverter.GetIdValue before lookup, so EnabledTypeIds must hold values in that
                 // same form.
                 return elements.Where(e =>
                     e.GetTypeId() != null &&
-                    settings.EnabledTypeIds.Contains(ElementIdConverter.ahp(e.GetTypeId()))).ToList();
+                    settings.EnabledTypeIds.Contains(ElementIdConverter.GetIdValue(e.GetTypeId()))).ToList();
             }
 
             return elements;
@@ -160,9 +160,9 @@ namespace Licensing
                 cat.ElementTypes.Clear();
                 int catIdInt = (int)cat.Category;
 
-                // Matches elements to this category by comparing ElementIdConverter.ahr of the
+                // Matches elements to this category by comparing ElementIdConverter.GetIntegerValue of the
                 // category id with the enum value cast to int.
-                var catElements = elements.Where(e => e.Category != null && e.Category.Id != null && ElementIdConverter.ahr(e.Category.Id) == catIdInt).ToList();
+                var catElements = elements.Where(e => e.Category != null && e.Category.Id != null && ElementIdConverter.GetIntegerValue(e.Category.Id) == catIdInt).ToList();
                 cat.ElementCount = catElements.Count;
 
                 // Distinct keeps one entry per type id, elements without a type carry
@@ -205,7 +205,7 @@ namespace Licensing
             var processedPairs = new HashSet<ElementIdPair>();
 
             // Tập ID các phần tử cần xử lý, dùng để kiểm tra nhanh bên trong vòng lặp
-            var elementsToJoinIds = new HashSet<long>(elements.Select(e => ElementIdConverter.ahp(e.Id)));
+            var elementsToJoinIds = new HashSet<long>(elements.Select(e => ElementIdConverter.GetIdValue(e.Id)));
 
             foreach (var element in elements)
             {
@@ -245,10 +245,10 @@ namespace Licensing
                 {
                     // The element's own box always meets the expanded box, so the element itself
                     // is dropped here.
-                    if (ElementIdConverter.ahp(candidate.Id) == ElementIdConverter.ahp(element.Id)) continue;
+                    if (ElementIdConverter.GetIdValue(candidate.Id) == ElementIdConverter.GetIdValue(element.Id)) continue;
 
                     // Kiểm tra scope có phù hợp hay không
-                    if (settings.Scope == JoinScope.CurrentSelection && !elementsToJoinIds.Contains(ElementIdConverter.ahp(candidate.Id)))
+                    if (settings.Scope == JoinScope.CurrentSelection && !elementsToJoinIds.Contains(ElementIdConverter.GetIdValue(candidate.Id)))
                     {
                         continue; // Bỏ qua nếu candidate không nằm trong vùng chọn hiện tại
                     }
@@ -258,18 +258,18 @@ namespace Licensing
                     {
                         // Applies the same type rule to the neighbour as GetCandidateElements
                         // applies to the element.
-                        if (candidate.GetTypeId() == null || !settings.EnabledTypeIds.Contains(ElementIdConverter.ahp(candidate.GetTypeId())))
+                        if (candidate.GetTypeId() == null || !settings.EnabledTypeIds.Contains(ElementIdConverter.GetIdValue(candidate.GetTypeId())))
                             continue;
                     }
 
                     // Compares categories to honour JoinSameCategories and
                     // JoinDifferentCategories; with both settings off, no pair survives.
-                    bool candidateSameCat = ElementIdConverter.ahr(element.Category.Id) == ElementIdConverter.ahr(candidate.Category.Id);
+                    bool candidateSameCat = ElementIdConverter.GetIntegerValue(element.Category.Id) == ElementIdConverter.GetIntegerValue(candidate.Category.Id);
                     if (candidateSameCat && !settings.JoinSameCategories) continue;
                     if (!candidateSameCat && !settings.JoinDifferentCategories) continue;
 
                     // Tránh xử lý trùng lặp cặp (A, B) và (B, A)
-                    var pairKey = new ElementIdPair(ElementIdConverter.ahp(element.Id), ElementIdConverter.ahp(candidate.Id));
+                    var pairKey = new ElementIdPair(ElementIdConverter.GetIdValue(element.Id), ElementIdConverter.GetIdValue(candidate.Id));
                     if (processedPairs.Contains(pairKey)) continue;
 
                     processedPairs.Add(pairKey);
@@ -524,7 +524,7 @@ namespace Licensing
                         else
                         {
                             result.Failed++;
-                            result.FailedDetails.Add($"Ignored (No Geometry Overlap): {ElementIdConverter.ahp(pair.Item1.Id)} and {ElementIdConverter.ahp(pair.Item2.Id)}");
+                            result.FailedDetails.Add($"Ignored (No Geometry Overlap): {ElementIdConverter.GetIdValue(pair.Item1.Id)} and {ElementIdConverter.GetIdValue(pair.Item2.Id)}");
                         }
                     }
                     catch (Autodesk.Revit.Exceptions.ArgumentException)
@@ -541,7 +541,7 @@ namespace Licensing
                         else
                         {
                             result.Failed++;
-                            result.FailedDetails.Add($"Unsupported: {ElementIdConverter.ahp(pair.Item1.Id)} and {ElementIdConverter.ahp(pair.Item2.Id)}");
+                            result.FailedDetails.Add($"Unsupported: {ElementIdConverter.GetIdValue(pair.Item1.Id)} and {ElementIdConverter.GetIdValue(pair.Item2.Id)}");
                         }
                     }
                     catch (Exception ex)
@@ -549,7 +549,7 @@ namespace Licensing
                         // Any other exception is listed with both ids and its message, and the
                         // loop carries on with the next pair.
                         result.Failed++;
-                        result.FailedDetails.Add($"Error joining {ElementIdConverter.ahp(pair.Item1.Id)} and {ElementIdConverter.ahp(pair.Item2.Id)}: {ex.Message}");
+                        result.FailedDetails.Add($"Error joining {ElementIdConverter.GetIdValue(pair.Item1.Id)} and {ElementIdConverter.GetIdValue(pair.Item2.Id)}: {ex.Message}");
                     }
                 }
 
@@ -625,7 +625,7 @@ namespace Licensing
                     catch (Exception ex)
                     {
                         result.Failed++;
-                        result.FailedDetails.Add($"Failed unjoin {ElementIdConverter.ahp(pair.Item1.Id)} and {ElementIdConverter.ahp(pair.Item2.Id)}: {ex.Message}");
+                        result.FailedDetails.Add($"Failed unjoin {ElementIdConverter.GetIdValue(pair.Item1.Id)} and {ElementIdConverter.GetIdValue(pair.Item2.Id)}: {ex.Message}");
                     }
                 }
                 trans.Commit();
@@ -672,7 +672,7 @@ namespace Licensing
             // Elements with no category get 99999, which ranks them after any default score, the
             // largest being 90 * 1000 + 999 = 90999.
             if (element.Category == null) return 99999;
-            BuiltInCategory cat = (BuiltInCategory)ElementIdConverter.ahr(element.Category.Id);
+            BuiltInCategory cat = (BuiltInCategory)ElementIdConverter.GetIntegerValue(element.Category.Id);
 
             int catPrio = 999;
             // A category found in CategoryPriorities overrides the default table.
@@ -686,9 +686,9 @@ namespace Licensing
             }
 
             int typePrio = 999;
-            // The type priority is looked up by the ElementIdConverter.ahp value of the type id; a
+            // The type priority is looked up by the ElementIdConverter.GetIdValue value of the type id; a
             // missing entry leaves 999, the last rank within the category.
-            if (element.GetTypeId() != null && settings.TypePriorities != null && settings.TypePriorities.TryGetValue(ElementIdConverter.ahp(element.GetTypeId()), out int tp))
+            if (element.GetTypeId() != null && settings.TypePriorities != null && settings.TypePriorities.TryGetValue(ElementIdConverter.GetIdValue(element.GetTypeId()), out int tp))
             {
                 typePrio = tp;
             }

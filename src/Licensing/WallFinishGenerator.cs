@@ -640,7 +640,7 @@ namespace Licensing
 
         /// <summary>
         /// True only for family instances whose symbol category, compared through
-        /// ElementIdConverter.ahr, equals the structural columns built-in category; null and every
+        /// ElementIdConverter.GetIntegerValue, equals the structural columns built-in category; null and every
         /// other element give false.
         /// </summary>
         private static bool IsStructuralColumn(Element elem)
@@ -648,7 +648,7 @@ namespace Licensing
             FamilyInstance fi = elem as FamilyInstance;
             if (fi != null && fi.Symbol != null && fi.Symbol.Category != null)
             {
-                return ElementIdConverter.ahr(fi.Symbol.Category.Id) == (int)BuiltInCategory.OST_StructuralColumns;
+                return ElementIdConverter.GetIntegerValue(fi.Symbol.Category.Id) == (int)BuiltInCategory.OST_StructuralColumns;
             }
             return false;
         }

@@ -48,7 +48,7 @@ namespace Licensing
             {
                 viewModel.AvailableLevels.Add(new LevelItem
                 {
-                    Id = ElementIdConverter.ahr(level.Id),
+                    Id = ElementIdConverter.GetIntegerValue(level.Id),
                     Name = level.Name
                 });
             }

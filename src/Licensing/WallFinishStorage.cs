@@ -53,8 +53,8 @@ namespace Licensing
 
             entity.Set(Resources2.Messages.fxl(), Resources2.Messages.fxu());
             entity.Set(Resources2.Messages.fxm(), Resources2.Messages.fxv());
-            entity.Set(Resources2.Messages.fxn(), sourceWall != null ? ElementIdConverter.ahr(sourceWall.Id) : -1);
-            entity.Set(Resources2.Messages.fxo(), room != null ? ElementIdConverter.ahr(room.Id) : -1);
+            entity.Set(Resources2.Messages.fxn(), sourceWall != null ? ElementIdConverter.GetIntegerValue(sourceWall.Id) : -1);
+            entity.Set(Resources2.Messages.fxo(), room != null ? ElementIdConverter.GetIntegerValue(room.Id) : -1);
             entity.Set(Resources2.Messages.fxp(), layerNumber);
             entity.Set(Resources2.Messages.fxq(), baseConstraintInfo ?? Resources2.Messages.fft());
             entity.Set(Resources2.Messages.fxr(), topConstraintInfo ?? Resources2.Messages.fft());

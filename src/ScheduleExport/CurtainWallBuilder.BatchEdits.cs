@@ -66,7 +66,7 @@ namespace ScheduleExport
                     // built for every problem room whether or not deletion was requested.
                     problemRooms.Add(new
                     {
-                        id = ElementIdConverter.ahq(room.Id),
+                        id = ElementIdConverter.GetIdValue(room.Id),
                         name = room.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? room.Name,
                         number = room.get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? Resources2.Messages.fft(),
                         issue
@@ -132,7 +132,7 @@ namespace ScheduleExport
                 // A view placed on several sheets adds the same id repeatedly; the HashSet ignores
                 // the duplicates.
                 foreach (var vid in sheet.GetAllPlacedViews())
-                    placedViewIds.Add(ElementIdConverter.ahq(vid));
+                    placedViewIds.Add(ElementIdConverter.GetIdValue(vid));
             }
 
             // Gather all views
@@ -166,7 +166,7 @@ namespace ScheduleExport
                 }
 
                 // Check if view is placed on any sheet
-                bool isPlaced = placedViewIds.Contains(ElementIdConverter.ahq(view.Id));
+                bool isPlaced = placedViewIds.Contains(ElementIdConverter.GetIdValue(view.Id));
 
                 // Views whose name equals one resource string or starts with another are never
                 // reported or deleted, even when unplaced; StartsWith here is case-sensitive.
@@ -177,7 +177,7 @@ namespace ScheduleExport
                 {
                     unplaced.Add(new
                     {
-                        id = ElementIdConverter.ahq(view.Id),
+                        id = ElementIdConverter.GetIdValue(view.Id),
                         name = view.Name,
                         viewType = view.ViewType.ToString()
                     });
@@ -371,7 +371,7 @@ namespace ScheduleExport
 
                     results.Add(new
                     {
-                        id = ElementIdConverter.ahq(e.Id),
+                        id = ElementIdConverter.GetIdValue(e.Id),
                         oldNumber = oldNum,
                         newNumber = newNum,
                         category = categoryName
@@ -456,7 +456,7 @@ namespace ScheduleExport
                             try
                             {
                                 sheet.Name = newName;
-                                results.Add(new { id = ElementIdConverter.ahq(sheet.Id), sheetNumber = sheet.SheetNumber, oldName, newName = newName });
+                                results.Add(new { id = ElementIdConverter.GetIdValue(sheet.Id), sheetNumber = sheet.SheetNumber, oldName, newName = newName });
                             }
                             catch { }
                         }
@@ -490,7 +490,7 @@ namespace ScheduleExport
                             try
                             {
                                 view.Name = newName;
-                                results.Add(new { id = ElementIdConverter.ahq(view.Id), type = view.ViewType.ToString(), oldName, newName = newName });
+                                results.Add(new { id = ElementIdConverter.GetIdValue(view.Id), type = view.ViewType.ToString(), oldName, newName = newName });
                             }
                             catch { }
                         }
@@ -581,7 +581,7 @@ namespace ScheduleExport
                         createdCount++;
                         results.Add(new
                         {
-                            id = ElementIdConverter.ahq(newSheet.Id),
+                            id = ElementIdConverter.GetIdValue(newSheet.Id),
                             number = newSheet.SheetNumber,
                             name = newSheet.Name
                         });
@@ -624,9 +624,9 @@ namespace ScheduleExport
             if (referenceSheetId <= 0) return new { success = false, error = Resources2.Messages.iwb() };
             if (targetSheetIds == null || targetSheetIds.Count == 0) return new { success = false, error = Resources2.Messages.iwc() };
 
-            // The long id goes through ElementIdConverter.ahp before lookup; an element that is
+            // The long id goes through ElementIdConverter.Create before lookup; an element that is
             // missing or not a ViewSheet fails the call.
-            var referenceSheet = doc.GetElement(ElementIdConverter.ahp(referenceSheetId)) as ViewSheet;
+            var referenceSheet = doc.GetElement(ElementIdConverter.Create(referenceSheetId)) as ViewSheet;
             if (referenceSheet == null)
                 return new { success = false, error = Resources2.Messages.iwd() + referenceSheetId + Resources2.Messages.iwe() };
 
@@ -655,7 +655,7 @@ namespace ScheduleExport
                     // that are not sheets or sheets with no viewports are skipped with no entry in
                     // results.
                     if (sheetId == referenceSheetId) continue;
-                    var targetSheet = doc.GetElement(ElementIdConverter.ahp(sheetId)) as ViewSheet;
+                    var targetSheet = doc.GetElement(ElementIdConverter.Create(sheetId)) as ViewSheet;
                     if (targetSheet == null) continue;
 
                     var targetViewports = targetSheet.GetAllViewports();
@@ -676,9 +676,9 @@ namespace ScheduleExport
                         // places, so a center X of 2.0 ft is reported as 0.61.
                         results.Add(new
                         {
-                            sheetId = ElementIdConverter.ahq(targetSheet.Id),
+                            sheetId = ElementIdConverter.GetIdValue(targetSheet.Id),
                             sheetNumber = targetSheet.SheetNumber,
-                            viewportId = ElementIdConverter.ahq(target.Id),
+                            viewportId = ElementIdConverter.GetIdValue(target.Id),
                             oldPosition = new { x = Math.Round(oldCenter.X * 0.3048, 3), y = Math.Round(oldCenter.Y * 0.3048, 3) },
                             newPosition = new { x = Math.Round(referenceCenter.X * 0.3048, 3), y = Math.Round(referenceCenter.Y * 0.3048, 3) }
                         });

@@ -126,8 +126,8 @@ namespace ScheduleExport
                 // caller can refer to it later.
                 result.Success = true;
                 result.UpdatedCount = 1;
-                result.AffectedIds.Add(wall.Id.ahp());
-                result.Message = $"{wallType.Name} 타입으로 벽(스케치)을 생성했습니다. ({x1m:F2}, {y1m:F2}) -> ({x2m:F2}, {y2m:F2}), 기준 레벨: {level.Name}, ElementId {wall.Id.ahp()}";
+                result.AffectedIds.Add(wall.Id.GetIdValue());
+                result.Message = $"{wallType.Name} 타입으로 벽(스케치)을 생성했습니다. ({x1m:F2}, {y1m:F2}) -> ({x2m:F2}, {y2m:F2}), 기준 레벨: {level.Name}, ElementId {wall.Id.GetIdValue()}";
             }
 
             return result;
@@ -153,7 +153,7 @@ namespace ScheduleExport
                 {
                     // The built-in value is cast to long and compared with the category id. A
                     // symbol with no category compares as null and is skipped.
-                    if (sym.Category?.Id.ahp() != (long)targetCat.Value) continue;
+                    if (sym.Category?.Id.GetIdValue() != (long)targetCat.Value) continue;
                 }
                 else if (!string.IsNullOrWhiteSpace(category))
                 {
@@ -162,7 +162,7 @@ namespace ScheduleExport
 
                 list.Add(new McpFamilyTypeInfo
                 {
-                    Id = sym.Id.ahp(),
+                    Id = sym.Id.GetIdValue(),
                     FamilyName = sym.FamilyName ?? "",
                     TypeName = sym.Name ?? "",
                     Category = sym.Category?.Name ?? "Unknown"
@@ -178,28 +178,28 @@ namespace ScheduleExport
                 {
                     // FamilyName holds the wall kind, such as Basic or Curtain, because wall types
                     // are listed here without a family name.
-                    list.Add(new McpFamilyTypeInfo { Id = wt.Id.ahp(), FamilyName = wt.Kind.ToString(), TypeName = wt.Name, Category = "벽" });
+                    list.Add(new McpFamilyTypeInfo { Id = wt.Id.GetIdValue(), FamilyName = wt.Kind.ToString(), TypeName = wt.Name, Category = "벽" });
                 }
             }
             if (string.IsNullOrWhiteSpace(category) || category.IndexOf("바닥", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 foreach (var ft in new FilteredElementCollector(doc).OfClass(typeof(FloorType)).Cast<FloorType>())
                 {
-                    list.Add(new McpFamilyTypeInfo { Id = ft.Id.ahp(), FamilyName = "바닥 타입", TypeName = ft.Name, Category = "바닥" });
+                    list.Add(new McpFamilyTypeInfo { Id = ft.Id.GetIdValue(), FamilyName = "바닥 타입", TypeName = ft.Name, Category = "바닥" });
                 }
             }
             if (string.IsNullOrWhiteSpace(category) || category.IndexOf("지붕", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 foreach (var rt in new FilteredElementCollector(doc).OfClass(typeof(RoofType)).Cast<RoofType>())
                 {
-                    list.Add(new McpFamilyTypeInfo { Id = rt.Id.ahp(), FamilyName = "지붕 타입", TypeName = rt.Name, Category = "지붕" });
+                    list.Add(new McpFamilyTypeInfo { Id = rt.Id.GetIdValue(), FamilyName = "지붕 타입", TypeName = rt.Name, Category = "지붕" });
                 }
             }
             if (string.IsNullOrWhiteSpace(category) || category.IndexOf("천장", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 foreach (var ct in new FilteredElementCollector(doc).OfClass(typeof(CeilingType)).Cast<CeilingType>())
                 {
-                    list.Add(new McpFamilyTypeInfo { Id = ct.Id.ahp(), FamilyName = "천장 타입", TypeName = ct.Name, Category = "천장" });
+                    list.Add(new McpFamilyTypeInfo { Id = ct.Id.GetIdValue(), FamilyName = "천장 타입", TypeName = ct.Name, Category = "천장" });
                 }
             }
 
@@ -336,7 +336,7 @@ namespace ScheduleExport
 
                     schedule.Name = finalName;
                     result.Name = finalName;
-                    result.ScheduleId = schedule.Id.ahp();
+                    result.ScheduleId = schedule.Id.GetIdValue();
 
                     var def = schedule.Definition;
                     var schedulableFields = def.GetSchedulableFields();
@@ -566,7 +566,7 @@ namespace ScheduleExport
                             try
                             {
                                 if (sf.ParameterId != null && sf.ParameterId != ElementId.InvalidElementId)
-                                    paramId = sf.ParameterId.ahp();
+                                    paramId = sf.ParameterId.GetIdValue();
                             }
                             catch { }
                             result.Fields.Add(new McpSchedulableFieldInfo
@@ -616,7 +616,7 @@ namespace ScheduleExport
             }
 
             if (sch == null) { result.Success = false; result.Message = "일치하는 일정표를 문서에서 찾을 수 없습니다."; return result; }
-            result.ScheduleId = sch.Id.ahp();
+            result.ScheduleId = sch.Id.GetIdValue();
             result.Name = sch.Name;
 
             try

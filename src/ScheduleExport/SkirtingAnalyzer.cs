@@ -139,7 +139,7 @@ namespace ScheduleExport
                         continue;
                     }
 
-                    result.DiagnosticLogs.Add($"{Resources2.Messages.gah()}{room.Name}{Resources2.Messages.fze()}{room.Number}{Resources2.Messages.fzf()}{ElementIdConverter.ahr(room.Id)}{Resources2.Messages.fzg()}");
+                    result.DiagnosticLogs.Add($"{Resources2.Messages.gah()}{room.Name}{Resources2.Messages.fze()}{room.Number}{Resources2.Messages.fzf()}{ElementIdConverter.GetIntegerValue(room.Id)}{Resources2.Messages.fzg()}");
 
                     // Iterate through boundary loops (exterior and interior if included)
                     for (int loopIdx = 0; loopIdx < segments.Count; loopIdx++)
@@ -182,12 +182,12 @@ namespace ScheduleExport
                                 // within one loop. A wall met in two loops of one room, or
                                 // bounding two rooms, gets a sweep each time, on the side resolved
                                 // for that room.
-                                if (uniqueWallIds.Contains(ElementIdConverter.ahr(wall.Id)))
+                                if (uniqueWallIds.Contains(ElementIdConverter.GetIntegerValue(wall.Id)))
                                 {
                                     // Already processed this wall for this room (e.g. room boundary has the same wall twice)
                                     continue;
                                 }
-                                uniqueWallIds.Add(ElementIdConverter.ahr(wall.Id));
+                                uniqueWallIds.Add(ElementIdConverter.GetIntegerValue(wall.Id));
 
                                 // Determine side of wall facing the room
                                 WallSide wallSide = ResolveWallSide(wall, room, segmentCurve);
@@ -218,7 +218,7 @@ namespace ScheduleExport
                                         SkirtingMetadata.WriteMetadata(sweep, wall, room, settings.SelectedSweepTypeId, profileName, materialName, settings.HorizontalOffsetFeet, settings.VerticalOffsetFeet);
                                         
                                         sweepsCreated++;
-                                        result.DiagnosticLogs.Add($"{Resources2.Messages.gak()}{wall.Name}{Resources2.Messages.fzj()}{ElementIdConverter.ahr(wall.Id)}{Resources2.Messages.gal()}{wallSide}{Resources2.Messages.gam()}");
+                                        result.DiagnosticLogs.Add($"{Resources2.Messages.gak()}{wall.Name}{Resources2.Messages.fzj()}{ElementIdConverter.GetIntegerValue(wall.Id)}{Resources2.Messages.gal()}{wallSide}{Resources2.Messages.gam()}");
                                     }
                                 }
                                 catch (Exception ex)
@@ -227,7 +227,7 @@ namespace ScheduleExport
                                     // user warning. The wall is already in uniqueWallIds, so
                                     // another segment of the same wall in this loop is not
                                     // retried.
-                                    result.DiagnosticLogs.Add($"{Resources2.Messages.gan()}{wall.Name}{Resources2.Messages.fzj()}{ElementIdConverter.ahr(wall.Id)}{Resources2.Messages.gao()}{ex.Message}");
+                                    result.DiagnosticLogs.Add($"{Resources2.Messages.gan()}{wall.Name}{Resources2.Messages.fzj()}{ElementIdConverter.GetIntegerValue(wall.Id)}{Resources2.Messages.gao()}{ex.Message}");
                                     result.Warnings.Add($"{Resources2.Messages.gap()}{wall.Name}{Resources2.Messages.gaq()}{ex.Message}");
                                 }
                             }
@@ -288,7 +288,7 @@ namespace ScheduleExport
                                 {
                                     // When the host element did not resolve, the message falls
                                     // back to the raw segment element id.
-                                    string hostName = hostElement != null ? $"{hostElement.Name}{Resources2.Messages.gav()}{ElementIdConverter.ahr(hostElement.Id)}{Resources2.Messages.fzg()}" : $"{Resources2.Messages.gau()}{ElementIdConverter.ahr(segment.ElementId)}";
+                                    string hostName = hostElement != null ? $"{hostElement.Name}{Resources2.Messages.gav()}{ElementIdConverter.GetIntegerValue(hostElement.Id)}{Resources2.Messages.fzg()}" : $"{Resources2.Messages.gau()}{ElementIdConverter.GetIntegerValue(segment.ElementId)}";
                                     result.DiagnosticLogs.Add($"{Resources2.Messages.gaw()}{hostName}{Resources2.Messages.gaq()}{ex.Message}");
                                     result.Warnings.Add($"{Resources2.Messages.gax()}{hostName}{Resources2.Messages.gaq()}{ex.Message}");
                                 }

@@ -69,12 +69,12 @@ namespace ScheduleExport
 
                 entity.Set(Resources2.Messages.fxl(), Resources2.Messages.fxu());
                 entity.Set(Resources2.Messages.fxm(), Resources2.Messages.fpf());
-                // Ids are stored as the int values ElementIdConverter.ahr returns, and 0 stands
+                // Ids are stored as the int values ElementIdConverter.GetIntegerValue returns, and 0 stands
                 // for a null wall, room or profile. Null names get the same placeholder text
                 // Analyze starts from.
-                entity.Set(Resources2.Messages.gba(), wall != null ? ElementIdConverter.ahr(wall.Id) : 0);
-                entity.Set(Resources2.Messages.fxo(), room != null ? ElementIdConverter.ahr(room.Id) : 0);
-                entity.Set(Resources2.Messages.gbb(), profileId != null ? ElementIdConverter.ahr(profileId) : 0);
+                entity.Set(Resources2.Messages.gba(), wall != null ? ElementIdConverter.GetIntegerValue(wall.Id) : 0);
+                entity.Set(Resources2.Messages.fxo(), room != null ? ElementIdConverter.GetIntegerValue(room.Id) : 0);
+                entity.Set(Resources2.Messages.gbb(), profileId != null ? ElementIdConverter.GetIntegerValue(profileId) : 0);
                 entity.Set(Resources2.Messages.gbc(), profileName ?? Resources2.Messages.gae());
                 entity.Set(Resources2.Messages.gbd(), materialName ?? Resources2.Messages.gae());
                 entity.Set(Resources2.Messages.gbe(), horizontalOffset, UnitTypeId.Feet);

@@ -81,7 +81,7 @@ public static class LintelInstanceCollector
         // Filtro por vista activa si el user lo pidio
         HashSet<long> idsVistaActiva = null;
         // The id set is built once from every non-type element in the active view, keyed by the
-        // long value from ElementIdConverter.ahp. If building it throws, the set stays null and
+        // long value from ElementIdConverter.GetIdValue. If building it throws, the set stays null and
         // the view filter is skipped for every instance.
         if (settings.CurrentViewOnly && doc.ActiveView != null)
         {
@@ -91,7 +91,7 @@ public static class LintelInstanceCollector
                     new FilteredElementCollector(doc, doc.ActiveView.Id)
                         .WhereElementIsNotElementType()
                         .ToElementIds()
-                        .Select(x => ElementIdConverter.ahp(x)));
+                        .Select(x => ElementIdConverter.GetIdValue(x)));
             }
             catch { }
         }
@@ -103,7 +103,7 @@ public static class LintelInstanceCollector
             try
             {
                 // Filtro de vista activa
-                if (settings.CurrentViewOnly && idsVistaActiva != null && !idsVistaActiva.Contains(ElementIdConverter.ahp(fi.Id))) continue;
+                if (settings.CurrentViewOnly && idsVistaActiva != null && !idsVistaActiva.Contains(ElementIdConverter.GetIdValue(fi.Id))) continue;
 
                 // Filtro Rev X marker
                 if (settings.OnlyRalroLixLintels && !OpeningDetector.IsLintelElement(fi)) continue;
@@ -135,9 +135,9 @@ public static class LintelInstanceCollector
     private static bool IsLintel(FamilyInstance instance)
     {
         if (instance == null || !instance.IsValidObject || instance.Category == null || instance.Category.Id == null) return false;
-        // The category id is read as an int through ElementIdConverter.ahr and compared with the
+        // The category id is read as an int through ElementIdConverter.GetIntegerValue and compared with the
         // built-in structural framing value.
-        int catId = ElementIdConverter.ahr(instance.Category.Id);
+        int catId = ElementIdConverter.GetIntegerValue(instance.Category.Id);
         return catId == (int)BuiltInCategory.OST_StructuralFraming;
     }
 }

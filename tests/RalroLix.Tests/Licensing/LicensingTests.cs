@@ -43,9 +43,9 @@ namespace RalroLix.Tests.Licensing
         public void ElementIdsRoundTrip()
         {
             var id = new ElementId(123456789012L);
-            Assert.Equal(id, ElementIdConverter.ahp(id.ahp()));
+            Assert.Equal(id, ElementIdConverter.Create(id.GetIdValue()));
             Assert.Equal(id, ElementIdConverter.Create(id.ToLong()));
-            Assert.Equal(42, new ElementId(42).ahr());
+            Assert.Equal(42, new ElementId(42).GetIntegerValue());
         }
 
         [Fact]
