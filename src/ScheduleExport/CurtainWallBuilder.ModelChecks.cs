@@ -117,8 +117,8 @@ namespace ScheduleExport
 
             // Unknown or blank names quietly become walls, so a typo checks walls instead of
             // failing.
-            var srcCat = ParseBuiltInCategory2(categoryA);
-            var tgtCat = ParseBuiltInCategory2(categoryB);
+            var srcCat = ParseBuiltInCategoryOrWalls(categoryA);
+            var tgtCat = ParseBuiltInCategoryOrWalls(categoryB);
 
             var docElems = new FilteredElementCollector(doc)
                 .OfCategory(srcCat)
@@ -229,7 +229,7 @@ namespace ScheduleExport
             };
         }
 
-        private static BuiltInCategory ParseBuiltInCategory2(string cat)
+        private static BuiltInCategory ParseBuiltInCategoryOrWalls(string cat)
         {
             // Matching is case-insensitive after trimming, and "columns" and "structural columns"
             // both map to structural columns.
