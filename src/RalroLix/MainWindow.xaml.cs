@@ -76,26 +76,26 @@ namespace RalroLix
         /// the XAML tab order: 0 is the first tab, 1 the second. The null check covers calls made
         /// before the controls exist.
         /// </summary>
-        public void SelectTab(MainTab a)
+        public void SelectTab(MainTab tab)
         {
             if (mainTabs != null)
-                mainTabs.SelectedIndex = (int)a;
+                mainTabs.SelectedIndex = (int)tab;
         }
 
         /// <summary>
         /// Switches the window to a new active document and reloads its lists.
         /// </summary>
-        public void OnDocumentChanged(UIDocument a)
+        public void OnDocumentChanged(UIDocument uiDocument)
         {
             // A null or closed document is ignored, so the window keeps its previous document and
             // list contents.
-            if (a != null && a.IsValidObject)
+            if (uiDocument != null && uiDocument.IsValidObject)
             {
-                _uiDoc = a;
+                _uiDoc = uiDocument;
                 // The handler gets the same document, so later runs and CurrentUIDocument agree on
                 // which model is active.
                 if (_handler != null)
-                    _handler.ActiveUIDocument = a;
+                    _handler.ActiveUIDocument = uiDocument;
                 LoadWallTypes();
                 LoadLinks();
                 UpdateUnitLabels();
@@ -134,11 +134,11 @@ namespace RalroLix
             catch { }
         }
 
-        private double ToFeet(double a)
+        private double ToFeet(double value)
         {
             // Converts through the same helper that supplies the label symbol. For a null document
             // it relies on that helper's own handling.
-            return UniversalUnitHelper.ConvertToFeet(CurrentUIDocument?.Document, a);
+            return UniversalUnitHelper.ConvertToFeet(CurrentUIDocument?.Document, value);
         }
 
         private void LoadWallTypes()
@@ -204,13 +204,13 @@ namespace RalroLix
             catch { }
         }
 
-        private void RefreshWallTypesButton_Click(object a, RoutedEventArgs b)
+        private void RefreshWallTypesButton_Click(object sender, RoutedEventArgs e)
         {
             LoadWallTypes();
             statusBox.Text = Messages.fte();
         }
 
-        private void ActionTimer_Tick(object a, EventArgs b)
+        private void ActionTimer_Tick(object sender, EventArgs e)
         {
             // The run is finished only when Result is non-null and no longer equals the pending
             // value set before Raise. Until then each tick does nothing.
@@ -224,7 +224,7 @@ namespace RalroLix
             }
         }
 
-        private void RunButton_Click(object a, RoutedEventArgs b)
+        private void RunButton_Click(object sender, RoutedEventArgs e)
         {
             // Multiple selected types are joined into one string with a fixed separator. With
             // nothing selected the string is empty.
@@ -262,7 +262,7 @@ namespace RalroLix
             _actionTimer.Start();
         }
 
-        private void ResetColorsButton_Click(object a, RoutedEventArgs b)
+        private void ResetColorsButton_Click(object sender, RoutedEventArgs e)
         {
             _handler.ResetColors = true;
             // HeightMode is cleared because the height buttons set it to true on the same shared
@@ -278,27 +278,27 @@ namespace RalroLix
             _actionTimer.Start();
         }
 
-        private void Hyperlink_RequestNavigate(object a, System.Windows.Navigation.RequestNavigateEventArgs b)
+        private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
         {
             // UseShellExecute is needed so the operating system opens the URI with its default
             // handler rather than trying to start it as an executable.
-            Process.Start(new ProcessStartInfo(b.Uri.AbsoluteUri) { UseShellExecute = true });
-            b.Handled = true;
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
+            e.Handled = true;
         }
 
-        private void RefreshHeightWallTypesButton_Click(object a, RoutedEventArgs b)
+        private void RefreshHeightWallTypesButton_Click(object sender, RoutedEventArgs e)
         {
             LoadWallTypes();
             heightStatusBox.Text = Messages.fte();
         }
 
-        private void RefreshLinksButton_Click(object a, RoutedEventArgs b)
+        private void RefreshLinksButton_Click(object sender, RoutedEventArgs e)
         {
             LoadLinks();
             heightStatusBox.Text = Messages.ftk();
         }
 
-        private void HeightTimer_Tick(object a, EventArgs b)
+        private void HeightTimer_Tick(object sender, EventArgs e)
         {
             if (_handler.Result != null && _handler.Result != Messages.ftf())
             {
@@ -310,7 +310,7 @@ namespace RalroLix
             }
         }
 
-        private void HeightPreviewButton_Click(object a, RoutedEventArgs b)
+        private void HeightPreviewButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -376,7 +376,7 @@ namespace RalroLix
             }
         }
 
-        private void HeightApplyButton_Click(object a, RoutedEventArgs b)
+        private void HeightApplyButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -444,7 +444,7 @@ namespace RalroLix
             }
         }
 
-        private void HeightResetButton_Click(object a, RoutedEventArgs b)
+        private void HeightResetButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -474,7 +474,7 @@ namespace RalroLix
             }
         }
 
-        private void MeasureButton_Click(object a, RoutedEventArgs b)
+        private void MeasureButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -486,7 +486,7 @@ namespace RalroLix
             catch { }
         }
 
-        private void DimensionButton_Click(object a, RoutedEventArgs b)
+        private void DimensionButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
