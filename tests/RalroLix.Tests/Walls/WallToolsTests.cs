@@ -15,7 +15,7 @@ namespace RalroLix.Tests.Walls
     // UIApplication); no test raises an event, since the stand-in's pending queue is shared.
     public class WallToolsTests
     {
-        // ---- J1: join walls by type groups (WallJobHandler -> WallJoinReporter) ----
+        // ---- Join walls by type groups (WallJobHandler -> WallJoinReporter) ----
 
         [Fact]
         public void JoinWallsIsRefusedWithoutLicenceAndLeavesWallsUnjoined()
@@ -32,7 +32,7 @@ namespace RalroLix.Tests.Walls
             Assert.False(JoinGeometryUtils.AreElementsJoined(m.Doc, a, b));
         }
 
-        // ---- J2: raise walls to the next ceiling / floor / roof / beam (WallHeightAdjuster) ----
+        // ---- Raise walls to the next ceiling / floor / roof / beam (WallHeightAdjuster) ----
 
         private static WallHeightAdjuster Height(WallModel m, string link, bool reset, bool beams, bool floors, bool ceilings, bool roofs) =>
             new WallHeightAdjuster(m.Doc, m.UiDoc, new System.Collections.Generic.List<string>(), link, 5.0, 0.1, 0.0,
@@ -99,7 +99,7 @@ namespace RalroLix.Tests.Walls
             Assert.Equal(2.1, wall.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET).AsDouble(), 9);
         }
 
-        // ---- J3: finish walls per room (WallJobDispatcher -> WallFinishService) ----
+        // ---- Finish walls per room (WallJobDispatcher -> WallFinishService) ----
 
         private static (WallModel m, WallJobDispatcher d, WallFinishViewModel vm) Finish()
         {
@@ -169,7 +169,7 @@ namespace RalroLix.Tests.Walls
             Assert.Equal(RevitCommandId.LookupPostableCommandId(PostableCommand.Redo).Id, m.App.LastPostedCommand.Id);
         }
 
-        // ---- J4: Smart Join (SmartJoinEventHandler -> JoinCalculator) ----
+        // ---- Smart Join (SmartJoinEventHandler -> JoinCalculator) ----
 
         private sealed class JoinModel
         {
