@@ -180,7 +180,7 @@ namespace App.FamilyAnalysis
 
             var sqlFamily = SqlQueries.InsertFamily;
             var sqlType = SqlQueries.DeleteFamilyTypesByFamilyId;
-            var sqlParam = SqlQueries.InsertFamilyParameter;
+            var sqlParam = SqlQueries.InsertFamilyTypeRecord;
 
             // All inserts share one connection and one transaction. If any insert throws, Commit
             // is never reached and disposing the uncommitted transaction rolls the whole batch

@@ -52,12 +52,9 @@ namespace RalroLix.FamilyManager.Services
             "HealthScore = excluded.HealthScore, IsFavorite = excluded.IsFavorite, HostType = excluded.HostType, " +
             "UsageCount = excluded.UsageCount, LastUsedAt = excluded.LastUsedAt, CreatedAt = excluded.CreatedAt, UpdatedAt = excluded.UpdatedAt";
 
-        /// <summary>Run before a family's type rows are written again: removes the old ones.</summary>
-        public const string InsertFamilyType = "DELETE FROM FamilyTypes WHERE FamilyId = @FamilyId";
         /// <summary>One type row (@Id, @FamilyId, @TypeName, @ParametersJson) of a scanned family.</summary>
-        public const string InsertFamilyParameter =
+        public const string InsertFamilyTypeRecord =
             "INSERT OR REPLACE INTO FamilyTypes (Id, FamilyId, TypeName, ParametersJson) VALUES (@Id, @FamilyId, @TypeName, @ParametersJson)";
-        public const string InsertFamilyTypeRecord = InsertFamilyParameter;
 
         public const string SelectFamilyById =
             "SELECT " + FamilyColumns + " FROM FamilyItems f LEFT JOIN Libraries lib ON lib.Id = f.LibraryId WHERE f.FamilyId = @Id";
