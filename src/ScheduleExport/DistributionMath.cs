@@ -268,7 +268,7 @@ namespace ScheduleExport
             }
             // Example: projected distances 0, 2, 7 and 10 give a span of 10 and a spacing of 10 /
             // 3, about 3.333, so the targets are 0, 3.333, 6.667 and 10.
-            double spacing = totalSpan / (double)(count - 1);
+            double spacing = totalSpan / (count - 1);
            
             for (int i = 0; i < count; i++)
             {
@@ -284,7 +284,7 @@ namespace ScheduleExport
                 // In that example the second item moves by 3.333 - 2 = 1.333 and the third by
                 // 6.667 - 7 = -0.333. Both move along the axis only, so any offset perpendicular
                 // to the axis is kept.
-                double offset = firstDistance + (double)i * spacing - smartCenterItem.ProjectedDistance;
+                double offset = firstDistance + i * spacing - smartCenterItem.ProjectedDistance;
                 smartCenterItem.MoveVector = direction * offset;
                 smartCenterItem.TargetCenter = smartCenterItem.OriginalCenter + smartCenterItem.MoveVector;
             }
