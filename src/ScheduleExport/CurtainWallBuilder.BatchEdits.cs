@@ -679,8 +679,8 @@ namespace ScheduleExport
                             sheetId = ElementIdConverter.GetIdValue(targetSheet.Id),
                             sheetNumber = targetSheet.SheetNumber,
                             viewportId = ElementIdConverter.GetIdValue(target.Id),
-                            oldPosition = new { x = Math.Round(oldCenter.X * 0.3048, 3), y = Math.Round(oldCenter.Y * 0.3048, 3) },
-                            newPosition = new { x = Math.Round(referenceCenter.X * 0.3048, 3), y = Math.Round(referenceCenter.Y * 0.3048, 3) }
+                            oldPosition = new { x = Math.Round(oldCenter.X * FeetToMeters, 3), y = Math.Round(oldCenter.Y * FeetToMeters, 3) },
+                            newPosition = new { x = Math.Round(referenceCenter.X * FeetToMeters, 3), y = Math.Round(referenceCenter.Y * FeetToMeters, 3) }
                         });
                     }
                     catch { }

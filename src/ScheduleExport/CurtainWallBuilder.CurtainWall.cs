@@ -109,11 +109,11 @@ namespace ScheduleExport
                     else
                     {
                         // 신규 벽 직접 생성 (m -> feet 변환)
-                        var startPoint = new Autodesk.Revit.DB.XYZ(startX / 0.3048, startY / 0.3048, 0.0);
+                        var startPoint = new Autodesk.Revit.DB.XYZ(startX / FeetToMeters, startY / FeetToMeters, 0.0);
                         // Points are placed at Z = 0 after the metre-to-feet division, and the line
                         // is moved to the level's elevation once the level is known. Later
                         // heights are measured from this line's Z.
-                        var endPoint = new Autodesk.Revit.DB.XYZ(endX / 0.3048, endY / 0.3048, 0.0);
+                        var endPoint = new Autodesk.Revit.DB.XYZ(endX / FeetToMeters, endY / FeetToMeters, 0.0);
                         // The 0.3 threshold is compared in feet because both points are already
                         // converted, so it is about 0.09 m.
                         if (startPoint.DistanceTo(endPoint) < 0.3)
@@ -156,7 +156,7 @@ namespace ScheduleExport
 
                         // Heights of 0.5 m or less fall back to 4 m. For example, height 0 gives 4
                         // / 0.3048 ≈ 13.12 ft.
-                        var wallHeight = (height > 0.5 ? height : 4.0) / 0.3048; // m -> feet (기본 높이 4m)
+                        var wallHeight = (height > 0.5 ? height : 4.0) / FeetToMeters; // m -> feet (기본 높이 4m)
                         // The arguments are base offset 0, not flipped and not structural.
                         // Regenerate is needed so the new wall's CurtainGrid is available below.
                         wall = Autodesk.Revit.DB.Wall.Create(doc, line, wallType.Id, level.Id, wallHeight, 0.0, false, false);
@@ -165,7 +165,7 @@ namespace ScheduleExport
 
                     result.WallId = Licensing.ElementIdConverter.ToLong(wall.Id);
                     // The line length is in feet. For example, a 19.685 ft line reports 6.0 m.
-                    var lengthMeters = line.Length * 0.3048; // feet -> m
+                    var lengthMeters = line.Length * FeetToMeters; // feet -> m
                     result.WallLengthMeters = System.Math.Round(lengthMeters, 2);
 
                     // 2. 커튼 그리드 활성화
@@ -191,7 +191,7 @@ namespace ScheduleExport
                     // The height used for horizontal lines starts at 4 m. It is replaced by the
                     // WALL_USER_HEIGHT_PARAM value when that exceeds 0.5 ft, or else by the height input
                     // when it exceeds 0.5 m.
-                    double heightFeet = 4.0 / 0.3048; // 실제 계산에 사용되는 feet 높이
+                    double heightFeet = 4.0 / FeetToMeters; // 실제 계산에 사용되는 feet 높이
 
                     var heightParam = wall.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.WALL_USER_HEIGHT_PARAM);
                     if (heightParam != null && heightParam.HasValue && heightParam.AsDouble() > 0.5)
@@ -200,12 +200,12 @@ namespace ScheduleExport
                     }
                     else if (height > 0.5)
                     {
-                        heightFeet = height / 0.3048;
+                        heightFeet = height / FeetToMeters;
                     }
 
                     // This rounded metre value is also the reference for the upper_windows
                     // pattern's top band.
-                    result.WallHeightMeters = System.Math.Round(heightFeet * 0.3048, 2);
+                    result.WallHeightMeters = System.Math.Round(heightFeet * FeetToMeters, 2);
 
                     // 3. 수직/수평 분할선 생성
                     int verticalCount = 0;
@@ -213,12 +213,12 @@ namespace ScheduleExport
                     // spacing left is therefore positive, which guarantees the offset grows on
                     // each pass.
                     double minSpacingFeet = doc.Application.ShortCurveTolerance;
-                    var spacings = (verticalSpacings != null && verticalSpacings.Count > 0) ? verticalSpacings.Select(val => val / 0.3048).Where(val => val > minSpacingFeet).ToList() : new System.Collections.Generic.List<double>();
+                    var spacings = (verticalSpacings != null && verticalSpacings.Count > 0) ? verticalSpacings.Select(val => val / FeetToMeters).Where(val => val > minSpacingFeet).ToList() : new System.Collections.Generic.List<double>();
                     if (spacings.Count == 0)
                     {
                         // With no usable spacings, a single 1.2 m spacing is repeated along the
                         // whole wall.
-                        spacings = new System.Collections.Generic.List<double> { 1.2 / 0.3048 };
+                        spacings = new System.Collections.Generic.List<double> { 1.2 / FeetToMeters };
                     }
                     double offset = 0.0;
                     int index = 0;
@@ -232,7 +232,7 @@ namespace ScheduleExport
                         // No line is placed within 0.15 m of the far end. On a 6 m wall with 1.2 m
                         // spacing, lines go at 1.2, 2.4, 3.6 and 4.8 m, and 6.0 m ≥ 5.85 m ends
                         // the loop.
-                        if (offset >= lengthFeet - (0.15 / 0.3048)) break;
+                        if (offset >= lengthFeet - (0.15 / FeetToMeters)) break;
 
                         var point = origin + (direction * offset);
                         try
@@ -251,12 +251,12 @@ namespace ScheduleExport
                     int horizontalCount = 0;
                     // Heights are absolute elevations above the wall's base line, not spacings.
                     // With no input, lines go at 0.9, 2.7 and 3.6 m.
-                    var heights = (horizontalHeights != null && horizontalHeights.Count > 0) ? horizontalHeights.Select(val => val / 0.3048).ToList() : new System.Collections.Generic.List<double> { 0.9 / 0.3048, 2.7 / 0.3048, 3.6 / 0.3048 };
+                    var heights = (horizontalHeights != null && horizontalHeights.Count > 0) ? horizontalHeights.Select(val => val / FeetToMeters).ToList() : new System.Collections.Generic.List<double> { 0.9 / FeetToMeters, 2.7 / FeetToMeters, 3.6 / FeetToMeters };
                     foreach (var elevation in heights)
                     {
                         // Heights within 0.15 m of the top are skipped. On a 3 m wall the default
                         // 3.6 m line is dropped, while 2.7 m < 2.85 m is kept.
-                        if (elevation >= heightFeet - (0.15 / 0.3048)) continue;
+                        if (elevation >= heightFeet - (0.15 / FeetToMeters)) continue;
                         var gridPoint = origin + (Autodesk.Revit.DB.XYZ.BasisZ * elevation);
                         try
                         {
@@ -344,8 +344,8 @@ namespace ScheduleExport
                                     // Both measures are in metres relative to the wall's start
                                     // point. The height uses Z, and the along-wall distance
                                     // projects the centre onto the wall direction.
-                                    double heightMeters = (center.Z - origin.Z) * 0.3048; // m
-                                    double alongMeters = ((center - origin).DotProduct(direction) * 0.3048); // m along length
+                                    double heightMeters = (center.Z - origin.Z) * FeetToMeters; // m
+                                    double alongMeters = ((center - origin).DotProduct(direction) * FeetToMeters); // m along length
 
                                     bool change = false;
 

@@ -73,7 +73,7 @@ namespace ScheduleExport
 
             int count = 0;
             // Revit internal length is feet, so the default 0.8 m becomes about 2.625 ft.
-            double offsetFt = offsetMeters / 0.3048;
+            double offsetFt = offsetMeters / FeetToMeters;
 
             // A single transaction covers all walls, so one failed dimension does not undo the
             // others.
@@ -201,7 +201,7 @@ namespace ScheduleExport
                 fallbackFT = floorTypes.FirstOrDefault(ft => !ft.Name.Equals("Generic", StringComparison.OrdinalIgnoreCase)) ?? floorTypes.First();
 
             // Converted once; for example, 0.15 m becomes about 0.492 ft of height offset.
-            double offsetFt = heightOffsetMeters / 0.3048;
+            double offsetFt = heightOffsetMeters / FeetToMeters;
 
             using (Transaction trans = new Transaction(doc, "MCP Create Floors From Rooms"))
             {
@@ -463,9 +463,9 @@ namespace ScheduleExport
                             ElementBId = idB,
                             ElementBName = other.Name ?? "",
                             ElementBCategory = other.Category?.Name ?? categoryNameB,
-                            ClashPointX = Math.Round(mid.X * 0.3048, 2),
-                            ClashPointY = Math.Round(mid.Y * 0.3048, 2),
-                            ClashPointZ = Math.Round(mid.Z * 0.3048, 2),
+                            ClashPointX = Math.Round(mid.X * FeetToMeters, 2),
+                            ClashPointY = Math.Round(mid.Y * FeetToMeters, 2),
+                            ClashPointZ = Math.Round(mid.Z * FeetToMeters, 2),
                             IsJoined = areJoined
                         });
 

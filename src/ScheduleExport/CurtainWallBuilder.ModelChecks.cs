@@ -204,9 +204,9 @@ namespace ScheduleExport
                             link_name = linkInst.Name,
                             clash_point = new
                             {
-                                x = Math.Round(center.X * 0.3048, 3),
-                                y = Math.Round(center.Y * 0.3048, 3),
-                                z = Math.Round(center.Z * 0.3048, 3)
+                                x = Math.Round(center.X * FeetToMeters, 3),
+                                y = Math.Round(center.Y * FeetToMeters, 3),
+                                z = Math.Round(center.Z * FeetToMeters, 3)
                             }
                         });
                     }
@@ -439,7 +439,7 @@ namespace ScheduleExport
                     var baseLevel = doc.GetElement(wall.LevelId) as Level;
                     // Unconnected height in internal feet converted to metres; a missing parameter
                     // counts as 0.
-                    double heightM = (wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.AsDouble() ?? 0) * 0.3048;
+                    double heightM = (wall.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.AsDouble() ?? 0) * FeetToMeters;
                     Level toLevel = null;
                     if (baseLevel != null)
                         toLevel = levels.FirstOrDefault(l => l.Elevation > baseLevel.Elevation);

@@ -154,7 +154,7 @@ namespace ScheduleExport
             if (view == null) view = uidoc?.ActiveView ?? doc.ActiveView;
             if (view == null) { result.Success = false; result.Message = "No view to tag in."; return result; }
 
-            var offset = new XYZ(offsetX / 0.3048, offsetY / 0.3048, 0);
+            var offset = new XYZ(offsetX / FeetToMeters, offsetY / FeetToMeters, 0);
             var problems = new List<string>();
             using (var t = new Transaction(doc, "MCP Tag Elements"))
             {
@@ -227,7 +227,7 @@ namespace ScheduleExport
                 t.Start();
                 try
                 {
-                    var note = TextNote.Create(doc, view.Id, new XYZ(x / 0.3048, y / 0.3048, 0), text, typeId);
+                    var note = TextNote.Create(doc, view.Id, new XYZ(x / FeetToMeters, y / FeetToMeters, 0), text, typeId);
                     t.Commit();
                     result.Success = true;
                     result.UpdatedCount = 1;
@@ -258,7 +258,7 @@ namespace ScheduleExport
                 t.Start();
                 try
                 {
-                    var level = Level.Create(doc, elevation / 0.3048);
+                    var level = Level.Create(doc, elevation / FeetToMeters);
                     if (!string.IsNullOrWhiteSpace(name))
                     {
                         // A name already taken is refused by Revit; the level then keeps its own.

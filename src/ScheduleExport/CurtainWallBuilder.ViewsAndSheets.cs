@@ -32,7 +32,7 @@ namespace ScheduleExport
             if (doc == null) { result.Success = false; result.Message = "No document open"; return result; }
 
             // Meters to feet, e.g. 10 m becomes 32.808 ft.
-            double fx = startX / 0.3048, fy = startY / 0.3048, tx = endX / 0.3048, ty = endY / 0.3048;
+            double fx = startX / FeetToMeters, fy = startY / FeetToMeters, tx = endX / FeetToMeters, ty = endY / FeetToMeters;
             var ptS = new XYZ(fx, fy, 0);
             var ptE = new XYZ(tx, ty, 0);
 
@@ -412,8 +412,8 @@ namespace ScheduleExport
                     // Coordinates are in sheet space. A missing coordinate defaults to 1.5 ft for
                     // x or 1.0 ft for y, while a given one is converted, e.g. x = 0.42 m gives
                     // 1.378 ft.
-                    double px = x.HasValue ? x.Value / 0.3048 : 1.5;
-                    double py = y.HasValue ? y.Value / 0.3048 : 1.0;
+                    double px = x.HasValue ? x.Value / FeetToMeters : 1.5;
+                    double py = y.HasValue ? y.Value / FeetToMeters : 1.0;
 
                     XYZ point = new XYZ(px, py, 0);
 
@@ -594,7 +594,7 @@ namespace ScheduleExport
                         XYZ extrapolatedStart = firstStart + lineDir * (minProj - firstProj);
 
                         // Offset dimension line plane by offsetMeters (converted to feet)
-                        double offsetFeet = offsetMeters / 0.3048;
+                        double offsetFeet = offsetMeters / FeetToMeters;
                         // Moving back along lineDir puts the line outside every grid end. The
                         // default 2 m places it 6.562 ft before the furthest-back end.
                         XYZ dimLineStart = extrapolatedStart - lineDir * offsetFeet;
@@ -626,7 +626,7 @@ namespace ScheduleExport
                         {
                             // With the default offset, the total line sits 6.562 + 3.281 = 9.843
                             // ft before the grid ends, outside the chained dimension.
-                            XYZ totalStart = dimLineStart - lineDir * (1.0 / 0.3048); // offset by 1 meter
+                            XYZ totalStart = dimLineStart - lineDir * (1.0 / FeetToMeters); // offset by 1 meter
                             XYZ totalEnd = totalStart + perpDir * 100.0;
                             Line totalLine = Line.CreateBound(totalStart, totalEnd);
                             var totalRefs = new ReferenceArray();

@@ -108,13 +108,13 @@ namespace ScheduleExport
                 // Dividing by 0.3048 turns metres into internal feet, so x1m = 3 gives about
                 // 9.8425. The z value is the level elevation, which puts the line on the base
                 // level.
-                var p1 = new XYZ(x1m / 0.3048, y1m / 0.3048, level.Elevation);
-                var p2 = new XYZ(x2m / 0.3048, y2m / 0.3048, level.Elevation);
+                var p1 = new XYZ(x1m / FeetToMeters, y1m / FeetToMeters, level.Elevation);
+                var p2 = new XYZ(x2m / FeetToMeters, y2m / FeetToMeters, level.Elevation);
                 var line = Line.CreateBound(p1, p2);
 
                 // A height of zero or below becomes 10 internal feet (about 3.05 m) instead of
                 // being converted. For example, heightM = 2.7 gives about 8.858 ft.
-                double heightFt = heightM > 0 ? heightM / 0.3048 : 10.0;
+                double heightFt = heightM > 0 ? heightM / FeetToMeters : 10.0;
 
                 // The arguments after the height are an offset of 0 and flip false, so the wall
                 // stands directly on the chosen level.

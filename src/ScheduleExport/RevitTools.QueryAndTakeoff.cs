@@ -196,7 +196,7 @@ namespace ScheduleExport
                             if (param.StorageType == StorageType.Double)
                             {
                                 var spec = param.Definition.GetDataType();
-                                actualNum = SpecTypeId.Length.Equals(spec) ? param.AsDouble() * 0.3048 // 默认存储转米，方便工程师直接输入米数
+                                actualNum = SpecTypeId.Length.Equals(spec) ? param.AsDouble() * FeetToMeters // 默认存储转米，方便工程师直接输入米数
                                     : SpecTypeId.Area.Equals(spec) ? UnitUtils.ConvertFromInternalUnits(param.AsDouble(), UnitTypeId.SquareMeters)
                                     : SpecTypeId.Volume.Equals(spec) ? UnitUtils.ConvertFromInternalUnits(param.AsDouble(), UnitTypeId.CubicMeters)
                                     : SpecTypeId.Angle.Equals(spec) ? UnitUtils.ConvertFromInternalUnits(param.AsDouble(), UnitTypeId.Degrees)
@@ -457,9 +457,9 @@ namespace ScheduleExport
                 }
 
                 // 单位换算：输入参数为米，API 原生单位为英尺 (1 m = 3.28084 ft)
-                double elevationFeet = (level?.Elevation ?? 0.0) + (zOffset.HasValue ? zOffset.Value / 0.3048 : 0.0);
+                double elevationFeet = (level?.Elevation ?? 0.0) + (zOffset.HasValue ? zOffset.Value / FeetToMeters : 0.0);
                 // Metres are divided by 0.3048, so 3 m becomes 9.843 ft.
-                XYZ insertPoint = new XYZ(pointX_Meters / 0.3048, pointY_Meters / 0.3048, elevationFeet);
+                XYZ insertPoint = new XYZ(pointX_Meters / FeetToMeters, pointY_Meters / FeetToMeters, elevationFeet);
 
                 FamilyInstance instance;
                 // For a wall host, the point is moved in plan to the closest point on the wall's

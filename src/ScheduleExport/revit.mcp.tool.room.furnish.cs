@@ -204,7 +204,7 @@ namespace ScheduleExport
                             // 10 ft is reported as 3.05 m. Only this entry records Category, Z and
                             // RotationDegrees.
                             result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(chairInst.Id), FamilyName = chairSymbol.FamilyName, TypeName = chairSymbol.Name, Category = Resources2.Messages.hpo(), Role = Resources2.Messages.ibl(),
-                                X = Math.Round(chairPos.X * 0.3048, 2), Y = Math.Round(chairPos.Y * 0.3048, 2), Z = Math.Round(chairPos.Z * 0.3048, 2),
+                                X = Math.Round(chairPos.X * FeetToMeters, 2), Y = Math.Round(chairPos.Y * FeetToMeters, 2), Z = Math.Round(chairPos.Z * FeetToMeters, 2),
                                 RotationDegrees = Math.Round(placeAngle * 180 / Math.PI, 1) });
 
                             // Desk family (one on each side of the chair)
@@ -219,8 +219,8 @@ namespace ScheduleExport
                                 var deskRight = chairPos + longDir * 100.0 / 25.4;
                                 var d1 = doc.Create.NewFamilyInstance(deskLeft,  deskSym, level, StructuralType.NonStructural);
                                 var d2 = doc.Create.NewFamilyInstance(deskRight, deskSym, level, StructuralType.NonStructural);
-                                result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(d1.Id), FamilyName = deskSym.FamilyName, TypeName = deskSym.Name, Role = Resources2.Messages.ibw(), X = Math.Round(deskLeft.X * 0.3048, 2), Y = Math.Round(deskLeft.Y * 0.3048, 2) });
-                                result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(d2.Id), FamilyName = deskSym.FamilyName, TypeName = deskSym.Name, Role = Resources2.Messages.ibx(), X = Math.Round(deskRight.X * 0.3048, 2), Y = Math.Round(deskRight.Y * 0.3048, 2) });
+                                result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(d1.Id), FamilyName = deskSym.FamilyName, TypeName = deskSym.Name, Role = Resources2.Messages.ibw(), X = Math.Round(deskLeft.X * FeetToMeters, 2), Y = Math.Round(deskLeft.Y * FeetToMeters, 2) });
+                                result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(d2.Id), FamilyName = deskSym.FamilyName, TypeName = deskSym.Name, Role = Resources2.Messages.ibx(), X = Math.Round(deskRight.X * FeetToMeters, 2), Y = Math.Round(deskRight.Y * FeetToMeters, 2) });
                             }
 
                             // Side table / storage offset from the room center
@@ -235,7 +235,7 @@ namespace ScheduleExport
                                 storagePos = new XYZ(storagePos.X, storagePos.Y, elevation);
                                 var si = doc.Create.NewFamilyInstance(storagePos, storageSym, level, StructuralType.NonStructural);
                                 result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(si.Id), FamilyName = storageSym.FamilyName, TypeName = storageSym.Name, Role = Resources2.Messages.icd(),
-                                    X = Math.Round(storagePos.X * 0.3048, 2), Y = Math.Round(storagePos.Y * 0.3048, 2) });
+                                    X = Math.Round(storagePos.X * FeetToMeters, 2), Y = Math.Round(storagePos.Y * FeetToMeters, 2) });
                             }
                         }
                     }
@@ -253,7 +253,7 @@ namespace ScheduleExport
                             var ti = doc.Create.NewFamilyInstance(tPos, tableSym, level, StructuralType.NonStructural);
                             var axis = Line.CreateBound(tPos, tPos + XYZ.BasisZ);
                             ElementTransformUtils.RotateElement(doc, ti.Id, axis, placeAngle);
-                            result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(ti.Id), FamilyName = tableSym.FamilyName, TypeName = tableSym.Name, Role = Resources2.Messages.ick(), X = Math.Round(tPos.X * 0.3048, 2), Y = Math.Round(tPos.Y * 0.3048, 2) });
+                            result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(ti.Id), FamilyName = tableSym.FamilyName, TypeName = tableSym.Name, Role = Resources2.Messages.ick(), X = Math.Round(tPos.X * FeetToMeters, 2), Y = Math.Round(tPos.Y * FeetToMeters, 2) });
                         }
 
                         // Office chair facing the meeting table
@@ -269,7 +269,7 @@ namespace ScheduleExport
                             var ci = doc.Create.NewFamilyInstance(cPos, ocSym, level, StructuralType.NonStructural);
                             var axis = Line.CreateBound(cPos, cPos + XYZ.BasisZ);
                             ElementTransformUtils.RotateElement(doc, ci.Id, axis, placeAngle + Math.PI);
-                            result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(ci.Id), FamilyName = ocSym.FamilyName, TypeName = ocSym.Name, Role = Resources2.Messages.icp(), X = Math.Round(cPos.X * 0.3048, 2), Y = Math.Round(cPos.Y * 0.3048, 2) });
+                            result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(ci.Id), FamilyName = ocSym.FamilyName, TypeName = ocSym.Name, Role = Resources2.Messages.icp(), X = Math.Round(cPos.X * FeetToMeters, 2), Y = Math.Round(cPos.Y * FeetToMeters, 2) });
                         }
 
                         // Whiteboard / display screen off the long wall
@@ -282,7 +282,7 @@ namespace ScheduleExport
                             var wbPos = wallMid + perpDir * 1600.0 / 304.8;
                             wbPos = new XYZ(wbPos.X, wbPos.Y, elevation);
                             var wbi = doc.Create.NewFamilyInstance(wbPos, wbSym, level, StructuralType.NonStructural);
-                            result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(wbi.Id), FamilyName = wbSym.FamilyName, TypeName = wbSym.Name, Role = Resources2.Messages.icu(), X = Math.Round(wbPos.X * 0.3048, 2), Y = Math.Round(wbPos.Y * 0.3048, 2) });
+                            result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(wbi.Id), FamilyName = wbSym.FamilyName, TypeName = wbSym.Name, Role = Resources2.Messages.icu(), X = Math.Round(wbPos.X * FeetToMeters, 2), Y = Math.Round(wbPos.Y * FeetToMeters, 2) });
                         }
                     }
                     else if (rt.Equals(Resources2.Messages.iba(), StringComparison.OrdinalIgnoreCase))
@@ -301,7 +301,7 @@ namespace ScheduleExport
                             var di = doc.Create.NewFamilyInstance(dPos, deskSym, level, StructuralType.NonStructural);
                             var axis = Line.CreateBound(dPos, dPos + XYZ.BasisZ);
                             ElementTransformUtils.RotateElement(doc, di.Id, axis, placeAngle);
-                            result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(di.Id), FamilyName = deskSym.FamilyName, TypeName = deskSym.Name, Role = Resources2.Messages.icx(), X = Math.Round(dPos.X * 0.3048, 2), Y = Math.Round(dPos.Y * 0.3048, 2) });
+                            result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(di.Id), FamilyName = deskSym.FamilyName, TypeName = deskSym.Name, Role = Resources2.Messages.icx(), X = Math.Round(dPos.X * FeetToMeters, 2), Y = Math.Round(dPos.Y * FeetToMeters, 2) });
 
                             var visSym = FindFamilySymbol(doc, BuiltInCategory.OST_Furniture,
                                 new[] { Resources2.Messages.icy(), Resources2.Messages.icz(), Resources2.Messages.ida(), Resources2.Messages.idb(), Resources2.Messages.idc() }, null);
@@ -314,7 +314,7 @@ namespace ScheduleExport
                                 var vi = doc.Create.NewFamilyInstance(vPos, visSym, level, StructuralType.NonStructural);
                                 var axis2 = Line.CreateBound(vPos, vPos + XYZ.BasisZ);
                                 ElementTransformUtils.RotateElement(doc, vi.Id, axis2, placeAngle);
-                                result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(vi.Id), FamilyName = visSym.FamilyName, TypeName = visSym.Name, Role = Resources2.Messages.idd(), X = Math.Round(vPos.X * 0.3048, 2), Y = Math.Round(vPos.Y * 0.3048, 2) });
+                                result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(vi.Id), FamilyName = visSym.FamilyName, TypeName = visSym.Name, Role = Resources2.Messages.idd(), X = Math.Round(vPos.X * FeetToMeters, 2), Y = Math.Round(vPos.Y * FeetToMeters, 2) });
                             }
                         }
                     }
@@ -329,7 +329,7 @@ namespace ScheduleExport
                         {
                             var fPos = new XYZ(center.X, center.Y, elevation);
                             var fi = doc.Create.NewFamilyInstance(fPos, fixSym, level, StructuralType.NonStructural);
-                            result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(fi.Id), FamilyName = fixSym.FamilyName, TypeName = fixSym.Name, Role = Resources2.Messages.idg(), X = Math.Round(fPos.X * 0.3048, 2), Y = Math.Round(fPos.Y * 0.3048, 2) });
+                            result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(fi.Id), FamilyName = fixSym.FamilyName, TypeName = fixSym.Name, Role = Resources2.Messages.idg(), X = Math.Round(fPos.X * FeetToMeters, 2), Y = Math.Round(fPos.Y * FeetToMeters, 2) });
                         }
                     }
                     else if (rt.Equals(Resources2.Messages.ibj(), StringComparison.OrdinalIgnoreCase))
@@ -344,7 +344,7 @@ namespace ScheduleExport
                             var kPos = wallMid + perpDir * 500.0 / 304.8;
                             kPos = new XYZ(kPos.X, kPos.Y, elevation);
                             var ki = doc.Create.NewFamilyInstance(kPos, caSym, level, StructuralType.NonStructural);
-                            result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(ki.Id), FamilyName = caSym.FamilyName, TypeName = caSym.Name, Role = Resources2.Messages.idj(), X = Math.Round(kPos.X * 0.3048, 2), Y = Math.Round(kPos.Y * 0.3048, 2) });
+                            result.PlacedItems.Add(new McpPlacedFurnitureItem { ElementId = Licensing.ElementIdConverter.GetIdValue(ki.Id), FamilyName = caSym.FamilyName, TypeName = caSym.Name, Role = Resources2.Messages.idj(), X = Math.Round(kPos.X * FeetToMeters, 2), Y = Math.Round(kPos.Y * FeetToMeters, 2) });
                         }
                     }
 
