@@ -102,8 +102,7 @@ namespace Autodesk.Revit.DB
 
     public partial class ElementLevelFilter : ElementQuickFilter
     {
-        public ElementLevelFilter(ElementId levelId) : this(levelId, false) { }
-        public ElementLevelFilter(ElementId levelId, bool inverted) : base(inverted) { LevelId = levelId; }
+        public ElementLevelFilter(ElementId levelId) { LevelId = levelId; }
         public ElementId LevelId { get; }
         protected override bool Matches(Element e) => e.LevelId == LevelId;
     }
