@@ -63,8 +63,10 @@ namespace DimensionTools
                 .Where(w => w != null && w.Location is LocationCurve)
                 .ToList();
 
-            // Filter out internal (interior) walls - only use external/exterior walls
-            exteriorWalls = exteriorWalls.Where(w => !IsInteriorWall(w, exteriorWalls)).ToList();
+            // Filter out internal (interior) walls - only use external/exterior walls. Each wall is
+            // tested against the walls of its own connected group, so another building's walls
+            // never make a facade look interior.
+            exteriorWalls = GroupWallsByConnection(exteriorWalls).SelectMany(g => g.Where(w => !IsInteriorWall(w, g))).ToList();
 
             // Apply finish-layer filtering if setting is enabled (restrict to walls with structural layers)
             if (settings != null && settings.IgnoreFinishLayers)

@@ -45,6 +45,18 @@ namespace RalroLix.Tests.Dimensions
         }
 
         [Fact]
+        public void TwoBuildingsSideBySideKeepTheFacadesThatFaceEachOther()
+        {
+            var m = new DimensionModel();
+            m.Rectangle(0, 0, 20, 12);
+            m.Rectangle(30, 0, 50, 12);
+
+            ExteriorAnalysisResult result = ExteriorDimensionService.AnalyzeExterior(m.Doc, null, new ExteriorDimensionSettings());
+
+            Assert.Equal((2, 8), (result.BuildingFootprints, result.ExteriorSegments));
+        }
+
+        [Fact]
         public void CreateStacksFacadeChainsOutsideTheWallsAndShiftsOverlappingOnes()
         {
             var (m, walls, door) = Building();
