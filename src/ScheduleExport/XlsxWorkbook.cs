@@ -1042,12 +1042,13 @@ namespace ScheduleExport
                         case SheetRowKind.Subtotal:
                         case SheetRowKind.GrandTotal:
                             // Subtotals and grand totals differ only in their style numbers: row
-                            // style 25 and label style 5 for grand totals, 22 and 7 for subtotals.
+                            // and label style 5 for grand totals, 7 for subtotals, both among the
+                            // eight fixed styles every workbook writes.
                             // The label is GroupTitle when it is not blank, otherwise one of four
                             // fixed labels chosen by total kind and isRtl. Values at positions 0
                             // and 1 are never written.
                             bool isGrandTotal = row.RowType == SheetRowKind.GrandTotal;
-                            int rowStyle = isGrandTotal ? 25 : 22;
+                            int rowStyle = isGrandTotal ? 5 : 7;
                             int totalCellStyle = isGrandTotal ? 5 : 7;
                             writer.WriteLine(Resources2.Messages.gux() + excelRow + Resources2.Messages.gvd() + rowStyle + Resources2.Messages.gve());
                             var totalFirstCell = CellRef(0, excelRow);

@@ -63,7 +63,7 @@ namespace RalroLix.Tests.ScheduleSync
             // Title row 1, headings row 2, then: Level 1 heading, D-A, D-C, Level 2 heading, D-B, grand total.
             Assert.Contains(Messages.gux() + 3 + Messages.gva(), sheet);
             Assert.Contains(Messages.gux() + 6 + Messages.gva(), sheet);
-            Assert.Contains(Messages.gux() + 8 + Messages.gvd() + 25 + Messages.gve(), sheet);
+            Assert.Contains(Messages.gux() + 8 + Messages.gvd() + 5 + Messages.gve(), sheet);
             // Each data row carries the id of its own element, whatever the collector's order.
             Assert.Contains(Messages.guq() + XlsxWorkbook.ColumnLetters(1) + 4 + Messages.gvq() + m.DoorA.Id.Value + Messages.gvn(), sheet);
             Assert.Contains(Messages.guq() + XlsxWorkbook.ColumnLetters(1) + 5 + Messages.gvq() + m.DoorC.Id.Value + Messages.gvn(), sheet);
@@ -97,8 +97,10 @@ namespace RalroLix.Tests.ScheduleSync
 
             string xml = Workbook.Sheet(path, 1);
             Assert.Contains(Messages.gux() + 3 + Messages.gva(), xml);
-            Assert.Contains(Messages.gux() + 5 + Messages.gvd() + 22 + Messages.gve(), xml);
-            Assert.Contains(Messages.gux() + 6 + Messages.gvd() + 25 + Messages.gve(), xml);
+            // The total rows' styles are among the cell styles the workbook writes.
+            Assert.Contains(Messages.gtb() + 16 + Messages.gka(), Workbook.Part(path, Messages.grw()));
+            Assert.Contains(Messages.gux() + 5 + Messages.gvd() + 7 + Messages.gve(), xml);
+            Assert.Contains(Messages.gux() + 6 + Messages.gvd() + 5 + Messages.gve(), xml);
             Assert.Contains("=SUM(C4:C4)", xml);
             Assert.Contains("=SUM(C4:C5)", xml);
         }
