@@ -2,7 +2,7 @@
  * Builds spreadsheet workbooks from a model's schedule views, refreshes workbooks that were
  * written earlier, and pushes edited cell values back into element parameters. Each schedule
  * becomes a SheetData. The schedule's own tab-delimited export is parsed into title, headers,
- * group rows, subtotal and total rows with SUM formulas, and data rows. Each data row carries an
+ * group rows, subtotal and total rows with SUBTOTAL formulas, and data rows. Each data row carries an
  * element id in a hidden first column, and SyncParameters reads that column later to find the
  * element. If the export path fails, the schedule's body table is read cell by cell instead.
  * Exported workbook paths are kept per project in a JSON file, so the listing and sync methods can
@@ -501,7 +501,7 @@ namespace ScheduleExport
 
         /// <summary>
         /// Turns the exported lines into headers and typed rows while tracking spreadsheet row
-        /// numbers, so subtotal and total rows can carry SUM formulas over the rows above them. It
+        /// numbers, so subtotal and total rows can carry SUBTOTAL formulas over the rows above them. It
         /// also assigns element ids to data rows, flags right-to-left content and adds units to
         /// numeric headers.
         /// </summary>
@@ -695,13 +695,15 @@ namespace ScheduleExport
                         // Titles are compared newest-first and match when either text contains the
                         // other, case-insensitively. For example, a first cell "Level 1 Total"
                         // matches the group "Level 1". A non-blank first cell that matches no open
-                        // group leaves the row as data.
+                        // group, or a row that matches a listed element (a schedule grouped by
+                        // the value its first column shows), leaves the row as data.
                         for (int k = groups.Count - 1; k >= 0; k--)
                         {
                             string grpTitle = groups[k].Title;
-                            if (string.Equals(grpTitle, dataFirstCol, StringComparison.OrdinalIgnoreCase) ||
+                            if ((string.Equals(grpTitle, dataFirstCol, StringComparison.OrdinalIgnoreCase) ||
                                 dataFirstCol.IndexOf(grpTitle, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                grpTitle.IndexOf(dataFirstCol, StringComparison.OrdinalIgnoreCase) >= 0)
+                                grpTitle.IndexOf(dataFirstCol, StringComparison.OrdinalIgnoreCase) >= 0) &&
+                                FindBestElementMatch(schedElements, sheetData.Headers, splitVals) == null)
                             {
                                 isGroupTotal = true;
                                 matchedGroup = groups[k];
@@ -783,9 +785,10 @@ namespace ScheduleExport
                             string colLetter = XlsxWorkbook.ColumnLetters(j + 2);
                             // Values index j+1 corresponds to column number j+2, counting column A
                             // as 1. For example, j=1 sums the third column from groupStartExcelRow
-                            // to groupEndExcelRow. The parsed exported number is stored beside the
-                            // formula as its cached value.
-                            totalRow.Formulas[j + 1] = $"=SUM({colLetter}{groupStartExcelRow}:{colLetter}{groupEndExcelRow})";
+                            // to groupEndExcelRow; SUBTOTAL skips the subtotal rows inside that
+                            // range, so a grand total counts each row once. The parsed exported
+                            // number is stored beside the formula as its cached value.
+                            totalRow.Formulas[j + 1] = $"=SUBTOTAL(9,{colLetter}{groupStartExcelRow}:{colLetter}{groupEndExcelRow})";
                             totalRow.FormulaValues[j + 1] = parsed.Value;
                         }
                     }
@@ -977,7 +980,7 @@ namespace ScheduleExport
 
         /// <summary>
         /// An open group from a heading row, holding its title for subtotal matching and the first
-        /// data row number for SUM ranges.
+        /// data row number for SUBTOTAL ranges.
         /// </summary>
         private class SectionInfo
         {
