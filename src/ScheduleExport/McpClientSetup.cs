@@ -287,12 +287,11 @@ namespace ScheduleExport
                     }
                     else
                     {
-                        // Without a DLL the entry runs the project through dotnet, with port, path
-                        // and token joined into one argument, for example "--port
-                        // 8080/mcp/rpc?token=" followed by the token.
+                        // Without a DLL the entry runs the project through dotnet, with the same
+                        // port switch and token arguments as the DLL entry.
                         section["RalroLix_MCP"] = new JObject {
                             ["Path"] = "dotnet",
-                            ["Arguments"] = new JArray { "run", "--project src/ScheduleExport.csproj", $"--port {port}/mcp/rpc?token={GetOrCreateAuthToken()}" }
+                            ["Arguments"] = new JArray { "run", "--project", "src/ScheduleExport.csproj", $"--port {port}", GetOrCreateAuthToken() }
                         };
                     }
 
@@ -387,7 +386,8 @@ namespace ScheduleExport
                     System.IO.Directory.CreateDirectory(configDir);
 
                 JObject root = new JObject();
-                // A missing, blank or unparsable file starts from an empty object.
+                // A missing or blank file starts from an empty object. A file that is not JSON,
+                // such as the user's own TOML settings, is left as it is and reported.
                 if (System.IO.File.Exists(configPath))
                 {
                     try
@@ -396,7 +396,7 @@ namespace ScheduleExport
                         if (!string.IsNullOrWhiteSpace(raw))
                             root = JObject.Parse(raw);
                     }
-                    catch { }
+                    catch (Exception ex) { err = "Exception: " + ex.Message; return false; }
                 }
 
                 if (root["AddIns"] == null || !(root["AddIns"] is JObject))
@@ -416,7 +416,7 @@ namespace ScheduleExport
                     mcpSection["RalroLix_MCP"] = new JObject
                     {
                         ["Path"] = "dotnet",
-                        ["Arguments"] = new JArray { "run", "--project src/ScheduleExport.csproj", $"--port {port}/mcp/rpc?token={GetOrCreateAuthToken()}" }
+                        ["Arguments"] = new JArray { "run", "--project", "src/ScheduleExport.csproj", $"--port {port}", GetOrCreateAuthToken() }
                     };
                 }
 
@@ -523,6 +523,8 @@ namespace ScheduleExport
                             System.IO.Directory.CreateDirectory(configDir);
 
                         JObject root = new JObject();
+                        // A file that is not JSON, such as the user's own TOML settings, is left
+                        // as it is and not counted.
                         if (System.IO.File.Exists(configPath))
                         {
                             try
@@ -531,7 +533,7 @@ namespace ScheduleExport
                                 if (!string.IsNullOrWhiteSpace(raw))
                                     root = JObject.Parse(raw);
                             }
-                            catch { }
+                            catch { continue; }
                         }
 
                         if (root["AddIns"] == null || !(root["AddIns"] is JObject))
@@ -551,7 +553,7 @@ namespace ScheduleExport
                             mcpSection["RalroLix_MCP"] = new JObject
                             {
                                 ["Path"] = "dotnet",
-                                ["Arguments"] = new JArray { "run", "--project src/ScheduleExport.csproj", $"--port {port}/mcp/rpc?token={GetOrCreateAuthToken()}" }
+                                ["Arguments"] = new JArray { "run", "--project", "src/ScheduleExport.csproj", $"--port {port}", GetOrCreateAuthToken() }
                             };
                         }
 
@@ -681,8 +683,9 @@ namespace ScheduleExport
                 }
                 catch { }
 
-                // For port 8080 this is include = ["8080/RalroLix.toml"].
-                var includeLine = string.Concat("include = [\"", port, "/RalroLix.toml\"]");
+                // The include names the rules file written above, with forward slashes, for example
+                // include = ["C:/Users/me/AppData/Roaming/RalroLix/RalroLix.toml"].
+                var includeLine = string.Concat("include = [\"", tomlFile.Replace("\\", "/"), "\"]");
                 // With Multiline, ^ anchors at each line start, so an include line anywhere in the
                 // file matches if its brackets contain RalroLix. Every such line is replaced, and an
                 // include list without RalroLix is left untouched.

@@ -60,7 +60,18 @@ namespace RalroLix.Tests.Mcp
                 // The Kimi rules file names the served JSON-RPC path, and config.toml includes it.
                 string rules = File.ReadAllText(McpClientSetup.GetAppDataSettingsPath());
                 Assert.Contains("url = \"http://127.0.0.1:9123/mcp\"", rules);
-                Assert.Equal("include = [\"9123/RalroLix.toml\"]", File.ReadAllText(McpClientSetup.GetUserProfileSettingsPath()));
+                Assert.Equal("include = [\"" + McpClientSetup.GetAppDataSettingsPath().Replace("\\", "/") + "\"]", File.ReadAllText(McpClientSetup.GetUserProfileSettingsPath()));
+
+                // A user's own TOML settings are left as they are, and that writer reports failure.
+                const string toml = "model = \"o3\"\n[mcp_servers.other]\ncommand = \"x\"\n";
+                File.WriteAllText(McpClientSetup.GetUserMcpConfigPath(), toml);
+                File.WriteAllText(Path.Combine(home, ".gemini", "settings.toml"), toml);
+                Assert.True(McpClientSetup.ConfigureAllClients(9123, out summary));
+                Assert.Equal("Claude: written | Codex: failed | Gemini: written | Kimi: written", summary);
+                Assert.Equal(toml, File.ReadAllText(McpClientSetup.GetUserMcpConfigPath()));
+                Assert.Equal(toml, File.ReadAllText(Path.Combine(home, ".gemini", "settings.toml")));
+                Assert.True(McpClientSetup.WriteConfigFiles(9123, out string gemini));
+                Assert.Contains(" 1 ", gemini);
 
                 // The copied Claude snippet carries the port, the served path and a token.
                 string snippet = McpClientSetup.BuildClientConfigSnippet(9123);
