@@ -3,7 +3,7 @@
  * The type name comes from the group name and its rounded total thickness, and an existing type
  * with that name is returned as is. Otherwise the base type is duplicated, its layer list is
  * rebuilt with width rules applied, and the new structure is assigned. Invalid input yields null,
- * and any exception from the API yields the base type unchanged.
+ * and any exception from the API removes the duplicate and yields the base type unchanged.
  */
 using Autodesk.Revit.DB;
 using Resources2;
@@ -44,7 +44,7 @@ namespace ScheduleExport
                 return existing;
 
             // Duplicate WallType เดิม แทนการสร้าง Basic ใหม่
-            WallType newWT;
+            WallType newWT = null;
             try
             {
                 newWT = baseWallType.Duplicate(typeName) as WallType;
@@ -109,7 +109,9 @@ namespace ScheduleExport
             }
             catch
             {
-                // Final fallback: return original type
+                // Final fallback: drop the half-built duplicate, so a later call cannot reuse it by
+                // name, and return original type
+                if (newWT != null) doc.Delete(newWT.Id);
                 return baseWallType;
             }
         }
